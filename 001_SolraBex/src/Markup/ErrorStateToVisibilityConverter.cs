@@ -1,0 +1,8 @@
+using System.Windows.Data;
+
+namespace SolraBex.Markup
+{
+    public partial class ErrorStateToVisibilityConverter : IValueConverter
+    {
+    }
+}

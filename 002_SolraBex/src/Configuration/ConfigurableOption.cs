@@ -1,0 +1,28 @@
+#region
+
+using System;
+using System.Xml.Serialization;
+
+#endregion
+
+namespace SolraBex.Configuration
+{
+    /// <summary>
+    /// Flags: each composite value also includes TestOnly. For example, Remote is 1 | 2 = 3.
+    /// </summary>
+    [Flags]
+    public enum ConfigurableOption
+    {
+        None = 0,
+        TestOnly = 1,
+        RemoteOnly = 1 << 1,
+        Remote = TestOnly | RemoteOnly,
+        UserOnly = 1 << 2,
+        User = TestOnly | UserOnly,
+        ProtectedOnly = 1 << 3,
+        /// <summary>
+        /// ProtectedUser is 8 | 4 | 1 = 13.
+        /// </summary>
+        ProtectedUser = ProtectedOnly | User,
+    }
+}

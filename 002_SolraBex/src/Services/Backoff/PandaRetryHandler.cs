@@ -1,0 +1,58 @@
+using SolraBex.Configuration;
+using SolraBex.Diagnostics.Logging;
+using System;
+
+namespace SolraBex.Services.Backoff
+{
+    /// <summary>
+    /// Retry policy for the upload service. It backs off on 5xx and stops only on authorization
+    /// failures.
+    /// </summary>
+    public class PandaRetryHandler : ReactiveRetryHandler
+    {
+        /// <summary>
+        /// Time multiplier to use in evaluating backoff
+        /// </summary>
+		public static readonly Configurable<double> BackoffRate = new Configurable<double>(() => BackoffRate, 2.0);
+
+        /// <summary>
+        /// Maximum amount of time between successive retries.
+        /// </summary>
+		public static readonly Configurable<TimeSpan> MaxDelay = new Configurable<TimeSpan>(() => MaxDelay, TimeSpan.FromSeconds(64));
+
+        /// <summary>
+        /// Maximum number of transient faults that can be ignored (i.e. retried without incrementing backoff).
+        /// </summary>
+        public static readonly Configurable<int> MaxTransientRetries = new Configurable<int>(() => MaxTransientRetries, 3);
+
+        /// <summary>
+        /// Minimum time to delay between requests.
+        /// </summary>
+        public static readonly Configurable<TimeSpan> MinDelay = new Configurable<TimeSpan>(() => MinDelay, TimeSpan.FromSeconds(1));
+
+        /// <summary>
+        /// Time divisor as a percentage to use in evaluating backoff.
+        /// </summary>
+        public static readonly Configurable<double> RecoverRate = new Configurable<double>(() => RecoverRate, 0.8);
+
+        /// <summary>
+        /// Number of retries to allow before declaring a failure.
+        /// </summary>
+        public static readonly Configurable<int> TotalBackoffRetries = new Configurable<int>(() => TotalBackoffRetries, 9);
+
+        protected override bool BackoffRequested(System.Net.Http.HttpResponseMessage message)
+        {
+            // Only 5xx statuses back off. 429 and other 4xx codes are left to IsFatal, which
+            // returns false for them.
+            return ((int)message.StatusCode >= 500);
+        }
+
+        protected override bool IsFatal(System.Net.Http.HttpResponseMessage message)
+        {
+            // Only 401 and 403 are fatal. Any other status, including 404, is not fatal here.
+            return ((int)message.StatusCode == 403 || (int)message.StatusCode == 401);
+        }
+
+        private static readonly Logger _logger = LogManager.GetLogger(typeof(PandaRetryHandler));
+    }
+}

@@ -1,0 +1,30 @@
+using System;
+using System.Collections.Generic;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
+
+namespace SolraBex.Diagnostics.Logging.Metrics
+{
+    public class BusinessMetric<T> : Metric<T>, BusinessMetric
+    {
+        private static readonly JsonConverter[] _converters;
+
+        public BusinessMetric(MetricTemplate template, String typeName, IDictionary<T, object> counters, params object[] parameters)
+            : base(template, typeName, counters, parameters)
+        {
+        }
+
+        protected override string Format()
+        {
+            // Counters serialize as one compact JSON object, with enum keys and values written by
+            // name rather than number.
+            string json = JsonConvert.SerializeObject(Counters, Formatting.None, _converters);
+            return json;
+        }
+
+        static BusinessMetric()
+        {
+            _converters = new JsonConverter[] { new StringEnumConverter() };
+        }
+    }
+}
