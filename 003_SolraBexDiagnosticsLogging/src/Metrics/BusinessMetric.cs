@@ -27,4 +27,11 @@ namespace SolraBex.Diagnostics.Logging.Metrics
             _converters = new JsonConverter[] { new StringEnumConverter() };
         }
     }
+
+    /// <summary>
+    /// Marks every business metric, whatever its counter type, so a log stream can pick them out.
+    /// </summary>
+    public interface BusinessMetric
+    {
+    }
 }

@@ -58,4 +58,11 @@ namespace SolraBex.Diagnostics.Logging.Metrics
             return buf.ToString();
         }
     }
+
+    /// <summary>
+    /// Marks every health metric, whatever its counter type, so a log stream can pick them out.
+    /// </summary>
+    public interface HealthMetric
+    {
+    }
 }
