@@ -19,6 +19,7 @@ using Platform;
 using Platform.Utility;
 using ReactiveUI;
 using ReactiveUI.Legacy;
+using ReactiveCommand = ReactiveUI.Legacy.ReactiveCommand;
 using MainWindowViewModel = SolraBex.UXModels.Main.MainWindowViewModel;
 
 #endregion

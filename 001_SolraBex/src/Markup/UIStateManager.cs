@@ -4,6 +4,7 @@ using System.Reactive;
 using System.Reactive.Linq;
 using ReactiveUI;
 using ReactiveUI.Legacy;
+using ReactiveCommand = ReactiveUI.Legacy.ReactiveCommand;
 
 namespace SolraBex.Markup
 {

@@ -5,6 +5,7 @@ using System.Windows.Input;
 using SolraBex.Utility;
 using ReactiveUI;
 using ReactiveUI.Legacy;
+using ReactiveCommand = ReactiveUI.Legacy.ReactiveCommand;
 using SolraBex.ViewModels.Transfer;
 using SolraBex.Translations;
 using SolraBex.Diagnostics.Metrics;

@@ -9,6 +9,7 @@ using SolraBex.Services.Authentication;
 using Platform.Diagnostics;
 using ReactiveUI;
 using ReactiveUI.Legacy;
+using ReactiveCommand = ReactiveUI.Legacy.ReactiveCommand;
 using SolraBex.Utility;
 
 namespace SolraBex.ViewModels

@@ -15,6 +15,7 @@ using SolraBex.Utility.Configurables;
 using System.Web;
 using ReactiveUI;
 using ReactiveUI.Legacy;
+using ReactiveCommand = ReactiveUI.Legacy.ReactiveCommand;
 using SolraBex.Utility.TaskCore;
 using SolraBex.Utility.UI;
 using SolraBex.Diagnostics.Metrics;

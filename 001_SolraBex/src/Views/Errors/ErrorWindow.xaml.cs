@@ -5,6 +5,7 @@ using System.Windows.Media.Imaging;
 using SolraBex.ViewModels;
 using ReactiveUI;
 using ReactiveUI.Legacy;
+using ReactiveCommand = ReactiveUI.Legacy.ReactiveCommand;
 using Platform.Diagnostics;
 using System.Reactive.Concurrency;
 using System.Drawing;
