@@ -13,7 +13,10 @@ namespace SolraBex.Graphics
     /// </summary>
     public partial class SVGImage : UserControl
     {
-        public static DependencyProperty _assetFilePath = DependencyProperty.Register("AssetFilePath", typeof(string), typeof(SVGImage));
+        // Reloads whenever AssetFilePath changes and skips null. ResourceIconName is only read at
+        // load time, so it must be set before the path, or changing it later has no effect.
+        public static DependencyProperty _assetFilePath = DependencyProperty.Register("AssetFilePath", typeof(string), typeof(SVGImage),
+            new PropertyMetadata(null, (ctrl, e) => { if (e.NewValue != null) ((SVGImage)ctrl).loadSVG((string)e.NewValue); }));
         public static DependencyProperty _resourceIconName = DependencyProperty.Register("ResourceIconName", typeof(string), typeof(SVGImage));
 
         public string AssetFilePath
@@ -31,15 +34,6 @@ namespace SolraBex.Graphics
         public SVGImage()
         {
             InitializeComponent();
-
-            // Reloads whenever AssetFilePath changes and skips null. ResourceIconName is only read
-            // at load time, so it must be set before the path, or changing it later has no effect.
-            this.WhenAny(ctrl => ctrl.AssetFilePath, ctrl => ctrl.Value)
-                .Where(value => value != null)
-                .Subscribe(dictionaryPath =>
-                {
-                    loadSVG(dictionaryPath);
-                });
         }
 
         private void LoadResourceDictionary(string filePath)
