@@ -60,7 +60,7 @@ namespace SolraBex.Markup
 
         private static class LogEvents
         {
-            public static readonly LogEventTemplate IconExtractionFailure = new LogEventTemplate.Builder { Level = Level.Warning, Name = "IconExtractionFailure", Message = "exceptionType={0}, path={1}" }.Build();
+            public static readonly LogEventTemplate IconExtractionFailure = new LogEventTemplate.Builder { Level = Level.Warn, Name = "IconExtractionFailure", Message = "exceptionType={0}, path={1}" }.Build();
         }
 
         private static Dictionary<string, ImageSource > _imageCache = new Dictionary<string, ImageSource>();
