@@ -16,6 +16,7 @@ namespace ReactiveUI.Legacy
     public class ReactiveCommand : ICommand, IObservable<object>
     {
         private readonly Subject<object> _executed = new Subject<object>();
+        private readonly Subject<Exception> _thrown = new Subject<Exception>();
         private bool _canExecute = true;
 
         public ReactiveCommand() : this(null)
@@ -39,6 +40,9 @@ namespace ReactiveUI.Legacy
 
         public IDisposable Subscribe(IObserver<object> observer) => _executed.Subscribe(observer);
 
+        /// <summary>What the registered actions, functions and tasks threw; the command keeps running.</summary>
+        public IObservable<Exception> ThrownExceptions => _thrown;
+
         /// <summary>Runs the action for each execution on the scheduler (else the task pool).</summary>
         public IObservable<Unit> RegisterAsyncAction(Action<object> action, IScheduler scheduler = null) =>
             RegisterAsyncFunction(parameter =>
@@ -50,8 +54,21 @@ namespace ReactiveUI.Legacy
         /// <summary>Runs the function for each execution on the scheduler (else the task pool); yields each result.</summary>
         public IObservable<T> RegisterAsyncFunction<T>(Func<object, T> function, IScheduler scheduler = null)
         {
+            return Register(parameter => Observable.Start(() => function(parameter), scheduler ?? RxApp.TaskpoolScheduler));
+        }
+
+        /// <summary>Starts the task for each execution; yields each result.</summary>
+        public IObservable<T> RegisterAsyncTask<T>(Func<object, System.Threading.Tasks.Task<T>> task) =>
+            Register(parameter => Observable.FromAsync(() => task(parameter)));
+
+        private IObservable<T> Register<T>(Func<object, IObservable<T>> run)
+        {
             var results = new Subject<T>();
-            _executed.SelectMany(parameter => Observable.Start(() => function(parameter), scheduler ?? RxApp.TaskpoolScheduler))
+            _executed.SelectMany(parameter => run(parameter).Catch<T, Exception>(ex =>
+                {
+                    _thrown.OnNext(ex);
+                    return Observable.Empty<T>();
+                }))
                 .Subscribe(results);
             return results;
         }
