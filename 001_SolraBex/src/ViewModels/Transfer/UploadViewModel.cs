@@ -106,7 +106,7 @@ namespace SolraBex.ViewModels.Transfer {
 
       UploadItem newUploadItem = new UploadItem(completionPath);
 
-      CDSResponse<CDSUploadResponse> response = await _storageService.UploadAsync(newUploadItem, transferCancellationToken, false);
+      CDSResponse<CDSUploadResponse> response = await _storageService.UploadAsync(newUploadItem, false, transferCancellationToken);
       // Error, InsufficientStorage and NoConnection raise a DirectoryAlreadyExists transfer error.
       // Any status other than AlreadyExists only writes a DirectoryError log event, and that
       // includes success.

@@ -238,7 +238,7 @@ namespace SolraBex.ViewModels.Transfer
             _storageService.EnumeratingCloud = true;
             
             TransferQueue.Transfer(
-                _storageService.EnumerateDatabase(TransferQueue, TransferCancellationToken)
+                _storageService.EnumerateToDatabaseAsync(TransferQueue, TransferCancellationToken)
                     .Where(node => node.Type == CDSType.File || node.Type == CDSType.Directory)
                     .Select(node =>
                     {

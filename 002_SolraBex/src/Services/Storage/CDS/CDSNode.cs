@@ -1,8 +1,7 @@
 using System;
 using System.Linq;
 
-using SQLite.Net;
-using SQLite.Net.Attributes;
+using SQLite;
 
 using SolraBex.Services.CDS;
 

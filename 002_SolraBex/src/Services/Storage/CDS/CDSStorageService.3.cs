@@ -10,7 +10,6 @@ using Newtonsoft.Json;
 using Platform.Diagnostics;
 using SolraBex.UXModels;
 using SolraBex.UXModels.Transfer;
-using SolraBex.Services.Storage.TDB;
 
 namespace SolraBex.Services.Storage.CDS
 {

@@ -25,7 +25,7 @@ namespace SolraBex.Services.Storage.CDS
         /// <returns>Response that either contains the campaign if it was possible to get it, or an error response</returns>
         private async Task<CDSResponse<CDSCampaignResponse>> GetCampaign(CancellationToken? cancellationTokenNullable)
         {
-            var result = await Service.GetCampaign(cancellationTokenNullable);
+            var result = await Service.GetCampaignAsync(cancellationTokenNullable);
             return result;
         }
 
@@ -116,7 +116,7 @@ namespace SolraBex.Services.Storage.CDS
         ///<param name="parentNode">node that is the patent of the nodes to get count for</param>
         /// <param name="cancellationTokenNullable">cancellation token</param>
         ///<returns>Response that is count of nodes in this folder</returns>
-        private async Task<CDSResponse<long>> GetFileTotalAsync(CDSNode parentNode, CancellationToken? cancellationTokenNullable)
+        public async Task<CDSResponse<long>> GetFileTotalAsync(CDSNode parentNode = null, CancellationToken? cancellationTokenNullable = null)
         {
             // The total is taken from the count reported by the service, not from the number of
             // items returned in this response.
@@ -212,7 +212,7 @@ namespace SolraBex.Services.Storage.CDS
                 }
                 foreach (var c in children)
                 {
-                    if (!c.IsFile)
+                    if (c.Type != CDSType.File && c.Type != CDSType.Asset)
                     {
                         // Each subfolder is walked depth-first with the same dictionary, options
                         // and observer.

@@ -1,13 +1,11 @@
 using System;
 using System.Collections.Generic;
 using Platform.Diagnostics;
-using Logging;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using SolraBex.Services.CDS;
 using SolraBex.UXModels.Transfer;
 using PCLStorage;
-using SolraBex.Security;
 using System.Net;
 using System.Threading;
 using SolraBex.Utility;
@@ -312,105 +310,6 @@ namespace SolraBex.Services.Storage.CDS
         {
             var response = await Service.GetUsage(cancellationTokenNullable)
                                         .ConfigureAwait(continueOnCapturedContext: false);
-            return response;
-        }
-
-        #endregion
-
-        #region UPLOADS
-
-        /// <summary>
-        /// Uploads.
-        /// </summary>
-        /// <returns>The upload.</returns>
-        /// <param name="uploadItem">Upload item.</param>
-        /// <param name="cancellationTokenNullable">Cancellation token.</param>
-        public async Task<CDSResponse<CDSUploadResponse>> UploadAsync(UploadItem uploadItem, CancellationToken? cancellationTokenNullable, bool deduplication)
-        {
-            //
-            // Proto item
-            //
-            var nodeResponse = await GetNodeAsync(uploadItem.ParentNodeId, cancellationTokenNullable)
-                                        .ConfigureAwait(continueOnCapturedContext: false);
-            Require.IsNotNull(()=>nodeResponse);
-
-            //
-            // Packge response if its gone
-            //
-            if (nodeResponse.Status == RequestStatus.Gone)
-            {
-                // A parent that is gone ends the upload with that status and the original HTTP
-                // code. The item itself is not cancelled.
-                return new CDSResponse<CDSUploadResponse>(nodeResponse.Status, nodeResponse.OriginalResponseStatusCode);
-            }
-
-            // Skip all of this if there is no parent
-            CDSNode parentNode = nodeResponse.Content;
-            // A null parent returns Success with no content, so nothing is uploaded and no
-            // database change is made.
-            if (parentNode == null)
-            {
-                // there is no parent!
-                return new CDSResponse<CDSUploadResponse>(RequestStatus.Success, nodeResponse.OriginalResponseStatusCode);
-            }
-            // Only folders can hold uploads. Any other node type cancels the item permanently.
-            if (parentNode.Type != CDSType.Folder)
-            {
-                // parent is not a folder!
-                var message = string.Format(CultureInfo.InvariantCulture, "Parent node is not a folder for {0}.", uploadItem.FileName);
-                _log.Event(LogEvents.InvalidParent, RuntimeUtility.MethodName("UploadAsync"), message);
-
-                // cancel the upload... make it go away permanently
-                uploadItem.Interrupted = true;
-                uploadItem.Paused = true;
-                // All four flags and calls together stop the item from being resumed or retried.
-                uploadItem.CancelPause();
-                uploadItem.Cancel();
-
-                // Reported as a client error with 400, though no request was sent to the service.
-                return new CDSResponse<CDSUploadResponse>(RequestStatus.ClientError, HttpStatusCode.BadRequest);
-            }
-
-            //
-            // Proceed with upload
-            //
-            var response = await Service.Upload(uploadItem, nodeResponse.Content, deduplication, cancellationTokenNullable)
-                                        .ConfigureAwait(continueOnCapturedContext: false);
-            Require.IsNotNull(() => response);
-            // Success with no content means nothing was stored, for example a same-name file
-            // already in place when deduplication is used. The caller receives the service
-            // response unchanged.
-            if ((response.Status == RequestStatus.Success) && (response.Content == null))
-            {
-                // The response may be 201 and success but did not succeed because there is already a file in that location with the same name.
-                // Dedup failed...
-                return response;
-            }
-            // Any non-success response with no content is also passed back unchanged, because the
-            // node construction below needs content.
-            if (response.Content == null)
-            {
-                // if the response content is null, we need to just return the response, as the other branch will fail...
-                return response;
-            }
-            //
-            // Success!
-            // Update database
-            //
-            var item = response.Content;
-            // The new node is tied to the requested parent id, whatever parent the response
-            // content may name.
-            CDSNode node = new CDSNode(item, uploadItem.ParentNodeId);
-
-            // Upsert into the database
-            CdsDatabase.Upsert(node);
-
-            //
-            // Update parent node's timestamps
-            //
-            parentNode.UpdateModifiedDateTime(node.ModifiedDateTime);
-
-            // You're done!
             return response;
         }
 

@@ -4,33 +4,15 @@ using System.Linq;
 using System.Reactive.Subjects;
 using System.Threading;
 using System.Threading.Tasks;
-using SolraBex.Contracts;
-using SolraBex.Contracts.Totp;
 using SolraBex.Diagnostics.Logging;
 using SolraBex.Diagnostics.Metrics;
-using SolraBex.Extensions;
-using SolraBex.Helpers;
-using SolraBex.Helpers.Data;
-using SolraBex.Helpers.Device;
-using SolraBex.Helpers.Json;
-using SolraBex.Helpers.Network;
-using SolraBex.Helpers.Transfer;
-using SolraBex.Helpers.Utility;
-using SolraBex.Services.ACD;
 using SolraBex.Services.CDS;
-using SolraBex.Services.CDS.Response;
-using SolraBex.Services.Storage.ACD;
-using SolraBex.Settings;
 using SolraBex.UXModels;
 using SolraBex.UXModels.Transfer;
 using Newtonsoft.Json;
 using PCLStorage;
 using Platform;
 using Platform.Diagnostics;
-using Platform.Diagnostics.Tracing;
-using Platform.IO;
-using Platform.Networking;
-using Platform.Text;
 using Platform.Utility;
 
 namespace SolraBex.Services.Storage.CDS
@@ -79,7 +61,7 @@ namespace SolraBex.Services.Storage.CDS
                                 return new CDSResponse<CDSUploadResponse>(RequestStatus.ObjectConflict);
 
                             // target exists already in cloud drive, check to see whether it's the same file we are trying to upload to the cloud. 
-                            md5Src = uploadItem.FileItem.MD5.GetMD5String();
+                            md5Src = MD5.GetMD5String(uploadItem.FileItem.MD5);
                             md5Dest = node.MD5;
 
                             var uploadResponse = new CDSUploadResponse { node = node };
@@ -162,7 +144,7 @@ namespace SolraBex.Services.Storage.CDS
                     addToDatabase();
                     success = true;
                 }
-                catch (SQLite.Net.SQLiteException e) {
+                catch (SQLite.SQLiteException e) {
                     if (i > 5) throw e;
                 }
                 catch (ArgumentException e) {

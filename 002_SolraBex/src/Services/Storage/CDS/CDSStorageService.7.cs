@@ -5,7 +5,6 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 
-using SolraBex.Infrastructure;
 using SolraBex.Services.CDS;
 using SolraBex.UXModels.Transfer;
 

@@ -6,14 +6,12 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using SolraBex.DataObjects;
-using SolraBex.Resources;
 using SolraBex.Services.CDS;
 using SolraBex.Utility;
 using SolraBex.UXModels;
 using SolraBex.UXModels.Transfer;
 using PCLStorage;
 using Platform.Diagnostics;
-using Platform.Logging;
 
 namespace SolraBex.Services.Storage.CDS
 {
@@ -54,30 +52,6 @@ namespace SolraBex.Services.Storage.CDS
         }
 
         /// <summary>
-        /// Purges a CDS node (object), recursively if required, together with what is contained within the node.
-        /// </summary>
-        /// <param name="cdsNode">Node to be purge (delete).</param>
-        /// <param name="recurse">Recursively delete objects contained within the node.</param>
-        /// <param name="cancellationTokenNullable">Cancellation token</param>
-        /// <returns>Purge (delete) response indicating success or failure.</returns>
-        public override async Task<CDSResponse<CDSPurgeNodeResponse>> PurgeNodeAsync(CDSNode cdsNode, bool recurse, CancellationToken? cancellationTokenNullable = null)
-        {
-            Require.IsNotNull(cdsNode);
-            var purgeResponse = await Service.PurgeNode(cdsNode.NodeId, recurse, cancellationTokenNullable).ConfigureAwait(false);
-
-            Require.IsNotNull(purgeResponse);
-
-            if (purgeResponse.Status != RequestStatus.Success)
-            {
-                _log.Event(LogEvents.PurgeFailure, RuntimeUtility.MethodName(), cdsNode.Path);
-                return new CDSResponse<CDSPurgeNodeResponse>(purgeResponse.Status);
-            }
-            CdsDatabase.Delete(cdsNode);
-
-            return purgeResponse;
-        }
-
-        /// <summary>
         /// Searches for a specified path target, starting at a specified node, on a CDS service.
         /// </summary>
         /// <param name="targetPath">Path to search for.</param>
@@ -85,7 +59,7 @@ namespace SolraBex.Services.Storage.CDS
         /// <param name="cancellationTokenNullable">Cancellation token.</param>
         /// <returns>CDSResponse including the node searched for.</returns>
         /// <remarks>Partial path matching is allowed. Path delimiters are forward-slashes.</remarks>
-        public override async Task<CDSResponse<CDSNode>> SearchCDSAsync(string targetPath, CDSNode startNode, CancellationToken? cancellationTokenNullable = null)
+        public async Task<CDSResponse<CDSNode>> SearchCDSAsync(string targetPath, CDSNode startNode, CancellationToken? cancellationTokenNullable = null)
         {
             CDSResponse<CDSNode> searchResponse = null;
 
@@ -167,7 +141,7 @@ namespace SolraBex.Services.Storage.CDS
         /// <param name="suppress">Suppress action (option).</param>
         /// <param name="cancellationTokenNullable">Cancellation token (option).</param>
         /// <returns>Upload response including the node uploaded.</returns>
-        public override async Task<CDSResponse<CDSUploadResponse>> UploadNodeAsync(UploadItem uploadItem, string owner, CDSNode parent, PostNodeEnum? suppress = null, CancellationToken? cancellationTokenNullable = null)
+        public async Task<CDSResponse<CDSUploadResponse>> UploadNodeAsync(UploadItem uploadItem, string owner, CDSNode parent, PostNodeEnum? suppress = null, CancellationToken? cancellationTokenNullable = null)
         {
             Require.IsNotNull(uploadItem);
             Require.IsNotNull(parent);
