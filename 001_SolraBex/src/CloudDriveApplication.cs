@@ -96,7 +96,7 @@ namespace SolraBex
             _isStartupTimeCalculated = true;
             // This uses the token returned by BusinessMetrics.Start in Start, so Start must have
             // run first.
-            BusinessMetrics.Stop(BusinessMetricEventName.Startup, this._appStartUTC, BusinessMetricStatus.Completed);
+            BusinessMetrics.Stop(BusinessMetricEventName.AppLaunched, this._appStartUTC, BusinessMetricStatus.Complete);
         }
 
         public bool Start(AppLaunchMethod method)
@@ -110,7 +110,7 @@ namespace SolraBex
             }
 
             // Keep this token for LogStartupMetrics, which closes the same Startup metric.
-            this._appStartUTC = BusinessMetrics.Start(BusinessMetricEventName.Startup, method.ToString());
+            this._appStartUTC = BusinessMetrics.Start(BusinessMetricEventName.AppLaunched, method.ToString());
 
             // This only reads and deletes the crash marker file. It has to run before anything
             // recreates that file during this session.
@@ -122,9 +122,9 @@ namespace SolraBex
 
             if (Platform.Environment.IsFirstInstall)
             {
-                BusinessMetrics.Fire(BusinessMetricEventName.Installation);
+                BusinessMetrics.Fire(BusinessMetricEventName.FirstInstall);
                 MetricTemplate install = new MetricTemplate.Builder { Level = Level.Info, Name = "Install" }.Build();
-                _log.HealthMetric(install, new Dictionary<string, object> { { BusinessMetricEventName.Installation.ToString(), 1 } });
+                _log.HealthMetric(install, new Dictionary<string, object> { { BusinessMetricEventName.FirstInstall.ToString(), 1 } });
             }
 
             RegisterApplicationRecoveryAndRestart();
@@ -232,7 +232,7 @@ namespace SolraBex
                     }
                     else
                     {
-                        BusinessMetrics.Fire(BusinessMetricEventName.LilyFetchSuccess);
+                        BusinessMetrics.Fire(BusinessMetricEventName.CustomerSawPricingChange);
 
                         PromotionsViewModel promotionsVM = null;
 
@@ -264,7 +264,7 @@ namespace SolraBex
                             {
                                 if (promotionsVM.PromotionState != PromotionsViewModel.PromotionStates.Closed)
                                 {
-                                    BusinessMetrics.Fire(BusinessMetricEventName.LilyClose);
+                                    BusinessMetrics.Fire(BusinessMetricEventName.CustomerManuallyClosedPricingWindow);
                                     this.LoggedInAction();
                                 }
                             };
@@ -398,11 +398,11 @@ namespace SolraBex
         private static void CheckLaunchStatus()
         {
             // The marker file records that a crash happened. Deleting it makes the next launch
-            // report CrashReportNotGenerated unless another crash writes it again.
+            // report LaunchClean unless another crash writes it again.
             var path = CrashOccuredFile.ValueAsPath;
             if (File.Exists(path))
             {
-                BusinessMetrics.Fire(BusinessMetricEventName.CrashReportGenerated);
+                BusinessMetrics.Fire(BusinessMetricEventName.LaunchAfterCrash);
 
                 try
                 {
@@ -415,7 +415,7 @@ namespace SolraBex
             }
             else
             {
-                BusinessMetrics.Fire(BusinessMetricEventName.CrashReportNotGenerated);
+                BusinessMetrics.Fire(BusinessMetricEventName.LaunchClean);
             }
         }
 

@@ -477,7 +477,7 @@ namespace SolraBex
 
       private static void OnWinformsUnhandledException( object sender, ThreadExceptionEventArgs args )
       {
-         WriteCrashFiles( args.Exception, "Unhandled Winforms Exception", CrashMetricCounters.WinformsException );
+         WriteCrashFiles( args.Exception, "Unhandled Winforms Exception", CrashMetricCounters.UnhandledWinformsException );
       }
 
       private static void OnWpfUnhandledException( object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e )

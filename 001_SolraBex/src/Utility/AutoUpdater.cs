@@ -74,7 +74,7 @@ namespace SolraBex.Utility
                 return null;
             }
 
-            AutoUpgradeUtility.LogHealthMetric(AutoUpgradeCounters.UpdatesPresented);
+            AutoUpgradeUtility.LogHealthMetric(AutoUpgradeCounters.UpgradeFound);
 
             string path = updateExePath;
 
@@ -87,7 +87,7 @@ namespace SolraBex.Utility
             }
             catch(Exception e)
             {
-                AutoUpgradeUtility.LogHealthMetric(AutoUpgradeCounters.FailedToMoveInstaller);
+                AutoUpgradeUtility.LogHealthMetric(AutoUpgradeCounters.MoveFailed);
                 CloudDriveProcess.WriteExceptionFiles(e, "Auto Upgrade Failed To Move");
                 _log.Event(LogEvents.InstallerFileException, e, "Failed to move and start update");
             }
@@ -97,11 +97,11 @@ namespace SolraBex.Utility
                 // Throws only on an untrusted signature; on success control falls through to
                 // launch, so nothing is started unless this call returns normally.
                 NativeMethods.WinVerifyTrust(path);
-                AutoUpgradeUtility.LogHealthMetric(AutoUpgradeCounters.SignatureVerificationSucceeded);
+                AutoUpgradeUtility.LogHealthMetric(AutoUpgradeCounters.SigningVerificationSuccess);
             }
             catch (Platform.Diagnostics.NativeApiException winError)
             {
-                AutoUpgradeUtility.LogHealthMetric(AutoUpgradeCounters.SignatureVerificationFailed);
+                AutoUpgradeUtility.LogHealthMetric(AutoUpgradeCounters.SigningVerificationFailed);
                 CloudDriveProcess.WriteExceptionFiles(winError, "Auto Upgrade Signing Verification");
                 _log.Event(LogEvents.SignatureVerificationFailed, winError, path);
 
@@ -113,7 +113,7 @@ namespace SolraBex.Utility
                 }
                 catch (Exception ex)
                 {
-                    AutoUpgradeUtility.LogHealthMetric(AutoUpgradeCounters.FailedToDeleteUntrustedFile);
+                    AutoUpgradeUtility.LogHealthMetric(AutoUpgradeCounters.DeleteFailed);
                     CloudDriveProcess.WriteExceptionFiles(ex, "Failed To Delete Untrusted File");
                     _log.Event(LogEvents.FailedToDeleteUntrustedFile, ex, path);
                 }
@@ -128,13 +128,13 @@ namespace SolraBex.Utility
                 // only for a real process, and null is returned either way.
                 if (p != null)
                 {
-                    AutoUpgradeUtility.LogHealthMetric(AutoUpgradeCounters.InstallerStarted);
+                    AutoUpgradeUtility.LogHealthMetric(AutoUpgradeCounters.UpgradeInstalled);
                 }
                 return p;
             }
             catch (Exception e)
             {
-                AutoUpgradeUtility.LogHealthMetric(AutoUpgradeCounters.FailedToStartInstaller);
+                AutoUpgradeUtility.LogHealthMetric(AutoUpgradeCounters.UpgradeFailed);
                 CloudDriveProcess.WriteExceptionFiles(e, "Auto Upgrade Process Start");
                 _log.Event(LogEvents.InstallerFileException, e);
                 return null;

@@ -52,7 +52,7 @@ namespace SolraBex.ViewModels
                                    _hasShownNearQuotaWarning = true;
                                    UpdateBanner(BannerStates.LimitedNearQuota);
 
-                                   BusinessMetrics.Fire(BusinessMetricEventName.StartuplimitedAtQuotaWarning);
+                                   BusinessMetrics.Fire(BusinessMetricEventName.UserSawNearQuotaBanner);
                                });
 
             _account.WhenAnyValue(a => a.HasPolled,
@@ -64,7 +64,7 @@ namespace SolraBex.ViewModels
                                {
                                    UpdateBanner(BannerStates.LimitedOverQuota);
 
-                                   BusinessMetrics.Fire(BusinessMetricEventName.StartuplimitedOverQuotaWarning);
+                                   BusinessMetrics.Fire(BusinessMetricEventName.UserSawOverQuotaBanner);
                                });
 
             _account.WhenAnyValue(a => a.HasPolled,
@@ -78,7 +78,7 @@ namespace SolraBex.ViewModels
                         _hasShownNearQuotaWarning = true;
                         UpdateBanner(BannerStates.UnlimitedPhotosNearQuota);
 
-                        BusinessMetrics.Fire(BusinessMetricEventName.StartuplimitedAtQuotaWarning);
+                        BusinessMetrics.Fire(BusinessMetricEventName.UserSawNearQuotaBanner);
                     });
 
             _account.WhenAnyValue(a => a.HasPolled,
@@ -90,7 +90,7 @@ namespace SolraBex.ViewModels
                     {
                         UpdateBanner(BannerStates.UnlimitedPhotosOverQuota);
 
-                        BusinessMetrics.Fire(BusinessMetricEventName.StartuplimitedOverQuotaWarning);
+                        BusinessMetrics.Fire(BusinessMetricEventName.UserSawOverQuotaBanner);
                     });
 
             CloseBannerCommand = new ReactiveCommand();
@@ -129,7 +129,7 @@ namespace SolraBex.ViewModels
 
         public void HandleCloseEvent()
         {
-            BusinessMetrics.Fire(BusinessMetricEventName.ClosedStartupWarningBanner);
+            BusinessMetrics.Fire(BusinessMetricEventName.UserClosedNearQuotaBanner);
 
             // The top of the history is always the state being shown, so this discards it; the
             // next pop takes the earlier state, which UpdateBanner pushes back, leaving the stack

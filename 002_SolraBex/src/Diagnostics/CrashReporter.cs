@@ -305,7 +305,7 @@ namespace SolraBex.Diagnostics
                         // The time must use the sortable "s" pattern, which has no offset. If it
                         // fails to parse, CrashTime keeps the constructor default of the current
                         // UTC time.
-                        if (DateTimeOffset.TryParseExact(reader.ReadLine(), "s", CultureInfo.InvariantCulture , DateTimeStyles.None , out dateTimeOffset))
+                        if (DateTimeOffset.TryParseExact(reader.ReadLine(), "s", CultureInfo.InvariantCulture , DateTimeStyles.AssumeUniversal , out dateTimeOffset))
                         {
                             metadata.CrashTime = dateTimeOffset;
                         }
@@ -349,9 +349,9 @@ namespace SolraBex.Diagnostics
 
         private static IObservable<byte[]> GetMinidumpData(string minidumpPath)
         {
-            // Each layer is opened with leaveOpen true, so disposing the gzip or base64 stream
-            // does not close the stream beneath it. Bytes flow from the file into gzip, then
-            // base64, then memory.
+            // The gzip layer is opened with leaveOpen true; closing the base64 stream closes the
+            // memory stream too, whose ToArray still works. Bytes flow from the file into gzip,
+            // then base64, then memory.
             return Observable.Using (() => new MemoryStream (), memoryStream => {
                 return Observable.Using(
                     () => CryptoStreams.GetBase64Stream(memoryStream, true), cryptStream => {
@@ -365,7 +365,13 @@ namespace SolraBex.Diagnostics
                                                 _log.Event (LogEvents.FailedToReadCrashFile, e, minidumpPath);
                                                 return Observable.Empty<Unit> ();
                                             })
-                                            .Select(__ => memoryStream.ToArray());
+                                            .Select(__ => {
+                                                // The gzip trailer and the last base64 block are
+                                                // written only when these two streams close.
+                                                gzStream.Close();
+                                                cryptStream.Close();
+                                                return memoryStream.ToArray();
+                                            });
                                     })
                                 ));
                         });

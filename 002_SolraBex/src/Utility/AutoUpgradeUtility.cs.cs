@@ -12,7 +12,6 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Linq.Expressions;
-using SolraBex.Services.REST;
 using SolraBex.Services.CDS;
 
 namespace SolraBex.Utility
@@ -54,10 +53,10 @@ namespace SolraBex.Utility
                 new LogEventTemplate.Builder { Level = Level.Error, Name = "DownloadException" }.Build();
 
             public static LogEventTemplate DownloadFailed =
-                new LogEventTemplate.Builder { Level = Level.Warning, Name = "DownloadFailed", Message = "Code: {0}, {1}" }.Build();
+                new LogEventTemplate.Builder { Level = Level.Warn, Name = "DownloadFailed", Message = "Code: {0}, {1}" }.Build();
 
             public static LogEventTemplate FileFound =
-                new LogEventTemplate.Builder { Level = Level.High, Name = "FileFound", Message = "{0}" }.Build();
+                new LogEventTemplate.Builder { Level = Level.Info, Name = "FileFound", Message = "{0}" }.Build();
         }
 
         public static bool IsUpgradeInProcess = false;
@@ -153,7 +152,7 @@ namespace SolraBex.Utility
                 Level = (counterToLog == AutoUpgradeCounters.DownloadFailed ||
                         counterToLog == AutoUpgradeCounters.SigningVerificationFailed)
                         ? Level.Error 
-                        : Level.Warning,
+                        : Level.Warn,
                 Name = "AutoUpdate"
             }.Build();
             _log.HealthMetric(healthMetricTemplate, counter);
@@ -166,7 +165,7 @@ namespace SolraBex.Utility
 
             MetricTemplate healthMetricTemplate = new MetricTemplate.Builder()
             {
-                Level = Level.Warning,
+                Level = Level.Warn,
                 Name = "AutoUpdateDownloadStatus"
             }.Build();
             _log.HealthMetric(healthMetricTemplate, counter);

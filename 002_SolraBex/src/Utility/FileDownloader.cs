@@ -249,7 +249,7 @@ namespace SolraBex.Utility
             /// </summary>
             public static LogEventTemplate FileFound = new LogEventTemplate.Builder
             {
-                Level = Level.Trace,
+                Level = Level.Debug,
                 Name = "FileFound",
                 Message = "{0}",
             }.Build();

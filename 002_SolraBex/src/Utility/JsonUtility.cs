@@ -9,13 +9,13 @@ namespace SolraBex.Utility
 {
     public static class JsonUtility
     {
-        public static byte[] GetJsonData(string jsonString)
+        public static byte[] GetJsonData(this string jsonString)
         {
             Byte[] request = System.Text.Encoding.UTF8.GetBytes(jsonString);
             return request;
         }
 
-        public static string GetJsonString<T>(T item)
+        public static string GetJsonString<T>(this T item)
         {
             string request;
 
@@ -48,9 +48,9 @@ namespace SolraBex.Utility
                             // Turned off so the serializer does not reject text following the
                             // first object on a line.
                             serializer.CheckAdditionalContent = false;
-                            // Loops until the underlying reader is exhausted, so each pass reads
-                            // the next object on the same line.
-                            while (!sw.EndOfStream)
+                            // Loops until the JSON reader is exhausted, so each pass reads the
+                            // next object on the same line.
+                            while (jsonReader.Read())
                             {
                                 try
                                 {

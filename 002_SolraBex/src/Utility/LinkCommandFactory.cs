@@ -5,8 +5,6 @@ using SolraBex.Diagnostics.Logging.Metrics;
 using SolraBex.Diagnostics.Metrics;
 using SolraBex.Translations;
 using Platform.Diagnostics;
-using Platform.Reflection;
-using Platform.Runtime;
 using Platform.Utility;
 using ReactiveUI.Legacy;
 using System;

@@ -54,7 +54,7 @@ namespace SolraBex.Utility
         /// Unlike Decompress, this never throws: any failure, including cancellation, is logged and
         /// returns null. Disposing the GZipStream also closes the caller's stream.
         /// </summary>
-        public static async Task<string> GZipReadToEndAsync(Stream stream,
+        public static async Task<string> GZipReadToEndAsync(this Stream stream,
             CancellationToken? cancellationTokenNullable = null)
         {
             string retVal;

@@ -55,8 +55,8 @@ namespace SolraBex.ViewModels
                                 await _loginModel.LoginAsync(new LoginCredentials(Email, Password)).ConfigureAwait(false);
                             BusinessMetrics.Stop(BusinessMetricEventName.Login, metric,
                                                  result == LoginResult.Success
-                                                     ? BusinessMetricStatus.Success
-                                                     : BusinessMetricStatus.Failure, result.ToString());
+                                                     ? BusinessMetricStatus.Complete
+                                                     : BusinessMetricStatus.Error, result.ToString());
                             return result;
 
                         }).Merge(SignInCommand.ThrownExceptions.Select(_ => LoginResult.NetworkFailure));

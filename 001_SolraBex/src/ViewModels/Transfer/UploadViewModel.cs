@@ -53,11 +53,11 @@ namespace SolraBex.ViewModels.Transfer {
     public UploadQueueModel UploadQueue { get; private set; }
 
     protected override BusinessMetricEventName ComputerSuspendingMetricEvent {
-      get { return BusinessMetricEventName.UploadComputerSuspending; }
+      get { return BusinessMetricEventName.ComputerSuspendingDuringUpload; }
     }
 
     protected override BusinessMetricEventName NetworkDisconnectedMetricEvent {
-      get { return BusinessMetricEventName.UploadNetworkDisconnected; }
+      get { return BusinessMetricEventName.NetworkDisconnectedDuringUpload; }
     }
 
     // This is how the non-backup folder decides whether or not the file can pass through and be uploaded.

@@ -128,7 +128,7 @@ namespace SolraBex.Diagnostics.Logging
 
             // Delete any older logs to make room for new ones - this includes the CurrentFileIndicator one
             // This relies on the current instance being the most recent file
-            while (currentFiles.Count >= (_maxFileCount.Value - 1))
+            while (currentFiles.Count >= _maxFileCount.Value)
             {
                 var file = currentFiles.Pop();
                 // A failed delete is ignored, but the file is still popped so the loop always

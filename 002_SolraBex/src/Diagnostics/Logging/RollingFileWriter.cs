@@ -66,6 +66,11 @@ namespace SolraBex.Diagnostics.Logging
             }
         }
 
+        public override void Flush()
+        {
+            _writer?.Flush();
+        }
+
         protected override void Dispose(bool disposing)
         {
             if (_fileGeneratorSub != null)
@@ -116,7 +121,7 @@ namespace SolraBex.Diagnostics.Logging
         {
             public static LogEventTemplate WriteFailed = new LogEventTemplate.Builder
             {
-                Level = Level.Critical,
+                Level = Level.Error,
                 Name = "WriteFailed",
                 Message = "Value being written: '{0}'"
             }.Build();

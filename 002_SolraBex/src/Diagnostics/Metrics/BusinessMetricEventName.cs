@@ -49,6 +49,7 @@ namespace SolraBex.Diagnostics.Metrics
         CustomerManuallyClosedPricingWindow ,
         UserClosedNearQuotaBanner,
         UserSawNearQuotaBanner,
-        UserSawOverQuotaBanner
+        UserSawOverQuotaBanner,
+        DropdownArrow
     }
 }

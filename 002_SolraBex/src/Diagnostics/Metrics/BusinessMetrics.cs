@@ -13,7 +13,7 @@ namespace SolraBex.Diagnostics.Metrics
         private static readonly MetricTemplate BusinessMetric = new MetricTemplate.Builder
         {
             Name = "BusinessMetric",
-            Level = Level.Verbose2,
+            Level = Level.Debug,
             Message = "name={0},status={1},tag={2}"
         }.Build();
 
@@ -82,7 +82,7 @@ namespace SolraBex.Diagnostics.Metrics
         /// <param name="name">Name of the metric</param>
         /// <param name="eventTag">Tagging event</param>
         /// <param name="metric">optional FileMetric containing file type, count, or size info</param>
-        public static string Start(BusinessMetricEventName name, string eventTag, FileMetric metric = null)
+        public static string Start(BusinessMetricEventName name, string eventTag = "", FileMetric metric = null)
         {
             var fields = CreateCoreFields(name);
             if (metric != null)
@@ -117,7 +117,7 @@ namespace SolraBex.Diagnostics.Metrics
         /// <param name="status">Complete/Abort/Fail</param>
         /// <param name="eventTag">Often file path or such</param>
         /// <param name="metric">Optional FileMetric object containing file type/size/count info</param>
-        public static void Stop(BusinessMetricEventName name, string utcStartTime, BusinessMetricStatus status, string eventTag, FileMetric metric = null)
+        public static void Stop(BusinessMetricEventName name, string utcStartTime, BusinessMetricStatus status, string eventTag = "", FileMetric metric = null)
         {
             var fields = CreateCoreFields(name);
             if (metric != null)

@@ -2,8 +2,6 @@ using SolraBex.Configuration;
 using SolraBex.Configuration.Items;
 using SolraBex.Diagnostics.Logging;
 using SolraBex.Diagnostics.Logging.Backends;
-using SolraBex.Http;
-using SolraBex.Http.HttpClients;
 using SolraBex.Services;
 using PCLStorage;
 using System;
@@ -137,7 +135,7 @@ namespace SolraBex.Diagnostics.Metrics
 
             StringBuilder sb = new StringBuilder();
 
-            sb.Append(BusinessMetricsConfiguration.BaseAddress.Value);
+            sb.Append(BusinessMetricsConfiguration.BaseAddress.Value.ToString().TrimEnd('/'));
             sb.Append("/");
             sb.Append(BusinessMetricsConfiguration.ForesterApiVersion.Value);
             sb.Append("/");

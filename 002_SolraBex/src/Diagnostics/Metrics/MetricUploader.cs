@@ -142,13 +142,13 @@ namespace SolraBex.Diagnostics.Metrics
         {
             public static LogEventTemplate RequestCreationFailed = new LogEventTemplate.Builder
             {
-                Level = Level.Warning,
+                Level = Level.Warn,
                 Name = "RequestCreationFailed"
             }.Build();
 
             public static LogEventTemplate UploadFailed = new LogEventTemplate.Builder
             {
-                Level = Level.Warning,
+                Level = Level.Warn,
                 Name = "UploadFailed",
                 Message = "StatusCode={0}"
             }.Build();

@@ -44,5 +44,6 @@ namespace SolraBex.Diagnostics.Metrics
         SetupAccount,
         Trash,
         UpdateNode,
+        ListPropertiesForNode,
     }
 }
