@@ -354,7 +354,7 @@ namespace SolraBex
                "8. After the test pass is complete upload into the appropriate bucket,",
                "   replacing the original URI from step 1.",
                $"Caution: prefer only uploading values that are different from defaults to avoid unnecessary overrides.",
-            } );
+            } ).Wait(); // Main returns right after this, so the export must finish first
       }
 
       /// <summary>

@@ -23,12 +23,12 @@ namespace SolraBex.Configuration
         /// Only one of DefaultValue and LazyValue is set; when both are absent the value is
         /// default(T).
         /// </summary>
-        public Configurable(Expression<Func<Configurable<T>>> member, T defaultValue, string[] usage = null) :
+        public Configurable(Expression<Func<Configurable<T>>> member, T defaultValue, params string[] usage) :
             this(member, usage)
         {
             DefaultValue = defaultValue;
         }
-        public Configurable(Expression<Func<Configurable<T>>> member, Lazy<T> lazyValue, string[] usage = null) :
+        public Configurable(Expression<Func<Configurable<T>>> member, Lazy<T> lazyValue, params string[] usage) :
             this(member, usage)
         {
             LazyValue = lazyValue;
@@ -46,7 +46,7 @@ namespace SolraBex.Configuration
             // The key is the expression text of the member and is checked by the manager, so each
             // field must use its own lambda.
             Key          = _member.ToString();
-            Usage        = usage;
+            Usage        = usage?.Length > 0 ? usage : null; // no usage lines given: null, so the export writes none
             var attribs = _member.Member.GetCustomAttributes(typeof(ConfigurableOptionsAttribute), false).ToArray();
             
             // Options on the field win; the class attribute is used only when the field has none.

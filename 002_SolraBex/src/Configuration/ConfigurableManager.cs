@@ -58,7 +58,7 @@ namespace SolraBex.Configuration
         /// <param name="option">The value of the specified Option is used to select the matching configuration variables.</param>
         /// <param name="path">Output file path including the target file name.</param>
         /// <param name="headers">Optional headers for usage comments</param>
-        public async static void ExportConfigurables(IEnumerable<AssemblyName> assemblyNames, ConfigurableOption option, string path, string[] headers = null)
+        public async static System.Threading.Tasks.Task ExportConfigurables(IEnumerable<AssemblyName> assemblyNames, ConfigurableOption option, string path, string[] headers = null)
         {
             var result = new JObject();
 

@@ -24,5 +24,19 @@ namespace SolraBex.Configuration
         /// ProtectedUser is 8 | 4 | 1 = 13.
         /// </summary>
         ProtectedUser = ProtectedOnly | User,
+        /// <summary>
+        /// Source options: the withConfig file (Tunable) reaches every item, since every item has
+        /// the TestOnly bit; the downloaded remote file (Settable) reaches only the Remote items.
+        /// </summary>
+        Tunable = TestOnly,
+        Settable = RemoteOnly,
+        /// <summary>
+        /// Item option: with Settable it gives Remote, still reachable by the withConfig file.
+        /// </summary>
+        Optional = TestOnly,
+        /// <summary>
+        /// Export filter: the remotely settable items.
+        /// </summary>
+        Normal = RemoteOnly,
     }
 }

@@ -1,4 +1,3 @@
-using PCLStorage;
 
 namespace SolraBex.Configuration
 {

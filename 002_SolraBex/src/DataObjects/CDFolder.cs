@@ -4,7 +4,6 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.IO;
 using Platform.Diagnostics;
-using SolraBex.Interfaces;
 
 namespace SolraBex.DataObjects
 {

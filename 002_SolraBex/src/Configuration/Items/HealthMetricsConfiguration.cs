@@ -1,4 +1,3 @@
-using SolraBex.Security;
 using System;
 using System.Collections.Generic;
 

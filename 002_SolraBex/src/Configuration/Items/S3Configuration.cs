@@ -1,7 +1,6 @@
 using System;
 using SolraBex.Services.Storage;
 using SolraBex.Utility;
-using PCLStorage;
 using Platform;
 using Platform.Diagnostics;
 using SolraBex.Configuration.Sources;

@@ -3,6 +3,8 @@ using System.Reactive.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
+using SolraBex.Configuration.Items;
+using SolraBex.Services;
 using SolraBex.Services.Account;
 using Newtonsoft.Json.Linq;
 using Platform.Diagnostics;

@@ -34,7 +34,7 @@ namespace SolraBex.Configuration.Sources
 
             public ConfigurableOption Options { get; set; }
 
-            public IObserver<Unit> Terminator { get; set; }
+            public IObservable<Unit> Terminator { get; set; }
 
             public JsonFileWatcherConfigurationSource Build()
             {
