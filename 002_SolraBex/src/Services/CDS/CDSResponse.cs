@@ -23,7 +23,7 @@ namespace SolraBex.Services.CDS
         /// The chained constructor runs first, so Status is set and checked before the content and
         /// the real status code are stored.
         /// </summary>
-        public CDSResponse(RequestStatus requestStatus, T content, HttpStatusCode statusCode)
+        public CDSResponse(RequestStatus requestStatus, T content, HttpStatusCode statusCode = HttpStatusCode.Unused)
             : this(requestStatus)
         {
             // An Assume check on content, separate from the Require check on status. For a value
@@ -32,6 +32,12 @@ namespace SolraBex.Services.CDS
 
             Content = content;
             OriginalResponseStatusCode = statusCode;
+        }
+
+        public CDSResponse(RequestStatus requestStatus, HttpStatusCode originalResponseStatusCode)
+            : this(requestStatus)
+        {
+            OriginalResponseStatusCode = originalResponseStatusCode;
         }
 
         #region Properties

@@ -9,7 +9,6 @@ using SolraBex.Services.Storage.CDS;
 using SolraBex.Utility;
 using ReactiveUI;
 using Platform.Diagnostics;
-using SolraBex.Services.S3;
 using System.Threading;
 using System.Xml.Serialization;
 using System.Threading.Tasks;
@@ -30,7 +29,7 @@ namespace SolraBex.Services.CDS
         /// retry loop itself is not cancelled by the caller's tokens; only the tokens passed down
         /// to each request can stop it.
         /// </summary>
-        public async Task<CDSResponse<CDSStandardListResponse>> PerformListOperation(HttpClient authenticatedHttpClient, HttpRequestMessage httpRequestMessage, CDSStandardListRequestParameters standardListRequest, CancellationToken? cancellationTokenGlobalNullable, CancellationToken? cancellationTokenLocalNullable, bool shortCircuit)
+        public async Task<CDSResponse<CDSStandardListResponse>> PerformListOperation(HttpClient authenticatedHttpClient, HttpRequestMessage httpRequestMessage, CDSStandardListRequestParameters standardListRequest, CancellationToken? cancellationTokenGlobalNullable, CancellationToken? cancellationTokenLocalNullable, bool shortCircuit = false)
         {
             // Stays null only if the retry handler never ran the first request; the null branch at
             // the end covers that case.

@@ -3,9 +3,6 @@ using SolraBex.UXModels.Transfer;
 using SolraBex.Utility;
 using Newtonsoft.Json;
 using Platform.Diagnostics;
-using Platform.Diagnostics.Logging;
-using Platform.HTTP;
-using Platform.HTTP.Constants;
 using Platform.Storage;
 using Platform.Utility;
 using PCLStorage;
@@ -301,35 +298,6 @@ namespace SolraBex.Services.CDS
             {
                 returnValue = new CDSResponse<CDSGetQuotaResponse>(responseEndpoint.Status);
             }
-            return returnValue;
-        }
-
-        /// <summary>
-        /// Gets the root node.
-        /// </summary>
-        /// <returns>The root node async.</returns>
-        /// <param name="cancellationTokenNullable">Cancellation token.</param>
-        public async Task<CDSResponse<CDSGetRootNodeResponse>> GetRootNodeAsync(CancellationToken? cancellationTokenNullable)
-        {
-            CDSResponse<CDSGetRootNodeResponse> returnValue = null;
-
-            // ExecuteAsync supplies the base URI, relative URI, method, parameters and app id. The
-            // result is captured in returnValue from inside the callback, so it stays null if the
-            // callback never runs.
-            await ExecuteAsync(
-                (Uri baseUri, Uri relativeUri, HttpMethod httpMethod, CDSGetRootNodeRequestParameters request, string appId) => new Func<Task<HttpResponseMessage>>(async () =>
-                {
-                    HttpRequestMessage message = BuildRequest<CDSGetRootNodeRequestParameters>(baseUri, relativeUri, httpMethod, request, appId, null, null);
-                    ServiceMetric.SetMetricName(message, ServiceCallName.GetRootNode);
-
-                    var httpClient = _httpClientProvider.GetAuthenticatedHttpClient(baseUri);
-
-                    returnValue = await PerformStandardOperation<CDSGetRootNodeResponse>(httpClient, message, _cancellationTokenGlobal, cancellationTokenNullable);
-
-                    // The callback reports the original status code to ExecuteAsync in mapped
-                    // form, while the full typed response is kept in returnValue for the caller.
-                    return MapToOfficialMessage(returnValue.OriginalResponseStatusCode);
-                }));
             return returnValue;
         }
     }

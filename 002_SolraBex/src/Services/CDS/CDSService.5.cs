@@ -2,17 +2,11 @@ using System;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
-using Amazon.Security;
-using Amazon.Util;
 using Newtonsoft.Json;
 using Platform.Diagnostics;
-using Amazon.Communication;
-using Logger = SolraBex.Diagnostics.Logger;
 using Platform.Utility;
-using SolraBex.Communication;
 using SolraBex.Diagnostics.Metrics;
 using SolraBex.Diagnostics;
-using SolraBex.Migration.v3.CDS;
 
 namespace SolraBex.Services.CDS
 {
@@ -103,7 +97,7 @@ namespace SolraBex.Services.CDS
             return returnValue;
         }
 
-        public async Task<bool> Ping(CancellationToken? cancellationTokenNullable = null)
+        public async Task<bool> IsValidAccount(CancellationToken? cancellationTokenNullable = null)
         {
             // This waits on the shared account validation task rather than sending a request.
             // Cancelling only stops this wait, not the validation, and with no token the wait is
@@ -153,7 +147,7 @@ namespace SolraBex.Services.CDS
             return returnValue;
         }
 
-        public async Task<CDSResponse<CDSStandardListResponse>> ListNodes(String filtersIn, long limitIn, CancellationToken? cancellationTokenNullable = null, bool shortCircuit = false)
+        public async Task<CDSResponse<CDSStandardListResponse>> ListNodes(String filtersIn = null, long limitIn = 0, CancellationToken? cancellationTokenNullable = null, bool shortCircuit = false)
         {
             CDSResponse<CDSStandardListResponse> returnValue;
 
@@ -216,11 +210,11 @@ namespace SolraBex.Services.CDS
                 {
                     // The owner placeholder in the path template is replaced first, then the id
                     // placeholder, and the result is used as a relative URI.
-                    relativeUri = new Uri(CDSConfiguration.CDSRelativeUriPropertiesIndividual.Value.ToString().Replace(CDSConfiguration.CDSRelativeUriOwnerParameter.Value, owner).Replace(CDSConfiguration.CDSRelativeUriIdParameter.Value, id), UriKind.Relative);
+                    relativeUri = new Uri(CDSConfiguration.CDSRelativeUriPropertiesFormat.Replace(CDSConfiguration.CDS_owner, owner).Replace(CDSConfiguration.CDS_ID, id), UriKind.Relative);
                 }
                 else
                 {
-                    return new CDSResponse<CDSListPropertiesResponse>(RequestStatus.LocalError);
+                    return new CDSResponse<CDSListPropertiesResponse>(RequestStatus.Error);
                 }
                
                 HttpMethod httpMethod = HttpMethod.Get;
@@ -231,7 +225,7 @@ namespace SolraBex.Services.CDS
                 string appId = _cdsAuthentication.AppId;
 
                 HttpRequestMessage propertyRequest = CDSService.BuildRequest<CDSListPropertiesRequestParameters>(baseUri, relativeUri, httpMethod, request, appId);
-                ServiceMetric.SetMetricName(propertyRequest, ServiceCallName.ListPropertiesForNode);
+                ServiceMetric.SetMetricName(propertyRequest, ServiceCallName.ListProperties);
                 HttpClient propertyClient = _httpClientProvider.GetAuthenticatedHttpClient(baseUri);
 
                 // Properties are fetched in a single attempt, not through the retry handler.

@@ -9,11 +9,9 @@ using SolraBex.UXModels.Transfer;
 using SolraBex.Utility;
 using Platform.Diagnostics;
 using Platform.Utility;
-using PCLStorage;
 using System.Threading;
 using System.Threading.Tasks;
 using SolraBex.Services.Storage.CDS;
-using SolraBex.Services.TransferManager;
 
 namespace SolraBex.Services.CDS
 {
@@ -23,7 +21,7 @@ namespace SolraBex.Services.CDS
         /// Creates a file or folder node. suppressIn is sent as the request's suppress parameter,
         /// and a null value leaves it unset.
         /// </summary>
-        private async Task<CDSResponse<CDSUploadResponse>> PostNode(UploadItem uploadItem,
+        public async Task<CDSResponse<CDSUploadResponse>> PostNode(UploadItem uploadItem,
             string owner, string description,
             List<string> parents,
             PostNodeEnum? suppressIn, CancellationToken? cancellationTokenNullable)
@@ -95,9 +93,7 @@ namespace SolraBex.Services.CDS
                             else
                             {
                                 string jsonString = JsonUtility.GetJsonString<CDSDataItem>(item);
-                                // If the JSON bytes are absent, the content stays null and the
-                                // request goes out with no body.
-                                httpRequestMessage.Content = JsonUtility.GetJsonData(jsonString).IfPresentGetValue(v => new ByteArrayContent(v));
+                                httpRequestMessage.Content = new ByteArrayContent(JsonUtility.GetJsonData(jsonString));
                             }
                             httpRequestMessage.SetMetricName(ServiceCallName.PostNode);
                             HttpClient httpClient = _httpClientProvider.GetAuthenticatedHttpClient(baseUri);

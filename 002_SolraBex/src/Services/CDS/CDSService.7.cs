@@ -6,18 +6,11 @@ using System.Reactive.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Platform.Diagnostics;
-using Logging.Interfaces;
 using SolraBex.Diagnostics;
 using SolraBex.Utility;
-using SolraBex.Data;
-using SolraBex.Serialize;
-using SolraBex.Events;
 using SolraBex.Models;
 using SolraBex.Configuration;
-using SolraBex.Authentication;
-using SolraBex.HTTP;
 using SolraBex.Diagnostics.Metrics;
-using SolraBex.Exceptions;
 
 #pragma warning disable 1591
 
@@ -59,7 +52,7 @@ namespace SolraBex.Services.CDS
                 HttpRequestMessage httpRequestMessage = BuildRequest<CDSRemoveChildRequestParameters>(baseUri, relativeUri, httpMethod, request, appId);
                 // The metric name is attached to the message itself, so it must be set before the
                 // message is sent.
-                Metrics.ServiceMetric.SetMetricName(httpRequestMessage, ServiceCallName.RemoveChild);
+                ServiceMetric.SetMetricName(httpRequestMessage, ServiceCallName.RemoveChild);
                 var            httpClient          = _httpClientProvider.GetAuthenticatedHttpClient(baseUri);
 
                 // Both the service-wide token and the optional per-call token are passed along, so
@@ -97,7 +90,7 @@ namespace SolraBex.Services.CDS
                 var            request             = new CDSRestoreRequestParameters();
                 var            appId               = _cdsAuthentication.AppId;
                 HttpRequestMessage httpRequestMessage = BuildRequest<CDSRestoreRequestParameters>(baseUri, relativeUri, httpMethod, request, appId);
-                Metrics.ServiceMetric.SetMetricName(httpRequestMessage, ServiceCallName.Restore);
+                ServiceMetric.SetMetricName(httpRequestMessage, ServiceCallName.Restore);
                 var            httpClient          = _httpClientProvider.GetAuthenticatedHttpClient(baseUri);
 
                 return await PerformStandardOperation<CDSRestoreResponse>(httpClient, httpRequestMessage, _cancellationTokenGlobal, cancellationTokenNullable);
@@ -163,7 +156,7 @@ namespace SolraBex.Services.CDS
                         {
                             HttpRequestMessage httpRequestMessage = BuildRequest<CDSSetupAccountRequestParameters>(baseUri, relativeUri, httpMethod, request, appId,
                                                                                 jsonData);
-                            Metrics.ServiceMetric.SetMetricName(httpRequestMessage, ServiceCallName.SetupAccount);
+                            ServiceMetric.SetMetricName(httpRequestMessage, ServiceCallName.SetupAccount);
                             HttpClient httpClient = _httpClientProvider.GetAuthenticatedHttpClient(baseUri);
 
                             returnValue = await PerformStandardOperation<CDSSetupAccountResponse>(httpClient, httpRequestMessage, _cancellationTokenGlobal, cancellationTokenNullable);
@@ -178,50 +171,5 @@ namespace SolraBex.Services.CDS
             return returnValue;
         }
         #endregion
-
-        #region Trash
-        /// <summary>
-        /// The asynchronous operation to call the Trash API, which is used to trash nodes.
-        /// </summary>
-        /// <param name="id">The node id of a folder you wish to trash.</param>
-        /// <param name="recurseIn">When true, trash the named folder and all contained nodes.</param>
-        /// <param name="cancellationTokenNullable">Optional token to cancel the request.</param>
-        /// <returns>CDSResponse where T is CDSTrashResponse</returns>
-        public async Task<CDSResponse<CDSTrashResponse>> Trash(
-            string             id,
-            bool               recurseIn,
-            CancellationToken? cancellationTokenNullable = null)
-        {
-            Require.IsNotNull(id, () => id);
-
-            var endpointResponse = await EndpointResponse();
-            if (endpointResponse.Status == RequestStatus.Success)
-            {
-                var            baseUri             = endpointResponse.Content.metadataUrl;
-                // The path template comes from configuration and must contain "{id}"; if it does
-                // not, every call goes to the same fixed path.
-                var            resource            = Utils.Replace(CDSConfiguration.CDSCallNameTrash.Value, "{id}", id);
-                var            relativeUri         = new Uri(resource, UriKind.Relative);
-                var            httpMethod          = HttpMethod.Put;
-                var            request             = new CDSTrashRequestParameters();
-                // The recurse parameter is set only when true; when false it is left unset rather
-                // than sent as false.
-                if (recurseIn == true)
-                {
-                    // The enum name is lower-cased for the query value, so True becomes "true".
-                    request.recurse = Utils.GetLowerCase(CDSTrashRecurse.True);
-                }
-
-                var            appId               = _cdsAuthentication.AppId;
-                HttpRequestMessage httpRequestMessage = BuildRequest<CDSTrashRequestParameters>(baseUri, relativeUri, httpMethod, request, appId);
-                Metrics.ServiceMetric.SetMetricName(httpRequestMessage, ServiceCallName.Trash);
-                var            httpClient          = _httpClientProvider.GetAuthenticatedHttpClient(baseUri);
-
-                return await PerformStandardOperation<CDSTrashResponse>(httpClient, httpRequestMessage, _cancellationTokenGlobal, cancellationTokenNullable);
-            }
-
-            return new CDSResponse<CDSTrashResponse>(endpointResponse.Status);
-        }
-        #endregion 
     }
 }

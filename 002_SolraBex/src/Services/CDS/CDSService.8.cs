@@ -8,21 +8,11 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using SolraBex;
-using SolraBex.Cryptography;
 using SolraBex.Diagnostics.Metrics;
-using SolraBex.Exceptions;
-using SolraBex.Networking;
-using SolraBex.Services.DRS;
 using SolraBex.UXModels.Transfer;
 using SolraBex.Utility;
-using SolraBex.Utility.Tracing;
 using Platform;
-using Platform.Collections;
 using Platform.Diagnostics;
-using Platform.Environment;
-using Platform.Extensions;
-using Platform.Timing;
-using PCLStorage;
 
 namespace SolraBex.Services.CDS
 {
@@ -98,8 +88,8 @@ namespace SolraBex.Services.CDS
                 var httpMethod = new HttpMethod(CDSService.PatchOperation);
                 CDSUpdateNodeParameters parameters = new CDSUpdateNodeParameters();
                 var appId = _cdsAuthentication.AppId;
-                var json = metadata.GetJsonString();
-                var data = json.GetJsonData();
+                var json = JsonUtility.GetJsonString(metadata);
+                var data = JsonUtility.GetJsonData(json);
 
                 var httpRequest = CDSService.BuildRequest(requestUri, operationUri, httpMethod, parameters, appId, data);
 
@@ -113,7 +103,7 @@ namespace SolraBex.Services.CDS
             return new CDSResponse<CDSUpdateNodeResponse>(endpointResponse.Status);
         }
 
-        private async Task<string> RetailDomain(CancellationToken? cancellationTokenNullable = null)
+        public async Task<string> ValidateAccount(CancellationToken? cancellationTokenNullable = null)
         {
             var accountValidationSuccess = false;
             var retailDomain = (string) null;
@@ -220,7 +210,7 @@ namespace SolraBex.Services.CDS
             if (compressed)
             {
                 // Compressed bodies are expected to be gzip.
-                retVal = await httpStream.GZipReadToEndAsync(cancellationTokenNullable);
+                retVal = await DataUtility.GZipReadToEndAsync(httpStream, cancellationTokenNullable);
             }
             else
             {
@@ -232,148 +222,6 @@ namespace SolraBex.Services.CDS
             }
 
             return retVal;
-        }
-
-        private static async Task<CDSResponse<HttpResponseMessage>> PerformOperation(
-            HttpClient httpClient,
-            HttpRequestMessage httpRequestMessage,
-            HttpCompletionOption completionOption,
-            string caller,
-            CancellationToken? cancellationTokenNullable = null)
-        {
-            CDSResponse<HttpResponseMessage> result = null;
-            HttpResponseMessage httpResponseMessage = null;
-            string responseStr;
-            TimeSpan duration;
-
-            try
-            {
-                var sw = Stopwatch.StartNew();
-
-                // With a null token the request is still bounded by the HttpClient timeout. A
-                // timeout surfaces as a cancellation exception and lands in the Canceled branch.
-                httpResponseMessage = await httpClient.SendAsync(httpRequestMessage, completionOption, cancellationTokenNullable ?? CancellationToken.None);
-                
-                duration = sw.Elapsed;
-
-                switch (httpResponseMessage.StatusCode)
-                {
-                    case HttpStatusCode.OK:
-                        result = new CDSResponse<HttpResponseMessage>(RequestStatus.Success, httpResponseMessage);
-                        break;
-                    case (HttpStatusCode)429: //Too Many Requests
-                        result = new CDSResponse<HttpResponseMessage>(RequestStatus.Throttled, httpResponseMessage);
-                        break;
-                    case HttpStatusCode.InternalServerError: //500
-                    case HttpStatusCode.ServiceUnavailable:  //503
-                        result = new CDSResponse<HttpResponseMessage>(RequestStatus.GenericRetryError, httpResponseMessage);
-                        break;
-                    case HttpStatusCode.NotFound: //404
-                        result = new CDSResponse<HttpResponseMessage>(RequestStatus.NotFound, httpResponseMessage);
-                        break;
-                    case HttpStatusCode.Conflict: //409
-                        result = new CDSResponse<HttpResponseMessage>(RequestStatus.Conflict, httpResponseMessage);
-                        break;
-                    case HttpStatusCode.Forbidden: //403
-                        // 403 is reported with the same status as 401.
-                        result = new CDSResponse<HttpResponseMessage>(RequestStatus.Unauthorized, httpResponseMessage);
-                        break;
-                    case HttpStatusCode.Unauthorized: //401
-                        responseStr = await GetResponseString(httpResponseMessage);
-
-                        var authErrorCode = (string)null;
-                        try
-                        {
-                            // A body that is not the expected fault JSON is ignored. The code
-                            // stays null and the default Unauthorized status is used.
-                            var authFaultResponse = responseStr.FromJSON<CDSAuthenticationFaultResponse>();
-                            authErrorCode = authFaultResponse.message;
-                        }
-                        catch (Exception) { }
-
-                        // These two fault messages mean the calling service is not permitted at
-                        // all, which is reported separately from an ordinary credential failure
-                        // (401).
-                        switch (authErrorCode)
-                        {
-                            case "ServiceId In Blacklist exception":
-                            case "ConfiguredEndpointAuthenticationMappingFault":
-                                result = new CDSResponse<HttpResponseMessage>(RequestStatus.ServiceNotOnAllowlist, httpResponseMessage);
-                                break;
-
-                            default:
-                                result = new CDSResponse<HttpResponseMessage>(RequestStatus.Unauthorized, httpResponseMessage);
-                                break;
-                        }
-                        break;
-                    // 418 is treated as a signal that the cached endpoint is stale and must be
-                    // resolved again.
-                    case (HttpStatusCode)418: // Misdirected request
-                        result = new CDSResponse<HttpResponseMessage>(RequestStatus.EndpointResolutionNeeded, httpResponseMessage);
-                        break;
-                    default:
-                        responseStr = await GetResponseString(httpResponseMessage);
-                        var BadRequestCode = (string)null;
-                        var BadRequestMessage = (string)null;
-
-                        try
-                        {
-                            var badRequestResponse = responseStr.FromJSON<CDSFaultResponse>();
-                            BadRequestCode = badRequestResponse.BadRequestCode;
-                            BadRequestMessage = badRequestResponse.BadRequestMessage;
-                        }
-                        catch (Exception) { }
-
-                        // Parse failures leave the code null, which falls to the default branch
-                        // and maps to FatalError. When the code is InvalidArgumentException but
-                        // the message lacks "Location invalid", result stays null and the method
-                        // returns null.
-                        switch (BadRequestCode)
-                        {
-                            case "InvalidArgumentException":
-                                // BadRequestMessage may be null when the fault body had a code but
-                                // no message, in which case Contains throws inside the outer try.
-                                // The catch then maps it by exception type.
-                                if (BadRequestMessage.Contains("Location invalid"))
-                                {
-                                    result = new CDSResponse<HttpResponseMessage>(RequestStatus.InvalidClientTimeStamp, httpResponseMessage);
-                                }
-                                break;
-                            default:
-                                result = new CDSResponse<HttpResponseMessage>(RequestStatus.FatalError, httpResponseMessage);
-                                break;
-                        }
-                        break;
-                }
-
-                // A 404 is logged as a canceled transfer rather than an ordinary HTTP response.
-                var log = (httpResponseMessage.StatusCode == HttpStatusCode.NotFound) ? LogEvents.CanceledTransfer : LogEvents.HttpResponse;
-
-                _log.Event(log, caller, httpClient.BaseAddress, httpResponseMessage.RequestMessage.RequestUri, duration.TotalMilliseconds, httpResponseMessage.StatusCode);
-            }
-            catch (Exception ex)
-            {
-                // Cancellation, disposal and web-level failures all map to Canceled, not to a
-                // retryable status. The response may still be null here if the send itself threw.
-                if (ex is OperationCanceledException || ex is ObjectDisposedException || ex is TaskCanceledException || ex is WebException || ex is AggregateException)
-                {
-                    _log.Event(LogEvents.CanceledTransfer, caller, httpClient.BaseAddress, httpRequestMessage.RequestUri);
-                    result = new CDSResponse<HttpResponseMessage>(RequestStatus.Canceled, httpResponseMessage);
-                }
-                else if (ex is HttpRequestException)
-                {
-                    //timeout may have occurred leading to disposal.
-                    _log.Event(LogEvents.HttpRequestException, ex, caller, httpClient.BaseAddress, httpRequestMessage.RequestUri, httpResponseMessage?.StatusCode);
-                    result = new CDSResponse<HttpResponseMessage>(RequestStatus.GenericRetryError, httpResponseMessage);
-                }
-                else
-                {
-                    _log.Event(LogEvents.UnexpectedHttpException, ex, caller, httpClient.BaseAddress, httpRequestMessage.RequestUri);
-                    result = new CDSResponse<HttpResponseMessage>(RequestStatus.FatalError, httpResponseMessage);
-                }
-            }
-
-            return result;
         }
     }
 }

@@ -29,7 +29,7 @@ namespace SolraBex.Services.CDS
         /// HttpResponseMessage is returned inside the result and the caller is responsible for
         /// disposing it.
         /// </summary>
-        public async Task<CDSResponse<HttpResponseMessage>> GetResponseMessage(HttpClient httpClient, HttpRequestMessage httpRequestMessage, HttpCompletionOption completionOption = HttpCompletionOption.ResponseContentRead, CancellationToken? cancellationTokenNullable = null, [System.Runtime.CompilerServices.CallerMemberName] string caller = null)
+        public static async Task<CDSResponse<HttpResponseMessage>> GetResponseMessage(HttpClient httpClient, HttpRequestMessage httpRequestMessage, CancellationToken? cancellationTokenNullable = null, HttpCompletionOption completionOption = HttpCompletionOption.ResponseContentRead, [System.Runtime.CompilerServices.CallerMemberName] string caller = null)
         {
             var result = default(CDSResponse<HttpResponseMessage>);
             HttpResponseMessage httpResponse = null;
@@ -261,7 +261,7 @@ namespace SolraBex.Services.CDS
         /// Returns null for a non-success reply instead of throwing, so callers must check for
         /// null. Cancellation is checked once, before the read; the read itself is not cancelled.
         /// </summary>
-        public async Task<Stream> GetResponseStream(HttpResponseMessage httpResponseMessage, CancellationToken? cancellationTokenNullable = null)
+        public static async Task<Stream> GetResponseStream(HttpResponseMessage httpResponseMessage, CancellationToken? cancellationTokenNullable = null)
         {
             var result = default(Stream);
 
@@ -284,7 +284,7 @@ namespace SolraBex.Services.CDS
             return result;
         }
 
-        public async Task<CDSResponse<T>> GetResponse<T>(HttpClient authenticatedHttpClient, HttpRequestMessage httpRequestMessage, CancellationToken? cancellationTokenGlobalNullable = null, CancellationToken? cancellationTokenLocalNullable = null)
+        public static async Task<CDSResponse<T>> PerformStandardOperation<T>(HttpClient authenticatedHttpClient, HttpRequestMessage httpRequestMessage, CancellationToken? cancellationTokenGlobalNullable = null, CancellationToken? cancellationTokenLocalNullable = null)
         {
             var result = default(CDSResponse<T>);
 

@@ -3,21 +3,193 @@ namespace SolraBex.Services.CDS
     using System;
     using System.Collections.Generic;
     using System.Diagnostics.CodeAnalysis;
+    using System.Globalization;
+    using System.IO;
     using System.IO.Compression;
+    using System.Linq;
+    using System.Net;
     using System.Net.Http;
     using System.Net.Http.Headers;
+    using System.Reflection;
     using System.Threading;
     using System.Threading.Tasks;
+    using System.Web;
+    using System.Xml.Serialization;
 
     using Platform.Diagnostics;
+    using Platform.Utility;
 
-    using SolraBex.Dependency;
     using SolraBex.Diagnostics.Logging;
     using SolraBex.Diagnostics.Metrics;
+    using SolraBex.Services.Authentication;
+    using SolraBex.Services.Backoff;
+    using SolraBex.UXModels.Transfer;
     using SolraBex.Utility;
 
     public partial class CDSService
     {
+        public const string KindFile = "FILE";
+        public const string KindFolder = "FOLDER";
+        public const string PatchOperation = "PATCH";
+        private const string ApplicationOctetStream = "application/octet-stream";
+
+        private static readonly Logger _log = LogManager.GetLogger(typeof(CDSService));
+        private static long _messagesSent;
+
+        private readonly CDSAuthentication _cdsAuthentication;
+        private readonly AuthenticatedClientProvider _httpClientProvider;
+        private readonly CancellationToken _cancellationTokenGlobal;
+        private readonly RetryHandler _retryHandler;
+        private TaskCompletionSource<bool> _accountValidator = new TaskCompletionSource<bool>();
+        private CDSResponse<CDSGetEndpointResponse> _endpointResponse;
+        private Task<CDSResponse<CDSGetEndpointResponse>> _endpointTask;
+
+        public CDSService(CDSAuthentication cdsAuthentication, AuthenticatedClientProvider httpClientProvider, CancellationToken cancellationToken, NetworkDetector detector)
+        {
+            _cdsAuthentication = Require.IsNotNull(cdsAuthentication, () => cdsAuthentication);
+            _httpClientProvider = Require.IsNotNull(httpClientProvider, () => httpClientProvider);
+            _cancellationTokenGlobal = cancellationToken;
+            _retryHandler = new CDSRetryHandler(detector);
+        }
+
+        /// <summary>
+        /// The owner name under which this application's node properties are kept.
+        /// </summary>
+        public string FriendlyName
+        {
+            get { return _cdsAuthentication.AppIdFriendlyName; }
+        }
+
+        /// <summary>
+        /// Forgets the endpoint and account check of the previous user; a validation still being
+        /// awaited keeps its source, so its waiters get the next result.
+        /// </summary>
+        public void Reset()
+        {
+            _endpointResponse = null;
+            _endpointTask = null;
+            if (_accountValidator.Task.IsCompleted)
+            {
+                _accountValidator = new TaskCompletionSource<bool>();
+            }
+        }
+
+        /// <summary>
+        /// Builds a request for baseUri + relativeUri. The request object's public properties that
+        /// are set go into the query string (under their XmlElement name where one is given), the
+        /// app id goes into its header, data becomes the body and language the Accept-Language.
+        /// </summary>
+        private static HttpRequestMessage BuildRequest<T>(Uri baseUri, Uri relativeUri, HttpMethod httpMethod, T request, string appIdentificator, byte[] data = null, string language = null)
+        {
+            var uriBuilder = new UriBuilder(new Uri(baseUri, relativeUri));
+            var query = HttpUtility.ParseQueryString(uriBuilder.Query);
+            foreach (var property in request.GetType().GetProperties())
+            {
+                var value = property.GetValue(request);
+                if (value == null || (property.PropertyType.IsValueType && value.Equals(Activator.CreateInstance(property.PropertyType))))
+                {
+                    continue;
+                }
+                var element = property.GetCustomAttribute<XmlElementAttribute>();
+                var text = Convert.ToString(value, CultureInfo.InvariantCulture);
+                query[element != null ? element.ElementName : property.Name] = value is bool ? text.ToLowerInvariant() : text;
+            }
+            uriBuilder.Query = query.ToString();
+
+            var httpRequestMessage = new HttpRequestMessage(httpMethod, uriBuilder.Uri);
+            httpRequestMessage.Headers.Add(CDSConfiguration.AppIdHeaderName, appIdentificator);
+            if (data != null)
+            {
+                httpRequestMessage.Content = new ByteArrayContent(data);
+            }
+            if (language != null)
+            {
+                httpRequestMessage.Headers.AcceptLanguage.Add(new StringWithQualityHeaderValue(language));
+            }
+            return httpRequestMessage;
+        }
+
+        /// <summary>
+        /// A new message for the same call, its query carrying the list parameters as they are now
+        /// (the next page's startToken).
+        /// </summary>
+        private static HttpRequestMessage ModifyListRequest(HttpRequestMessage httpRequestMessage, CDSStandardListRequestParameters standardListRequest)
+        {
+            var appId = httpRequestMessage.Headers.GetValues(CDSConfiguration.AppIdHeaderName).First();
+            var result = BuildRequest(httpRequestMessage.RequestUri, new Uri(string.Empty, UriKind.Relative), httpRequestMessage.Method, standardListRequest, appId);
+            foreach (var property in httpRequestMessage.Properties)
+            {
+                result.Properties[property.Key] = property.Value;
+            }
+            return result;
+        }
+
+        private static CDSResponse<T> GetResponse<T>(CDSResponse<List<T>> response)
+        {
+            if (response.Status == RequestStatus.Success)
+            {
+                return new CDSResponse<T>(response.Status, response.Content.FirstOrDefault(), response.OriginalResponseStatusCode);
+            }
+            return new CDSResponse<T>(response.Status, response.OriginalResponseStatusCode);
+        }
+
+        /// <summary>
+        /// A bare response with the call's status code, for the retry handler to judge.
+        /// </summary>
+        private static HttpResponseMessage MapToOfficialMessage(HttpStatusCode statusCode)
+        {
+            return new HttpResponseMessage(statusCode);
+        }
+
+        public static CancellationTokenSource CombineCancellationTokens(CancellationToken? first, CancellationToken? second)
+        {
+            return CancellationTokenSource.CreateLinkedTokenSource(first ?? CancellationToken.None, second ?? CancellationToken.None);
+        }
+
+        /// <summary>
+        /// The properties every uploaded node carries under its owner: its path on the server.
+        /// </summary>
+        private Dictionary<string, Dictionary<string, string>> GetStandardProperties(UploadItem uploadItem, string owner)
+        {
+            return new Dictionary<string, Dictionary<string, string>>
+            {
+                { owner, new Dictionary<string, string> { { "pathServer", uploadItem.PathRemote } } }
+            };
+        }
+
+        private HttpContent StreamContentFromFileStream(UploadItem uploadItem, Stream stream)
+        {
+            var content = new StreamContent(stream);
+            content.Headers.ContentType = new MediaTypeHeaderValue(ApplicationOctetStream);
+            return content;
+        }
+
+        /// <summary>
+        /// The file upload body: the node's metadata as JSON, then the file content.
+        /// </summary>
+        private HttpContent GetMultipartContentForFile(UploadItem uploadItem, CDSDataItem metadata, HttpContent fileContent)
+        {
+            var multipart = new MultipartFormDataContent();
+            multipart.Add(new StringContent(JsonUtility.GetJsonString(metadata)), "metadata");
+            multipart.Add(fileContent, "content", uploadItem.Name);
+            return multipart;
+        }
+
+        private static class LogEvents
+        {
+            public static readonly LogEventTemplate AccountValidationError = new LogEventTemplate.Builder { Level = Level.Error, Name = "AccountValidationError", Message = "The account could not be validated" }.Build();
+            public static readonly LogEventTemplate FileAccessError = new LogEventTemplate.Builder { Level = Level.Error, Name = "FileAccessError", Message = "Method={0}, File='{1}'" }.Build();
+            public static readonly LogEventTemplate FormatException = new LogEventTemplate.Builder { Level = Level.Error, Name = "FormatException", Message = "Method={0}" }.Build();
+            public static readonly LogEventTemplate GeneralException = new LogEventTemplate.Builder { Level = Level.Error, Name = "GeneralException", Message = "Method={0}" }.Build();
+            public static readonly LogEventTemplate HttpRequestException = new LogEventTemplate.Builder { Level = Level.Warn, Name = "HttpRequestException", Message = "Method={0}" }.Build();
+            public static readonly LogEventTemplate InvalidOperationException = new LogEventTemplate.Builder { Level = Level.Error, Name = "InvalidOperationException", Message = "Method={0}" }.Build();
+            public static readonly LogEventTemplate MalformedRetailUrl = new LogEventTemplate.Builder { Level = Level.Warn, Name = "MalformedRetailUrl", Message = "RetailUrl='{0}'" }.Build();
+            public static readonly LogEventTemplate ResponseError = new LogEventTemplate.Builder { Level = Level.Warn, Name = "ResponseError", Message = "Method={0}, Status={1}" }.Build();
+            public static readonly LogEventTemplate ServiceCall = new LogEventTemplate.Builder { Level = Level.Debug, Name = "ServiceCall", Message = "Caller={0}, Elapsed={1}, Uri={2}" }.Build();
+            public static readonly LogEventTemplate TotalChanged = new LogEventTemplate.Builder { Level = Level.Info, Name = "TotalChanged", Message = "Method={0}, {1}" }.Build();
+            public static readonly LogEventTemplate WebException = new LogEventTemplate.Builder { Level = Level.Warn, Name = "WebException", Message = "Method={0}" }.Build();
+        }
+
         /// <summary>
         /// Performs a standard service call whose response content holds multiple JSON responses.
         /// </summary>
@@ -36,8 +208,8 @@ namespace SolraBex.Services.CDS
         private static async Task<CDSResponse<List<ResponseType>>> GetResponses<ResponseType>(
             HttpClient client,
             HttpRequestMessage httpRequestMessage,
-            CancellationToken? cancellationTokenNullable,
-            bool compressed = false)
+            bool compressed,
+            CancellationToken? cancellationTokenNullable)
         {
             // Only the client is checked; the request message is passed on without a check.
             Require.IsNotNull(client, () => client);
@@ -62,7 +234,7 @@ namespace SolraBex.Services.CDS
                     // The body is read in full before the message is disposed, so parsing never
                     // touches a disposed stream; the compressed flag must match how the service
                     // encoded the content or the parsed responses will be wrong.
-                    var responseContent = await GetResponseData(httpResponseMessage, compressed, cancellationTokenNullable);
+                    var responseContent = await GetResponseString(httpResponseMessage, compressed, cancellationTokenNullable);
                     var responses = JsonUtility.ParseJsonResponses<ResponseType>(responseContent);
                     return new CDSResponse<List<ResponseType>>(cdsResponse.Status, responses, cdsResponse.OriginalResponseStatusCode);
                 }
