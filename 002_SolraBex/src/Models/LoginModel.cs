@@ -35,23 +35,23 @@ namespace SolraBex.Models
 
         public LoginModel(Builder builder)
         {
-            Require.IsNotNull<AuthenticationService>(builder, () => builder.LoginService);
+            Require.IsNotNull<AuthenticationService>(builder.LoginService, () => builder.LoginService);
             this._loginService = builder.LoginService;
-            Require.IsNotNull<ConfigurationTarget>(builder, () => builder.ProtectedConfig);
+            Require.IsNotNull<ConfigurationTarget>(builder.ProtectedConfig, () => builder.ProtectedConfig);
             this._protectedConfig = builder.ProtectedConfig;
-            Require.IsNotNull<ConfigurationTarget>(builder, () => builder.UnprotectedConfig);
+            Require.IsNotNull<ConfigurationTarget>(builder.UnprotectedConfig, () => builder.UnprotectedConfig);
             this._unprotectedConfig = builder.UnprotectedConfig;
-            Require.IsNotNull<CDSService>(builder, () => builder.AccountService);
+            Require.IsNotNull<CDSService>(builder.AccountService, () => builder.AccountService);
             this._accountService = builder.AccountService;
             this._networkTokenSource = new CancellationTokenSource();
-            Require.IsNotNull<CancellationTokenSource>(builder, () => builder.TokenSource);
+            Require.IsNotNull<CancellationTokenSource>(builder.TokenSource, () => builder.TokenSource);
             CancellationTokenSource appTokenSource = builder.TokenSource;
             // Requests see one token that cancels when either the app source or the network source
             // cancels, so losing the network aborts in-flight calls without touching the app
             // token.
             this._combinedTokenSource = CancellationTokenSource.CreateLinkedTokenSource(appTokenSource.Token, this._networkTokenSource.Token);
             this._token = this._combinedTokenSource.Token;
-            Require.IsNotNull<NetworkDetector>(builder, () => builder.Detector);
+            Require.IsNotNull<NetworkDetector>(builder.Detector, () => builder.Detector);
             NetworkDetector detector = builder.Detector;
             // Starting offline cancels the network source at once, so every request fails fast
             // until availability returns.
@@ -159,9 +159,9 @@ namespace SolraBex.Models
                                 // Email and name go to unprotected storage; the refresh token
                                 // alone goes to protected storage, and all three are saved only
                                 // after the account is confirmed.
-                                this._unprotectedConfig.SetValue<string>(UserInfo.Email, new JValue(loginCreds.Email));
-                                this._unprotectedConfig.SetValue<string>(UserInfo.Name, new JValue(response.Name));
-                                this._protectedConfig.SetValue<string>(UserInfo.RefreshToken, new JValue(response.Context));
+                                this._unprotectedConfig.SetValue(UserInfo.Email, new JValue(loginCreds.Email));
+                                this._unprotectedConfig.SetValue(UserInfo.Name, new JValue(response.Name));
+                                this._protectedConfig.SetValue(UserInfo.RefreshToken, new JValue(response.Context));
                                 this.IsLoggedIn = true;
                                 result = LoginResult.Success;
                             }

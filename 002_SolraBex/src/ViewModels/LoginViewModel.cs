@@ -49,13 +49,13 @@ namespace SolraBex.ViewModels
                             // timing events; the non-Success results are recorded as failures,
                             // with the result name as detail.
                             string metric =
-                                BusinessMetrics.Start(BusinessMetricEventName.Login);
+                                BusinessMetrics.Start(BusinessMetricEventName.Login, string.Empty);
                             LoginResult result =
                                 await _loginModel.LoginAsync(new LoginCredentials(Email, Password)).ConfigureAwait(false);
                             BusinessMetrics.Stop(BusinessMetricEventName.Login, metric,
                                                  result == LoginResult.Success
-                                                     ? BusinessMetricStatus.Success
-                                                     : BusinessMetricStatus.Failure, result.ToString());
+                                                     ? BusinessMetricStatus.Complete
+                                                     : BusinessMetricStatus.Error, result.ToString());
                             return result;
 
                         }).Merge(SignInCommand.ThrownExceptions.Select(_ => LoginResult.NetworkFailure));

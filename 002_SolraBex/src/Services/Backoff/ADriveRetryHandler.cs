@@ -23,6 +23,11 @@ namespace SolraBex.Services.Backoff
         private static readonly Logger _logger = LogManager.GetLogger(typeof(ADriveRetryHandler));
         #endregion
 
+        public ADriveRetryHandler(NetworkDetector detector)
+            : base(MinDelay, MaxDelay, MaxTransientRetries, TotalBackoffRetries, BackoffRate, RecoverRate, detector, _logger)
+        {
+        }
+
         #region ReactiveRetryHandler implementation
         protected override bool BackoffRequested(HttpResponseMessage message)
         {

@@ -1,6 +1,7 @@
 using SolraBex.Configuration;
 using SolraBex.Diagnostics.Logging;
 using System;
+using Platform.Utility;
 using System.Net;
 
 namespace SolraBex.Services.Backoff
@@ -120,5 +121,10 @@ namespace SolraBex.Services.Backoff
         /// The logger is created once per type and is shared by all instances.
         /// </summary>
         private static readonly Logger _logger = LogManager.GetLogger(typeof(CDSRetryHandler));
+
+        public CDSRetryHandler(NetworkDetector detector)
+            : base(MinDelay, MaxDelay, MaxTransientRetries, TotalBackoffRetries, BackoffRate, RecoverRate, detector, _logger)
+        {
+        }
     }
 }

@@ -1,6 +1,7 @@
 using SolraBex.Configuration;
 using SolraBex.Diagnostics.Logging;
 using System;
+using Platform.Utility;
 
 namespace SolraBex.Services.Backoff
 {
@@ -54,5 +55,10 @@ namespace SolraBex.Services.Backoff
         }
 
         private static readonly Logger _logger = LogManager.GetLogger(typeof(PandaRetryHandler));
+
+        public PandaRetryHandler(NetworkDetector detector)
+            : base(MinDelay, MaxDelay, MaxTransientRetries, TotalBackoffRetries, BackoffRate, RecoverRate, detector, _logger)
+        {
+        }
     }
 }

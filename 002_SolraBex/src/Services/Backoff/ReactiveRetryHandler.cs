@@ -211,7 +211,7 @@ namespace SolraBex.Services.Backoff
 
                 var counters = new Dictionary<BackoffDelayMetricCounters, object>
                 {
-                    { BackoffDelayMetricCounters.DelayPeriod, _throttleInterval.TotalMilliseconds }
+                    { BackoffDelayMetricCounters.Delay, _throttleInterval.TotalMilliseconds }
                 };
 
                 _log.HealthMetric(metric, counters);

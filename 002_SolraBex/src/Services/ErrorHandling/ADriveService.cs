@@ -3,7 +3,7 @@ using System.Net;
 using SolraBex.Diagnostics.Logging;
 using Newtonsoft.Json;
 using Platform.Diagnostics;
-using SolraBex.Services.S3;
+using static SolraBex.Services.ErrorHandling.S3;
 using SolraBex.Utility;
 
 namespace SolraBex.Services.ErrorHandling

@@ -29,7 +29,7 @@ namespace SolraBex.Services.ErrorHandling
         /// The contract name matches the XML root element "Error", which DataContractSerializer
         /// needs to read the body.
         /// </summary>
-        [DataContract(Name = "Error")]
+        [DataContract(Name = "Error", Namespace = "")]
         public class PostErrorResponse
         {
             [DataMember]

@@ -61,7 +61,7 @@ namespace SolraBex.Services.Authentication.Panda
             return request;
         }
 
-        public override async Task<ServiceResponse> DeregisterDeviceAsync(AccessToken accessToken, CancellationToken cancellationToken)
+        public async Task<ServiceResponse> DeregisterDeviceAsync(AccessToken accessToken, CancellationToken cancellationToken)
         {
             var response = await _retryHandler.SendWithRetryAsync(async () =>
             {
@@ -94,7 +94,7 @@ namespace SolraBex.Services.Authentication.Panda
             return ErrorHandling.PandaService.MapStatusCodeToResponse<ServiceResponse>(response.StatusCode);
         }
 
-        public override async Task<AccessTokenResponse> GetAccessTokenAsync(RefreshToken refreshToken, CancellationToken cancellationToken)
+        public async Task<AccessTokenResponse> GetAccessTokenAsync(RefreshToken refreshToken, CancellationToken cancellationToken)
         {
             Func<Task<HttpResponseMessage>> sendFunction;
             HttpResponseMessage response;
@@ -154,7 +154,7 @@ namespace SolraBex.Services.Authentication.Panda
             return ErrorHandling.PandaService.MapStatusCodeToResponse<AccessTokenResponse>(response.StatusCode);
         }
 
-        public override async Task<WebSiteCookieResponse[]> GetWebSiteCookiesAsync(AccessToken accessToken, string country, CancellationToken cancellationToken)
+        public async Task<WebSiteCookieResponse[]> GetWebSiteCookiesAsync(AccessToken accessToken, string country, CancellationToken cancellationToken)
         {
             Func<Task<HttpResponseMessage>> sendFunction;
 
@@ -210,7 +210,7 @@ namespace SolraBex.Services.Authentication.Panda
 
         }
 
-        public override async Task<RegisterResponse> RegisterDeviceAsync(LoginCredentials credentials, CancellationToken cancellationToken)
+        public async Task<RegisterResponse> RegisterDeviceAsync(LoginCredentials credentials, CancellationToken cancellationToken)
         {
             int failovers = 0;
             // Regions are tried in the order PandaRegions yields them. A region is left after

@@ -213,7 +213,8 @@ namespace SolraBex.Services.Authentication.Panda
                     var refreshNext = totalMilliseconds * refreshScaling;
                     var refreshNextInter = (int)refreshNext;
                     var refreshNextSpaced = new TimeSpan(0, 0, 0, 0, refreshNextInter);
-                    _refreshTimer.Reset();
+                    _refreshTimer.Interval = refreshNextSpaced;
+                    _refreshTimer.Start();
                 }
             }
 
@@ -260,14 +261,15 @@ namespace SolraBex.Services.Authentication.Panda
 
                                 case RequestStatus.RetryLater:
                                 case RequestStatus.RetryNow:
-                                    // Retry statuses do not change the current token. Only the
-                                    // refresh timer is reset.
+                                    // Retry statuses do not change the current token. The
+                                    // refresh timer is set to the retry interval.
                                     var retryTime = PandaConfiguration.AccessTokenRetryInterval.Value;
                                     if (updateToken.StatusCode == RequestStatus.RetryNow)
                                     {
                                         var rateLimitTime = PandaConfiguration.AccessTokenRetryMinInterval.Value;
+                                        retryTime = rateLimitTime;
                                     }
-                                    _refreshTimer.Reset();
+                                    _refreshTimer.Interval = retryTime;
                                     break;
 
                                 case RequestStatus.Fatal:
@@ -290,7 +292,7 @@ namespace SolraBex.Services.Authentication.Panda
                          */
                         signalUpdateAccessToken = Interlocked.Exchange(ref _updateAccessTokenLock, null);
                         // Signal AFTER the access token handler is in an acceptable state for another thread to work on
-                        signalUpdateAccessToken.SetResult(updateTokenStatus); // This signals the other threads outside this first update thread thus visibility has to apply at the same time since all other threads are hung on this.
+                        signalUpdateAccessToken?.SetResult(updateTokenStatus); // This signals the other threads outside this first update thread thus visibility has to apply at the same time since all other threads are hung on this.
                     }
                 }
                 else

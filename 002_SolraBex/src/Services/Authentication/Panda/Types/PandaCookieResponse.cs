@@ -1,5 +1,3 @@
-using SolraBex.ErrorHandling;
-
 namespace SolraBex.Services.Authentication.Panda.Types
 {
 	using Newtonsoft.Json;

@@ -1,9 +1,5 @@
-using SolraBex.ErrorHandling;
-
 namespace SolraBex.Services.Authentication.Panda.Types
 {
-	using SolraBex.ErrorHandling;
-
 	using Newtonsoft.Json;
 
 	/// <summary>
