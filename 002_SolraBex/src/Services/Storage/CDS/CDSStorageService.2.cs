@@ -484,7 +484,7 @@ namespace SolraBex.Services.Storage.CDS
                         // The parent is confirmed on the server before uploading, so a stale
                         // parent does not receive the new node.
                         var parentResponse = await CheckNodeIsValidAsync(parentNode, cancellationToken: cancellationTokenNullable);
-                        Resolve.IsNotNull(parentResponse.Status);
+                        Require.IsNotNull(parentResponse.Status);
                         if (parentResponse.Status == RequestStatus.Success)
                         {
                             // Start the upload asset process
@@ -601,7 +601,7 @@ namespace SolraBex.Services.Storage.CDS
                         // Same parent check as the assets path; this branch also catches any type
                         // that is neither assets nor file.
                         var parentResponse = await CheckNodeIsValidAsync(parentNode, cancellationToken: cancellationTokenNullable);
-                        Resolve.IsNotNull(parentResponse.Status);
+                        Require.IsNotNull(parentResponse.Status);
                         if (parentResponse.Status == RequestStatus.Success)
                         {
                             // Start the upload asset process
