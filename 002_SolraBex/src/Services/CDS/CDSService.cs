@@ -4,7 +4,6 @@ namespace SolraBex.Services.CDS
     using System.Collections.Generic;
     using System.Diagnostics.CodeAnalysis;
     using System.Globalization;
-    using System.IO;
     using System.IO.Compression;
     using System.Linq;
     using System.Net;
@@ -23,7 +22,6 @@ namespace SolraBex.Services.CDS
     using SolraBex.Diagnostics.Metrics;
     using SolraBex.Services.Authentication;
     using SolraBex.Services.Backoff;
-    using SolraBex.UXModels.Transfer;
     using SolraBex.Utility;
 
     public partial class CDSService
@@ -144,35 +142,6 @@ namespace SolraBex.Services.CDS
         public static CancellationTokenSource CombineCancellationTokens(CancellationToken? first, CancellationToken? second)
         {
             return CancellationTokenSource.CreateLinkedTokenSource(first ?? CancellationToken.None, second ?? CancellationToken.None);
-        }
-
-        /// <summary>
-        /// The properties every uploaded node carries under its owner: its path on the server.
-        /// </summary>
-        private Dictionary<string, Dictionary<string, string>> GetStandardProperties(UploadItem uploadItem, string owner)
-        {
-            return new Dictionary<string, Dictionary<string, string>>
-            {
-                { owner, new Dictionary<string, string> { { "pathServer", uploadItem.PathRemote } } }
-            };
-        }
-
-        private HttpContent StreamContentFromFileStream(UploadItem uploadItem, Stream stream)
-        {
-            var content = new StreamContent(stream);
-            content.Headers.ContentType = new MediaTypeHeaderValue(ApplicationOctetStream);
-            return content;
-        }
-
-        /// <summary>
-        /// The file upload body: the node's metadata as JSON, then the file content.
-        /// </summary>
-        private HttpContent GetMultipartContentForFile(UploadItem uploadItem, CDSDataItem metadata, HttpContent fileContent)
-        {
-            var multipart = new MultipartFormDataContent();
-            multipart.Add(new StringContent(JsonUtility.GetJsonString(metadata)), "metadata");
-            multipart.Add(fileContent, "content", uploadItem.Name);
-            return multipart;
         }
 
         private static class LogEvents
