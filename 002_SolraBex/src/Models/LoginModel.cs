@@ -35,23 +35,23 @@ namespace SolraBex.Models
 
         public LoginModel(Builder builder)
         {
-            Require.IsNotNull<AuthenticationService>(builder.LoginService, () => builder.LoginService);
+            Require.IsNotNull<AuthenticationService>(builder, () => builder.LoginService);
             this._loginService = builder.LoginService;
-            Require.IsNotNull<ConfigurationTarget>(builder.ProtectedConfig, () => builder.ProtectedConfig);
+            Require.IsNotNull<ConfigurationTarget>(builder, () => builder.ProtectedConfig);
             this._protectedConfig = builder.ProtectedConfig;
-            Require.IsNotNull<ConfigurationTarget>(builder.UnprotectedConfig, () => builder.UnprotectedConfig);
+            Require.IsNotNull<ConfigurationTarget>(builder, () => builder.UnprotectedConfig);
             this._unprotectedConfig = builder.UnprotectedConfig;
-            Require.IsNotNull<CDSService>(builder.AccountService, () => builder.AccountService);
+            Require.IsNotNull<CDSService>(builder, () => builder.AccountService);
             this._accountService = builder.AccountService;
             this._networkTokenSource = new CancellationTokenSource();
-            Require.IsNotNull<CancellationTokenSource>(builder.TokenSource, () => builder.TokenSource);
+            Require.IsNotNull<CancellationTokenSource>(builder, () => builder.TokenSource);
             CancellationTokenSource appTokenSource = builder.TokenSource;
             // Requests see one token that cancels when either the app source or the network source
             // cancels, so losing the network aborts in-flight calls without touching the app
             // token.
             this._combinedTokenSource = CancellationTokenSource.CreateLinkedTokenSource(appTokenSource.Token, this._networkTokenSource.Token);
             this._token = this._combinedTokenSource.Token;
-            Require.IsNotNull<NetworkDetector>(builder.Detector, () => builder.Detector);
+            Require.IsNotNull<NetworkDetector>(builder, () => builder.Detector);
             NetworkDetector detector = builder.Detector;
             // Starting offline cancels the network source at once, so every request fails fast
             // until availability returns.
