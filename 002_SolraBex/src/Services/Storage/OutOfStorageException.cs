@@ -1,5 +1,4 @@
 using System;
-using Platform.Logging;
 
 namespace SolraBex.Services.Storage
 {

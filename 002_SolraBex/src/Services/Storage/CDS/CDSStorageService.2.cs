@@ -34,7 +34,7 @@ namespace SolraBex.Services.Storage.CDS
         /// <summary>
         /// The directory separator character for CDSStorage Service
         /// </summary>
-        private static readonly char DirectorySeparator = '\\';
+        private static readonly char DirectorySeparator = System.IO.Path.DirectorySeparatorChar;
 
         /// <summary>
         /// Instance of the logger.
