@@ -61,7 +61,7 @@ namespace SolraBex.Services.Storage.CDS
                                 return new CDSResponse<CDSUploadResponse>(RequestStatus.ObjectConflict);
 
                             // target exists already in cloud drive, check to see whether it's the same file we are trying to upload to the cloud. 
-                            md5Src = MD5.GetMD5String(uploadItem.FileItem.MD5);
+                            md5Src = uploadItem.FileItem.MD5.GetMD5String();
                             md5Dest = node.MD5;
 
                             var uploadResponse = new CDSUploadResponse { node = node };
