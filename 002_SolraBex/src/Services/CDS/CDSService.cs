@@ -100,7 +100,7 @@ namespace SolraBex.Services.CDS
             {
                 httpRequestMessage.Content = new ByteArrayContent(data);
             }
-            if (language != null)
+            if (!string.IsNullOrEmpty(language))
             {
                 httpRequestMessage.Headers.AcceptLanguage.Add(new StringWithQualityHeaderValue(language));
             }
