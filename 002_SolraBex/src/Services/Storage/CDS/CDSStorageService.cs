@@ -22,6 +22,8 @@ namespace SolraBex.Services.Storage.CDS
 	{
 		private readonly CancellationToken _cancellationToken;
 
+		private readonly NetworkDetector _detector;
+
 		public bool EnumeratingCloud { get; set; }
 
 		public CDSService Service { get; private set; }
@@ -32,6 +34,36 @@ namespace SolraBex.Services.Storage.CDS
 			Require.IsNotNull(authenticatedClientProvider, () => authenticatedClientProvider);
 			_cancellationToken = Require.IsNotNull(cancellationToken, () => cancellationToken);
 			Service = new CDSService(cdsAuthentication, authenticatedClientProvider, _cancellationToken, detector);
+			_detector = detector;
+		}
+
+		/// <summary>
+		/// Downloads the item's node through DownloadFileAsync(CDSNode); the byte counts written come back.
+		/// </summary>
+		public IObservable<long> DownloadFileAsync(FileDownloadItem downloadItem)
+		{
+			return downloadItem.Transfer(_detector);
+		}
+
+		/// <summary>
+		/// Uploads the item through UploadAsync; its size comes back once it ends.
+		/// </summary>
+		public IObservable<long> UploadFileAsync(FileUploadItem uploadItem)
+		{
+			return uploadItem.Transfer(_detector);
+		}
+
+		/// <summary>
+		/// UploadAsync knows no way to resolve a clash (it reports ObjectConflict), so only None is taken.
+		/// </summary>
+		public IObservable<long> UploadFileAsync(FileUploadItem uploadItem, ConflictResolution resolution)
+		{
+			if (resolution != ConflictResolution.None)
+			{
+				return Observable.Throw<long>(new NotImplementedException(resolution.ToString()));
+			}
+
+			return UploadFileAsync(uploadItem);
 		}
 
 		public async Task<CDSResponse<CDSCampaignResponse>> GetCampaignAsync(CancellationToken? cancellationTokenNullable = null)

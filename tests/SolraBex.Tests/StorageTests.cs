@@ -1,0 +1,191 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reactive.Linq;
+using System.Threading;
+using Newtonsoft.Json.Linq;
+using Platform.Utility;
+using SolraBex.Configuration;
+using SolraBex.Configuration.Items;
+using SolraBex.Configuration.Sources;
+using SolraBex.Services;
+using SolraBex.Services.Authentication;
+using SolraBex.Services.Authentication.Panda;
+using SolraBex.Services.Backoff;
+using SolraBex.Services.CDS;
+using SolraBex.Services.Storage;
+using SolraBex.Services.Storage.CDS;
+using SolraBex.StandIn;
+using SolraBex.UXModels.Transfer;
+using SolraBex.UXModels.Transfer.Items;
+using Xunit;
+
+namespace SolraBex.Tests
+{
+    /// <summary>
+    /// CDSStorageService against the stand-in, built and signed in as CloudDriveApplication builds it.
+    /// </summary>
+    public sealed class StorageTests : IDisposable
+    {
+        private readonly string _folder = Path.Combine(Path.GetTempPath(), "storage-" + Guid.NewGuid().ToString("N"));
+        private readonly StandInServer _server;
+        private readonly IDisposable _settings;
+        private readonly NetworkDetector _detector = new NetworkDetector();
+        private readonly CDSStorageService _storage;
+
+        public StorageTests()
+        {
+            _server = StandInServer.Start(Path.Combine(_folder, "server"));
+            _settings = ConfigurableManager.Initialize(false);
+            var memory = new MemoryConfigurationSource();
+            ConfigurableManager.AddSource(memory);
+            var auth = new Uri(_server.BaseUri, "auth/");
+            memory.SetValue(PandaConfiguration.RegionMap, JObject.FromObject(PandaConfiguration.RegionMap.Value.Keys.ToDictionary(k => k, k => auth)));
+            memory.SetValue(PandaConfiguration.RegionMapByCountry, JObject.FromObject(PandaConfiguration.RegionMapByCountry.Value.Keys.ToDictionary(k => k, k => auth)));
+            memory.SetValue(CDSConfiguration.CDSExternalBaseUri, new JValue(new Uri(_server.BaseUri, "drive/v1/")));
+
+            var http = new HttpClientProvider(_detector);
+            var panda = new PandaAuthenticationService(new HttpPandaService(http, new PandaRetryHandler(_detector)));
+            Assert.Equal(RequestStatus.Success, panda.LoginAsync(new LoginCredentials("user@example.com", "secret"), CancellationToken.None).Result.StatusCode);
+            _storage = new CDSStorageService(new CDSAuthentication(panda), new PandaAuthenticatedHttpClientProvider(http, panda), CancellationToken.None, _detector);
+            _storage.ResetCache();
+        }
+
+        public void Dispose()
+        {
+            _storage.ResetCache();
+            _settings.Dispose();
+            _server.Dispose();
+            try { Directory.Delete(_folder, true); } catch (IOException) { }
+        }
+
+        private FileUploadItem Upload(string remotePath, string text)
+        {
+            var localFolder = Path.Combine(_folder, "local");
+            var local = Path.Combine(localFolder, Guid.NewGuid().ToString("N"), Path.GetFileName(remotePath));
+            Directory.CreateDirectory(Path.GetDirectoryName(local));
+            File.WriteAllText(local, text);
+            var row = new QueueFileUpload(local, localFolder, remotePath, text.Length, null);
+            var item = new FileUploadItem(row, "", localFolder, remotePath, _storage, CancellationToken.None, _ => true);
+            _storage.UploadFileAsync(item).ToList().Wait();
+            return item;
+        }
+
+        private CDSNode Root()
+        {
+            return _storage.GetRootAsync().Result.Content;
+        }
+
+        [Fact]
+        public void CreatesACloudFolderPath()
+        {
+            var path = Path.Combine("Trips", "2020", "Rome");
+            var response = _storage.UploadAsync(new UploadItem(path), false).Result;
+            Assert.Equal(RequestStatus.Success, response.Status);
+            Assert.Equal(path, response.Content.node.Path);
+
+            // Found again on the server, level by level, with the local cache emptied.
+            _storage.ResetCache();
+            var found = _storage.CheckCDSPathAsync(path, Root(), null).Result;
+            Assert.Equal(path, found.Content.Path);
+            Assert.Equal(CDSType.Directory, found.Content.Type);
+        }
+
+        [Fact]
+        public void UploadsAFileIntoAFolder()
+        {
+            var path = Path.Combine("Docs", "notes.txt");
+            Assert.Equal(FileState.Completed, Upload(path, "first").State);
+
+            _storage.ResetCache();
+            var node = _storage.CheckCDSPathAsync(path, Root(), null).Result.Content;
+            Assert.Equal(path, node.Path);
+            Assert.Equal(CDSType.File, node.Type);
+        }
+
+        [Fact]
+        public void TheSameContentAtThePathIsSkippedAndOtherContentIsAConflict()
+        {
+            var path = Path.Combine("Docs", "same.txt");
+            Assert.Equal(FileState.Completed, Upload(path, "content").State);
+            Assert.Equal(FileState.Skipped, Upload(path, "content").State);
+            var other = Upload(path, "other content");
+            Assert.Equal(FileState.Conflict, other.State);
+            Assert.Equal(TransferErrorState.ObjectConflict, other.ErrorState);
+        }
+
+        [Fact]
+        public void AFolderWhereAFileStandsIsAConflict()
+        {
+            var path = Path.Combine("Docs", "taken");
+            Upload(path, "a file");
+            Assert.Equal(RequestStatus.ObjectConflict, _storage.UploadAsync(new UploadItem(path), false).Result.Status);
+        }
+
+        [Fact]
+        public void ListsTheWholeDriveIntoTheCacheAndPagesItBack()
+        {
+            var paths = new[] { "a.txt", Path.Combine("A", "b.txt"), Path.Combine("A", "B", "c.txt") };
+            foreach (var path in paths)
+            {
+                Upload(path, path);
+            }
+            _storage.ResetCache();
+
+            _storage.EnumerateCloudAsync(Root(), null, null).Wait();
+            Assert.False(_storage.EnumeratingCloud);
+
+            var queue = new DownloadQueueModel(_storage, _detector);
+            var nodes = _storage.EnumerateToDatabaseAsync(queue, CancellationToken.None).ToList().Wait();
+            var listed = nodes.Where(n => n.Type != CDSType.Root).Select(n => n.Path).ToList();
+            Assert.Equal(listed.Distinct().Count(), listed.Count);
+            Assert.Equal(paths.Concat(new[] { "A", Path.Combine("A", "B") }).OrderBy(p => p), listed.OrderBy(p => p));
+        }
+
+        [Fact]
+        public void DownloadsANodesContent()
+        {
+            var path = Path.Combine("Docs", "fetch.txt");
+            Upload(path, "bytes to fetch");
+            var node = _storage.CheckCDSPathAsync(path, Root(), null).Result.Content;
+
+            var response = _storage.DownloadFileAsync(node, null).Result;
+            Assert.Equal(RequestStatus.Success, response.Status);
+            using (var reader = new StreamReader(response.Content))
+            {
+                Assert.Equal("bytes to fetch", reader.ReadToEnd());
+            }
+        }
+
+        [Fact]
+        public void AFolderHasNoContentToDownload()
+        {
+            var folder = _storage.UploadAsync(new UploadItem("Empty"), false).Result.Content.node;
+            Assert.Throws<NotImplementedException>(() => _storage.DownloadFileAsync(folder, null).GetAwaiter().GetResult());
+        }
+
+        [Fact]
+        public void GivesQuotaUsageFileCountAndCampaign()
+        {
+            File.WriteAllText(Path.Combine(_server.DataFolder, "campaign.json"), "{\"splashId\":\"spring\",\"splashtext\":\"More room\",\"url\":\"http://127.0.0.1/offer\"}");
+            Upload("one.txt", "12345");
+            Upload(Path.Combine("Docs", "two.txt"), "1234567890");
+
+            Assert.True(_storage.GetQuotaAsync().Result.Content.quota > 0);
+            var usage = _storage.GetUsageAsync().Result.Content;
+            Assert.Equal(15, usage.doc.total.bytes + usage.other.total.bytes + usage.photo.total.bytes + usage.video.total.bytes);
+            // A count of files, not a sum of their bytes.
+            Assert.Equal(2, _storage.GetFileTotalAsync().Result.Content);
+            Assert.Equal("spring", _storage.GetCampaignAsync().Result.Content.splashId);
+        }
+
+        [Fact]
+        public void OnlyNoConflictResolutionIsTaken()
+        {
+            var row = new QueueFileUpload("x", "", "x", 0, null);
+            var item = new FileUploadItem(row, "", "", "x", _storage, CancellationToken.None, _ => true);
+            Assert.Throws<NotImplementedException>(() => _storage.UploadFileAsync(item, ConflictResolution.Overwrite).Wait());
+        }
+    }
+}
