@@ -2,13 +2,17 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reactive;
 using System.Reactive.Linq;
+using System.Reactive.Subjects;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using Platform.Utility;
 using SolraBex.Configuration;
 using SolraBex.Configuration.Items;
 using SolraBex.Configuration.Sources;
+using SolraBex.Diagnostics.Logging;
+using SolraBex.EventBus;
 using SolraBex.Services;
 using SolraBex.Services.Authentication;
 using SolraBex.Services.Authentication.Panda;
@@ -34,21 +38,36 @@ namespace SolraBex.Tests
         private readonly NetworkDetector _detector = new NetworkDetector();
         private readonly CDSStorageService _storage;
 
+        /// <summary>The withConfig file, as the program reads it, pointing sign-in and storage at the stand-in.</summary>
+        private static readonly ConfigurablePath SettingsFile = new ConfigurablePath(() => SettingsFile, Path.Combine(Path.GetTempPath(), "StorageTests.settings.json"));
+
         public StorageTests()
         {
+            LogManager.Attach(EventStream.Observer);
             _server = StandInServer.Start(Path.Combine(_folder, "server"));
-            _settings = ConfigurableManager.Initialize(false);
-            var memory = new MemoryConfigurationSource();
-            ConfigurableManager.AddSource(memory);
             var auth = new Uri(_server.BaseUri, "auth/");
-            memory.SetValue(PandaConfiguration.RegionMap, JObject.FromObject(PandaConfiguration.RegionMap.Value.Keys.ToDictionary(k => k, k => auth)));
-            memory.SetValue(PandaConfiguration.RegionMapByCountry, JObject.FromObject(PandaConfiguration.RegionMapByCountry.Value.Keys.ToDictionary(k => k, k => auth)));
-            memory.SetValue(CDSConfiguration.CDSExternalBaseUri, new JValue(new Uri(_server.BaseUri, "drive/v1/")));
+            File.WriteAllText(SettingsFile.ValueAsPath, new JObject
+            {
+                ["PandaConfiguration.RegionMap"] = JObject.FromObject(PandaConfiguration.RegionMap.Value.Keys.ToDictionary(k => k, k => auth)),
+                ["PandaConfiguration.RegionMapByCountry"] = JObject.FromObject(PandaConfiguration.RegionMapByCountry.Value.Keys.ToDictionary(k => k, k => auth)),
+                ["CDSConfiguration.CDSExternalBaseUri"] = new Uri(_server.BaseUri, "drive/v1/"),
+            }.ToString());
+            _settings = ConfigurableManager.Initialize(false);
+            ConfigurableManager.AddSource(new JsonFileWatcherConfigurationSource.Builder
+            {
+                Name = "withConfig",
+                Options = ConfigurableOption.Tunable,
+                InitalConfigPath = SettingsFile,
+                FsEvents = Platform.Storage.FileSystemWatcher.GetWatcher(SettingsFile.ValueAsPath),
+                Terminator = new Subject<Unit>(),
+            }.Build());
 
             var http = new HttpClientProvider(_detector);
             var panda = new PandaAuthenticationService(new HttpPandaService(http, new PandaRetryHandler(_detector)));
             Assert.Equal(RequestStatus.Success, panda.LoginAsync(new LoginCredentials("user@example.com", "secret"), CancellationToken.None).Result.StatusCode);
             _storage = new CDSStorageService(new CDSAuthentication(panda), new PandaAuthenticatedHttpClientProvider(http, panda), CancellationToken.None, _detector);
+            // As LoginModel does once signed in: CDSService's calls wait for the account to be validated.
+            _storage.Service.ValidateAccount().Wait();
             _storage.ResetCache();
         }
 
