@@ -466,8 +466,8 @@ namespace SolraBex
 
             processInfo.FileName = System.Windows.Forms.Application.ExecutablePath;
             // The restarted process gets "signout|" followed by this process id, for example
-            // "signout|4242".
-            processInfo.Arguments = String.Concat("signout|", currentProcess.Id);
+            // "signout|4242", then the original arguments.
+            processInfo.Arguments = String.Concat("signout|", currentProcess.Id, " ", builder);
 
             try
             {

@@ -85,7 +85,9 @@ namespace SolraBex
                // Shutdown is explicit, so closing the last window does not end the process. Only
                // Shutdown calls in this class stop the dispatcher loop.
                _wpfApplication = new WpfApplication() { ShutdownMode = ShutdownMode.OnExplicitShutdown };
-               _wpfApplication.DispatcherUnhandledException += OnDispatcherUnhandledException;
+               // ReactiveUI's WPF package is not used, so its main-thread scheduler is set to this
+               // dispatcher here: ObserveOn(RxApp.MainThreadScheduler) then runs on the UI thread.
+               RxApp.MainThreadScheduler = new System.Reactive.Concurrency.DispatcherScheduler( _wpfApplication.Dispatcher );
                _applicationCancellationTokenSource = new CancellationTokenSource();
                InitializeExceptionHandlers( _wpfApplication );
 
@@ -378,8 +380,8 @@ namespace SolraBex
                if ( method == AppLaunchMethod.withConfig )
                {
                   // withConfig takes the next argument as its path and skips over it. When
-                  // withConfig is the last argument, this indexes past the end of args.
-                  appParams.ConfigPath = args [++i];
+                  // withConfig is the last argument, there is no path.
+                  appParams.ConfigPath = i + 1 < args.Length ? args [++i] : null;
                }
                else if ( appParams.Method == AppLaunchMethod.Unknown )
                {
@@ -452,8 +454,7 @@ namespace SolraBex
       private static void OnDispatcherUnhandledException( object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs args )
       {
          // Handled stays false and WriteCrashFiles then kills the process, so the dispatcher never
-         // resumes after an unhandled exception. This handler and OnWpfUnhandledException are both
-         // attached to the same event, so each dispatcher crash runs the crash path twice.
+         // resumes after an unhandled exception.
          args.Handled = false;
          WriteCrashFiles( args.Exception, "Unhandled Dispatcher Exception", CrashMetricCounters.UnhandledDispatcherException );
       }

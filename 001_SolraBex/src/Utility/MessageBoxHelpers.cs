@@ -16,7 +16,7 @@ namespace SolraBex.Utility
             MessageBoxResult confirmClose = MessageBoxResult.None;
 
             // check Download tracker
-            if (downloadState == TransferState.Queued || downloadState == TransferState.Processing || downloadState == TransferState.Stopping)
+            if (downloadState == TransferState.Running || downloadState == TransferState.Paused)
             {
                 //confirm the user truly wants to close
                 string confirm = "";
@@ -43,8 +43,9 @@ namespace SolraBex.Utility
                 confirmClose = MessageBox.Show(System.Windows.Application.Current.MainWindow, confirm, confirmHeader, button, icon, MessageBoxResult.No);
             }
 
-            // check Upload tracker
-            if (uploadState == TransferState.Queued || uploadState == TransferState.Processing)
+            // check Upload tracker; after a "No" for the downloads the answer stands, so the
+            // upload prompt is not shown.
+            if ((uploadState == TransferState.Running || uploadState == TransferState.Paused) && confirmClose != MessageBoxResult.No)
             {
                 //confirm the user truly wants to close
                 string confirm = "";
@@ -64,12 +65,9 @@ namespace SolraBex.Utility
                 string confirmHeader = Translations.Translate.cloud_drive_desktop_msgbox_uploading_header_txt;
                 MessageBoxButton button = MessageBoxButton.YesNo;
                 MessageBoxImage icon = MessageBoxImage.Exclamation;
-                // If both prompts appear, this answer replaces the download answer. A "No" to
-                // downloads followed by "Yes" to uploads returns Yes.
                 confirmClose = MessageBox.Show(System.Windows.Application.Current.MainWindow, confirm, confirmHeader, button, icon, MessageBoxResult.No);
             }
 
-            // Unlike the download check, a Stopping upload never triggers a prompt.
             return confirmClose;
         }
     }
