@@ -356,7 +356,7 @@ namespace SolraBex
                "8. After the test pass is complete upload into the appropriate bucket,",
                "   replacing the original URI from step 1.",
                $"Caution: prefer only uploading values that are different from defaults to avoid unnecessary overrides.",
-            } );
+            } ).Wait(); // Main returns right after this, so the export must finish first
       }
 
       /// <summary>
@@ -478,7 +478,7 @@ namespace SolraBex
 
       private static void OnWinformsUnhandledException( object sender, ThreadExceptionEventArgs args )
       {
-         WriteCrashFiles( args.Exception, "Unhandled Winforms Exception", CrashMetricCounters.WinformsException );
+         WriteCrashFiles( args.Exception, "Unhandled Winforms Exception", CrashMetricCounters.UnhandledWinformsException );
       }
 
       private static void OnWpfUnhandledException( object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e )
