@@ -1,9 +1,6 @@
 namespace SolraBex.Markup
 {
     using SolraBex.Diagnostics.Logging;
-    using CloudDriveClientCore;
-    using CloudDriveClientCore.Native;
-    using CloudDriveClientCore.Utilities.Extensions;
     using Platform.Diagnostics;
     using System;
     using System.Collections.Generic;
