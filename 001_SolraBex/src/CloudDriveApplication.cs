@@ -209,7 +209,7 @@ namespace SolraBex
             // Execute Once Logged In and Email is Verified
             IObservable<LoginResult> loginAndEmailVerified =
                     from loginResult in
-                        loginVM.LoginRequestCompleted.Where(x => x == LoginResult.LoggedIn)
+                        loginVM.LoginRequestCompleted.Where(x => x == LoginResult.Success)
                     select loginResult;
 
             loginAndEmailVerified.Subscribe(
@@ -392,8 +392,8 @@ namespace SolraBex
 
         public static readonly LogEventTemplate AppHalted = new LogEventTemplate.Builder { Level = Level.Info, Name = "AppHalted" }.Build();
         private static readonly Logger _log = LogManager.GetLogger(typeof(CloudDriveApplication));
-        public static readonly LogEventTemplate AssetCleaningFailure = new LogEventTemplate.Builder { Level = Level.Warning, Name = "AssetCleaningFailure" }.Build();
-        public static readonly LogEventTemplate DeleteFailure = new LogEventTemplate.Builder { Level = Level.Warning, Name = "DeleteFailure", Message = "Source: '{0}', Data: '{1}'" }.Build();
+        public static readonly LogEventTemplate AssetCleaningFailure = new LogEventTemplate.Builder { Level = Level.Warn, Name = "AssetCleaningFailure" }.Build();
+        public static readonly LogEventTemplate DeleteFailure = new LogEventTemplate.Builder { Level = Level.Warn, Name = "DeleteFailure", Message = "Source: '{0}', Data: '{1}'" }.Build();
         public static bool IsAppKilled = false;
         private static void CheckLaunchStatus()
         {
