@@ -1,5 +1,3 @@
-using SolraBex.QueueProcessors;
-using SolraBex.Storage;
 using Newtonsoft.Json;
 using PCLStorage;
 using Platform;

@@ -1,6 +1,4 @@
 using SolraBex.Model;
-using SolraBex.QueueProcessors;
-using SolraBex.Storage;
 using Newtonsoft.Json;
 using Platform.Utility;
 

@@ -1,0 +1,7 @@
+namespace SolraBex.ViewModels.Transfer
+{
+    public enum UploadsMetricCounters
+    {
+        SuccessfulUploads
+    }
+}
