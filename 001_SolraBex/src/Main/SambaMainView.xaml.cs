@@ -219,9 +219,10 @@ namespace SolraBex.Main
                     UIManager.Downloading();
                 });
 
+            // A transfer that ended in error is done as well, so it leaves the UI state the same way.
             _downloadVM.ObservableForProperty(vm => vm.State)
                 .ObserveOn(RxApp.MainThreadScheduler)
-                .Where(state => state.Value == TransferState.Completed)
+                .Where(state => state.Value == TransferState.Completed || state.Value == TransferState.Errored)
                 .Subscribe(_ =>
                 {
                     SambaDownloadProgress.TransferTypeDisplayString =
@@ -231,7 +232,7 @@ namespace SolraBex.Main
                 });
             _downloadVM.ObservableForProperty(vm => vm.State)
                 .ObserveOn(RxApp.MainThreadScheduler)
-                .Where(state => state.Value == TransferState.Canceled)
+                .Where(state => state.Value == TransferState.Cancelled)
                 .Subscribe(_ => { UIManager.DownloadCanceled(); });
 
             // Fires only on the change to true, so the label shows the calculating step while the
@@ -253,7 +254,7 @@ namespace SolraBex.Main
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .Subscribe(enumerating =>
                 {
-                    if (!enumerating.Value && _uploadVM.State != TransferState.Canceled &&
+                    if (!enumerating.Value && _uploadVM.State != TransferState.Cancelled &&
                         _uploadVM.State != TransferState.Completed)
                     {
                         UIManager.Uploading();
@@ -263,7 +264,7 @@ namespace SolraBex.Main
                 });
             _uploadVM.ObservableForProperty(vm => vm.State)
                 .ObserveOn(RxApp.MainThreadScheduler)
-                .Where(state => state.Value == TransferState.Completed)
+                .Where(state => state.Value == TransferState.Completed || state.Value == TransferState.Errored)
                 .Subscribe(_ =>
                 {
                     SambaUploadProgress.TransferTypeDisplayString =
@@ -273,10 +274,10 @@ namespace SolraBex.Main
                 });
             _uploadVM.ObservableForProperty(vm => vm.State)
                 .ObserveOn(RxApp.MainThreadScheduler)
-                .Where(state => state.Value == TransferState.Canceled)
+                .Where(state => state.Value == TransferState.Cancelled)
                 .Subscribe(_ =>
                 {
-                    _uploadVM.State = TransferState.Canceled;
+                    _uploadVM.State = TransferState.Cancelled;
                     UIManager.UploadCanceled();
                 });
             // Every drop first shows any upload errors, then moves the UI into the

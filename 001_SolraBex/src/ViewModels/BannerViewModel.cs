@@ -30,10 +30,10 @@ namespace SolraBex.ViewModels
 
             _account = account;
 
-            // Exceeded hides the banner whatever the plan flags are; the unlimited-everything plan
+            // A quota back to Fine hides the banner whatever the plan flags are; the unlimited-everything plan
             // matches none of the other subscriptions, so it never gets a banner.
             _account.WhenAnyValue(a => a.HasPolled, a => a.QuotaState)
-                .Where(a => a.Item1 && (a.Item2 == AccountQuotaStates.Exceeded))
+                .Where(a => a.Item1 && (a.Item2 == AccountQuotaStates.Fine))
                 .Subscribe(_ => UpdateBanner(BannerStates.None));
 
             // WhenAnyValue emits the current values on subscribe as well as on change; the
@@ -42,7 +42,7 @@ namespace SolraBex.ViewModels
                                   a => a.QuotaState,
                                   a => a.IsUnlimitedPhotos,
                                   a => a.IsUnlimitedEverything)
-                    .Where(a => a.Item1 && (a.Item2 == AccountQuotaStates.NearQuota) && !a.Item3 && !a.Item4)
+                    .Where(a => a.Item1 && (a.Item2 == AccountQuotaStates.Near) && !a.Item3 && !a.Item4)
                     .Where(_ => !_hasShownNearQuotaWarning)
                     .Subscribe(_ =>
                                {
@@ -59,7 +59,7 @@ namespace SolraBex.ViewModels
                                   a => a.QuotaState,
                                   a => a.IsUnlimitedPhotos,
                                   a => a.IsUnlimitedEverything)
-                    .Where(a => a.Item1 && (a.Item2 == AccountQuotaStates.OverQuota) && !a.Item3 && !a.Item4)
+                    .Where(a => a.Item1 && (a.Item2 == AccountQuotaStates.Over) && !a.Item3 && !a.Item4)
                     .Subscribe(_ =>
                                {
                                    UpdateBanner(BannerStates.LimitedOverQuota);
@@ -71,7 +71,7 @@ namespace SolraBex.ViewModels
                                   a => a.QuotaState,
                                   a => a.IsUnlimitedPhotos,
                                   a => a.IsUnlimitedEverything)
-                    .Where(a => a.Item1 && (a.Item2 == AccountQuotaStates.NearQuota) && a.Item3 && !a.Item4)
+                    .Where(a => a.Item1 && (a.Item2 == AccountQuotaStates.Near) && a.Item3 && !a.Item4)
                     .Where(_ => !_hasShownNearQuotaWarning)
                     .Subscribe(_ =>
                     {
@@ -85,7 +85,7 @@ namespace SolraBex.ViewModels
                                   a => a.QuotaState,
                                   a => a.IsUnlimitedPhotos,
                                   a => a.IsUnlimitedEverything)
-                    .Where(a => a.Item1 && (a.Item2 == AccountQuotaStates.OverQuota) && a.Item3 && !a.Item4)
+                    .Where(a => a.Item1 && (a.Item2 == AccountQuotaStates.Over) && a.Item3 && !a.Item4)
                     .Subscribe(_ =>
                     {
                         UpdateBanner(BannerStates.UnlimitedPhotosOverQuota);
