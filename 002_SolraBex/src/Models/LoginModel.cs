@@ -159,9 +159,9 @@ namespace SolraBex.Models
                                 // Email and name go to unprotected storage; the refresh token
                                 // alone goes to protected storage, and all three are saved only
                                 // after the account is confirmed.
-                                this._unprotectedConfig.SetValue<string>(UserInfo.Email, new JValue(loginCreds.Email));
-                                this._unprotectedConfig.SetValue<string>(UserInfo.Name, new JValue(response.Name));
-                                this._protectedConfig.SetValue<string>(UserInfo.RefreshToken, new JValue(response.Context));
+                                this._unprotectedConfig.SetValue(UserInfo.Email, new JValue(loginCreds.Email));
+                                this._unprotectedConfig.SetValue(UserInfo.Name, new JValue(response.Name));
+                                this._protectedConfig.SetValue(UserInfo.RefreshToken, new JValue(response.Context));
                                 this.IsLoggedIn = true;
                                 result = LoginResult.Success;
                             }

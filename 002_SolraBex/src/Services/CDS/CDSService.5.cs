@@ -2,17 +2,11 @@ using System;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
-using Amazon.Security;
-using Amazon.Util;
 using Newtonsoft.Json;
 using Platform.Diagnostics;
-using Amazon.Communication;
-using Logger = SolraBex.Diagnostics.Logger;
 using Platform.Utility;
-using SolraBex.Communication;
 using SolraBex.Diagnostics.Metrics;
 using SolraBex.Diagnostics;
-using SolraBex.Migration.v3.CDS;
 
 namespace SolraBex.Services.CDS
 {
@@ -103,7 +97,7 @@ namespace SolraBex.Services.CDS
             return returnValue;
         }
 
-        public async Task<bool> Ping(CancellationToken? cancellationTokenNullable = null)
+        public async Task<bool> IsValidAccount(CancellationToken? cancellationTokenNullable = null)
         {
             // This waits on the shared account validation task rather than sending a request.
             // Cancelling only stops this wait, not the validation, and with no token the wait is
@@ -153,7 +147,7 @@ namespace SolraBex.Services.CDS
             return returnValue;
         }
 
-        public async Task<CDSResponse<CDSStandardListResponse>> ListNodes(String filtersIn, long limitIn, CancellationToken? cancellationTokenNullable = null, bool shortCircuit = false)
+        public async Task<CDSResponse<CDSStandardListResponse>> ListNodes(String filtersIn = null, long limitIn = 0, CancellationToken? cancellationTokenNullable = null, bool shortCircuit = false)
         {
             CDSResponse<CDSStandardListResponse> returnValue;
 
@@ -216,11 +210,11 @@ namespace SolraBex.Services.CDS
                 {
                     // The owner placeholder in the path template is replaced first, then the id
                     // placeholder, and the result is used as a relative URI.
-                    relativeUri = new Uri(CDSConfiguration.CDSRelativeUriPropertiesIndividual.Value.ToString().Replace(CDSConfiguration.CDSRelativeUriOwnerParameter.Value, owner).Replace(CDSConfiguration.CDSRelativeUriIdParameter.Value, id), UriKind.Relative);
+                    relativeUri = new Uri(CDSConfiguration.CDSRelativeUriPropertiesFormat.Replace(CDSConfiguration.CDS_owner, owner).Replace(CDSConfiguration.CDS_ID, id), UriKind.Relative);
                 }
                 else
                 {
-                    return new CDSResponse<CDSListPropertiesResponse>(RequestStatus.LocalError);
+                    return new CDSResponse<CDSListPropertiesResponse>(RequestStatus.Error);
                 }
                
                 HttpMethod httpMethod = HttpMethod.Get;
@@ -231,11 +225,77 @@ namespace SolraBex.Services.CDS
                 string appId = _cdsAuthentication.AppId;
 
                 HttpRequestMessage propertyRequest = CDSService.BuildRequest<CDSListPropertiesRequestParameters>(baseUri, relativeUri, httpMethod, request, appId);
-                ServiceMetric.SetMetricName(propertyRequest, ServiceCallName.ListPropertiesForNode);
+                ServiceMetric.SetMetricName(propertyRequest, ServiceCallName.ListProperties);
                 HttpClient propertyClient = _httpClientProvider.GetAuthenticatedHttpClient(baseUri);
 
                 // Properties are fetched in a single attempt, not through the retry handler.
                 returnValue = await CDSService.PerformStandardOperation<CDSListPropertiesResponse>(propertyClient, propertyRequest, _cancellationTokenGlobal, cancellationTokenNullable);
+            }
+            return returnValue;
+        }
+
+        /// <summary>
+        /// Lists the proeprties for a node id & owner.
+        /// </summary>
+        /// <param name="id"></param>
+        /// <param name="owner"></param>
+        /// <param name="cancellationTokenNullable"></param>
+        /// <returns></returns>
+        public async Task<CDSResponse<CDSListPropertiesResponse>> ListProperties(String id, String owner, CancellationToken? cancellationTokenNullable)
+        {
+            Require.IsNotNull(id, "ListProperties");
+            Require.IsNotNull(owner, "ListProperties");
+
+            // get endpoint urls
+            var endpointResponse = await EndpointResponse();
+            var returnValue = new CDSResponse<CDSListPropertiesResponse>(RequestStatus.Error);
+            if (endpointResponse.Status == RequestStatus.Success)
+            {
+                var getEndpointResponseContent = endpointResponse.Content;
+                var baseUri = getEndpointResponseContent.metadataUrl;
+
+                // The id and owner are put into the path as given, without escaping, so characters
+                // such as '/' or '?' in either value would change the resulting URI.
+                var relativeUri = new Uri("nodes/{id}/properties/{owner}".Replace("{id}", id).Replace("{owner}", owner), UriKind.Relative);
+                HttpMethod httpMethod = HttpMethod.Get;
+                CDSListPropertiesRequestParameters request = new CDSListPropertiesRequestParameters();
+                string appId = _cdsAuthentication.AppId;
+                HttpRequestMessage httpRequestMessage = BuildRequest<CDSListPropertiesRequestParameters>(baseUri, relativeUri, httpMethod, request, appId);
+                httpRequestMessage.SetMetricName(ServiceCallName.ListProperties);
+                HttpClient httpClient = _httpClientProvider.GetAuthenticatedHttpClient(baseUri);
+                var response = await PerformStandardOperation<CDSListPropertiesResponse>(httpClient, httpRequestMessage, _cancellationTokenGlobal, cancellationTokenNullable);
+                // This result drops the original response status code, unlike PostNode, so callers
+                // only see the mapped status.
+                returnValue = new CDSResponse<CDSListPropertiesResponse>(response.Status, response.Content);
+            }
+            return returnValue;
+        }
+
+        /// <summary>
+        /// Lists the contents of the trash folder
+        /// </summary>
+        /// <returns></returns>
+        public async Task<CDSResponse<CDSStandardListResponse>> ListTrash(CancellationToken? cancellationTokenNullable)
+        {
+            // get endpoint urls
+            var endpointResponse = await EndpointResponse();
+            // Unlike the other calls, this starts with the endpoint lookup's own status, so a
+            // failed lookup reports that status instead of a generic Error.
+            var returnValue = new CDSResponse<CDSStandardListResponse>(endpointResponse.Status);
+            if (endpointResponse.Status == RequestStatus.Success)
+            {
+                var getEndpointResponseContent = endpointResponse.Content;
+                var baseUri = getEndpointResponseContent.metadataUrl;
+
+                var relativeUri = CDSConfiguration.CDSRelativeUriTrash.Value;
+                HttpMethod httpMethod = HttpMethod.Get;
+                CDSListTrashRequestParameters request = new CDSListTrashRequestParameters();
+                string appId = _cdsAuthentication.AppId;
+                HttpRequestMessage httpRequestMessage = BuildRequest<CDSListTrashRequestParameters>(baseUri, relativeUri, httpMethod, request, appId);
+                httpRequestMessage.SetMetricName(ServiceCallName.ListTrash);
+                HttpClient httpClient = _httpClientProvider.GetAuthenticatedHttpClient(baseUri);
+
+                returnValue = await PerformListOperation(httpClient, httpRequestMessage, request, _cancellationTokenGlobal, cancellationTokenNullable);
             }
             return returnValue;
         }
