@@ -43,7 +43,7 @@ namespace SolraBex.Tests
         {
             Directory.CreateDirectory(_dir);
             File.WriteAllText(Path.Combine(_dir, "limits.json"), "{\"pageSize\": 2}");
-            LogManager.Attach(System.Reactive.Observer.Create<LogEvent>(_ => { }));
+            LogManager.Attach(SolraBex.EventBus.EventStream.Observer); // the program's bus: static loggers keep the sink they first get
             _server = StandInServer.Start(_dir);
             _scope = ConfigurableManager.Initialize(false);
             // As CloudDriveProcess reads its withConfig file: the stand-in's addresses.

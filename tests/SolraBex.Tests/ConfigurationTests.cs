@@ -38,7 +38,7 @@ namespace SolraBex.Tests
         public ConfigurationTests()
         {
             Directory.CreateDirectory(_dir);
-            LogManager.Attach(System.Reactive.Observer.Create<LogEvent>(_ => { }));
+            LogManager.Attach(SolraBex.EventBus.EventStream.Observer); // the program's bus: static loggers keep the sink they first get
         }
 
         public void Dispose()

@@ -90,12 +90,12 @@ namespace SolraBex.Tests
                 return reader.ReadToEnd();
         }
 
-        private static void WaitUntil(Func<bool> condition, int seconds = 20)
+        private static void WaitUntil(Func<bool> condition, int seconds = 20, [System.Runtime.CompilerServices.CallerLineNumber] int line = 0)
         {
             var watch = Stopwatch.StartNew();
             while (!condition())
             {
-                Assert.True(watch.Elapsed < TimeSpan.FromSeconds(seconds), "timed out");
+                Assert.True(watch.Elapsed < TimeSpan.FromSeconds(seconds), "timed out at " + line + " domain=" + SolraBex.Configuration.UserInfo.Domain);
                 Thread.Sleep(50);
             }
         }

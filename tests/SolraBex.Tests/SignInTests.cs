@@ -63,7 +63,7 @@ namespace SolraBex.Tests
 
         public SignInTests()
         {
-            LogManager.Attach(System.Reactive.Observer.Create<LogEvent>(_ => { }));
+            LogManager.Attach(SolraBex.EventBus.EventStream.Observer); // the program's bus: static loggers keep the sink they first get
             _server = StandInServer.Start(_folder, email: Email, password: Password, name: "Ada Lovelace");
             var settings = JObject.Parse(File.ReadAllText("standin.settings.json").Replace("http://127.0.0.1:8642/", _server.BaseUri.ToString()));
             foreach (var handler in new[] { "PandaRetryHandler", "ADriveRetryHandler", "CDSRetryHandler", "S3RetryHandler" })
