@@ -4,33 +4,15 @@ using System.Linq;
 using System.Reactive.Subjects;
 using System.Threading;
 using System.Threading.Tasks;
-using SolraBex.Contracts;
-using SolraBex.Contracts.Totp;
 using SolraBex.Diagnostics.Logging;
 using SolraBex.Diagnostics.Metrics;
-using SolraBex.Extensions;
-using SolraBex.Helpers;
-using SolraBex.Helpers.Data;
-using SolraBex.Helpers.Device;
-using SolraBex.Helpers.Json;
-using SolraBex.Helpers.Network;
-using SolraBex.Helpers.Transfer;
-using SolraBex.Helpers.Utility;
-using SolraBex.Services.ACD;
 using SolraBex.Services.CDS;
-using SolraBex.Services.CDS.Response;
-using SolraBex.Services.Storage.ACD;
-using SolraBex.Settings;
 using SolraBex.UXModels;
 using SolraBex.UXModels.Transfer;
 using Newtonsoft.Json;
 using PCLStorage;
 using Platform;
 using Platform.Diagnostics;
-using Platform.Diagnostics.Tracing;
-using Platform.IO;
-using Platform.Networking;
-using Platform.Text;
 using Platform.Utility;
 
 namespace SolraBex.Services.Storage.CDS
@@ -162,7 +144,7 @@ namespace SolraBex.Services.Storage.CDS
                     addToDatabase();
                     success = true;
                 }
-                catch (SQLite.Net.SQLiteException e) {
+                catch (SQLite.SQLiteException e) {
                     if (i > 5) throw e;
                 }
                 catch (ArgumentException e) {
