@@ -10,13 +10,14 @@ using System.Reactive;
 using System.Reactive.Linq;
 using SolraBex.Services;
 using SolraBex.Services.CDS;
+using SolraBex.Services.Storage.CDS;
+using Platform.Utility;
 using SolraBex.UXModels.Transfer;
-using SolraBex.Utility.Configurables;
+using static SolraBex.Utility.Configurables;
 using System.Web;
 using ReactiveUI;
 using ReactiveUI.Legacy;
 using ReactiveCommand = ReactiveUI.Legacy.ReactiveCommand;
-using SolraBex.Utility.TaskCore;
 using SolraBex.Utility.UI;
 using SolraBex.Diagnostics.Metrics;
 using SolraBex.UXModels.Transfer.Items;
@@ -31,10 +32,21 @@ namespace SolraBex.ViewModels.Transfer {
       public static LogEventTemplate FileError = new LogEventTemplate.Builder { Name = "FileError", Message = "{0}", Level = Level.Error }.Build();
       public static LogEventTemplate UploadQueueCanceled = new LogEventTemplate.Builder { Name = "UploadQueueCanceled", Level = Level.Info }.Build();
       public static LogEventTemplate UploadQueueCompleted = new LogEventTemplate.Builder { Name = "UploadQueueCompleted", Level = Level.Info }.Build();
-      public static LogEventTemplate UploadQueueError = new LogEventTemplate.Builder { Name = "UploadQueueError", Level = Level.Fatal }.Build();
-      public static LogEventTemplate WorkQueueError = new LogEventTemplate.Builder { Name = "WorkQueueError", Level = Level.Fatal }.Build();
+      public static LogEventTemplate UploadQueueError = new LogEventTemplate.Builder { Name = "UploadQueueError", Level = Level.Error }.Build();
+      public static LogEventTemplate WorkQueueError = new LogEventTemplate.Builder { Name = "WorkQueueError", Level = Level.Error }.Build();
     }
     private static Logger _log = LogManager.GetLogger(typeof(UploadViewModel));
+
+    public UploadViewModel(UploadQueueModel queue, CDSStorageService storageService, IObservable<Unit> halt, NetworkDetector detector,
+      IPowerModeChangeEventSource powerModeChangeSource, AccountViewModel acctViewModel)
+      : base(queue, storageService, halt, detector, acctViewModel, powerModeChangeSource) {
+      UploadQueue = queue;
+      DropPathsCommand = new ReactiveCommand();
+      DropPathsCommand.Subscribe(OnUploadCommandExecutedHandler);
+      SelectFolderToUploadCommand = new RelayCommand(SelectFolderToUpload);
+      Cancel.Subscribe(CancelUpload);
+      _acctViewModel.WhenAnyValue(vm => vm.AccountQuotaAvailableBytes).Subscribe(UpdateRemainingCloudDriveSpace);
+    }
 
     public ReactiveCommand DropPathsCommand { get; private set; }
 
@@ -47,7 +59,7 @@ namespace SolraBex.ViewModels.Transfer {
     public RelayCommand SelectFolderToUploadCommand { get; set; }
 
     public override TransferType TransferType {
-      get { return TransferType.Upload; }
+      get { return TransferType.Uploading; }
     }
 
     public UploadQueueModel UploadQueue { get; private set; }
@@ -78,7 +90,7 @@ namespace SolraBex.ViewModels.Transfer {
 
       // A zero or negative remaining space cancels every file as StorageFull, even an empty one.
       if(RemainingCloudDriveSpace <= 0) {
-        item.Cancel(FileState.Failed, TransferErrorState.StorageFull);
+        item.Cancel(FileState.Error, TransferErrorState.AccountOverQuota);
 
         // set to completed since there's no way to reduce the total except when item state is
         // cancelled when it connects.
@@ -89,7 +101,7 @@ namespace SolraBex.ViewModels.Transfer {
       // The check uses only this file's size. RemainingCloudDriveSpace is not reduced here, so two
       // 60-byte files with 100 bytes free both pass.
       if(RemainingCloudDriveSpace < item.Item.Size) {
-        item.Cancel(FileState.Failed, TransferErrorState.TransferFailCloudDriveSize);
+        item.Cancel(FileState.Error, TransferErrorState.FilePutsAccountOverQuota);
 
         // set to completed since there's no way to reduce the total except when item state is
         // cancelled when it connects.
@@ -107,12 +119,12 @@ namespace SolraBex.ViewModels.Transfer {
       UploadItem newUploadItem = new UploadItem(completionPath);
 
       CDSResponse<CDSUploadResponse> response = await _storageService.UploadAsync(newUploadItem, false, transferCancellationToken);
-      // Error, InsufficientStorage and NoConnection raise a DirectoryAlreadyExists transfer error.
-      // Any status other than AlreadyExists only writes a DirectoryError log event, and that
+      // Error, OverQuota and RetryLater raise an UnknownError transfer error.
+      // Any status other than ObjectExists only writes a DirectoryError log event, and that
       // includes success.
-      if(response.Status == RequestStatus.Error || response.Status == RequestStatus.InsufficientStorage || response.Status == RequestStatus.NoConnection) {
-        OnTransferErrorOccurred(new TransferError(TransferErrorState.DirectoryAlreadyExists, directory, TransferType.Upload));
-      } else if(response.Status != RequestStatus.AlreadyExists) {
+      if(response.Status == RequestStatus.Error || response.Status == RequestStatus.OverQuota || response.Status == RequestStatus.RetryLater) {
+        OnTransferErrorOccurred(new TransferError(TransferErrorState.UnknownError, directory, TransferType.Uploading));
+      } else if(response.Status != RequestStatus.ObjectExists) {
         _log.Event(LogEvents.DirectoryError, directory);
       }
       return response;
@@ -261,7 +273,7 @@ namespace SolraBex.ViewModels.Transfer {
           .Subscribe(
             total => this.OnTransferNext(total),
             ex => this.OnTransferError(LogEvents.UploadQueueError, ex),
-            () => this.OnTransferComplete<UploadsMetricCounters>(metricName: "Uploads", logEvent: LogEvents.UploadQueueCompleted, completionCounter: UploadsMetricCounters.SuccessfulUploads, logger: _log), TransferCancellationToken);
+            () => this.OnTransferComplete<UploadsMetricCounters>(metricName: "Uploads", completedEvent: LogEvents.UploadQueueCompleted, metricCounter: UploadsMetricCounters.SuccessfulUploads, logger: _log), TransferCancellationToken);
       }
       // This is triggered by dropping folders and files into the app or the main window
       string[] paths = GetPathsToUpload(pathsObj);

@@ -13,11 +13,10 @@ using Platform.Utility;
 
 using ReactiveUI;
 
-using SQLite.Net;
+using SQLite;
 
 using SolraBex.Configuration;
 using SolraBex.Diagnostics.Logging;
-using SolraBex.Framework;
 using SolraBex.Utility;
 
 namespace SolraBex.UXModels.Transfer
@@ -37,14 +36,14 @@ namespace SolraBex.UXModels.Transfer
         {
             public static LogEventTemplate DatabaseNoNodesSleep = new LogEventTemplate.Builder()
             {
-                Level = Level.Minimal,
+                Level = Level.Debug,
                 Name = "DatabaseNoNodesSleep",
                 Message = "(queued: {0}) Database Enumerater Sleeping for {1} seconds"
             }.Build();
 
             public static LogEventTemplate DatabaseQueueSleep = new LogEventTemplate.Builder()
             {
-                Level = Level.Minimal,
+                Level = Level.Debug,
                 Name = "DatabaseQueueSleep",
                 Message = "(queued: {0}) Database Enumerater Sleeping for {1} seconds"
             }.Build();
@@ -56,7 +55,7 @@ namespace SolraBex.UXModels.Transfer
             if ( FileSystemUtility.DirectoryExists( Platform.Environment.AppDataPath ) == false )
                 FileSystemUtility.CreateDirectory( Platform.Environment.AppDataPath );
 
-            _db = new SQLiteConnection( Platform.Environment.SQLite, System.IO.Path.Combine( Platform.Environment.AppDataPath, "uploads.db" ), storeDateTimeAsTicks: false );
+            _db = new SQLiteConnection( System.IO.Path.Combine( Platform.Environment.AppDataPath, "uploads.db" ), storeDateTimeAsTicks: false );
         	// Inserts can come from several threads; waiting up to a minute on a locked database
         	// lowers the number of failures AddToDatabaseWithRetry has to handle.
         	_db.BusyTimeout = TimeSpan.FromMinutes( 1.0 );

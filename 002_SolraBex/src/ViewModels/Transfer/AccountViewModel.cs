@@ -21,7 +21,7 @@ namespace SolraBex.ViewModels.Transfer
     /// </summary>
     public class AccountViewModel : ReactiveObject
     {
-        private static Logger _log = LogManager.GetLogger(typeof (TransferViewModel));
+        private static Logger _log = LogManager.GetLogger(typeof (AccountViewModel));
 
         protected TaskCompletionSource<bool> _accountQuotaTask;
         protected TaskCompletionSource<bool> _accountUsageTask;

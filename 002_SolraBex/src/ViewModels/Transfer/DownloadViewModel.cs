@@ -36,7 +36,7 @@ namespace SolraBex.ViewModels.Transfer
             public static LogEventTemplate DownloadQueueCompleted = new LogEventTemplate.Builder
             {
                 Name = "DownloadQueueCompleted",
-                Level = Level.Information
+                Level = Level.Info
             }.Build();
             public static LogEventTemplate DownloadQueueError = new LogEventTemplate.Builder
             {
@@ -46,7 +46,7 @@ namespace SolraBex.ViewModels.Transfer
             public static LogEventTemplate DownloadQueueStarted = new LogEventTemplate.Builder
             {
                 Name = "DownloadQueueStarted",
-                Level = Level.Information
+                Level = Level.Info
             }.Build();
             public static LogEventTemplate DriveSpaceRetrievalError = new LogEventTemplate.Builder
             {
@@ -70,6 +70,20 @@ namespace SolraBex.ViewModels.Transfer
         /// </summary>
         public event EventHandler ReadOnlyFolderError;
 
+        public DownloadViewModel(DownloadQueueModel queue, CDSStorageService storageService, IObservable<Unit> halt,
+            NetworkDetector detector, IPowerModeChangeEventSource powerModeChangeSource, AccountViewModel acctViewModel)
+            : base(queue, storageService, halt, detector, acctViewModel, powerModeChangeSource)
+        {
+            _lowDiskCheckTimer = new SchedulerTimer();
+            _lowDiskCheckTimer.IntervalElapsed += OnLowDiskCheckTimerTick;
+            Start.Subscribe(OnTransferStart);
+            Cancel.Subscribe(OnUnsubscribe);
+            _halt.Subscribe(OnTransferFinished);
+            _acctViewModel.WhenAnyValue(vm => vm.FileTotal, vm => vm.AccountUsageTotalBytes)
+                .Select(totals => Tuple.Create(totals.Item1, totals.Item2))
+                .Subscribe(OnTransferTotalsChanged);
+        }
+
         /// <summary>
         /// Stays true while the storage service is still walking the cloud tree, even after
         /// downloading has started.
@@ -86,12 +100,12 @@ namespace SolraBex.ViewModels.Transfer
 
         protected override BusinessMetricEventName ComputerSuspendingMetricEvent
         {
-            get { return BusinessMetricEventName.NetworkDisconnectedDuringDownload; }
+            get { return BusinessMetricEventName.ComputerSuspendingDuringDownload; }
         }
 
         protected override BusinessMetricEventName NetworkDisconnectedMetricEvent
         {
-            get { return BusinessMetricEventName.ComputerSuspendingDuringDownload; }
+            get { return BusinessMetricEventName.NetworkDisconnectedDuringDownload; }
         }
 
         /// <summary>
@@ -102,7 +116,7 @@ namespace SolraBex.ViewModels.Transfer
         {
             LogEventTemplate lowDiskSpaceCancelDownload = new LogEventTemplate.Builder
             {
-                Level = Level.Information,
+                Level = Level.Info,
                 Name = "LowDiskSpaceStop",
                 Message = "{0}"
             }.Build();

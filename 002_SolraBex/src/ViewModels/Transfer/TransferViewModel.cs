@@ -11,12 +11,11 @@ using SolraBex.Services.Storage.CDS;
 using SolraBex.UXModels.Transfer;
 using SolraBex.UXModels.Transfer.Items;
 using SolraBex.Utility;
-using SolraBex.ViewModels.Utility;
 using Platform.Diagnostics;
 using Platform.Utility;
 using ReactiveUI;
 using SolraBex.Diagnostics.Logging;
-using SQLite.Net;
+using SQLite;
 using Logger = SolraBex.Diagnostics.Logging.Logger;
 using ReactiveCommand = ReactiveUI.Legacy.ReactiveCommand;
 
@@ -72,7 +71,7 @@ namespace SolraBex.ViewModels.Transfer
 
             public static LogEventTemplate ReusingCancellationTokenSource = new LogEventTemplate.Builder
             {
-                Level = Level.Information,
+                Level = Level.Info,
                 Message = "{0}",
                 Name = "ReusingCancellationTokenSource"
             }.Build();
@@ -89,7 +88,7 @@ namespace SolraBex.ViewModels.Transfer
             _acctViewModel = Require.IsNotNull(acctViewModel);
             _isAccountOverQuotaErrorOccured = false;
 
-            _isNetworkAvailableHelper = Observable.FromEventPattern(a => detector.AvailabilityChanged += a, a => detector.AvailabilityChanged -= a).Select(_ => _detector.IsAvailable).ToProperty(this, me => me.IsNetworkAvailable, detector.IsAvailable);
+            _isNetworkAvailableHelper = Observable.FromEventPattern(a => detector.AvailabilityChanged += a, a => detector.AvailabilityChanged -= a).Select(_ => _detector.IsAvailable).ToProperty(this, me => me.IsNetworkAvailable, initialValue: detector.IsAvailable);
 
             // The subjects are static and shared by every instance; each instance keeps only
             // events whose transfer type matches its own TransferType, so uploads and downloads
@@ -346,7 +345,7 @@ namespace SolraBex.ViewModels.Transfer
         {
             // Items without a file error state publish nothing, so clearing an error never reaches
             // the error table.
-            if (item.ErrorState == FileErrorState.None) return;
+            if (item.ErrorState == TransferErrorState.None) return;
 
             var error = new TransferError(item, state);
             _errorOccurredEvents.OnNext(error);
@@ -418,7 +417,7 @@ namespace SolraBex.ViewModels.Transfer
 
             var metric = new MetricTemplate.Builder
             {
-                Level = Level.Information,
+                Level = Level.Info,
                 Name = metricName
             }.Build();
 
@@ -465,15 +464,15 @@ namespace SolraBex.ViewModels.Transfer
                 metric = ErrorItems.Count() == 0
                     ? CustomerTransferHealthMetric.Success
                     : (ErrorItems.GetAll().Any(x => (x.ErrorState == TransferErrorState.UnknownError || x.ErrorState == TransferErrorState.NetworkError )))
-                        ? CustomerTransferHealthMetric.Failed
-                        : CustomerTransferHealthMetric.PartialSuccess;
+                        ? CustomerTransferHealthMetric.FailedForUnknownReason
+                        : CustomerTransferHealthMetric.FailedForCorrectableReason;
             }
             catch
             {
                 //If we failed to get the result of the transfer then we failed.
                 metric = ErrorItems.Count() == 0
                     ? CustomerTransferHealthMetric.Success
-                    : CustomerTransferHealthMetric.Failed;
+                    : CustomerTransferHealthMetric.FailedForUnknownReason;
             }
 
             // Errored takes priority over a requested cancellation, and cancellation over
@@ -487,7 +486,7 @@ namespace SolraBex.ViewModels.Transfer
 
             var m = new MetricTemplate.Builder
             {
-                Level = Level.Information,
+                Level = Level.Info,
                 Name = transferType,
             }.Build();
 
@@ -507,7 +506,7 @@ namespace SolraBex.ViewModels.Transfer
             var metric = new MetricTemplate.Builder
             {
                 Level = Level.Error,
-                Name = errorInfo.Type.GetType().Name + "FileErrorState",
+                Name = errorInfo.Type + "FileErrorState",
             }.Build();
 
             var m = new Dictionary<TransferErrorState, object> { { errorInfo.ErrorState, 1 } };
@@ -575,7 +574,7 @@ namespace SolraBex.ViewModels.Transfer
 
             var metric = new MetricTemplate.Builder
             {
-                Level = Level.Information,
+                Level = Level.Info,
                 Name = info.ClassName + "FileState",
             }.Build();
 
@@ -690,8 +689,7 @@ namespace SolraBex.ViewModels.Transfer
                     FileSystemUtility.CreateDirectory(Platform.Environment.AppDataPath);
                 }
 
-                _db = new SQLiteConnection(Platform.Environment.SQLite,
-                    System.IO.Path.Combine(Platform.Environment.AppDataPath, "errors.db"));
+                _db = new SQLiteConnection(System.IO.Path.Combine(Platform.Environment.AppDataPath, "errors.db"));
                 // Waits up to a minute on a locked database before SQLite reports busy, since
                 // several connections open the same file.
                 _db.BusyTimeout = TimeSpan.FromMinutes(1); //Make 1 minute timeout for database connection.

@@ -11,7 +11,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Platform.Utility;
 using SolraBex.Diagnostics.Logging;
-using SolraBex.Extensions;
 using SolraBex.Services.Storage.CDS;
 using SolraBex.Utility;
 using Platform;
@@ -44,6 +43,15 @@ namespace SolraBex.UXModels.Transfer.Items
         private string _temporaryFileDownloadPath;
         private IDisposable _transfer;
         private long _transferPosition;
+
+        public FileDownloadItem(CDSNode node, string localParentDirectory, string completionPath,
+            CDSStorageService service, CancellationToken globalCancellationToken)
+            : base(new QueueFile(node.Path, node.Size), string.Empty, localParentDirectory, completionPath, globalCancellationToken)
+        {
+            _node = node;
+            _service = service;
+            TruncatePath();
+        }
 
         public string TemporaryFileDownloadPath
         {
@@ -398,9 +406,6 @@ namespace SolraBex.UXModels.Transfer.Items
 
                             _log.Event(LogEvents.DownloadCompleted, LocalPath);
 
-                            // Setting local file modified date same as that of the file on cloud
-                            FileSystemUtility.ChangeFileDateTimes(LocalPath, _node.CreatedDate, _node.ModifiedDate);
-
                             // The checksum is taken from the temporary file, which is the copy
                             // just written. State becomes Completed only when it matches the
                             // node's MD5, and the cleanup below reads that state.
@@ -431,6 +436,9 @@ namespace SolraBex.UXModels.Transfer.Items
                         try
                         {
                             FileSystemUtility.MoveFile(TemporaryFileDownloadPath, LocalPath);
+
+                            // Setting local file modified date same as that of the file on cloud
+                            FileSystemUtility.ChangeFileDateTimes(LocalPath, _node.CreatedDate, _node.ModifiedDate);
                         }
                         catch (Exception ex)
                         {
@@ -611,9 +619,9 @@ namespace SolraBex.UXModels.Transfer.Items
                 isIncludeDirSep = 0;
             }
             // Room left for the kept part of the name, after the parent, the separator, "~" plus
-            // six hash characters, and the extension. For example, a limit of 260 with a parent of
-            // 200, a separator of 1, 7 and ".txt" (4) leaves 48.
-            int maxSuffixLength = Environment.OsFilePathLimit - (localParentDirectoryPath.Length + isIncludeDirSep + MaxTruncatePrefixLength + cloudDriveLeafExtn.Length);
+            // six hash characters, and the extension, the path staying shorter than the limit. For
+            // example, a limit of 260 with a parent of 200, a separator of 1, 7 and ".txt" (4) leaves 47.
+            int maxSuffixLength = Environment.OsFilePathLimit - 1 - (localParentDirectoryPath.Length + isIncludeDirSep + MaxTruncatePrefixLength + cloudDriveLeafExtn.Length);
 
             if (maxSuffixLength <= 0 || maxSuffixLength < MinOriginFileNameLength)
             {
@@ -658,56 +666,56 @@ namespace SolraBex.UXModels.Transfer.Items
             {
                 Name = "CleanupFromTemporaryLocationFailed",
                 Message = "File: {1}, Temp: {0}",
-                Level = Level.Warning
+                Level = Level.Warn
             }.Build();
 
             public static LogEventTemplate DownloadCanceledDueToFrozenProgress = new LogEventTemplate.Builder()
             {
                 Name = "DownloadCanceledDueToFrozenProgress",
                 Message = "{0}",
-                Level = Level.Information
+                Level = Level.Info
             }.Build();
 
             public static LogEventTemplate DownloadCanceledDueToNetwork = new LogEventTemplate.Builder()
             {
                 Name = "DownloadCanceledDueToNetwork",
                 Message = "{0}",
-                Level = Level.Information
+                Level = Level.Info
             }.Build();
 
             public static LogEventTemplate DownloadCompleted = new LogEventTemplate.Builder()
             {
                 Name = "DownloadCompleted",
                 Message = "{0}",
-                Level = Level.Information
+                Level = Level.Info
             }.Build();
 
             public static LogEventTemplate DownloadFailed = new LogEventTemplate.Builder()
             {
                 Name = "DownloadFailed",
                 Message = "{0} HRESULT 0x{1:X}",
-                Level = Level.Warning
+                Level = Level.Warn
             }.Build();
 
             public static LogEventTemplate DownloadFileConflict = new LogEventTemplate.Builder()
             {
                 Name = "DownloadFileConflict",
                 Message = "{0}",
-                Level = Level.Information
+                Level = Level.Info
             }.Build();
 
             public static LogEventTemplate DownloadFileExists = new LogEventTemplate.Builder()
             {
                 Name = "DownloadFileExists",
                 Message = "{0}",
-                Level = Level.Information
+                Level = Level.Info
             }.Build();
 
             public static LogEventTemplate DownloadStarted = new LogEventTemplate.Builder()
             {
                 Name = "DownloadStarted",
                 Message = "{0}",
-                Level = Level.Information
+                Level = Level.Info
             }.Build();
 
             public static LogEventTemplate FilePathRenamed = new LogEventTemplate.Builder()
@@ -721,19 +729,19 @@ namespace SolraBex.UXModels.Transfer.Items
             {
                 Name = "FolderCreateCompleted",
                 Message = "{0}",
-                Level = Level.Information
+                Level = Level.Info
             }.Build();
 
             public static LogEventTemplate FolderCreateFailed = new LogEventTemplate.Builder()
             {
                 Name = "FolderCreateFailed",
                 Message = "{0}",
-                Level = Level.Warning
+                Level = Level.Warn
             }.Build();
 
             public static LogEventTemplate MD5Failed = new LogEventTemplate.Builder()
             {
-                Level = Level.Warning,
+                Level = Level.Warn,
                 Name = "MD5Failed",
                 Message = "Path: {0}"
             }.Build();
@@ -742,7 +750,7 @@ namespace SolraBex.UXModels.Transfer.Items
             {
                 Name = "MoveFromTemporaryLocationFailed",
                 Message = "File: {1}, Temp: {0}",
-                Level = Level.Warning
+                Level = Level.Warn
             }.Build();
 
             public static LogEventTemplate NetworkAddressChanged = new LogEventTemplate.Builder()
@@ -755,7 +763,7 @@ namespace SolraBex.UXModels.Transfer.Items
             {
                 Name = "PathTooLong",
                 Message = "{0}",
-                Level = Level.Warning
+                Level = Level.Warn
             }.Build();
 
             public static LogEventTemplate PowerModeChanged = new LogEventTemplate.Builder()
