@@ -7,8 +7,8 @@ using System.Threading;
 using Newtonsoft.Json.Linq;
 using Platform.Utility;
 using SolraBex.Configuration;
-using SolraBex.Configuration.Items;
-using SolraBex.Configuration.Sources;
+using SolraBex.Diagnostics.Logging;
+using SolraBex.EventBus;
 using SolraBex.Services;
 using SolraBex.Services.Authentication;
 using SolraBex.Services.Authentication.Panda;
@@ -33,27 +33,29 @@ namespace SolraBex.Tests
         private readonly IDisposable _settings;
         private readonly NetworkDetector _detector = new NetworkDetector();
         private readonly CDSStorageService _storage;
+        private readonly string _domain = UserInfo.Domain, _country = UserInfo.AuthCountry;
 
         public StorageTests()
         {
+            LogManager.Attach(EventStream.Observer);
             _server = StandInServer.Start(Path.Combine(_folder, "server"));
             _settings = ConfigurableManager.Initialize(false);
-            var memory = new MemoryConfigurationSource();
-            ConfigurableManager.AddSource(memory);
-            var auth = new Uri(_server.BaseUri, "auth/");
-            memory.SetValue(PandaConfiguration.RegionMap, JObject.FromObject(PandaConfiguration.RegionMap.Value.Keys.ToDictionary(k => k, k => auth)));
-            memory.SetValue(PandaConfiguration.RegionMapByCountry, JObject.FromObject(PandaConfiguration.RegionMapByCountry.Value.Keys.ToDictionary(k => k, k => auth)));
-            memory.SetValue(CDSConfiguration.CDSExternalBaseUri, new JValue(new Uri(_server.BaseUri, "drive/v1/")));
+            StandInSettings.Use(_server, _folder);
 
             var http = new HttpClientProvider(_detector);
             var panda = new PandaAuthenticationService(new HttpPandaService(http, new PandaRetryHandler(_detector)));
             Assert.Equal(RequestStatus.Success, panda.LoginAsync(new LoginCredentials("user@example.com", "secret"), CancellationToken.None).Result.StatusCode);
             _storage = new CDSStorageService(new CDSAuthentication(panda), new PandaAuthenticatedHttpClientProvider(http, panda), CancellationToken.None, _detector);
+            // As LoginModel does after sign-in: every CDSService call waits for the account check.
+            _storage.Service.ValidateAccount(CancellationToken.None).Wait();
             _storage.ResetCache();
         }
 
         public void Dispose()
         {
+            // The account check sets these process-wide; other tests read them.
+            UserInfo.Domain = _domain;
+            UserInfo.AuthCountry = _country;
             _storage.ResetCache();
             _settings.Dispose();
             _server.Dispose();

@@ -152,6 +152,43 @@ namespace SolraBex.Services.CDS
             return returnValue;
         }
 
+        /// <summary>
+        /// Replaces the content of the file node id with the item's file, sent as multipart to
+        /// nodes/{id}/content on the content endpoint.
+        /// </summary>
+        public async Task<CDSResponse<CDSUploadResponse>> PutNode(string id, UploadItem uploadItem, CancellationToken? cancellationTokenNullable)
+        {
+            Require.IsNotNull(uploadItem, "PutNode");
+
+            var endpointResponse = await EndpointResponse();
+            var returnValue = new CDSResponse<CDSUploadResponse>(RequestStatus.Error);
+            if (endpointResponse.Status != RequestStatus.Success)
+            {
+                return returnValue;
+            }
+            Uri baseUri = endpointResponse.Content.contentUrl;
+            var relativeUri = new Uri("nodes/" + id + "/content", UriKind.Relative);
+            await _retryHandler.SendWithRetryAsync(async () =>
+            {
+                var httpRequestMessage = BuildRequest(baseUri, relativeUri, HttpMethod.Put, new CDSPutNodeRequestParameters(), _cdsAuthentication.AppId);
+                using (Stream stream = await GetFileStreamAsync(uploadItem, cancellationTokenNullable))
+                {
+                    var multipart = new MultipartFormDataContent();
+                    multipart.Add(StreamContentFromFileStream(uploadItem, stream), "content", uploadItem.Name);
+                    httpRequestMessage.Content = multipart;
+                    httpRequestMessage.SetMetricName(ServiceCallName.PutNode);
+                    var response = await PerformStandardOperation<CDSPutNodeResponse>(_httpClientProvider.GetAuthenticatedHttpClient(baseUri),
+                        httpRequestMessage, _cancellationTokenGlobal, cancellationTokenNullable);
+                    var content = response.Status == RequestStatus.Success
+                        ? new CDSUploadResponse { node = new CDSNode(response.Content, uploadItem.PathRemote, false) }
+                        : null;
+                    returnValue = new CDSResponse<CDSUploadResponse>(response.Status, content, response.OriginalResponseStatusCode);
+                }
+                return MapToOfficialMessage(returnValue.OriginalResponseStatusCode);
+            }, CancellationToken.None);
+            return returnValue;
+        }
+
         private async Task<Stream> GetFileStreamAsync(UploadItem uploadItem, CancellationToken? cancellationTokenNullable = null)
         {
             Stream stream = null;
