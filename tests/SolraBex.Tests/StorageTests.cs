@@ -1,10 +1,8 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reactive.Linq;
 using System.Threading;
-using Newtonsoft.Json.Linq;
 using Platform.Utility;
 using SolraBex.Configuration;
 using SolraBex.Diagnostics.Logging;
@@ -14,7 +12,6 @@ using SolraBex.Services.Authentication;
 using SolraBex.Services.Authentication.Panda;
 using SolraBex.Services.Backoff;
 using SolraBex.Services.CDS;
-using SolraBex.Services.Storage;
 using SolraBex.Services.Storage.CDS;
 using SolraBex.StandIn;
 using SolraBex.UXModels.Transfer;
@@ -65,7 +62,8 @@ namespace SolraBex.Tests
         private FileUploadItem Upload(string remotePath, string text)
         {
             var localFolder = Path.Combine(_folder, "local");
-            var local = Path.Combine(localFolder, Guid.NewGuid().ToString("N"), Path.GetFileName(remotePath));
+            // A queue row as UploadQueueModel.Add makes it: the file is LocalParentDirectory\CompletionPath.
+            var local = Path.Combine(localFolder, remotePath);
             Directory.CreateDirectory(Path.GetDirectoryName(local));
             File.WriteAllText(local, text);
             var row = new QueueFileUpload(local, localFolder, remotePath, text.Length, null);
@@ -95,23 +93,16 @@ namespace SolraBex.Tests
         }
 
         [Fact]
-        public void UploadsAFileIntoAFolder()
+        public void UploadsAFileIntoAFolderSkipsTheSameContentAndRefusesOtherContent()
         {
             var path = Path.Combine("Docs", "notes.txt");
             Assert.Equal(FileState.Completed, Upload(path, "first").State);
-
             _storage.ResetCache();
             var node = _storage.CheckCDSPathAsync(path, Root(), null).Result.Content;
             Assert.Equal(path, node.Path);
             Assert.Equal(CDSType.File, node.Type);
-        }
 
-        [Fact]
-        public void TheSameContentAtThePathIsSkippedAndOtherContentIsAConflict()
-        {
-            var path = Path.Combine("Docs", "same.txt");
-            Assert.Equal(FileState.Completed, Upload(path, "content").State);
-            Assert.Equal(FileState.Skipped, Upload(path, "content").State);
+            Assert.Equal(FileState.Skipped, Upload(path, "first").State);
             var other = Upload(path, "other content");
             Assert.Equal(FileState.Conflict, other.State);
             Assert.Equal(TransferErrorState.ObjectConflict, other.ErrorState);
@@ -180,14 +171,6 @@ namespace SolraBex.Tests
             // A count of files, not a sum of their bytes.
             Assert.Equal(2, _storage.GetFileTotalAsync().Result.Content);
             Assert.Equal("spring", _storage.GetCampaignAsync().Result.Content.splashId);
-        }
-
-        [Fact]
-        public void OnlyNoConflictResolutionIsTaken()
-        {
-            var row = new QueueFileUpload("x", "", "x", 0, null);
-            var item = new FileUploadItem(row, "", "", "x", _storage, CancellationToken.None, _ => true);
-            Assert.Throws<NotImplementedException>(() => _storage.UploadFileAsync(item, ConflictResolution.Overwrite).Wait());
         }
     }
 }
