@@ -195,17 +195,18 @@ namespace SolraBex.Tests
         }
 
         [Fact]
-        public void WriteReportingStreamReportsRunningTotals()
+        public void WriteReportingStreamReportsTheBytesOfEachWrite()
         {
             var stream = new WriteReportingStream(new MemoryStream());
-            var totals = new List<long>();
-            stream.BytesWritten.Subscribe(totals.Add);
+            var counts = new List<long>();
+            stream.BytesWritten.Subscribe(counts.Add);
 
             stream.Write(new byte[2], 0, 2);
             stream.Write(new byte[4], 1, 2);
             stream.WriteByte(0);
 
-            Assert.Equal(new long[] { 2, 4, 5 }, totals);
+            // The callers add these up (FileDownloadItem's progress, DownloadViewModel's Scan).
+            Assert.Equal(new long[] { 2, 2, 1 }, counts);
         }
 
         [Fact]

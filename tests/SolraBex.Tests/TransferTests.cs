@@ -241,7 +241,8 @@ namespace SolraBex.Tests
             Start();
             var longName = new string('n', 230) + ".txt";
             Write(Path.Combine("Drive", "Docs", "other.txt"), "cloud copy");
-            Write(Path.Combine("Drive", "Docs", "new.txt"), "new");
+            var fresh = new string('n', 200000);
+            Write(Path.Combine("Drive", "Docs", "new.txt"), fresh);
             Drop(new UploadQueueModel(_detector), Write(Path.Combine("Drive", "same.txt"), "same"), Path.Combine(Local, "Drive", "Docs"),
                 Write(Path.Combine("Drive", longName), "long"));
             Assert.Equal(RequestStatus.Success, _storage.UploadAsync(new UploadItem("Empty"), false).Result.Status);
@@ -253,8 +254,10 @@ namespace SolraBex.Tests
             var vm = NewDownloads();
             var total = Download(vm, destination).LastOrDefaultAsync().ToTask();
             Assert.True(total.Wait(Limit));
+            // Each file's bytes once, the skipped and the conflicting ones too, though new.txt came in many writes.
+            Assert.Equal(fresh.Length + "long".Length + "same".Length + "cloud copy".Length, total.Result);
 
-            Assert.Equal("new", File.ReadAllText(Path.Combine(destination, "Docs", "new.txt")));
+            Assert.Equal(fresh, File.ReadAllText(Path.Combine(destination, "Docs", "new.txt")));
             Assert.Equal(Cloud(Path.Combine("Docs", "new.txt")).ModifiedDate.ToUniversalTime(),
                 File.GetLastWriteTimeUtc(Path.Combine(destination, "Docs", "new.txt")), TimeSpan.FromSeconds(2));
             Assert.Equal("local copy", File.ReadAllText(Path.Combine(destination, "Docs", "other.txt")));

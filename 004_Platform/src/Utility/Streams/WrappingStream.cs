@@ -109,12 +109,11 @@ namespace Platform.Utility.Streams
     }
 
     /// <summary>
-    /// Reports the running total of bytes written through it.
+    /// Reports the number of bytes of each write made through it.
     /// </summary>
     public class WriteReportingStream : WrappingStream
     {
         private readonly Subject<long> _bytesWritten = new Subject<long>();
-        private long _total;
 
         public WriteReportingStream(Stream dest) : base(dest)
         {
@@ -128,7 +127,7 @@ namespace Platform.Utility.Streams
         public override void Write(byte[] buffer, int offset, int count)
         {
             base.Write(buffer, offset, count);
-            _bytesWritten.OnNext(Interlocked.Add(ref _total, count));
+            _bytesWritten.OnNext(count);
         }
 
         protected override void Dispose(bool disposing)
