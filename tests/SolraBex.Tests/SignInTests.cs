@@ -17,6 +17,8 @@ using ReactiveUI;
 using SolraBex.Configuration;
 using SolraBex.Configuration.Sources;
 using SolraBex.Diagnostics.Logging;
+using SolraBex.Diagnostics.Logging.Metrics;
+using SolraBex.EventBus;
 using SolraBex.Models;
 using SolraBex.Services;
 using SolraBex.Services.Account;
@@ -162,6 +164,15 @@ namespace SolraBex.Tests
             return Within(app.Model.WhenAnyValue(m => m.IsLoggedIn).FirstAsync(v => v == value).ToTask());
         }
 
+        /// <summary>
+        /// The last step of LoginModel's background check of a saved token; awaited so that the
+        /// check, which sets UserInfo.Domain, does not outlive its test.
+        /// </summary>
+        private static Task<BusinessMetric> ExistingLogin()
+        {
+            return EventStream.Instance.OfType<BusinessMetric>().FirstAsync(m => m.ToString().Contains("\"ExistingLogin\"")).ToTask();
+        }
+
         [Fact]
         public async Task SignInRegistersTheDeviceKeepsTheUserAndChecksTheAccount()
         {
@@ -210,12 +221,14 @@ namespace SolraBex.Tests
         public async Task SavedRefreshTokenSignsTheUserInAtTheNextStart()
         {
             Assert.Equal(LoginResult.Success, await SignIn(StartApp(), Email, Password));
+            var existingLogin = ExistingLogin();
 
             var next = StartApp();
 
             Assert.True(next.Model.IsLoggedIn);
             Assert.Equal(LoginResult.Success, await Within(next.ViewModel.LoginRequestCompleted.FirstAsync().ToTask()));
             Assert.True(await Within(next.Cds.IsValidAccount()));
+            await Within(existingLogin);
             Assert.True(next.Model.IsLoggedIn);
         }
 
@@ -249,7 +262,9 @@ namespace SolraBex.Tests
             Assert.Equal(LoginResult.Success, await SignIn(app, Email, Password));
             // A second start with the saved refresh token gets the device a new access token,
             // so the first one's is refused from now on.
+            var existingLogin = ExistingLogin();
             Assert.True(await Within(StartApp().Cds.IsValidAccount()));
+            await Within(existingLogin);
 
             await Within(app.ADrive.CheckCustomerId(_cts.Token));
 
