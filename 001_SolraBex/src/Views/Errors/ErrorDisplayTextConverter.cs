@@ -38,7 +38,7 @@ namespace SolraBex.Views.Errors
 
             switch (errorState)
             {
-                case TransferErrorState.FailedToDownload:
+                case TransferErrorState.FileIncomplete:
                     displayedText = Translate.cloud_drive_desktop_error_display_failed_to_download;
                     break;
                 case TransferErrorState.FileInUse:
@@ -47,52 +47,52 @@ namespace SolraBex.Views.Errors
                 case TransferErrorState.FileNotFound:
                     displayedText = Translate.cloud_drive_desktop_error_display_file_not_found;
                     break;
-                case TransferErrorState.FilePermissions:
+                case TransferErrorState.FilePermissionViolation:
                     displayedText = Translate.cloud_drive_desktop_error_display_file_permissions;
                     break;
                 case TransferErrorState.FilePutsAccountOverQuota:
                     displayedText = Translate.cloud_drive_desktop_error_display_file_puts_account_over_quota;
                     break;
-                case TransferErrorState.FolderPermissions:
+                case TransferErrorState.FolderPermissionViolation:
                     displayedText = Translate.cloud_drive_desktop_error_display_folder_permissions;
                     break;
-                case TransferErrorState.FileNameError:
+                case TransferErrorState.InvalidPath:
                     displayedText = Translate.cloud_drive_desktop_error_display_unsupported_name;
                     break;
-                case TransferErrorState.InvalidSourceFile:
+                case TransferErrorState.IOFailure:
                     displayedText = Translate.cloud_drive_desktop_error_display_unable_to_read_file;
                     break;
                 // These three states have no single message and pick one by transfer type; any
                 // other type leaves the text empty.
-                case TransferErrorState.UnknowTransferError:
-                    if(transferType == TransferType.Download)
+                case TransferErrorState.NetworkError:
+                    if(transferType == TransferType.Downloading)
                     {
                         displayedText = Translate.cloud_drive_desktop_error_display_failed_to_download;
                     }
-                    else if(transferType == TransferType.Upload)
+                    else if(transferType == TransferType.Uploading)
                     {
                         displayedText = Translate.cloud_drive_desktop_error_display_failed_to_upload;
                     }
                     break;
                 // File and folder conflicts deliberately share the same "already exists" message.
-                case TransferErrorState.FileAlreadyExistsError:
+                case TransferErrorState.ObjectExists:
                     displayedText = Translate.cloud_drive_desktop_error_display_object_already_exists;
                     break;
-                case TransferErrorState.FolderAlreadyExistsError:
+                case TransferErrorState.ObjectConflict:
                     displayedText = Translate.cloud_drive_desktop_error_display_object_already_exists;
                     break;
-                case TransferErrorState.OutOfStorageFreeSpace:
+                case TransferErrorState.OutOfStorage:
                     displayedText = Translate.cloud_drive_desktop_error_display_out_of_storage;
                     break;
-                case TransferErrorState.OverQuotaError:
+                case TransferErrorState.AccountOverQuota:
                     displayedText = Translate.cloud_drive_desktop_error_display_over_quota;
                     break;
-                case TransferErrorState.ContainsFiles:
-                    if (transferType == TransferType.Download)
+                case TransferErrorState.ParentDoesNotExist:
+                    if (transferType == TransferType.Downloading)
                     {
                         displayedText = Translate.cloud_drive_desktop_error_display_cant_download_files_from_folder;
                     }
-                    else if (transferType == TransferType.Upload)
+                    else if (transferType == TransferType.Uploading)
                     {
                         displayedText = Translate.cloud_drive_desktop_error_display_cant_upload_files_from_folder;
                     }
@@ -101,11 +101,11 @@ namespace SolraBex.Views.Errors
                     displayedText = Translate.cloud_drive_desktop_error_display_path_too_long;
                     break;
                 case TransferErrorState.UnknownError :
-                    if(transferType == TransferType.Download)
+                    if(transferType == TransferType.Downloading)
                     {
                         displayedText = Translate.cloud_drive_desktop_error_display_unknown_download_error;
                     }
-                    else if(transferType == TransferType.Upload)
+                    else if(transferType == TransferType.Uploading)
                     {
                         displayedText = Translate.cloud_drive_desktop_error_display_unknown_upload_error;
                     }
