@@ -212,7 +212,8 @@ namespace SolraBex
                         loginVM.LoginRequestCompleted.Where(x => x == LoginResult.Success)
                     select loginResult;
 
-            loginAndEmailVerified.Subscribe(
+            // The sign-in result arrives on a pool thread; the windows are handled on the UI thread.
+            loginAndEmailVerified.ObserveOn(RxApp.MainThreadScheduler).Subscribe(
                 async (nopParam) =>
                 {
                     CDSResponse<CDSCampaignResponse> response = null;
