@@ -595,6 +595,7 @@ namespace SolraBex
             // restrictions.
             RestartSettings restartSettings = new RestartSettings(arguments: string.Empty, restrictions: RestartRestrictions.None);
             ApplicationRestartRecoveryManager.RegisterForApplicationRestart(restartSettings);
+            ApplicationRestartRecoveryManager.RegisterForApplicationRecovery(new RecoverySettings(new RecoveryData(PerformRecovery, null), 0));
         }
 
         private void StartIntervals(ClientProvider transport)

@@ -24,8 +24,49 @@ namespace Microsoft.WindowsAPICodePack.ApplicationServices
         public RestartRestrictions Restrictions { get; private set; }
     }
 
+    /// <summary>What Windows calls to recover the application's data after a crash or hang.</summary>
+    public delegate int RecoveryCallback(object state);
+
+    /// <summary>The recovery callback and the state it is handed.</summary>
+    public class RecoveryData
+    {
+        public RecoveryData(RecoveryCallback callback, object state)
+        {
+            Callback = callback;
+            State = state;
+        }
+
+        public RecoveryCallback Callback { get; private set; }
+
+        public object State { get; private set; }
+    }
+
+    /// <summary>The recovery data, and how often (ms; 0 for the default) recovery must report progress.</summary>
+    public class RecoverySettings
+    {
+        public RecoverySettings(RecoveryData data, uint pingInterval)
+        {
+            RecoveryData = data;
+            PingInterval = pingInterval;
+        }
+
+        public RecoveryData RecoveryData { get; private set; }
+
+        public uint PingInterval { get; private set; }
+    }
+
     public static class ApplicationRestartRecoveryManager
     {
+        // Kept alive while Windows holds the function pointer.
+        private static NativeMethods.RecoveryCallbackNative _recovery;
+
+        public static void RegisterForApplicationRecovery(RecoverySettings settings)
+        {
+            var data = settings.RecoveryData;
+            _recovery = parameter => data.Callback(data.State);
+            Marshal.ThrowExceptionForHR(NativeMethods.RegisterApplicationRecoveryCallback(_recovery, IntPtr.Zero, settings.PingInterval, 0));
+        }
+
         public static void RegisterForApplicationRestart(RestartSettings settings)
         {
             Marshal.ThrowExceptionForHR(NativeMethods.RegisterApplicationRestart(settings.Arguments, (int)settings.Restrictions));
@@ -56,6 +97,11 @@ namespace Microsoft.WindowsAPICodePack.ApplicationServices
 
         private static class NativeMethods
         {
+            public delegate int RecoveryCallbackNative(IntPtr parameter);
+
+            [DllImport("kernel32.dll")]
+            public static extern int RegisterApplicationRecoveryCallback(RecoveryCallbackNative pRecoveyCallback, IntPtr pvParameter, uint dwPingInterval, uint dwFlags);
+
             [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
             public static extern int RegisterApplicationRestart(string pwzCommandline, int dwFlags);
 
