@@ -212,7 +212,8 @@ namespace SolraBex
                         loginVM.LoginRequestCompleted.Where(x => x == LoginResult.Success)
                     select loginResult;
 
-            loginAndEmailVerified.Subscribe(
+            // The sign-in result arrives on a pool thread; the windows are handled on the UI thread.
+            loginAndEmailVerified.ObserveOn(RxApp.MainThreadScheduler).Subscribe(
                 async (nopParam) =>
                 {
                     CDSResponse<CDSCampaignResponse> response = null;
@@ -594,6 +595,7 @@ namespace SolraBex
             // restrictions.
             RestartSettings restartSettings = new RestartSettings(arguments: string.Empty, restrictions: RestartRestrictions.None);
             ApplicationRestartRecoveryManager.RegisterForApplicationRestart(restartSettings);
+            ApplicationRestartRecoveryManager.RegisterForApplicationRecovery(new RecoverySettings(new RecoveryData(PerformRecovery, null), 0));
         }
 
         private void StartIntervals(ClientProvider transport)
