@@ -33,7 +33,6 @@ namespace SolraBex.Tests
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "SolraBexCDSTests", Guid.NewGuid().ToString("N"));
         private readonly StandInServer _server;
         private readonly IDisposable _scope;
-        private static ConfigurablePath WithConfig;
         private readonly PandaAuthenticationService _panda;
         private readonly PandaAuthenticatedHttpClientProvider _clients;
         private readonly CDSService _service;
@@ -46,23 +45,7 @@ namespace SolraBex.Tests
             LogManager.Attach(SolraBex.EventBus.EventStream.Observer); // the program's bus: static loggers keep the sink they first get
             _server = StandInServer.Start(_dir);
             _scope = ConfigurableManager.Initialize(false);
-            // As CloudDriveProcess reads its withConfig file: the stand-in's addresses.
-            var auth = new Uri(_server.BaseUri, "auth/").ToString();
-            File.WriteAllText(Path.Combine(_dir, "settings.json"), new JObject
-            {
-                ["PandaConfiguration.RegionMap"] = new JObject { ["en-US"] = auth },
-                ["PandaConfiguration.RegionMapByCountry"] = new JObject { ["US"] = auth },
-                ["CDSConfiguration.CDSExternalBaseUri"] = new Uri(_server.BaseUri, "drive/v1/").ToString(),
-            }.ToString());
-            WithConfig = new ConfigurablePath(() => WithConfig, Path.Combine(_dir, "settings.json"));
-            ConfigurableManager.AddSource(new JsonFileWatcherConfigurationSource.Builder
-            {
-                Name = "withConfig",
-                Options = ConfigurableOption.Tunable,
-                InitalConfigPath = WithConfig,
-                FsEvents = Observable.Never<Platform.Storage.FileSystemEventArgs>(),
-                Terminator = Observable.Never<Unit>(),
-            }.Build());
+            StandInSettings.Use(_server, _dir);
 
             var detector = new NetworkDetector();
             var httpClient = new HttpClientProvider(detector);

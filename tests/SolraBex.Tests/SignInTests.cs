@@ -51,7 +51,6 @@ namespace SolraBex.Tests
         private readonly RegistryKey _rootKey;
         private readonly DataStoreConfigurationSource _unprotectedSource, _protectedSource;
         private readonly string _domain = UserInfo.Domain, _country = UserInfo.AuthCountry;
-        private static ConfigurablePath WithConfig;
 
         /// <summary>What CloudDriveApplication.Start builds for signing in.</summary>
         private sealed class App
@@ -67,26 +66,16 @@ namespace SolraBex.Tests
         {
             LogManager.Attach(SolraBex.EventBus.EventStream.Observer); // the program's bus: static loggers keep the sink they first get
             _server = StandInServer.Start(_folder, email: Email, password: Password, name: "Ada Lovelace");
-            var settings = JObject.Parse(File.ReadAllText("standin.settings.json").Replace("http://127.0.0.1:8642/", _server.BaseUri.ToString()));
+            var delays = new JObject();
             foreach (var handler in new[] { "PandaRetryHandler", "ADriveRetryHandler", "CDSRetryHandler", "S3RetryHandler" })
             {
-                settings[handler + ".MinDelay"] = "00:00:00.010";
-                settings[handler + ".MaxDelay"] = "00:00:00.040";
+                delays[handler + ".MinDelay"] = "00:00:00.010";
+                delays[handler + ".MaxDelay"] = "00:00:00.040";
             }
-
-            File.WriteAllText(Path.Combine(_folder, "settings.json"), settings.ToString());
 
             // As CloudDriveProcess (withConfig) and CloudDriveApplication.InitializeConfiguration.
             _scope = ConfigurableManager.Initialize(false);
-            WithConfig = new ConfigurablePath(() => WithConfig, Path.Combine(_folder, "settings.json"));
-            ConfigurableManager.AddSource(new JsonFileWatcherConfigurationSource.Builder
-            {
-                Name = "withConfig",
-                Options = ConfigurableOption.Tunable,
-                InitalConfigPath = WithConfig,
-                FsEvents = Observable.Never<Platform.Storage.FileSystemEventArgs>(),
-                Terminator = Observable.Never<Unit>(),
-            }.Build());
+            StandInSettings.Use(_server, _folder, delays);
             _rootKey = Platform.Environment.OpenApplicationKey(_registryPath);
             _unprotectedSource = new DataStoreConfigurationSource("UnprotectedConfig", new UnprotectedDataStore(_rootKey));
             _protectedSource = new DataStoreConfigurationSource("ProtectedConfig", new ProtectedDataStore(_rootKey));

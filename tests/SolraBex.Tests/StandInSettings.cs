@@ -1,16 +1,24 @@
 using System.IO;
+using System.Threading;
 using System.Reactive;
 using System.Reactive.Linq;
 using Newtonsoft.Json.Linq;
+using Platform.Utility;
 using SolraBex.Configuration;
 using SolraBex.Configuration.Sources;
+using SolraBex.Services;
+using SolraBex.Services.Authentication;
+using SolraBex.Services.Authentication.Panda;
+using SolraBex.Services.Backoff;
+using SolraBex.Services.Storage.CDS;
 using SolraBex.StandIn;
+using Xunit;
 
 namespace SolraBex.Tests
 {
     /// <summary>
-    /// Points the settings at a stand-in server as the program's withConfig option does: the stand-in's
-    /// settings file, with its port, read by a JSON file source (inside ConfigurableManager's scope).
+    /// The stand-in, as the tests reach it: the settings pointed at it as the program's withConfig option
+    /// does, and the storage service signed in to it.
     /// </summary>
     internal static class StandInSettings
     {
@@ -31,6 +39,21 @@ namespace SolraBex.Tests
                 Terminator = Observable.Never<Unit>(),
             }.Build());
             return settings;
+        }
+
+        /// <summary>
+        /// The storage service signed in to the stand-in's default account as CloudDriveApplication
+        /// builds it, with the account check LoginModel runs after sign-in done.
+        /// </summary>
+        public static CDSStorageService SignedInStorage(NetworkDetector detector)
+        {
+            var http = new HttpClientProvider(detector);
+            var panda = new PandaAuthenticationService(new HttpPandaService(http, new PandaRetryHandler(detector)));
+            Assert.Equal(RequestStatus.Success, panda.LoginAsync(new LoginCredentials("user@example.com", "secret"), CancellationToken.None).Result.StatusCode);
+            var storage = new CDSStorageService(new CDSAuthentication(panda), new PandaAuthenticatedHttpClientProvider(http, panda), CancellationToken.None, detector);
+            storage.Service.ValidateAccount(CancellationToken.None).Wait();
+            storage.ResetCache();
+            return storage;
         }
     }
 }

@@ -39,13 +39,7 @@ namespace SolraBex.Tests
             _settings = ConfigurableManager.Initialize(false);
             StandInSettings.Use(_server, _folder);
 
-            var http = new HttpClientProvider(_detector);
-            var panda = new PandaAuthenticationService(new HttpPandaService(http, new PandaRetryHandler(_detector)));
-            Assert.Equal(RequestStatus.Success, panda.LoginAsync(new LoginCredentials("user@example.com", "secret"), CancellationToken.None).Result.StatusCode);
-            _storage = new CDSStorageService(new CDSAuthentication(panda), new PandaAuthenticatedHttpClientProvider(http, panda), CancellationToken.None, _detector);
-            // As LoginModel does after sign-in: every CDSService call waits for the account check.
-            _storage.Service.ValidateAccount(CancellationToken.None).Wait();
-            _storage.ResetCache();
+            _storage = StandInSettings.SignedInStorage(_detector);
         }
 
         public void Dispose()

@@ -46,7 +46,6 @@ namespace SolraBex.Tests
         private StandInServer _server;
         private IDisposable _settings;
         private CDSStorageService _storage;
-        private static ConfigurablePath WithConfig;
         private readonly string _domain = UserInfo.Domain, _country = UserInfo.AuthCountry;
 
         public TransferTests()
@@ -82,30 +81,8 @@ namespace SolraBex.Tests
             File.WriteAllText(Path.Combine(data, "limits.json"), new JObject { ["quota"] = quota }.ToString());
             _server = StandInServer.Start(data);
             _settings = ConfigurableManager.Initialize(false);
-            // As CloudDriveProcess reads its withConfig file: the stand-in's addresses.
-            var auth = new Uri(_server.BaseUri, "auth/").ToString();
-            File.WriteAllText(Path.Combine(_folder, "settings.json"), new JObject
-            {
-                ["PandaConfiguration.RegionMap"] = new JObject { ["en-US"] = auth },
-                ["PandaConfiguration.RegionMapByCountry"] = new JObject { ["US"] = auth },
-                ["CDSConfiguration.CDSExternalBaseUri"] = new Uri(_server.BaseUri, "drive/v1/").ToString(),
-            }.ToString());
-            WithConfig = new ConfigurablePath(() => WithConfig, Path.Combine(_folder, "settings.json"));
-            ConfigurableManager.AddSource(new JsonFileWatcherConfigurationSource.Builder
-            {
-                Name = "withConfig",
-                Options = ConfigurableOption.Tunable,
-                InitalConfigPath = WithConfig,
-                FsEvents = Observable.Never<Platform.Storage.FileSystemEventArgs>(),
-                Terminator = Observable.Never<Unit>(),
-            }.Build());
-
-            var http = new HttpClientProvider(_detector);
-            var panda = new PandaAuthenticationService(new HttpPandaService(http, new PandaRetryHandler(_detector)));
-            Assert.Equal(RequestStatus.Success, panda.LoginAsync(new LoginCredentials("user@example.com", "secret"), CancellationToken.None).Result.StatusCode);
-            _storage = new CDSStorageService(new CDSAuthentication(panda), new PandaAuthenticatedHttpClientProvider(http, panda), CancellationToken.None, _detector);
-            _storage.Service.ValidateAccount(CancellationToken.None).Wait();
-            _storage.ResetCache();
+            StandInSettings.Use(_server, _folder);
+            _storage = StandInSettings.SignedInStorage(_detector);
         }
 
         private string Write(string relativePath, string text)
