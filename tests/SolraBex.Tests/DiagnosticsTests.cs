@@ -139,9 +139,14 @@ namespace SolraBex.Tests
             string current = Path.Combine(_logs, "SolraBex.hmetrics.current.log");
             WaitUntil(() => File.Exists(current) && ReadShared(current).Contains("CloudDriveWin:Crash:"));
 
-            new DETMetricUploader(_transport).UploadLogs();
+            // A rolled log that can't be opened gets no request: it is skipped, and the others still go.
+            string locked = Path.Combine(_logs, "SolraBex.hmetrics.1.log");
+            using (new FileStream(locked, FileMode.Create, FileAccess.ReadWrite, FileShare.None))
+            {
+                new DETMetricUploader(_transport).UploadLogs();
 
-            WaitUntil(() => Collected("health").Length == 1 && !Directory.GetFiles(_logs, "SolraBex.hmetrics.*.log").Any(f => Regex.IsMatch(f, @"hmetrics\.\d+\.log$")));
+                WaitUntil(() => Collected("health").Length == 1 && !Directory.GetFiles(_logs, "SolraBex.hmetrics.*.log").Any(f => f != locked && Regex.IsMatch(f, @"hmetrics\.\d+\.log$")));
+            }
             string body = File.ReadAllText(Collected("health")[0]);
             Assert.StartsWith("MFBS/1.0 1\nContent-Type: Text/Plain\n", body);
             Assert.Contains("[Metadata]\nLogType: Metrics\n", body);

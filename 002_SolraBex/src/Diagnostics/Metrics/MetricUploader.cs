@@ -126,9 +126,8 @@ namespace SolraBex.Diagnostics.Metrics
                     Log.Event(LogEvents.RequestCreationFailed, e);
                     return Observable.Empty<HttpRequestMessage>();
                 })
-                .SelectMany(request => request != null
-                    ? _transport.GetHttpClient(BaseAddress).SendAsync(request)
-                    : null)
+                .Where(request => request != null)
+                .SelectMany(request => _transport.GetHttpClient(BaseAddress).SendAsync(request))
                 .Select(response => new FileResponsePair {File = file, Response = response});
         }
 
