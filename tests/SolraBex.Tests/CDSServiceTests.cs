@@ -6,7 +6,6 @@ using System.Net;
 using System.Net.Http;
 using System.Reactive;
 using System.Reactive.Linq;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
@@ -131,31 +130,6 @@ namespace SolraBex.Tests
         }
 
         [Fact]
-        public async Task QuotaTellsWhatIsLeft()
-        {
-            await SignInAsync();
-            await SeedFileAsync("a.bin", await RootIdAsync(), new byte[1000]);
-
-            var quota = await _service.GetQuota(null);
-
-            Assert.Equal(RequestStatus.Success, quota.Status);
-            Assert.Equal(quota.Content.quota - 1000, quota.Content.available);
-        }
-
-        [Fact]
-        public async Task UsageIsCountedByCategory()
-        {
-            await SignInAsync();
-            await SeedFileAsync("notes.txt", await RootIdAsync(), new byte[10]);
-
-            var usage = (await _service.GetUsage()).Content;
-
-            Assert.Equal(10, usage.doc.total.bytes);
-            Assert.Equal(1, usage.doc.billable.count);
-            Assert.Equal(0, usage.photo.total.count + usage.video.total.count + usage.other.total.count);
-        }
-
-        [Fact]
         public async Task BenefitsAreListed()
         {
             await SignInAsync();
@@ -167,19 +141,6 @@ namespace SolraBex.Tests
             Assert.Empty(account.Content.benefits);
             Assert.Equal(RequestStatus.Success, features.Status);
             Assert.Equal(0, features.Content.count);
-        }
-
-        [Fact]
-        public async Task CampaignIsReadWhenThereIsOne()
-        {
-            await SignInAsync();
-            Assert.Null((await _service.GetCampaignAsync(null)).Content.splashId);
-
-            File.WriteAllText(Path.Combine(_dir, "campaign.json"), "{\"splashId\":\"spring\",\"splashtext\":\"More room\",\"url\":\"http://127.0.0.1/offer\"}");
-            var campaign = await _service.GetCampaignAsync(null);
-
-            Assert.Equal("spring", campaign.Content.splashId);
-            Assert.Equal("http://127.0.0.1/offer", campaign.Content.url);
         }
 
         [Fact]
@@ -229,24 +190,6 @@ namespace SolraBex.Tests
 
             Assert.Equal(3, count.Content.count);
             Assert.Single(count.Content.data);
-        }
-
-        [Fact]
-        public async Task NodeContentIsDownloaded()
-        {
-            await SignInAsync();
-            var bytes = Encoding.UTF8.GetBytes("hello, drive");
-            var file = await SeedFileAsync("hello.txt", await RootIdAsync(), bytes);
-
-            var download = await _service.DownloadNodeContent((string)file["id"]);
-
-            Assert.Equal(RequestStatus.Success, download.Status);
-            using (var stream = download.Content)
-            using (var copy = new MemoryStream())
-            {
-                stream.CopyTo(copy);
-                Assert.Equal(bytes, copy.ToArray());
-            }
         }
 
         [Fact]

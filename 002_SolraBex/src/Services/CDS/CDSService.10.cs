@@ -648,6 +648,15 @@ namespace SolraBex.Services.CDS
 
     #endregion
 
+    #region Response Content
+
+    public class CDSUploadResponse
+    {
+        public CDSNode node { get; set; }
+    }
+
+    #endregion
+
     #region Usage Classes
 
     public class CDSUsageByType

@@ -20,6 +20,126 @@ namespace SolraBex.Services.CDS
     public partial class CDSService
     {
         /// <summary>
+        /// Adds a file object to a folder.
+        ///
+        /// If the folder already contains a file with the same name and isUniqueChild == true, the request fails with 409 and the existing file ID is returned in the error response.
+        ///
+        /// The CreateFile request can also be passed a client-specified SHA-256 hash, and in that case the server will validate the entire file content against that hash.
+        ///
+        /// Parents are specified when creating a new node. When creating a new version of an existing node, the existing parents are used.
+        /// </summary>
+        /// <returns>The metadata for item async.</returns>
+        /// <param name="uploadItem">Upload item.</param>
+        /// <param name="owner">Owner.</param>
+        /// <param name='parentsIn' >IDs of the objects' parents.</param>
+        /// <param name='descriptionIn' > Description.</param>
+        /// <param name='cancellationTokenNullable'>Cancellation token.</param>
+        public async Task<CDSDataItem> GetMetadataForItemAsync(UploadItem uploadItem, string owner, List<string> parentsIn, string descriptionIn, CancellationToken? cancellationTokenNullable)
+        {
+            Require.IsNotNull(uploadItem, () => uploadItem);
+            Require.IsNotNull(owner, () => owner);
+
+            // The standard owner properties are built first so that files and folders both carry
+            // them.
+            Dictionary<string, Dictionary<string, string>> properties = GetStandardProperties(uploadItem, owner);
+
+            // New items always start out untrashed and unrestricted. The parents list is stored as
+            // given, so a null list reaches the request unchanged.
+            CDSDataItem metadata = new CDSDataItem
+            {
+                createdBy = owner,
+                description = descriptionIn,
+                exclusivelyTrashed = false,
+                name = uploadItem.Name,
+                parents = parentsIn,
+                properties = properties,
+                recursivelyTrashed = false,
+                restricted = false,
+            };
+
+            // Only files get a checksum, dates and content properties. Any other upload type is
+            // treated as a folder and keeps just the common fields set above.
+            if (uploadItem.Type == UploadType.File)
+            {
+                metadata.kind = KindFile;
+
+                if ((uploadItem.FileItem.MD5 != null) && (uploadItem.FileItem.MD5.Length > 0))
+                {
+                    metadata.md5 = MD5.GetMD5String(uploadItem.FileItem.MD5);
+                }
+                else
+                {
+                    metadata = null;
+                }
+
+                try
+                {
+                    // Dates are read from the local path, not from the upload item, so they
+                    // describe the file on disk at the time of this call.
+                    metadata.createdDate = FileSystemUtility.GetCreatedDate(uploadItem.PathLocal);
+                    metadata.modifiedDate = FileSystemUtility.GetModifiedDate(uploadItem.PathLocal);
+
+                    IFile file;
+
+                    if (cancellationTokenNullable != null)
+                    {
+                        // The nullable token is unwrapped only when present; otherwise the
+                        // overload without a token is used, so the lookup cannot be cancelled.
+                        file = await PCLStorage.FileSystem.Current.GetFileFromPathAsync(uploadItem.PathLocal, (CancellationToken)cancellationTokenNullable);
+                    }
+                    else
+                    {
+                        file = await PCLStorage.FileSystem.Current.GetFileFromPathAsync(uploadItem.PathLocal);
+                    }
+
+                    long size = 0;
+
+                    // A missing file leaves size at 0 instead of failing, so the content
+                    // properties are still built with a zero size.
+                    if (file != null)
+                    {
+                        size = file.GetSize();
+                    }
+
+                    // Every file is sent with the generic binary content type. Path.GetExtension
+                    // includes the leading dot, so "a/b.txt" gives ".txt", and a name without an
+                    // extension gives an empty string.
+                    metadata.contentProperties = new CDSContentProperties
+                    {
+                        contentType = ApplicationOctetStream,
+                        extension = Path.GetExtension(uploadItem.PathLocal),
+                        size = size,
+                    };
+                }
+                catch (System.IO.IOException e)
+                {
+                    // On any failure inside the file block the method returns null rather than
+                    // throwing, so callers must treat null as "metadata could not be built".
+                    // Access errors are logged with the local path, which the general case below
+                    // leaves out.
+                    metadata = null;
+                    _log.Event(LogEvents.FileAccessError, e, RuntimeUtility.MethodName(), uploadItem.PathLocal);
+                }
+                catch (UnauthorizedAccessException ua)
+                {
+                    metadata = null;
+                    _log.Event(LogEvents.FileAccessError, ua, RuntimeUtility.MethodName(), uploadItem.PathLocal);
+                }
+                catch (System.Exception e)
+                {
+                    metadata = null;
+                    _log.Event(LogEvents.GeneralException, e, RuntimeUtility.MethodName());
+                }
+            }
+            else
+            {
+                metadata.kind = KindFolder;
+            }
+            return metadata;
+        }
+
+
+        /// <summary>
         /// Gets the metadata for a node.
         /// </summary>
         /// <returns>The node async.</returns>

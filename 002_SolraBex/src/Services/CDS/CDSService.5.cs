@@ -187,7 +187,7 @@ namespace SolraBex.Services.CDS
 
         public async Task<CDSResponse<CDSListPropertiesResponse>> ListPropertiesForNode(string id, string owner="peldatra1.account.ABC", CancellationToken? cancellationTokenNullable = null)
         {
-            // Nulls throw here, while empty strings are handled below as a local error.
+            // Nulls throw here, while empty strings are handled below as an error.
             Require.IsNotNull(id);
             Require.IsNotNull(owner);
 
@@ -204,7 +204,7 @@ namespace SolraBex.Services.CDS
                 Uri baseUri = getEndpointResponse.metadataUrl;
                 Uri relativeUri;
 
-                // If id or owner is empty, the method returns LocalError without sending anything,
+                // If id or owner is empty, the method returns Error without sending anything,
                 // since the path would be incomplete.
                 if (!(string.IsNullOrEmpty(id) || string.IsNullOrEmpty(owner)))
                 {
@@ -230,72 +230,6 @@ namespace SolraBex.Services.CDS
 
                 // Properties are fetched in a single attempt, not through the retry handler.
                 returnValue = await CDSService.PerformStandardOperation<CDSListPropertiesResponse>(propertyClient, propertyRequest, _cancellationTokenGlobal, cancellationTokenNullable);
-            }
-            return returnValue;
-        }
-
-        /// <summary>
-        /// Lists the proeprties for a node id & owner.
-        /// </summary>
-        /// <param name="id"></param>
-        /// <param name="owner"></param>
-        /// <param name="cancellationTokenNullable"></param>
-        /// <returns></returns>
-        public async Task<CDSResponse<CDSListPropertiesResponse>> ListProperties(String id, String owner, CancellationToken? cancellationTokenNullable)
-        {
-            Require.IsNotNull(id, "ListProperties");
-            Require.IsNotNull(owner, "ListProperties");
-
-            // get endpoint urls
-            var endpointResponse = await EndpointResponse();
-            var returnValue = new CDSResponse<CDSListPropertiesResponse>(RequestStatus.Error);
-            if (endpointResponse.Status == RequestStatus.Success)
-            {
-                var getEndpointResponseContent = endpointResponse.Content;
-                var baseUri = getEndpointResponseContent.metadataUrl;
-
-                // The id and owner are put into the path as given, without escaping, so characters
-                // such as '/' or '?' in either value would change the resulting URI.
-                var relativeUri = new Uri("nodes/{id}/properties/{owner}".Replace("{id}", id).Replace("{owner}", owner), UriKind.Relative);
-                HttpMethod httpMethod = HttpMethod.Get;
-                CDSListPropertiesRequestParameters request = new CDSListPropertiesRequestParameters();
-                string appId = _cdsAuthentication.AppId;
-                HttpRequestMessage httpRequestMessage = BuildRequest<CDSListPropertiesRequestParameters>(baseUri, relativeUri, httpMethod, request, appId);
-                httpRequestMessage.SetMetricName(ServiceCallName.ListProperties);
-                HttpClient httpClient = _httpClientProvider.GetAuthenticatedHttpClient(baseUri);
-                var response = await PerformStandardOperation<CDSListPropertiesResponse>(httpClient, httpRequestMessage, _cancellationTokenGlobal, cancellationTokenNullable);
-                // This result drops the original response status code, unlike PostNode, so callers
-                // only see the mapped status.
-                returnValue = new CDSResponse<CDSListPropertiesResponse>(response.Status, response.Content);
-            }
-            return returnValue;
-        }
-
-        /// <summary>
-        /// Lists the contents of the trash folder
-        /// </summary>
-        /// <returns></returns>
-        public async Task<CDSResponse<CDSStandardListResponse>> ListTrash(CancellationToken? cancellationTokenNullable)
-        {
-            // get endpoint urls
-            var endpointResponse = await EndpointResponse();
-            // Unlike the other calls, this starts with the endpoint lookup's own status, so a
-            // failed lookup reports that status instead of a generic Error.
-            var returnValue = new CDSResponse<CDSStandardListResponse>(endpointResponse.Status);
-            if (endpointResponse.Status == RequestStatus.Success)
-            {
-                var getEndpointResponseContent = endpointResponse.Content;
-                var baseUri = getEndpointResponseContent.metadataUrl;
-
-                var relativeUri = CDSConfiguration.CDSRelativeUriTrash.Value;
-                HttpMethod httpMethod = HttpMethod.Get;
-                CDSListTrashRequestParameters request = new CDSListTrashRequestParameters();
-                string appId = _cdsAuthentication.AppId;
-                HttpRequestMessage httpRequestMessage = BuildRequest<CDSListTrashRequestParameters>(baseUri, relativeUri, httpMethod, request, appId);
-                httpRequestMessage.SetMetricName(ServiceCallName.ListTrash);
-                HttpClient httpClient = _httpClientProvider.GetAuthenticatedHttpClient(baseUri);
-
-                returnValue = await PerformListOperation(httpClient, httpRequestMessage, request, _cancellationTokenGlobal, cancellationTokenNullable);
             }
             return returnValue;
         }

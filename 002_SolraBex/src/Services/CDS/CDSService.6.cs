@@ -9,7 +9,6 @@ using SolraBex.Diagnostics.Metrics;
 using SolraBex.UXModels.Transfer;
 using SolraBex.Utility;
 using Platform.Diagnostics;
-using Platform.Storage;
 using Platform.Utility;
 using PCLStorage;
 using System.Threading;
@@ -153,6 +152,72 @@ namespace SolraBex.Services.CDS
         }
 
         /// <summary>
+        /// Lists the proeprties for a node id & owner.
+        /// </summary>
+        /// <param name="id"></param>
+        /// <param name="owner"></param>
+        /// <param name="cancellationTokenNullable"></param>
+        /// <returns></returns>
+        public async Task<CDSResponse<CDSListPropertiesResponse>> ListProperties(String id, String owner, CancellationToken? cancellationTokenNullable)
+        {
+            Require.IsNotNull(id, "ListProperties");
+            Require.IsNotNull(owner, "ListProperties");
+
+            // get endpoint urls
+            var endpointResponse = await EndpointResponse();
+            var returnValue = new CDSResponse<CDSListPropertiesResponse>(RequestStatus.Error);
+            if (endpointResponse.Status == RequestStatus.Success)
+            {
+                var getEndpointResponseContent = endpointResponse.Content;
+                var baseUri = getEndpointResponseContent.metadataUrl;
+
+                // The id and owner are put into the path as given, without escaping, so characters
+                // such as '/' or '?' in either value would change the resulting URI.
+                var relativeUri = new Uri("nodes/{id}/properties/{owner}".Replace("{id}", id).Replace("{owner}", owner), UriKind.Relative);
+                HttpMethod httpMethod = HttpMethod.Get;
+                CDSListPropertiesRequestParameters request = new CDSListPropertiesRequestParameters();
+                string appId = _cdsAuthentication.AppId;
+                HttpRequestMessage httpRequestMessage = BuildRequest<CDSListPropertiesRequestParameters>(baseUri, relativeUri, httpMethod, request, appId);
+                httpRequestMessage.SetMetricName(ServiceCallName.ListProperties);
+                HttpClient httpClient = _httpClientProvider.GetAuthenticatedHttpClient(baseUri);
+                var response = await PerformStandardOperation<CDSListPropertiesResponse>(httpClient, httpRequestMessage, _cancellationTokenGlobal, cancellationTokenNullable);
+                // This result drops the original response status code, unlike PostNode, so callers
+                // only see the mapped status.
+                returnValue = new CDSResponse<CDSListPropertiesResponse>(response.Status, response.Content);
+            }
+            return returnValue;
+        }
+
+        /// <summary>
+        /// Lists the contents of the trash folder
+        /// </summary>
+        /// <returns></returns>
+        public async Task<CDSResponse<CDSStandardListResponse>> ListTrash(CancellationToken? cancellationTokenNullable)
+        {
+            // get endpoint urls
+            var endpointResponse = await EndpointResponse();
+            // Unlike the other calls, this starts with the endpoint lookup's own status, so a
+            // failed lookup reports that status instead of a generic Error.
+            var returnValue = new CDSResponse<CDSStandardListResponse>(endpointResponse.Status);
+            if (endpointResponse.Status == RequestStatus.Success)
+            {
+                var getEndpointResponseContent = endpointResponse.Content;
+                var baseUri = getEndpointResponseContent.metadataUrl;
+
+                var relativeUri = CDSConfiguration.CDSRelativeUriTrash.Value;
+                HttpMethod httpMethod = HttpMethod.Get;
+                CDSListTrashRequestParameters request = new CDSListTrashRequestParameters();
+                string appId = _cdsAuthentication.AppId;
+                HttpRequestMessage httpRequestMessage = BuildRequest<CDSListTrashRequestParameters>(baseUri, relativeUri, httpMethod, request, appId);
+                httpRequestMessage.SetMetricName(ServiceCallName.ListTrash);
+                HttpClient httpClient = _httpClientProvider.GetAuthenticatedHttpClient(baseUri);
+
+                returnValue = await PerformListOperation(httpClient, httpRequestMessage, request, _cancellationTokenGlobal, cancellationTokenNullable);
+            }
+            return returnValue;
+        }
+
+        /// <summary>
         /// Replaces the content of the file node id with the item's file, sent as multipart to
         /// nodes/{id}/content on the content endpoint.
         /// </summary>
@@ -167,7 +232,7 @@ namespace SolraBex.Services.CDS
                 return returnValue;
             }
             Uri baseUri = endpointResponse.Content.contentUrl;
-            var relativeUri = new Uri("nodes/" + id + "/content", UriKind.Relative);
+            var relativeUri = new Uri(CDSConfiguration.CDSRelativeUriContentFormat.Replace(CDSConfiguration.CDS_ID, id), UriKind.Relative);
             await _retryHandler.SendWithRetryAsync(async () =>
             {
                 var httpRequestMessage = BuildRequest(baseUri, relativeUri, HttpMethod.Put, new CDSPutNodeRequestParameters(), _cdsAuthentication.AppId);
@@ -187,145 +252,6 @@ namespace SolraBex.Services.CDS
                 return MapToOfficialMessage(returnValue.OriginalResponseStatusCode);
             }, CancellationToken.None);
             return returnValue;
-        }
-
-        private async Task<Stream> GetFileStreamAsync(UploadItem uploadItem, CancellationToken? cancellationTokenNullable = null)
-        {
-            Stream stream = null;
-
-            if (uploadItem.FileStream == null)
-            {
-                stream = await uploadItem.GetFileStreamAsync(cancellationTokenNullable);                
-            }
-            else
-            {
-                stream = uploadItem.FileStream;
-                // A stream already held by the item may have been read by an earlier attempt, so
-                // it is rewound before being sent again. This requires a seekable stream.
-                stream.Position = 0;
-            }
-
-            // Every upload stream is wrapped so that the network transfer can be cancelled.
-            return stream.NetworkCancellableStream();
-        }
-
-        /// <summary>
-        /// Adds a file object to a folder.
-        ///
-        /// If the folder already contains a file with the same name and isUniqueChild == true, the request fails with 409 and the existing file ID is returned in the error response.
-        ///
-        /// The CreateFile request can also be passed a client-specified SHA-256 hash, and in that case the server will validate the entire file content against that hash.
-        ///
-        /// Parents are specified when creating a new node. When creating a new version of an existing node, the existing parents are used.
-        /// </summary>
-        /// <returns>The metadata for item async.</returns>
-        /// <param name="uploadItem">Upload item.</param>
-        /// <param name="owner">Owner.</param>
-        /// <param name='parentsIn' >IDs of the objects' parents.</param>
-        /// <param name='descriptionIn' > Description.</param>
-        /// <param name='cancellationTokenNullable'>Cancellation token.</param>
-        public async Task<CDSDataItem> GetMetadataForItemAsync(UploadItem uploadItem, string owner, List<string> parentsIn, string descriptionIn, CancellationToken? cancellationTokenNullable)
-        {
-            Require.IsNotNull(uploadItem, () => uploadItem);
-            Require.IsNotNull(owner, () => owner);
-
-            // The standard owner properties are built first so that files and folders both carry
-            // them.
-            Dictionary<string, Dictionary<string, string>> properties = GetStandardProperties(uploadItem, owner);
-
-            // New items always start out untrashed and unrestricted. The parents list is stored as
-            // given, so a null list reaches the request unchanged.
-            CDSDataItem metadata = new CDSDataItem
-            {
-                createdBy = owner,
-                description = descriptionIn,
-                exclusivelyTrashed = false,
-                name = uploadItem.Name,
-                parents = parentsIn,
-                properties = properties,
-                recursivelyTrashed = false,
-                restricted = false,
-            };
-
-            // Only files get a checksum, dates and content properties. Any other upload type is
-            // treated as a folder and keeps just the common fields set above.
-            if (uploadItem.Type == UploadType.File)
-            {
-                metadata.kind = KindFile;
-
-                if ((uploadItem.FileItem.MD5 != null) && (uploadItem.FileItem.MD5.Length > 0))
-                {
-                    metadata.md5 = MD5.GetMD5String(uploadItem.FileItem.MD5);
-                }
-                else
-                {
-                    metadata = null;
-                }
-
-                try
-                {
-                    // Dates are read from the local path, not from the upload item, so they
-                    // describe the file on disk at the time of this call.
-                    metadata.createdDate = FileSystemUtility.GetCreatedDate(uploadItem.PathLocal);
-                    metadata.modifiedDate = FileSystemUtility.GetModifiedDate(uploadItem.PathLocal);
-
-                    IFile file;
-
-                    if (cancellationTokenNullable != null)
-                    {
-                        // The nullable token is unwrapped only when present; otherwise the
-                        // overload without a token is used, so the lookup cannot be cancelled.
-                        file = await PCLStorage.FileSystem.Current.GetFileFromPathAsync(uploadItem.PathLocal, (CancellationToken)cancellationTokenNullable);
-                    }
-                    else
-                    {
-                        file = await PCLStorage.FileSystem.Current.GetFileFromPathAsync(uploadItem.PathLocal);
-                    }
-
-                    long size = 0;
-
-                    // A missing file leaves size at 0 instead of failing, so the content
-                    // properties are still built with a zero size.
-                    if (file != null)
-                    {
-                        size = file.GetSize();
-                    }
-
-                    // Every file is sent with the generic binary content type. Path.GetExtension
-                    // includes the leading dot, so "a/b.txt" gives ".txt", and a name without an
-                    // extension gives an empty string.
-                    metadata.contentProperties = new CDSContentProperties
-                    {
-                        contentType = ApplicationOctetStream,
-                        extension = Path.GetExtension(uploadItem.PathLocal),
-                        size = size,
-                    };
-                }
-                catch (System.IO.IOException e)
-                {
-                    // On any failure inside the file block the method returns null rather than
-                    // throwing, so callers must treat null as "metadata could not be built".
-                    // Access errors are logged with the local path, which the general case below
-                    // leaves out.
-                    metadata = null;
-                    _log.Event(LogEvents.FileAccessError, e, RuntimeUtility.MethodName(), uploadItem.PathLocal);
-                }
-                catch (UnauthorizedAccessException ua)
-                {
-                    metadata = null;
-                    _log.Event(LogEvents.FileAccessError, ua, RuntimeUtility.MethodName(), uploadItem.PathLocal);
-                }
-                catch (System.Exception e)
-                {
-                    metadata = null;
-                    _log.Event(LogEvents.GeneralException, e, RuntimeUtility.MethodName());
-                }
-            }
-            else
-            {
-                metadata.kind = KindFolder;
-            }
-            return metadata;
         }
 
         /// <summary>
@@ -357,13 +283,4 @@ namespace SolraBex.Services.CDS
             return multipart;
         }
     }
-
-    #region Response Content
-
-    public class CDSUploadResponse
-    {
-        public CDSNode node { get; set; }
-    }
-
-    #endregion
 }

@@ -182,6 +182,26 @@ namespace SolraBex.Services.CDS
             return retailDomain ?? (accountValidationSuccess ? Configuration.UserInfo.Domain : string.Empty);
         }
 
+        private async Task<Stream> GetFileStreamAsync(UploadItem uploadItem, CancellationToken? cancellationTokenNullable = null)
+        {
+            Stream stream = null;
+
+            if (uploadItem.FileStream == null)
+            {
+                stream = await uploadItem.GetFileStreamAsync(cancellationTokenNullable);                
+            }
+            else
+            {
+                stream = uploadItem.FileStream;
+                // A stream already held by the item may have been read by an earlier attempt, so
+                // it is rewound before being sent again. This requires a seekable stream.
+                stream.Position = 0;
+            }
+
+            // Every upload stream is wrapped so that the network transfer can be cancelled.
+            return stream.NetworkCancellableStream();
+        }
+
         public static async Task<string> GetResponseString(HttpResponseMessage httpResponseMessage, bool compressed = false, CancellationToken? cancellationTokenNullable = null)
         {
             string retVal;

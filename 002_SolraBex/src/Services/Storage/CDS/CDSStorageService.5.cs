@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using SolraBex.Services.CDS;
 using SolraBex.UXModels.Transfer;
-using PCLStorage;
 using System.Net;
 using System.Threading;
 using SolraBex.Utility;

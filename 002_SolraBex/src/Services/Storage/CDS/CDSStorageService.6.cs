@@ -10,7 +10,6 @@ using SolraBex.Services.CDS;
 using SolraBex.UXModels;
 using SolraBex.UXModels.Transfer;
 using Newtonsoft.Json;
-using PCLStorage;
 using Platform;
 using Platform.Diagnostics;
 using Platform.Utility;

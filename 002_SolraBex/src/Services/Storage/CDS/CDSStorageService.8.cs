@@ -10,7 +10,6 @@ using SolraBex.Services.CDS;
 using SolraBex.Utility;
 using SolraBex.UXModels;
 using SolraBex.UXModels.Transfer;
-using PCLStorage;
 using Platform.Diagnostics;
 
 namespace SolraBex.Services.Storage.CDS
