@@ -7,6 +7,7 @@ using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Reactive.Threading.Tasks;
 using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Platform.Utility;
 using SolraBex.Configuration;
@@ -111,7 +112,7 @@ namespace SolraBex.Tests
             foreach (var path in paths)
             {
                 var files = File.Exists(path) ? new[] { path } : FastDirectoryEnumerator.EnumerateFiles(path, "*", SearchOption.AllDirectories, false, true)
-                    .Where(data => (data.Attributes & FileAttributes.Directory) == 0).Select(data => data.Path);
+                    .Select(data => data.Path).Where(File.Exists);
                 foreach (var file in files)
                 {
                     queue.Add(file, path, new FileInfo(file).Length);
@@ -275,6 +276,44 @@ namespace SolraBex.Tests
             Assert.Equal(TransferState.Cancelled, vm.State);
             Thread.Sleep(1000);
             Assert.True(Directory.GetFiles(destination).Length < files.Length);
+        }
+
+        /// <summary>An item that takes a while and notes in counts[1] the most items running at once.</summary>
+        private sealed class Probe : TransferItem
+        {
+            private readonly int[] _counts;
+
+            public Probe(int[] counts) : base(new QueueFolder("probe"), string.Empty, string.Empty, "probe", CancellationToken.None)
+            {
+                _counts = counts;
+            }
+
+            public override IObservable<long> Transfer(NetworkDetector detector)
+            {
+                return Observable.Create<long>(async observer =>
+                {
+                    int running = Interlocked.Increment(ref _counts[0]);
+                    lock (_counts) _counts[1] = Math.Max(_counts[1], running);
+                    await Task.Delay(50);
+                    Interlocked.Decrement(ref _counts[0]);
+                    observer.OnNext(1);
+                    observer.OnCompleted();
+                });
+            }
+        }
+
+        [Fact]
+        public void AQueueRunsAtMostItsConfiguredNumberAtOnceAndCountsWhatEnds()
+        {
+            var counts = new int[2];
+            var queue = new DownloadQueueModel(null, _detector);
+
+            var total = queue.Transfer(Enumerable.Range(0, 12).Select(_ => (TransferItem) new Probe(counts)).ToObservable()).Sum().ToTask();
+
+            Assert.True(total.Wait(Limit));
+            Assert.Equal(12, total.Result);
+            Assert.Equal(12, queue.TotalCompleted);
+            Assert.Equal(Configurables.DownloadMaxTransfers.Value, counts[1]);
         }
 
         [Fact]

@@ -25,14 +25,8 @@ namespace SolraBex.Utility
         public FileData(FileSystemInfo info)
         {
             Path = info.FullName;
-            Attributes = info.Attributes;
-            SizeBytes = info is FileInfo file ? file.Length : 0;
         }
 
         public string Path { get; private set; }
-
-        public FileAttributes Attributes { get; private set; }
-
-        public long SizeBytes { get; private set; }
     }
 }

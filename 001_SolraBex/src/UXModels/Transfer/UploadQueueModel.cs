@@ -320,7 +320,7 @@ namespace SolraBex.UXModels.Transfer
             string completionPath = TransferItem.CalculateCompletionPath(directory, userSelectedDirectory);
             UploadItem item = new UploadItem(completionPath);
             // The UploadItem carries only a path, which is sent here as a folder creation request.
-            return await _storageService.UploadAsync(item, false, transferCancellationToken);
+            return await _storageService.UploadAsync(item, transferCancellationToken, false);
         }
 
         private bool EnoughQuotaExists(FileUploadItem item)

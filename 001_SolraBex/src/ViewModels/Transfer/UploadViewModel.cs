@@ -88,7 +88,7 @@ namespace SolraBex.ViewModels.Transfer {
         return true;
       }
 
-      // A zero or negative remaining space cancels every file as StorageFull, even an empty one.
+      // A zero or negative remaining space cancels every file as AccountOverQuota, even an empty one.
       if(RemainingCloudDriveSpace <= 0) {
         item.Cancel(FileState.Error, TransferErrorState.AccountOverQuota);
 

@@ -61,13 +61,13 @@ namespace SolraBex.UXModels.Transfer.Items
                         State = FileState.Skipped;
                         break;
                     case RequestStatus.ObjectConflict:
-                        Fail(FileState.Conflict, TransferErrorState.ObjectConflict);
+                        Cancel(FileState.Conflict, TransferErrorState.ObjectConflict);
                         break;
                     case RequestStatus.OverQuota:
-                        Fail(FileState.Error, TransferErrorState.AccountOverQuota);
+                        Cancel(FileState.Error, TransferErrorState.AccountOverQuota);
                         break;
                     default:
-                        Fail(FileState.Error, MyNetworkDetector.IsAvailable ? TransferErrorState.UnknownError : TransferErrorState.NetworkError);
+                        Cancel(FileState.Error, MyNetworkDetector.IsAvailable ? TransferErrorState.UnknownError : TransferErrorState.NetworkError);
                         break;
                 }
             }
@@ -77,15 +77,15 @@ namespace SolraBex.UXModels.Transfer.Items
             }
             catch (FileNotFoundException)
             {
-                Fail(FileState.Error, TransferErrorState.FileNotFound);
+                Cancel(FileState.Error, TransferErrorState.FileNotFound);
             }
             catch (UnauthorizedAccessException)
             {
-                Fail(FileState.Error, TransferErrorState.FilePermissionViolation);
+                Cancel(FileState.Error, TransferErrorState.FilePermissionViolation);
             }
             catch (IOException)
             {
-                Fail(FileState.Error, TransferErrorState.FileInUse);
+                Cancel(FileState.Error, TransferErrorState.FileInUse);
             }
             finally
             {
@@ -93,12 +93,6 @@ namespace SolraBex.UXModels.Transfer.Items
             }
 
             return Item.Size;
-        }
-
-        private void Fail(FileState state, TransferErrorState error)
-        {
-            State = state;
-            ErrorState = error;
         }
     }
 }
