@@ -28,7 +28,8 @@ namespace ReactiveUI.Legacy
             canExecute?.DistinctUntilChanged().Subscribe(can =>
             {
                 _canExecute = can;
-                CanExecuteChanged?.Invoke(this, EventArgs.Empty);
+                // Raised on the main thread, as the controls bound to the command handle it there.
+                RxApp.MainThreadScheduler.Schedule(() => CanExecuteChanged?.Invoke(this, EventArgs.Empty));
             });
         }
 
