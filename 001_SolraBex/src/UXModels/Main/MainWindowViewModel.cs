@@ -26,10 +26,10 @@ namespace SolraBex.UXModels.Main
             IObservable<bool> notHalted = halt.Select(_ => false).StartWith(true);
 
             StartDownloadCommand = new ReactiveCommand(notHalted.CombineLatest(downloadVM.WhenAnyValue(vm => vm.State),
-                (running, state) => running && state != TransferState.Running).ObserveOn(RxApp.MainThreadScheduler));
+                (running, state) => running && state != TransferState.Running));
             StartDownloadCommand.Subscribe(_ => downloadVM.Start.Execute(null));
 
-            SignOutCommand = new ReactiveCommand(notHalted.ObserveOn(RxApp.MainThreadScheduler));
+            SignOutCommand = new ReactiveCommand(notHalted);
         }
 
         public LinkCommandFactory LinkFactory { get; private set; }
