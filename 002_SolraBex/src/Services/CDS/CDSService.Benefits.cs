@@ -9,18 +9,18 @@ namespace SolraBex.Services.CDS
     /// </summary>
     public partial class CDSService
     {
-        private const string PrimeBenefit = "Prime";
+        private const string MembershipBenefit = "Membership"; // the membership plan that HasPrime asks about
         private const string UnlimitedPhotosBenefit = "UnlimitedPhotos";
         private const string UnlimitedEverythingBenefit = "UnlimitedEverything";
 
         public bool IsPrimeAvailableForRegion(CDSGetAvailableBenefitsResponse response)
         {
-            return HasBenefit(response.benefits, PrimeBenefit);
+            return HasBenefit(response.benefits, MembershipBenefit);
         }
 
         public bool HasPrime(CDSGetQuotaResponse response)
         {
-            return HasBenefit(response.benefits, PrimeBenefit);
+            return HasBenefit(response.benefits, MembershipBenefit);
         }
 
         public bool HasUnlimitedPhotos(CDSGetQuotaResponse response)
