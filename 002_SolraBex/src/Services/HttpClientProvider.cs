@@ -13,11 +13,9 @@ namespace SolraBex.Services
     /// </summary>
     public class HttpClientProvider : ChainableClientProvider
     {
-        private readonly NetworkDetector _networkDetector;
-
         public HttpClientProvider(NetworkDetector networkDetector)
         {
-            _networkDetector = Require.IsNotNull(networkDetector, "networkDetector");
+            Require.IsNotNull(networkDetector, "networkDetector");
         }
 
         /// <summary>
