@@ -10,7 +10,7 @@ using SolraBex.Views.Errors;
 namespace SolraBex.UXModels.Main
 {
     /// <summary>
-    /// The data context SambaMainView shares among its progress areas and notices: the view models
+    /// The data context SambaMainView shares among its progress areas and notices: the transfer view models
     /// and the UI state, and the commands that show a transfer's errors in the error window when it
     /// has any.
     /// </summary>
@@ -19,11 +19,9 @@ namespace SolraBex.UXModels.Main
         public UISharedContext(MainWindowViewModel mainVM, DownloadViewModel downloadVM, UploadViewModel uploadVM,
             UIStateManager uiManager, AccountViewModel accountVM)
         {
-            MainVM = mainVM;
             DownloadVM = downloadVM;
             UploadVM = uploadVM;
             UIManager = uiManager;
-            AccountVM = accountVM;
 
             ShouldShowDownloadErrorsCommand = new RelayCommand(_ => ShowErrors(downloadVM,
                 Translate.cloud_drive_desktop_error_window_header_downloading, Translate.cloud_drive_desktop_download_error_window_title));
@@ -31,11 +29,7 @@ namespace SolraBex.UXModels.Main
                 Translate.cloud_drive_desktop_error_window_header_uploading, Translate.cloud_drive_desktop_upload_error_window_title));
         }
 
-        public AccountViewModel AccountVM { get; private set; }
-
         public DownloadViewModel DownloadVM { get; private set; }
-
-        public MainWindowViewModel MainVM { get; private set; }
 
         public ICommand ShouldShowDownloadErrorsCommand { get; private set; }
 
