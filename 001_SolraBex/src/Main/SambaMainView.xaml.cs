@@ -280,6 +280,13 @@ namespace SolraBex.Main
                     _uploadVM.State = TransferState.Cancelled;
                     UIManager.UploadCanceled();
                 });
+            // The count in front of each area's "View errors" link: "1 error", "3 errors".
+            _downloadVM.WhenAnyValue(vm => vm.ErrorCount)
+                .ObserveOn(RxApp.MainThreadScheduler)
+                .Subscribe(count => SambaDownloadProgress.ErrorDisplayString = FormatErrorCount(count));
+            _uploadVM.WhenAnyValue(vm => vm.ErrorCount)
+                .ObserveOn(RxApp.MainThreadScheduler)
+                .Subscribe(count => SambaUploadProgress.ErrorDisplayString = FormatErrorCount(count));
             // Every drop first shows any upload errors, then moves the UI into the
             // usage-verification state before the upload itself starts.
             _uploadVM.DropPathsCommand.Subscribe(_ => SharedContext.ShouldShowUploadErrorsCommand.Execute(null));
@@ -295,6 +302,13 @@ namespace SolraBex.Main
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .Subscribe(_ => Pickers.Message(Translations.Translate.cloud_drive_desktop_download_folder_missing_header,
                     Translations.Translate.cloud_drive_desktop_error_display_folder_permissions));
+        }
+
+        private static string FormatErrorCount(int count)
+        {
+            return string.Format(count == 1
+                ? Translations.Translate.cloud_drive_desktop_single_error_format
+                : Translations.Translate.cloud_drive_desktop_multiple_errors_format, count);
         }
     }
 }
