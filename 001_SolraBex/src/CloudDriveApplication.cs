@@ -186,8 +186,10 @@ namespace SolraBex
             RetryHandler adriveRetryHandler = new ADriveRetryHandler(_networkDetector);
             ADriveAccountService adriveAccountService = new HttpADriveAccountService(pandaAuthenticatedHttpProvider, adriveRetryHandler, cdsStorageService.Service);
             ADriveConfigurationSource adriveConfigSource = new ADriveConfigurationSource("ADrive", adriveAccountService, _unprotectedSource);
+            ConfigurableManager.AddSource(adriveConfigSource);
             // This uses the shared cancellation token, so HaltApp also aborts this check.
             adriveConfigSource.CheckCustomerId(_cancellationTokenSource.Token);
+            this._intervals.Register(ADriveConfiguration.EndpointRefreshInterval, async () => await adriveConfigSource.RefreshEndpointAsync(_cancellationTokenSource.Token), true);
             QuotaHandler quotaHandler = new QuotaHandler();
             _acctVM = new SolraBex.ViewModels.Transfer.AccountViewModel(cdsStorageService, _halt, quotaHandler);
             _bannerViewModel = new BannerViewModel(_acctVM, linkCommandFactory);

@@ -4,7 +4,8 @@
 // data folder; the metric and crash collectors keep each POST body as a file; the file hosts serve what lies in
 // the data folder. Paths under http://127.0.0.1:<port>/ (standin.settings.json points the settings at them):
 //   auth/register, auth/token, auth/deregister  sign-in (PandaConfiguration.RegionMap, RegionMapByCountry)
-//   adrive/                                     account service (ADriveConfiguration.InitialEndpoint, ResolvedEndpoint)
+//   adrive/                                     account service (ADriveConfiguration.InitialEndpoint); getEndpointsExternal
+//                                               answers this same address, createAccount keeps <data>/adrive.json
 //   drive/v1/..., content/v1/...                cloud-drive storage (CDSConfiguration.CDSExternalBaseUri = drive/v1/)
 //   det                                         health metrics and crash reports, kept in <data>/collected/health|crash/
 //   fls/... (//... from a base with no path)    business metrics, kept in <data>/collected/business/
@@ -324,7 +325,10 @@ namespace SolraBex.StandIn
             return Json(status, new { request = new { error = new { code, message, detail = message } }, requestId = NewId() });
         }
 
-        // ---- Account service: getAccountDetails ----
+        // ---- Account service: getAccountDetails, getEndpointsExternal, createAccount ----
+
+        /// <summary>The key the endpoint is answered under: ADriveConfiguration.EndpointKey's default.</summary>
+        private const string EndpointKey = "adriveServiceDevice2";
 
         private Reply AccountService(HttpListenerRequest request, byte[] body)
         {
@@ -332,18 +336,37 @@ namespace SolraBex.StandIn
             {
                 if (!IsSignedIn(request))
                     return Json(401, new { Error = new { Code = "InvalidToken", Message = "the access token is not valid", Type = "Sender" }, RequestId = NewId() });
-            }
-            var form = ParseForm(body);
-            if (form["Operation"] != "getAccountDetails")
-                return Json(400, new { Error = new { Code = "InvalidOperation", Message = "not served: " + form["Operation"], Type = "Sender" }, RequestId = NewId() });
-            return Json(200, new
-            {
-                GetAccountDetailsResponse = new
+                var form = ParseForm(body);
+                switch (form["Operation"])
                 {
-                    GetAccountDetailsResult = new { CustomerId, Status = "ACTIVE" },
-                    ResponseMetadata = new { RequestId = NewId() },
-                },
-            });
+                    case "getAccountDetails":
+                        return Json(200, new
+                        {
+                            GetAccountDetailsResponse = new
+                            {
+                                GetAccountDetailsResult = new { CustomerId, Status = "ACTIVE" },
+                                ResponseMetadata = new { RequestId = NewId() },
+                            },
+                        });
+                    case "getEndpointsExternal":
+                        return Json(200, new
+                        {
+                            GetEndpointsExternalResponse = new
+                            {
+                                GetEndpointsExternalResult = new Dictionary<string, string>
+                                {
+                                    { EndpointKey, new Uri(BaseUri, "adrive/").ToString() },
+                                    { "customerExists", Load<JObject>("adrive.json") != null ? "YES" : "NO" },
+                                },
+                                ResponseMetadata = new { RequestId = NewId() },
+                            },
+                        });
+                    case "createAccount":
+                        Save("adrive.json", new { CustomerId, termsOfUse = form["termsOfUse"] });
+                        return Json(200, new { CreateAccountResponse = new { ResponseMetadata = new { RequestId = NewId() } } });
+                }
+                return Json(400, new { Error = new { Code = "InvalidOperation", Message = "not served: " + form["Operation"], Type = "Sender" }, RequestId = NewId() });
+            }
         }
 
         // ---- Collectors and file hosts ----

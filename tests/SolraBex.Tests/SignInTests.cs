@@ -15,6 +15,7 @@ using Platform.Storage;
 using Platform.Utility;
 using ReactiveUI;
 using SolraBex.Configuration;
+using SolraBex.Configuration.Items;
 using SolraBex.Configuration.Sources;
 using SolraBex.Diagnostics.Logging;
 using SolraBex.Diagnostics.Logging.Metrics;
@@ -59,6 +60,7 @@ namespace SolraBex.Tests
             public CDSService Cds;
             public LoginModel Model;
             public LoginViewModel ViewModel;
+            public ADriveAccountService Account;
             public ADriveConfigurationSource ADrive;
         }
 
@@ -118,13 +120,16 @@ namespace SolraBex.Tests
                 AccountService = cds
             }.Build();
             var adriveAccountService = new HttpADriveAccountService(pandaAuthenticatedHttpProvider, new ADriveRetryHandler(detector), cds);
+            var adriveConfigSource = new ADriveConfigurationSource("ADrive", adriveAccountService, _unprotectedSource);
+            ConfigurableManager.AddSource(adriveConfigSource);
             return new App
             {
                 Panda = panda,
                 Cds = cds,
                 Model = loginModel,
                 ViewModel = new LoginViewModel(loginModel, linkCommandFactory),
-                ADrive = new ADriveConfigurationSource("ADrive", adriveAccountService, _unprotectedSource),
+                Account = adriveAccountService,
+                ADrive = adriveConfigSource,
             };
         }
 
@@ -242,6 +247,21 @@ namespace SolraBex.Tests
             Assert.NotEqual(UserInfo.CustomerID.DefaultValue, UserInfo.CustomerID.Value);
             Assert.StartsWith("C", UserInfo.CustomerID.Value);
             Assert.Equal(UserInfo.CustomerID.Value, RegistryUtility.GetValue(_rootKey, UserInfo.CustomerID.DataStoreKey));
+        }
+
+        [Fact]
+        public async Task EndpointRefreshTakesTheServicesEndpointAndCreatesANewCustomersAccount()
+        {
+            var app = StartApp();
+            Assert.Equal(LoginResult.Success, await SignIn(app, Email, Password));
+            Assert.False((await Within(app.Account.GetEndpointsExternalAsync(_cts.Token))).CustomerExists);
+            int version = ConfigurableManager.Version;
+
+            await Within(app.ADrive.RefreshEndpointAsync(_cts.Token));
+
+            Assert.True(ConfigurableManager.Version > version);
+            Assert.Equal(new Uri(_server.BaseUri, "adrive/"), ADriveConfiguration.ResolvedEndpoint.Value);
+            Assert.True((await Within(app.Account.GetEndpointsExternalAsync(_cts.Token))).CustomerExists);
         }
 
         [Fact]
