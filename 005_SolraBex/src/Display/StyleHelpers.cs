@@ -67,7 +67,7 @@ namespace SolraBex.Display
         /// <returns>Height of a line of text</returns>
         public static double GetFontHeightForElement(FrameworkElement el, string text, System.Globalization.CultureInfo culture)
         {
-            FontFamily fontFamily = new FontFamily(GetFontFamilyForElement(el));
+            FontFamily fontFamily = new FontFamily(GetFontFamilyForElement(el) ?? SystemFonts.MessageFontFamily.Source);
             double fontsize = GetFontSizeForElement(el);
             // Line height is the font size times the family's line-spacing ratio; for example size
             // 12 with LineSpacing 1.25 gives 15.
@@ -82,12 +82,18 @@ namespace SolraBex.Display
         {
             Style curStyle = el.Style;
 
+            //As for the font family, a textblock's font size is defined at the control level.
+            if (el is TextBlock)
+            {
+                return ((TextBlock)el).FontSize;
+            }
+
             var styleFontSize = from singleStyleProperty in curStyle.Setters
                                 where singleStyleProperty is Setter && ((Setter)singleStyleProperty).Property.Name == "FontSize"
                                 select singleStyleProperty;
 
-            // Only the element's own style is searched, with no parent fallback; a missing
-            // FontSize setter throws.
+            // For other elements only the element's own style is searched, with no parent
+            // fallback; a missing FontSize setter throws.
             var fontSizeValue = (double)((Setter)styleFontSize.First()).Value;
             return fontSizeValue;
         }
@@ -114,7 +120,7 @@ namespace SolraBex.Display
             if (culture.TextInfo.IsRightToLeft)
                 fd = FlowDirection.RightToLeft;
 
-            Typeface typeface = new Typeface(GetFontFamilyForElement(el));
+            Typeface typeface = new Typeface(GetFontFamilyForElement(el) ?? SystemFonts.MessageFontFamily.Source);
             
             double fontSize = GetFontSizeForElement(el);
 

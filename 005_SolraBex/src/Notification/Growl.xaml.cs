@@ -193,7 +193,7 @@ namespace SolraBex.Notification
             ICommand linkCommand;
             DynamicLinks.TryGetValue(linkDisplay, out linkCommand);
 
-            var result = new Hyperlink {Command = linkCommand};
+            var result = new Hyperlink(new Run(linkDisplay)) {Command = linkCommand};
             return result;
         }
 
@@ -241,20 +241,21 @@ namespace SolraBex.Notification
             var dynamicContentWrapper = new StackPanel();
             var dynamicContentStackPanel = new WrapPanel();
 
-            // A match is a non-blank word, then whitespace, then runs of letters, digits, braces,
-            // dots and commas (any case, because of IgnoreCase). It is followed by [display] and
-            // [id], with optional whitespace between the brackets. For "Upload failed [Retry now]
+            // A match is a non-blank word, then whitespace, then letters, digits, braces, dots,
+            // commas and whitespace (any case, because of IgnoreCase). It is followed by [display]
+            // and [id], with optional whitespace between the brackets. For "Upload failed [Retry now]
             // [retry]" the text is "Upload failed ", the display is "Retry now" and the id is
-            // "retry".
-            var markdownLinkPattern = @"(?<textBlockContent>\S+\s+([A-Z\d{}\.\,]*\s*)*)\[(?<linkDisplayText>\w+(\s*\w*)+)\]\s*\[(?<linkId>\w+(\s*\w*)+)\]";
+            // "retry". No quantifier is nested, so a bracket that is never closed fails fast.
+            var markdownLinkPattern = @"(?<textBlockContent>\S+\s+[A-Z\d{}\.\,\s]*)\[(?<linkDisplayText>\w[\w\s]*)\]\s*\[(?<linkId>\w[\w\s]*)\]";
 
             string linkDisplayText, linkId, textBlockContent;
             TextBlock leftAlignedTextBlock;
             Hyperlink linkToDisplay;
             TextBlock rightAlignedTextBlock;
 
-            // Only text that belongs to a match is rendered. Each match adds two children in
-            // order: the text, then the link.
+            // Each match adds two children in order: the text since the previous match, then the
+            // link. Text after the last match (or a message with no link) ends the panel.
+            var currentIndex = 0;
             foreach (
                 Match match in Regex.Matches(DynamicContent, markdownLinkPattern, RegexOptions.IgnoreCase))
             {
@@ -266,7 +267,8 @@ namespace SolraBex.Notification
                 linkDisplayText = match.Groups["linkDisplayText"].Value;
                 linkId = match.Groups["linkId"].Value;
 
-                leftAlignedTextBlock = CreateTextBlockFromString(textBlockContent);
+                leftAlignedTextBlock = CreateTextBlockFromString(DynamicContent, currentIndex, match.Index + textBlockContent.Length);
+                currentIndex = match.Index + match.Length;
                 linkToDisplay = CreateHyperlinkFromString(linkDisplayText, linkId);
 
                 dynamicContentStackPanel.Children.Add(leftAlignedTextBlock);
@@ -276,12 +278,13 @@ namespace SolraBex.Notification
                 rightAlignedTextBlock = new TextBlock(linkToDisplay);
                 dynamicContentStackPanel.Children.Add(rightAlignedTextBlock);
             }
+            if (currentIndex < DynamicContent.Length)
+                dynamicContentStackPanel.Children.Add(CreateTextBlockFromString(DynamicContent, currentIndex, DynamicContent.Length));
 
             // The WrapPanel sits inside a StackPanel and lets the pieces flow onto new lines when
             // width runs out.
             dynamicContentWrapper.Children.Add(dynamicContentStackPanel);
-            // Assigning this replaces any content set before. With no matches, the result is an
-            // empty panel.
+            // Assigning this replaces any content set before.
             GrowlContent = dynamicContentWrapper;
         }
     }

@@ -9,18 +9,18 @@ namespace  SolraBex.Display.Converters
     {
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            // A null or non-string value makes prop null and the call throws.
+            // A null or non-string value makes prop null, and null is shown as empty.
             string prop = value as string;
             // Display uses the invariant culture, but ConvertBack uses the binding culture, so a
             // round trip can differ for culture-sensitive letters.
-            return prop.ToLowerInvariant();
+            return prop?.ToLowerInvariant();
         }
         
 
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
             string prop = value as string;
-            return prop.ToLower(culture);
+            return prop?.ToLower(culture);
         }
 
     }
@@ -31,15 +31,15 @@ namespace  SolraBex.Display.Converters
         {
             string prop = value as string;
             // Same as the lowercase case: invariant forward, culture-specific back, and a
-            // non-string value throws.
-            return prop.ToUpperInvariant();
+            // null or non-string value gives null.
+            return prop?.ToUpperInvariant();
         }
         
 
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
             string prop = value as string;
-            return prop.ToUpper(culture);
+            return prop?.ToUpper(culture);
         }
 
     }
