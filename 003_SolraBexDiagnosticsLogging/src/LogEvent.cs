@@ -14,9 +14,9 @@ namespace SolraBex.Diagnostics.Logging
             TypeName = typeName;
             Exception = exception;
             Params = parameters;
-            // Captures the template's count at construction, so each event keeps the hit number
-            // current when it was made, given the logger increments before constructing.
-            HitCount = template.Count;
+            // Counts this hit on the template and keeps the number the increment returned, so
+            // events made at the same time on different threads get distinct hit numbers.
+            HitCount = template.IncrementCount();
             Timestamp = DateTimeOffset.Now;
             ThreadId = Environment.CurrentManagedThreadId;
             // Formatting is deferred until first ToString and then cached, so Format runs at most

@@ -19,8 +19,6 @@ namespace SolraBex.Diagnostics.Logging
 
         public void BusinessMetric<T>(MetricTemplate metricTemplate, IDictionary<T, object> counters, params object[] parameters)
         {
-            // Increments before constructing so the event's HitCount includes this hit.
-            metricTemplate.IncrementCount();
             var bm = new BusinessMetric<T>(metricTemplate, _typeName, counters, parameters);
             // The sink is called on the caller's thread; any exception it throws propagates to the
             // logging call.
@@ -35,14 +33,12 @@ namespace SolraBex.Diagnostics.Logging
 
         public void Event(LogEventTemplate eventTemplate, Exception ex, params object[] parameters)
         {
-            eventTemplate.IncrementCount();
             var evt = new LogEvent(eventTemplate, _typeName, ex, parameters);
             _logStream.OnNext(evt);
         }
 
         public void HealthMetric<T>(MetricTemplate metricTemplate, IDictionary<T, object> counters, params object[] parameters)
         {
-            metricTemplate.IncrementCount();
             var hm = new HealthMetric<T>(metricTemplate, _typeName, counters, parameters);
             _logStream.OnNext(hm);
         }
