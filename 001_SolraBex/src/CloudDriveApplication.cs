@@ -356,9 +356,12 @@ namespace SolraBex
                         }
 
                         // The stored UserInfo subtree is removed before the restart, so the new
-                        // process finds no saved user data.
-                        if (_rootKey.OpenSubKey(typeof(UserInfo).Name) != null)
+                        // process finds no saved user data. The key opened for the check is closed
+                        // again before the delete.
+                        RegistryKey userInfoKey = _rootKey.OpenSubKey(typeof(UserInfo).Name);
+                        if (userInfoKey != null)
                         {
+                            userInfoKey.Dispose();
                             _rootKey.DeleteSubKeyTree(typeof(UserInfo).Name);
                         }
 

@@ -184,6 +184,12 @@ namespace SolraBex
                            }
                         }
                      }
+                     // GetProcessById throws ArgumentException when the signed-out process has
+                     // already exited, which leaves nothing to wait for.
+                     catch ( ArgumentException e )
+                     {
+                        _log?.Event( LogEvents.UnhandledException, e );
+                     }
                      catch ( Win32Exception e )
                      {
                         _log?.Event( LogEvents.UnhandledException, e );

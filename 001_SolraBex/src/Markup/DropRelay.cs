@@ -5,8 +5,8 @@ using System.Windows.Input;
 namespace SolraBex.Markup
 {
     /// <summary>
-    /// Attached property that routes drag-enter and drop on an element to an ICommand, passing the
-    /// drag data as the parameter.
+    /// Attached property that routes drag-enter, drag-over and drop on an element to an ICommand,
+    /// passing the drag data as the parameter.
     /// </summary>
     [ExcludeFromCodeCoverage]
     public class DropRelay
@@ -48,21 +48,25 @@ namespace SolraBex.Markup
         {
             ICommand command = GetCommand((DependencyObject)sender);
             // Copy is offered only when the command accepts the data; otherwise the cursor shows
-            // no drop.
-            e.Effects = command.CanExecute(e.Data) ? DragDropEffects.Copy : DragDropEffects.None;
+            // no drop. A cleared command accepts nothing.
+            e.Effects = command != null && command.CanExecute(e.Data) ? DragDropEffects.Copy : DragDropEffects.None;
             e.Handled = true;
         }
 
         static void OnDrop(object sender, DragEventArgs e)
         {
             ICommand command = GetCommand((DependencyObject)sender);
-            command.Execute(e.Data);
+            if (command != null && command.CanExecute(e.Data))
+            {
+                command.Execute(e.Data);
+            }
         }
 
         static void OnLoaded(object sender, RoutedEventArgs e)
         {
             FrameworkElement element = (FrameworkElement)sender;
             element.DragEnter += OnDragEnter;
+            element.DragOver += OnDragEnter;
             element.Drop += OnDrop;
         }
 
@@ -70,6 +74,7 @@ namespace SolraBex.Markup
         {
             FrameworkElement element = (FrameworkElement)sender;
             element.DragEnter -= OnDragEnter;
+            element.DragOver -= OnDragEnter;
             element.Drop -= OnDrop;
         }
     }

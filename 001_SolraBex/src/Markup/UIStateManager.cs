@@ -35,14 +35,15 @@ namespace SolraBex.Markup
             CurrentUITransferState = UITransferState.Idle;
 
             GrowlCloseCommand = new ReactiveCommand();
-            // Closing the notice sets the closed flag and recomputes, so all four notices hide
-            // until an operation resets the flag.
+            // Closing the notice sets the closed flag and recomputes on the main thread, where the
+            // transfer methods set the notice flags, so all four notices hide until an operation
+            // resets the flag.
             GrowlCloseCommand.RegisterAsyncAction(_ =>
                                                     {
                                                         CompletedNoticeClosed = true;
 
                                                         UpdateNoticeStates();
-                                                    });
+                                                    }, RxApp.MainThreadScheduler);
 
             // The progress area follows the transfer state on the main thread: determinate while
             // uploading, indeterminate while verifying usage or calculating, hidden for any other

@@ -33,6 +33,7 @@ namespace SolraBex.ViewModels
             // A quota back to Fine hides the banner whatever the plan flags are; the unlimited-everything plan
             // matches none of the other subscriptions, so it never gets a banner.
             _account.WhenAnyValue(a => a.HasPolled, a => a.QuotaState)
+                .ObserveOn(RxApp.MainThreadScheduler)
                 .Where(a => a.Item1 && (a.Item2 == AccountQuotaStates.Fine))
                 .Subscribe(_ => UpdateBanner(BannerStates.None));
 
@@ -42,6 +43,7 @@ namespace SolraBex.ViewModels
                                   a => a.QuotaState,
                                   a => a.IsUnlimitedPhotos,
                                   a => a.IsUnlimitedEverything)
+                    .ObserveOn(RxApp.MainThreadScheduler)
                     .Where(a => a.Item1 && (a.Item2 == AccountQuotaStates.Near) && !a.Item3 && !a.Item4)
                     .Where(_ => !_hasShownNearQuotaWarning)
                     .Subscribe(_ =>
@@ -59,6 +61,7 @@ namespace SolraBex.ViewModels
                                   a => a.QuotaState,
                                   a => a.IsUnlimitedPhotos,
                                   a => a.IsUnlimitedEverything)
+                    .ObserveOn(RxApp.MainThreadScheduler)
                     .Where(a => a.Item1 && (a.Item2 == AccountQuotaStates.Over) && !a.Item3 && !a.Item4)
                     .Subscribe(_ =>
                                {
@@ -71,6 +74,7 @@ namespace SolraBex.ViewModels
                                   a => a.QuotaState,
                                   a => a.IsUnlimitedPhotos,
                                   a => a.IsUnlimitedEverything)
+                    .ObserveOn(RxApp.MainThreadScheduler)
                     .Where(a => a.Item1 && (a.Item2 == AccountQuotaStates.Near) && a.Item3 && !a.Item4)
                     .Where(_ => !_hasShownNearQuotaWarning)
                     .Subscribe(_ =>
@@ -85,6 +89,7 @@ namespace SolraBex.ViewModels
                                   a => a.QuotaState,
                                   a => a.IsUnlimitedPhotos,
                                   a => a.IsUnlimitedEverything)
+                    .ObserveOn(RxApp.MainThreadScheduler)
                     .Where(a => a.Item1 && (a.Item2 == AccountQuotaStates.Over) && a.Item3 && !a.Item4)
                     .Subscribe(_ =>
                     {
@@ -95,8 +100,9 @@ namespace SolraBex.ViewModels
 
             CloseBannerCommand = new ReactiveCommand();
             // Closing runs HandleCloseEvent, which records the dismissal metric before restoring
-            // the earlier banner.
-            CloseBannerCommand.RegisterAsyncAction(_ => HandleCloseEvent());
+            // the earlier banner. It runs on the main thread, as the quota subscriptions above do,
+            // so the history and the bound properties change on one thread.
+            CloseBannerCommand.RegisterAsyncAction(_ => HandleCloseEvent(), RxApp.MainThreadScheduler);
 
             ManageStorageCommand = commandFactory.GetCommand(UserLink.ManageStorage);
         }

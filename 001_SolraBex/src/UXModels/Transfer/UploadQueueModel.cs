@@ -99,10 +99,10 @@ namespace SolraBex.UXModels.Transfer
                     try
                     {
                         var response = await CreateFolderAsync(path, path, transferCancellationToken);
-                        // Only a ConflictError response leads to the folder's contents being
-                        // enumerated and queued. Any other status, including success, queues no
-                        // files from this folder.
-                        if (response.Status == RequestStatus.ConflictError)
+                        // A folder just created (Success) or already there (ConflictError) has
+                        // its contents enumerated and queued. Any other status queues no files
+                        // from this folder.
+                        if (response.Status == RequestStatus.Success || response.Status == RequestStatus.ConflictError)
                         {
                             var files = FastDirectoryEnumerator.EnumerateFiles(path, "*", SearchOption.AllDirectories,
                                                                                false, true);

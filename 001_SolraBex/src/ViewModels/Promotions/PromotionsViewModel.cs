@@ -48,7 +48,8 @@ namespace SolraBex.ViewModels.Promotions
 
             public void complete()
             {
-                _promotionsVM.FinishedSelection();
+                // Called from script outside the UI thread, marshalled like close().
+                Application.Current.Dispatcher.Invoke(new Action(_promotionsVM.FinishedSelection));
             }
         }
 
@@ -144,16 +145,17 @@ namespace SolraBex.ViewModels.Promotions
         }
 
         /// <summary>
-        /// Safe to call twice: the timer is nulled, so a late campaignReady after a timeout does
+        /// Safe to call twice, even from the script and timer threads at once: only the call that
+        /// takes the timer out of the field stops it, so a late campaignReady after a timeout does
         /// nothing.
         /// </summary>
         public void StopAndDisposeTimer()
         {
-            if (_ftueKillTimer != null)
+            SchedulerTimer timer = Interlocked.Exchange(ref _ftueKillTimer, null);
+            if (timer != null)
             {
-                _ftueKillTimer.Stop();
-                _ftueKillTimer.Dispose();
-                _ftueKillTimer = null;
+                timer.Stop();
+                timer.Dispose();
             }
         }
 

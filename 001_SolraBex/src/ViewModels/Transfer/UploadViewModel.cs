@@ -36,6 +36,10 @@ namespace SolraBex.ViewModels.Transfer {
       public static LogEventTemplate WorkQueueError = new LogEventTemplate.Builder { Name = "WorkQueueError", Level = Level.Error }.Build();
     }
     private static Logger _log = LogManager.GetLogger(typeof(UploadViewModel));
+    // Drops are enumerated one at a time, so the shared counts add up; the enumerating flag stays
+    // set until no drop is waiting or enumerating.
+    private readonly SemaphoreSlim _enumerationGate = new SemaphoreSlim(1, 1);
+    private int _pendingEnumerations;
 
     public UploadViewModel(UploadQueueModel queue, CDSStorageService storageService, IObservable<Unit> halt, NetworkDetector detector,
       IPowerModeChangeEventSource powerModeChangeSource, AccountViewModel acctViewModel)
@@ -120,11 +124,10 @@ namespace SolraBex.ViewModels.Transfer {
 
       CDSResponse<CDSUploadResponse> response = await _storageService.UploadAsync(newUploadItem, false, transferCancellationToken);
       // Error, OverQuota and RetryLater raise an UnknownError transfer error.
-      // Any status other than ObjectExists only writes a DirectoryError log event, and that
-      // includes success.
+      // Any other status than Success or ObjectExists only writes a DirectoryError log event.
       if(response.Status == RequestStatus.Error || response.Status == RequestStatus.OverQuota || response.Status == RequestStatus.RetryLater) {
         OnTransferErrorOccurred(new TransferError(TransferErrorState.UnknownError, directory, TransferType.Uploading));
-      } else if(response.Status != RequestStatus.ObjectExists) {
+      } else if(response.Status != RequestStatus.Success && response.Status != RequestStatus.ObjectExists) {
         _log.Event(LogEvents.DirectoryError, directory);
       }
       return response;
@@ -278,13 +281,27 @@ namespace SolraBex.ViewModels.Transfer {
       // This is triggered by dropping folders and files into the app or the main window
       string[] paths = GetPathsToUpload(pathsObj);
       // Enumeration runs off the caller's thread, so the handler returns while files are still
-      // being found. UploadQueue.FileTotal is set only after PopulateStats finishes, and
-      // EnumeratingFileSystem goes back to false only after that.
+      // being found. UploadQueue.FileTotal is set only after PopulateStats finishes or fails (a
+      // failure is logged), and EnumeratingFileSystem goes back to false only when the last
+      // pending drop is done.
       Task.Run(async () => {
-        UploadQueue.EnumeratingFileSystem = true;
-        await PopulateStats(paths, TransferCancellationToken);
+        lock(_enumerationGate) {
+          _pendingEnumerations++;
+          UploadQueue.EnumeratingFileSystem = true;
+        }
+        await _enumerationGate.WaitAsync();
+        try {
+          await PopulateStats(paths, TransferCancellationToken);
+        } catch(Exception ex) {
+          _log.Event(LogEvents.EnumerationFailure, ex, string.Join(", ", paths));
+        }
         UploadQueue.FileTotal = FileTotal;
-        UploadQueue.EnumeratingFileSystem = false;
+        lock(_enumerationGate) {
+          if(--_pendingEnumerations == 0) {
+            UploadQueue.EnumeratingFileSystem = false;
+          }
+        }
+        _enumerationGate.Release();
       }, TransferCancellationToken);
     }
   }
