@@ -156,5 +156,30 @@ namespace SolraBex.Tests
             Assert.Null(json["S3Configuration.IsDownloadEnabled"]);
             Assert.Null(json["UserInfo.Email"]);
         }
+
+        [Fact]
+        public void ANestedScopeStillReadsTheSourcesOfItsOuterScope()
+        {
+            using (ConfigurableManager.Initialize(false))
+            {
+                var outer = new MemoryConfigurationSource();
+                ConfigurableManager.AddSource(outer);
+                outer.SetValue(S3Configuration.Interval, new JValue("00:01:00"));
+
+                using (ConfigurableManager.Initialize(false))
+                {
+                    var inner = new MemoryConfigurationSource();
+                    ConfigurableManager.AddSource(inner);
+                    inner.SetValue(KillSwitchConfiguration.Interval, new JValue("00:02:00"));
+                    Assert.Equal(TimeSpan.FromMinutes(1), S3Configuration.Interval.Value);
+                    Assert.Equal(TimeSpan.FromMinutes(2), KillSwitchConfiguration.Interval.Value);
+                }
+
+                // The outer source still updates its scope once the nested one is gone.
+                outer.SetValue(S3Configuration.Interval, new JValue("00:03:00"));
+                Assert.Equal(TimeSpan.FromMinutes(3), S3Configuration.Interval.Value);
+                Assert.Equal(TimeSpan.FromMinutes(5), KillSwitchConfiguration.Interval.Value);
+            }
+        }
     }
 }

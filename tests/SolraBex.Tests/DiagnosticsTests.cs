@@ -310,5 +310,18 @@ namespace SolraBex.Tests
 
             Assert.Equal(new[] { 1, 2, 3 }, parsed.Select(o => (int)o["a"]));
         }
+
+        [Fact]
+        public void CompressedTextInBase64IsDecompressed()
+        {
+            var packed = new MemoryStream();
+            using (var gzip = new GZipStream(packed, CompressionMode.Compress))
+            {
+                byte[] text = Encoding.UTF8.GetBytes("{\"a\":1}\n{\"a\":2}\n");
+                gzip.Write(text, 0, text.Length);
+            }
+
+            Assert.Equal("{\"a\":1}\n{\"a\":2}\n", DataUtility.Decompress(Convert.ToBase64String(packed.ToArray())));
+        }
     }
 }

@@ -41,9 +41,10 @@ namespace SolraBex.Configuration
             // first source that returns a value.
             _scope.Sources.Insert(0, source);
 
-            // The callback captures the current scope, so a source left over in an outer scope
-            // throws from UpdateConfigurables once this scope is gone and its callback is cleared.
-            source.UpdateConfiguration = () => { UpdateConfigurables(_scope); };
+            // The callback captures the current scope, so a source left over from this scope
+            // throws from UpdateConfigurables once this scope is gone.
+            var scope = _scope;
+            source.UpdateConfiguration = () => { UpdateConfigurables(scope); };
             // Blocks the caller until the source finishes loading; the base class sets InitTask as
             // already completed.
             source.InitTask.Wait();
@@ -214,6 +215,7 @@ namespace SolraBex.Configuration
             public SourceScope(Boolean verifyKeys, SourceScope inner)
             {
                 _inner = inner;
+                Sources.AddRange(inner.Sources);
                 ConfigurableManager.IsVerifyingKeys = verifyKeys;
             }
 

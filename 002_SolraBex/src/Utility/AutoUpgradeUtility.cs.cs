@@ -179,7 +179,7 @@ namespace SolraBex.Utility
             if (parentFolder == null)
             {
                 var grandparent = await RecursivelyCreateOrGetParentAsync(directoryName, token);
-                parentFolder = await grandparent.CreateFolderAsync(Path.GetFileName(directoryName), CreationCollisionOption.ReplaceExisting, token);
+                parentFolder = await grandparent.CreateFolderAsync(Path.GetFileName(directoryName), CreationCollisionOption.OpenIfExists, token);
             }
 
             return parentFolder;

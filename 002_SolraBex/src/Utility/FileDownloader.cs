@@ -55,8 +55,8 @@ namespace SolraBex.Utility
         /// </summary>
         /// <returns>
         /// A <code>Task{bool}</code> object that represents this method's asynchronous status. Result returns <code>true</code> 
-        /// if download is successful, <code>false</code> if the server returned an error code, and exceptions contain http 
-        /// communication failures.  Cancellation is handled externally by cancelling the token parameter.
+        /// if download is successful, <code>false</code> if the server returned an error code or the download failed; http
+        /// communication failures and cancellation of the token parameter are logged and also give <code>false</code>.
         /// </returns>
         public async Task<bool> DownloadAsync(string baseAddress, string requestUri, string path, CancellationToken token = default(CancellationToken))
         {
@@ -71,8 +71,8 @@ namespace SolraBex.Utility
         /// </summary>
         /// <returns>
         /// A <code>Task{bool}</code> object that represents this method's asynchronous status. Result returns <code>true</code> 
-        /// if download is successful, <code>false</code> if the server returned an error code, and exceptions contain http 
-        /// communication failures.  Cancellation is handled externally by cancelling the token parameter.
+        /// if download is successful, <code>false</code> if the server returned an error code or the download failed; http
+        /// communication failures and cancellation of the token parameter are logged and also give <code>false</code>.
         /// </returns>
         public async Task<bool> DownloadAsync(CancellationToken token = default(CancellationToken))
         {
@@ -92,8 +92,8 @@ namespace SolraBex.Utility
         /// </summary>
         /// <returns>
         /// A <code>Task{bool}</code> object that represents this method's asynchronous status. Result returns <code>true</code> 
-        /// if download is successful, <code>false</code> if the server returned an error code, and exceptions contain http 
-        /// communication failures.  Cancellation is handled externally by cancelling the token parameter.
+        /// if download is successful, <code>false</code> if the server returned an error code or the download failed; http
+        /// communication failures and cancellation of the token parameter are logged and also give <code>false</code>.
         /// </returns>
         static async Task<bool> DownloadAsync(ClientProvider transport, Uri baseAddress, Uri requestUri, string path, CancellationToken token)
         {
@@ -105,29 +105,30 @@ namespace SolraBex.Utility
             {
                 // ResponseHeadersRead makes SendAsync return once headers arrive, so the body is
                 // streamed into the file by CopyToAsync instead of being buffered in memory first.
-                var result = await transport.GetHttpClient(baseAddress).SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token);
-
-                if (result.IsSuccessStatusCode)
+                using (var result = await transport.GetHttpClient(baseAddress).SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token))
                 {
-                    // Logged before the file is created, so this event alone does not mean the
-                    // file was saved.
-                    _log.Event(LogEvents.FileFound, result.RequestMessage.RequestUri);
+                    if (result.IsSuccessStatusCode)
+                    {
+                        // Logged before the file is created, so this event alone does not mean the
+                        // file was saved.
+                        _log.Event(LogEvents.FileFound, result.RequestMessage.RequestUri);
 
-                    var file = await CreateOrGetFileAsync(path, token);
+                        var file = await CreateOrGetFileAsync(path, token);
                 
-                    // The stream is disposed even when the copy throws; the exception then falls
-                    // to the catch below and the method returns false, leaving a partial file on
-                    // disk.
-                    using (var stream = await file.OpenAsync(FileAccess.ReadAndWrite, token))
-                        await result.Content.CopyToAsync(stream);
+                        // The stream is disposed even when the copy throws; the exception then falls
+                        // to the catch below and the method returns false, leaving a partial file on
+                        // disk.
+                        using (var stream = await file.OpenAsync(FileAccess.ReadAndWrite, token))
+                            await result.Content.CopyToAsync(stream);
 
-                    return true;
+                        return true;
+                    }
+
+                    // Reached for any non-success status, which is logged with the URI and returned as
+                    // false without creating or touching the local file.
+                    _log.Event(LogEvents.DownloadFailed, result.StatusCode, result.RequestMessage.RequestUri);
+                    return false;
                 }
-
-                // Reached for any non-success status, which is logged with the URI and returned as
-                // false without creating or touching the local file.
-                _log.Event(LogEvents.DownloadFailed, result.StatusCode, result.RequestMessage.RequestUri);
-                return false;
             }
             catch (Exception ex)
             {
@@ -174,9 +175,9 @@ namespace SolraBex.Utility
                 // is created first and then "a/b/c".
                 var parent = await RecursivelyCreateOrGetParentAsync(next, token);
 
-                // ReplaceExisting only comes into play if the folder appeared between the lookup
-                // and this call.
-                node = await parent.CreateFolderAsync(System.IO.Path.GetFileName(next), CreationCollisionOption.ReplaceExisting, token);
+                // OpenIfExists keeps a folder that another download made between the lookup and
+                // this call, with the files already written there.
+                node = await parent.CreateFolderAsync(System.IO.Path.GetFileName(next), CreationCollisionOption.OpenIfExists, token);
             }
 
             return node;

@@ -102,9 +102,8 @@ public class PathUtilityCore
 		public static string RemoveDrive(string path)
 		{
 			string root = GetLongPathRoot(path);
-			// Leading whitespace that GetLongPathRoot trimmed is not trimmed here, so the
-			// substring can cut at the wrong place when the path starts with spaces.
-			string drivedown = path.Substring(root.Length);
+			// GetLongPathRoot trims leading whitespace, so a root is cut from the trimmed path.
+			string drivedown = root.Length > 0 ? path.TrimStart().Substring(root.Length) : path;
 			return drivedown ;
 		}
 

@@ -59,10 +59,9 @@ namespace SolraBex.Utility
         public const long OneKiloByte = 1024;
         public const long OneMegaByte = OneKiloByte * OneKiloByte;
         /// <summary>
-        /// OneTeraByte is 1024 * 1024 * OneGigaByte, which is 1024 to the fifth power (a pebibyte),
-        /// not a tebibyte.
+        /// OneKiloByte * OneGigaByte gives 1024 * 1073741824 = 1099511627776 bytes.
         /// </summary>
-        public const long OneTeraByte = OneKiloByte * OneKiloByte * OneGigaByte;
+        public const long OneTeraByte = OneKiloByte * OneGigaByte;
         public const string OverQuotaString = "File size exceeds account allowance";
         public const string ProductName = "SolraBex";
         public const double ReducedOpacity = 0.3;

@@ -19,12 +19,12 @@ namespace SolraBex.Utility
         #region Public Methods and Operators
 
         /// <summary>
-        /// Input text is turned back into bytes as UTF-8, so it must hold GZip data whose bytes
-        /// survive a UTF-8 round trip; any failure is logged and rethrown.
+        /// Input text is the Base64 form of GZip data, as the crash reporter writes its dump; text
+        /// that is not Base64 throws FormatException, and a decompression failure is logged and rethrown.
         /// </summary>
         public static string Decompress(string input)
         {
-            var bytes = Encoding.UTF8.GetBytes(input);
+            var bytes = Convert.FromBase64String(input);
 
             string decompressedString;
             try
