@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Reactive;
@@ -293,6 +294,61 @@ namespace SolraBex.Tests
 
             Assert.False(await LoggedIn(app, false));
             Assert.Equal(UserInfo.CustomerID.DefaultValue, UserInfo.CustomerID.Value);
+        }
+
+        [Fact]
+        public async Task SigningWhileSignedOutEndsWhenTheCallerCancels()
+        {
+            var app = StartApp();
+            var cancel = new CancellationTokenSource(TimeSpan.FromMilliseconds(100));
+
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Within(app.Panda.SignRequestAsync(new HttpRequestMessage(), cancel.Token)));
+        }
+
+        [Fact]
+        public async Task RefreshRejectedByTheServiceDeauthorizesOnceAndStopsRefreshing()
+        {
+            // The refresh falls due at the refresh timer's first 10-second tick after sign-in.
+            var settings = new MemoryConfigurationSource();
+            ConfigurableManager.AddSource(settings);
+            settings.SetValue(PandaConfiguration.AccessTokenRefreshScaling, new JValue("0.0001"));
+            var app = StartApp();
+            int deauthorized = 0;
+            var first = new TaskCompletionSource<bool>();
+            app.Panda.Deauthorized += (o, e) => { Interlocked.Increment(ref deauthorized); first.TrySetResult(true); };
+            Assert.Equal(LoginResult.Success, await SignIn(app, Email, Password));
+            await Within(app.Panda.DeregisterDeviceAsync(_cts.Token));
+
+            await Within(first.Task);
+            await Task.Delay(TimeSpan.FromSeconds(12));
+
+            Assert.Equal(1, deauthorized);
+            Assert.False(app.Model.IsLoggedIn);
+        }
+
+        [Fact]
+        public async Task ConcurrentCallersShareOneAuthenticatedClientPerAddress()
+        {
+            var provider = new PandaAuthenticatedHttpClientProvider(new HttpClientProvider(new NetworkDetector()), StartApp().Panda);
+            var addresses = Enumerable.Range(0, 2000).Select(i => new Uri(_server.BaseUri, "a" + i + "/")).ToArray();
+
+            var clients = await Within(Task.WhenAll(Enumerable.Range(0, 4).Select(_ => Task.Run(
+                () => addresses.Select(provider.GetAuthenticatedHttpClient).ToArray()))));
+
+            for (int i = 0; i < addresses.Length; i++)
+            {
+                Assert.All(clients, c => Assert.Same(clients[0][i], c[i]));
+            }
+        }
+
+        [Fact]
+        public void ErrorBodiesWithoutAnErrorObjectAreLoggedAndMapped()
+        {
+            var log = LogManager.GetLogger(typeof(SignInTests));
+
+            SolraBex.Services.ErrorHandling.ADriveService.ADriveFailure(log, "getAccountDetails", HttpStatusCode.BadRequest, "{\"RequestId\":\"r1\"}");
+            SolraBex.Services.ErrorHandling.PandaService.PandaError(log, "GetAccessTokenAsync", HttpStatusCode.BadRequest, "{\"request\":{},\"requestId\":\"r1\"}");
+            Assert.Equal(RequestStatus.Fatal, SolraBex.Services.ErrorHandling.ADriveService.MapStatusCode(HttpStatusCode.BadRequest, "{\"RequestId\":\"r1\"}"));
         }
 
         // ---- The retry handlers (ReactiveRetryHandler and its four rule sets) ----

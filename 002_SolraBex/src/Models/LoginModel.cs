@@ -68,8 +68,12 @@ namespace SolraBex.Models
                     {
                         this._networkTokenSource.Dispose();
                     }
-                    // The previous linked source is replaced without being disposed here; only the
-                    // last one is disposed in Dispose.
+                    // The previous linked source is disposed, so it drops its registration on the app
+                    // token.
+                    if (this._combinedTokenSource != null)
+                    {
+                        this._combinedTokenSource.Dispose();
+                    }
                     this._networkTokenSource = new CancellationTokenSource();
                     this._combinedTokenSource = CancellationTokenSource.CreateLinkedTokenSource(appTokenSource.Token, this._networkTokenSource.Token);
                     this._token = this._combinedTokenSource.Token;

@@ -75,11 +75,14 @@ namespace SolraBex.Configuration.Sources
                 {
                     if (!response.CustomerExists)
                     {
-                        // The new-user metric below fires whatever status the account creation
-                        // returns.
+                        // A failed account creation leaves the endpoint as it is, for the next
+                        // refresh to try again.
                         var createAccountResponse = await _accountService.CreateAccountAsync(cancellationToken);
-                        // ReSharper disable once RedundantAssignment
                         var statusCode = createAccountResponse.StatusCode;
+                        if (statusCode != RequestStatus.Success)
+                        {
+                            return;
+                        }
 
                         Diagnostics.Metrics.BusinessMetrics.Fire(Diagnostics.Metrics.BusinessMetricEventName.NewUser);
                     }

@@ -32,6 +32,7 @@ namespace SolraBex.Services.Backoff
         private readonly Configurable<double> _backoffRate;
         private readonly Configurable<double> _recoverRate;
         private readonly NetworkDetector _detector;
+        private readonly CancellationTokenSource _disposeCanceller = new CancellationTokenSource();
         private bool _isDisposed;
         private IDisposable _queueSubjSub;
         private readonly object _throttleIntervalLock = new object();
@@ -115,10 +116,11 @@ namespace SolraBex.Services.Backoff
             if (!_isDisposed)
             {
                 _isDisposed = true;
-                // Once disposed, requests no longer go out; SendWithRetryAsync throws, and retries
-                // queued after this point are never sent.
+                // Once disposed, requests no longer go out; SendWithRetryAsync throws, and callers
+                // still waiting on queued requests or retries are cancelled.
                 _queueSubjSub.Dispose();
                 _queueSubjSub = null;
+                _disposeCanceller.Cancel();
             }
         }
 
@@ -136,7 +138,7 @@ namespace SolraBex.Services.Backoff
             var request = new Request(this, requestSender);
             _queueSubj.OnNext(request);
             // Cancelling the token stops the wait, but the request stays queued.
-            return request.Task.WaitWithCancellation(cancellationToken);
+            return request.Task.WaitWithCancellation(_disposeCanceller.Token).WaitWithCancellation(cancellationToken);
         }
 
         /// <summary>
@@ -184,6 +186,7 @@ namespace SolraBex.Services.Backoff
         private void IncreaseBackoff()
         {
             var wasStarted = false;
+            TimeSpan nextInterval;
 
             lock (_throttleIntervalLock)
             {
@@ -215,6 +218,7 @@ namespace SolraBex.Services.Backoff
                 };
 
                 _log.HealthMetric(metric, counters);
+                nextInterval = _throttleInterval;
             }
 
             if (wasStarted)
@@ -222,9 +226,7 @@ namespace SolraBex.Services.Backoff
                 _log.Event(LogEvents.BackoffStarted);
             }
 
-            // _throttleInterval is read again outside the lock, so another thread may have changed
-            // it before this value is logged.
-            _log.Event(LogEvents.BackoffIncreased, _throttleInterval.TotalMilliseconds);
+            _log.Event(LogEvents.BackoffIncreased, nextInterval.TotalMilliseconds);
         }
 
         /// <summary>

@@ -58,10 +58,9 @@ namespace SolraBex.Services.ErrorHandling
             var loggedExtraInfo = false;
             if (!string.IsNullOrEmpty(responseString))
             {
-                // errorResponse.Error is used without a null check, so a body that parses but has
-                // no error object cannot take this path safely.
+                // A body that parses but has no error object is logged as unknown, below.
                 var errorResponse = responseString.DeserializeObject<ADriveErrorResponse>();
-                if (errorResponse != null)
+                if (errorResponse != null && errorResponse.Error != null)
                 {
                     loggedExtraInfo = true;
                     log.Event(LogEvents.ServiceError, methodName, statusCode, errorResponse.RequestId, errorResponse.Error.Code,
@@ -108,7 +107,7 @@ namespace SolraBex.Services.ErrorHandling
                     {
                         requestResult = RequestStatus.RetryNow;
                     }
-                    else if (errorResponse != null && errorResponse.Error.Code == ErrorObjectExists)
+                    else if (errorResponse != null && errorResponse.Error != null && errorResponse.Error.Code == ErrorObjectExists)
                     {
                         requestResult = RequestStatus.ObjectExists;
                     }

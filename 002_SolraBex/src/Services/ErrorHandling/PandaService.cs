@@ -82,8 +82,8 @@ namespace SolraBex.Services.ErrorHandling
             string responseData)
         {
             var errorResponse = JsonUtil.DeserializeObject<PandaErrorResponse>(responseData);
-            // Only request is checked; if request.error is null, reading code below throws.
-            if ((errorResponse != null) && (errorResponse.request != null))
+            // A body without request or request.error is logged raw, below.
+            if ((errorResponse != null) && (errorResponse.request != null) && (errorResponse.request.error != null))
             {
                 log.Event(LogEvents.ErrorResponse,
                     method,

@@ -18,8 +18,8 @@ namespace SolraBex.Services.Authentication.Panda
 
         /// <summary>
         /// One client per base address, so repeated calls reuse the same HttpClient and its handler
-        /// chain. The dictionary has no locking, so concurrent first calls for one address may each
-        /// build a client.
+        /// chain. Lookups and additions are made under a lock on the dictionary, so concurrent first
+        /// calls for one address share one client.
         /// </summary>
         private Dictionary<Uri, HttpClient> _cachedClients;
 
@@ -42,24 +42,27 @@ namespace SolraBex.Services.Authentication.Panda
 
         public HttpClient GetAuthenticatedHttpClient(Uri baseAddress)
         {
-            // Return a cached HttpClient if we have one for this baseAddress
-            if (_cachedClients.ContainsKey(baseAddress))
+            lock (_cachedClients)
             {
-                return _cachedClients[baseAddress];
-            }
+                // Return a cached HttpClient if we have one for this baseAddress
+                if (_cachedClients.ContainsKey(baseAddress))
+                {
+                    return _cachedClients[baseAddress];
+                }
 
-            // Get a new HttpClient with our PandaAuthenticatedHttpMessageHandler as a DelegatingHandler
-            var handler = new PandaAuthenticatedHttpMessageHandler(_authService);
-            // Each cached client gets its own handler instance, all sharing one
-            // AuthenticationService.
-            var client = _clientProvider.GetHttpClient(baseAddress, handler);
+                // Get a new HttpClient with our PandaAuthenticatedHttpMessageHandler as a DelegatingHandler
+                var handler = new PandaAuthenticatedHttpMessageHandler(_authService);
+                // Each cached client gets its own handler instance, all sharing one
+                // AuthenticationService.
+                var client = _clientProvider.GetHttpClient(baseAddress, handler);
 
 
-            // Add the new authenticated HttpClient to our cache
-            _cachedClients[baseAddress] = client;
+                // Add the new authenticated HttpClient to our cache
+                _cachedClients[baseAddress] = client;
             
 
-            return client;
+                return client;
+            }
         }
 
         #endregion

@@ -46,7 +46,12 @@ namespace SolraBex.Services.Authentication.Panda
                                                                   try
                                                                   {
                                                                       await UpdateAccessTokenAsync();
-                                                                      _refreshTimer.Start();
+                                                                      // A logout or deauthorization during the update stopped the
+                                                                      // timer and cancelled the refresh; the next login starts it.
+                                                                      if (!_refreshCanceller.IsCancellationRequested)
+                                                                      {
+                                                                          _refreshTimer.Start();
+                                                                      }
                                                                   }
                                                                   catch (Exception ex)
                                                                   {
@@ -67,7 +72,7 @@ namespace SolraBex.Services.Authentication.Panda
 
             public Task<Tuple<AccessToken, SignResult>> GetAccessTokenAsync(CancellationToken cancellationToken)
             {
-                return _accessTokenLatch.Task;
+                return _accessTokenLatch.Task.WaitWithCancellation(cancellationToken);
             }
 
             public void Login(RefreshToken refreshToken, AccessToken accessToken)
@@ -237,11 +242,12 @@ namespace SolraBex.Services.Authentication.Panda
                 if (UpdateAccessTokenAllowFirstCallerThrough())
                 {
                     RefreshCancellerUpdate();
-                    var updateToken = await _outer._service.GetAccessTokenAsync(_refreshToken, _refreshCanceller.Token);
                     var signalUpdateAccessToken = _updateAccessTokenLock;
-                    var updateTokenStatus = updateToken.StatusCode;
+                    var updateTokenStatus = RequestStatus.Unknown;
                     try
                     {
+                        var updateToken = await _outer._service.GetAccessTokenAsync(_refreshToken, _refreshCanceller.Token);
+                        updateTokenStatus = updateToken.StatusCode;
                         // A logout or deauthorization cancels this source while the request is in
                         // flight. In that case the response is dropped, so a late success cannot
                         // bring back a token that was cleared.
@@ -275,8 +281,8 @@ namespace SolraBex.Services.Authentication.Panda
                                 case RequestStatus.Fatal:
                                 case RequestStatus.Unknown:
                                 default:
-                                    // The lock field is cleared here before throwing.
-                                    signalUpdateAccessToken = UpdateAccessTokenReset(); // skip signaling waiters; nothing is really in default unless constants are invalid!
+                                    // The lock field is cleared here before throwing; finally still signals the waiters.
+                                    signalUpdateAccessToken = UpdateAccessTokenReset();
                                     throw new InvalidOperationException("TokenHandler in unknown state");
                             }
                         }
@@ -290,7 +296,7 @@ namespace SolraBex.Services.Authentication.Panda
                          * remove when other threads are woken up to continue operation or we lose the whole point of the exercise 
                          * of those other threads.
                          */
-                        signalUpdateAccessToken = Interlocked.Exchange(ref _updateAccessTokenLock, null);
+                        signalUpdateAccessToken = Interlocked.Exchange(ref _updateAccessTokenLock, null) ?? signalUpdateAccessToken;
                         // Signal AFTER the access token handler is in an acceptable state for another thread to work on
                         signalUpdateAccessToken?.SetResult(updateTokenStatus); // This signals the other threads outside this first update thread thus visibility has to apply at the same time since all other threads are hung on this.
                     }
