@@ -20,6 +20,8 @@ using SolraBex.Services.Authentication.Panda;
 using SolraBex.Services.Backoff;
 using SolraBex.Services.CDS;
 using SolraBex.StandIn;
+using SolraBex.UXModels.Transfer;
+using SolraBex.UXModels.Transfer.Items;
 using Xunit;
 
 namespace SolraBex.Tests
@@ -173,6 +175,21 @@ namespace SolraBex.Tests
 
             Assert.Equal(3, count.Content.count);
             Assert.Single(count.Content.data);
+        }
+
+        [Fact]
+        public async Task AFileWhoseMD5IsNotYetKnownIsUploaded()
+        {
+            await SignInAsync();
+            var local = Path.Combine(_dir, "plain.txt");
+            File.WriteAllText(local, "plain");
+            // Not transferred yet, so the item has no MD5.
+            var item = new UploadItem(new FileUploadItem(new QueueFileUpload(local, _dir, "plain.txt", 5, null), "", _dir, "plain.txt", null, CancellationToken.None, _ => true));
+
+            var posted = await _service.PostNode(item, _service.FriendlyName, item.PathRemote, new List<string> { await RootIdAsync() }, null, null);
+
+            Assert.Equal(RequestStatus.Success, posted.Status);
+            Assert.Equal(5, posted.Content.node.Size);
         }
 
         [Fact]

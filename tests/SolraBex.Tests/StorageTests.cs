@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reactive.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Platform.Utility;
 using SolraBex.Configuration;
 using SolraBex.Diagnostics.Logging;
@@ -87,6 +89,17 @@ namespace SolraBex.Tests
         }
 
         [Fact]
+        public void AnUploadOfAnExistingFileFindsItsFolder()
+        {
+            var item = Upload(Path.Combine("Docs", "notes.txt"), "text");
+            _storage.ResetCache();
+
+            var folder = _storage.CreateCDSPathAsync(new UploadItem(item), _storage.Service.FriendlyName, null).Result.Content;
+            Assert.Equal("Docs", folder.Path);
+            Assert.Equal(CDSType.Directory, folder.Type);
+        }
+
+        [Fact]
         public void UploadsAFileIntoAFolderSkipsTheSameContentAndRefusesOtherContent()
         {
             var path = Path.Combine("Docs", "notes.txt");
@@ -131,6 +144,36 @@ namespace SolraBex.Tests
         }
 
         [Fact]
+        public void AWalkFailsWhenAnEarlierSubtreeFailsAndStopsWhenCancelled()
+        {
+            Upload(Path.Combine("A", "X", "x.txt"), "x");
+            Upload(Path.Combine("B", "Y", "y.txt"), "y");
+            _storage.ResetCache();
+            // A's listing is cached with X in it; X then goes from the server, so listing X fails.
+            var x = _storage.CheckCDSPathAsync(Path.Combine("A", "X"), Root(), null).Result.Content;
+            Assert.Equal(RequestStatus.Success, _storage.Service.BulkPurge(new List<string> { x.NodeId }, true).Result.Status);
+            var a = _storage.CheckCDSPathAsync("A", Root(), null).Result.Content;
+            var b = _storage.CheckCDSPathAsync("B", Root(), null).Result.Content;
+
+            var walk = _storage.GetNodesRecursiveAsync(new Dictionary<string, CDSNode>(), new List<CDSNode> { a, b }).Result;
+            Assert.Equal(RequestStatus.Fatal, walk.Status);
+            Assert.Throws<ArgumentException>(() => _storage.EnumerateCloudAsync(Root(), null, null).GetAwaiter().GetResult());
+
+            // The root's listing is cached, so the cancelled token is first met below it.
+            Assert.ThrowsAny<OperationCanceledException>(() => _storage.GetAllCDSNodesAsync(new CancellationToken(true)).GetAwaiter().GetResult());
+        }
+
+        [Fact]
+        public void AnAddTheCacheAlwaysRefusesFailsAfterItsRetries()
+        {
+            // A node without an id breaks the table's key on every attempt.
+            var node = new CDSNode((CDSDataItem)null, "nowhere", true) { NodeId = null };
+            var add = Task.Run(() => _storage.AddToDatabaseWithRetry(node));
+            Assert.Equal(0, Task.WaitAny(new[] { add }, TimeSpan.FromSeconds(30)));
+            Assert.IsAssignableFrom<SQLite.SQLiteException>(add.Exception.GetBaseException());
+        }
+
+        [Fact]
         public void DownloadsANodesContent()
         {
             var path = Path.Combine("Docs", "fetch.txt");
@@ -162,8 +205,9 @@ namespace SolraBex.Tests
             Assert.True(_storage.GetQuotaAsync().Result.Content.quota > 0);
             var usage = _storage.GetUsageAsync().Result.Content;
             Assert.Equal(15, usage.doc.total.bytes + usage.other.total.bytes + usage.photo.total.bytes + usage.video.total.bytes);
-            // A count of files, not a sum of their bytes.
+            // A count of files, not a sum of their bytes; a folder's count is of its own files.
             Assert.Equal(2, _storage.GetFileTotalAsync().Result.Content);
+            Assert.Equal(1, _storage.GetFileTotalAsync(Root()).Result.Content);
             Assert.Equal("spring", _storage.GetCampaignAsync().Result.Content.splashId);
         }
     }

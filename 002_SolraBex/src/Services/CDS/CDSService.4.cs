@@ -69,7 +69,8 @@ namespace SolraBex.Services.CDS
                 }
                 else
                 {
-                    metadata = null;
+                    // Without a local MD5 none is sent; the service computes it from the content.
+                    metadata.md5 = null;
                 }
 
                 try

@@ -228,6 +228,10 @@ namespace SolraBex.ViewModels.Transfer
             
             _lowDiskCheckTimer.Start();
 
+            // Set before the walk starts and before the queue subscribes, so Enumerating reads
+            // true from the first item on and only the walk's end clears it.
+            _storageService.EnumeratingCloud = true;
+
             //run this calc async to prevent app blocking
             Task.Run(async () =>
             {
@@ -238,7 +242,14 @@ namespace SolraBex.ViewModels.Transfer
                 TransferBytes = _acctViewModel.AccountUsageTotalBytes;
                 FileTotal = _acctViewModel.FileTotal;
                 await _storageService.EnumerateCloudAsync(rootNode, TransferCancellationToken, null);
-            });
+            }).ContinueWith(walk =>
+            {
+                // A failed root call or walk stops the download and ends it as errored, instead
+                // of it completing with what was found, or waiting while Enumerating stays true.
+                _storageService.EnumeratingCloud = false;
+                CancelTransfer();
+                OnTransferError(LogEvents.DownloadQueueError, walk.Exception);
+            }, TaskContinuationOptions.OnlyOnFaulted);
 
             FrozenProgressTimer.Start();
 
@@ -247,9 +258,6 @@ namespace SolraBex.ViewModels.Transfer
 
             // The connection is kept so Cancel can disconnect the metric logger.
             MetricLoggerConnection = _metricLogger.Connect();    //connect the logger and save for Cancel
-
-            // Set before the queue subscribes, so Enumerating reads true from the first item on.
-            _storageService.EnumeratingCloud = true;
             
             TransferQueue.Transfer(
                 _storageService.EnumerateToDatabaseAsync(TransferQueue, TransferCancellationToken)

@@ -43,8 +43,8 @@ namespace SolraBex.Services.Storage.CDS
                     childrenResponse,
                     () => childrenResponse);
 
-                // A failed children request is not reported as an error. Execution falls through
-                // to OnCompleted with no nodes.
+                // A failed children request, like a failed walk below, fails the enumeration:
+                // through OnError when an observer exists, else by throwing.
                 if (childrenResponse.Status == RequestStatus.Success)
                 {
                     var dictionary = new Dictionary<string, CDSNode>();
@@ -69,14 +69,25 @@ namespace SolraBex.Services.Storage.CDS
                             "GetNodesRecursive",
                             totalResponse.Status);
                         var exception = new ArgumentException(message);
-                        // A failure is reported through OnError only when an observer exists, and
-                        // OnCompleted is then skipped.
+                        // A failure is reported through OnError when an observer exists, and
+                        // OnCompleted is then skipped; without one it is thrown to the caller.
                         if (observer != null)
                         {
                             observer.OnError(exception);
                             return;
                         }
+                        throw exception;
                     }
+                }
+                else
+                {
+                    var exception = new ArgumentException(String.Format(CultureInfo.InvariantCulture, "Response status from {0}: '{1}'", "GetChildren", childrenResponse.Status));
+                    if (observer != null)
+                    {
+                        observer.OnError(exception);
+                        return;
+                    }
+                    throw exception;
                 }
                 if (observer != null)
                 {
@@ -119,6 +130,7 @@ namespace SolraBex.Services.Storage.CDS
                     var returnValue = await this.GetNodesRecursiveAsync(
                         dictionary,
                         childrenResponse.Content,
+                        cancellationTokenNullable,
                         shortCircuitOnFile: shortCircuitOnFile);
                     Require.IsNotNull(
                         returnValue,

@@ -92,7 +92,7 @@ namespace SolraBex.Services.Storage.CDS
                     // throws first, the flag stays false and the next call lists the children from
                     // the service again.
                     parentNode.PulledChildren = true;
-                    AddToDatabaseWithRetry(parentNode);
+                    await AddToDatabaseWithRetry(parentNode);
 
                     return new CDSResponse<List<CDSNode>>(status, output, response.OriginalResponseStatusCode);
                 }
@@ -119,8 +119,9 @@ namespace SolraBex.Services.Storage.CDS
         public async Task<CDSResponse<long>> GetFileTotalAsync(CDSNode parentNode = null, CancellationToken? cancellationTokenNullable = null)
         {
             // The total is taken from the count reported by the service, not from the number of
-            // items returned in this response.
-            var response = await Service.ListNodes("kind:FILE", 1, cancellationTokenNullable, true);
+            // items returned in this response. Without a parent node the whole drive is counted.
+            var filters = parentNode == null ? "kind:FILE" : "kind:FILE AND parents:" + parentNode.NodeId;
+            var response = await Service.ListNodes(filters, 1, cancellationTokenNullable, true);
             Require.IsNotNull(response, () => response);
             if (response.Status == RequestStatus.Success)
             {
@@ -215,8 +216,8 @@ namespace SolraBex.Services.Storage.CDS
                     if (c.Type != CDSType.File && c.Type != CDSType.Asset)
                     {
                         // Each subfolder is walked depth-first with the same dictionary, options
-                        // and observer.
-                        var childrenAlt = await GetNodeDictionaryAsync(c, nodeDictionary, childrenIn, cancellationTokenNullable, observer, shortCircuitOnFile);
+                        // and observer, over its own listed children.
+                        var childrenAlt = await GetNodeDictionaryAsync(c, nodeDictionary, null, cancellationTokenNullable, observer, shortCircuitOnFile);
 
                         // The first subfolder that fails ends the whole walk. Its status is
                         // returned up through every level, and the files gathered so far are not

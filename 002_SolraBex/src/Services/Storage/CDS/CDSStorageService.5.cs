@@ -146,11 +146,14 @@ namespace SolraBex.Services.Storage.CDS
                                     observer,
                                     shortCircuitOnFile)
                                     .ConfigureAwait(continueOnCapturedContext: false);
-                        // The result of the most recent recursion replaces response. A failure
-                        // from an earlier subtree is overwritten if a later sibling's subtree
-                        // succeeds, and response is set again only when a later child has
-                        // grandchildren.
+                        // The result of the most recent recursion replaces response. A failed
+                        // subtree ends this level with its status, as a failed listing does, so
+                        // no later sibling can overwrite it.
                         response = grandChildrenResponse;
+                        if (response.Status != RequestStatus.Success)
+                        {
+                            break;
+                        }
                     }
                 }
 

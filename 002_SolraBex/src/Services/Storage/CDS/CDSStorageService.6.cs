@@ -135,8 +135,9 @@ namespace SolraBex.Services.Storage.CDS
         /// Runs the database action again every 500 ms while it throws SQLiteException or
         /// ArgumentException. The exception is rethrown once the attempt index exceeds 5, so the
         /// seventh failing attempt (i = 6) ends the loop. Other exception types end it at once.
+        /// Either way the exception reaches the caller through the returned task.
         /// </summary>
-        private async void addWithRetry(Action addToDatabase) {
+        private async Task addWithRetry(Action addToDatabase) {
             bool success = false;
             for (int i = 0; !success; i++) {
                 try {

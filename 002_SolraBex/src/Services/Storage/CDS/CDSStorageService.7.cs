@@ -120,10 +120,9 @@ namespace SolraBex.Services.Storage.CDS
                     CDSNode startNode = rootResponse.Content;
                     do
                     {
-                        // This passes the full PathRemote, not targetPath, so for a file the
-                        // search may stop at the file's own node. That case is handled by the
-                        // first path match below.
-                        CDSResponse<CDSNode> nodeResponse = await this.CheckCDSPathAsync(uploadItem.PathRemote, startNode, cancellationTokenNullable);
+                        // The folder path is searched, so for a file the search stops at its
+                        // folder and never at the file's own node.
+                        CDSResponse<CDSNode> nodeResponse = await this.CheckCDSPathAsync(targetPath, startNode, cancellationTokenNullable);
 
                         Platform.Diagnostics.Require.IsNotNull(nodeResponse);
 
@@ -135,8 +134,7 @@ namespace SolraBex.Services.Storage.CDS
 
                         startNode = nodeResponse.Content;
 
-                        // A file upload whose remote item already exists ends here, returning the
-                        // file node rather than its folder.
+                        // A folder upload ends here once its own path is found.
                         if (startNode.Path == uploadItem.PathRemote)
                         {
                             pathFound = true;

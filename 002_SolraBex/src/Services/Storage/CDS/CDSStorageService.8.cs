@@ -179,7 +179,7 @@ namespace SolraBex.Services.Storage.CDS
                         cdsPostProcessNode = response.Content.node;
 
                         Require.IsNotNull(cdsPostProcessNode);
-                        AddToDatabaseWithRetry(cdsPostProcessNode);
+                        await AddToDatabaseWithRetry(cdsPostProcessNode).ConfigureAwait(false);
                     }
 
                     returnResponse = response;

@@ -80,24 +80,25 @@ namespace SolraBex.Services.Storage.CDS
 			CdsDatabase.Clear();
 		}
 
-		public void AddToDatabaseBulkWithRetry(IEnumerable<CDSNode> nodes)
+		public Task AddToDatabaseBulkWithRetry(IEnumerable<CDSNode> nodes)
 		{
-			AddToDatabaseWithRetry(() => CdsDatabase.AddBulk(nodes));
+			return AddToDatabaseWithRetry(() => CdsDatabase.AddBulk(nodes));
 		}
 
-		public void AddToDatabaseWithRetry(CDSNode node)
+		public Task AddToDatabaseWithRetry(CDSNode node)
 		{
-			AddToDatabaseWithRetry(() => CdsDatabase.Add(node));
+			return AddToDatabaseWithRetry(() => CdsDatabase.Add(node));
 		}
 
 		/// <summary>
-		/// Retries with no limit or delay until the action completes without throwing. The lock is
-		/// released in finally so a failed attempt cannot block the next one. Being async void, the
-		/// public wrappers return before the write has finished.
+		/// Makes up to 7 attempts 500 ms apart until the action completes without throwing; the
+		/// seventh failure is passed on to the caller through the returned task. The lock is
+		/// released in finally so a failed attempt cannot block the next one.
 		/// </summary>
-		private async void AddToDatabaseWithRetry(Action addToDatabase)
+		private async Task AddToDatabaseWithRetry(Action addToDatabase)
 		{
 			var retry = true;
+			var attempts = 0;
 			do
 			{
 				try
@@ -116,6 +117,8 @@ namespace SolraBex.Services.Storage.CDS
 				catch (Exception exception)
 				{
 					_log.Event(LogEvents.UnhandledException, exception, RuntimeUtility.MethodName());
+					if (++attempts > 6) throw;
+					await Task.Delay(TimeSpan.FromMilliseconds(500));
 				}
 			} while (retry);
 		}
