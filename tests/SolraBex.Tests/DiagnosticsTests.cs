@@ -129,6 +129,87 @@ namespace SolraBex.Tests
         }
 
         [Fact]
+        public void AMaxLogFilesOfZeroStillWritesTheCurrentFile()
+        {
+            Set(FileLogger.LogDir, _logs);
+            Set(FileLogger.MaxLogFiles, 0);
+            FileLogger.Start(_bus);
+
+            LogManager.GetLogger(typeof(DiagnosticsTests)).Event(new LogEventTemplate.Builder { Level = Level.Info, Name = "Line" }.Build());
+
+            string current = Path.Combine(_logs, "SolraBex.current.log");
+            WaitUntil(() => File.Exists(current) && ReadShared(current).Contains("DiagnosticsTests Line"));
+        }
+
+        [Fact]
+        public void WritesWhileTheFileRollsDoNotFail()
+        {
+            Set(FileLogger.MaxLogFileBytes, 100);
+            Set(FileLogger.MaxLogFiles, 3);
+            using (var writer = new RollingFileWriter.Builder
+            {
+                LogDir = PCLStorage.FileSystem.Current.GetFolderFromPathAsync(_logs).Result,
+                FileNamePattern = FileLogger.LogName,
+                MaxPerFileBytes = FileLogger.MaxLogFileBytes,
+                MaxFileCount = FileLogger.MaxLogFiles
+            }.Build())
+            {
+                // Each line passes the size limit, so the file rolls while the next lines are written.
+                for (var watch = Stopwatch.StartNew(); watch.Elapsed < TimeSpan.FromSeconds(3); )
+                {
+                    writer.WriteLine(new string('x', 100));
+                    writer.Flush();
+                }
+            }
+        }
+
+        [Fact]
+        public void AnErrorOnTheRollCommandStreamIsNotThrown()
+        {
+            var commands = new Subject<object>();
+            var failure = new IOException("bus failed");
+            using (var writer = new RollingFileWriter.Builder
+            {
+                LogDir = PCLStorage.FileSystem.Current.GetFolderFromPathAsync(_logs).Result,
+                FileNamePattern = FileLogger.LogName,
+                MaxPerFileBytes = FileLogger.MaxLogFileBytes,
+                MaxFileCount = FileLogger.MaxLogFiles,
+                CommandStream = commands
+            }.Build())
+            {
+                writer.WriteLine("line");
+                commands.OnError(failure);
+                Thread.Sleep(500);
+            }
+            // Thrown again on the roll thread, the error would have a stack trace.
+            Assert.Null(failure.StackTrace);
+        }
+
+        [Fact]
+        public void AnErrorOnTheBusClosesTheLogFiles()
+        {
+            Set(FileLogger.LogDir, _logs);
+            Set(HealthMetricsConfiguration.LogRoot, Path.Combine(_logs, "health"));
+            Set(BusinessMetricsConfiguration.LogRoot, Path.Combine(_logs, "business"));
+            FileLogger.Start(_bus);
+            HealthMetricLogger.Start(_bus, EventStream.Observer);
+            BusinessMetricLogger.Start(_bus, EventStream.Observer);
+            CrashReporter.LogHealthMetric(CrashMetricCounters.UnhandledWpfException);
+            BusinessMetrics.Fire(BusinessMetricEventName.ButtonClicked, "ManageStorage");
+            string[] current = { Path.Combine(_logs, "SolraBex.current.log"), Path.Combine(_logs, "health", "SolraBex.hmetrics.current.log"), Path.Combine(_logs, "business", "SolraBex.bmetrics.current.log") };
+            WaitUntil(() => current.All(f => File.Exists(f) && ReadShared(f).Length > 0));
+
+            var failure = new IOException("bus failed");
+
+            _bus.OnError(failure);
+
+            // A file still open in a writer can't be opened unshared. No reader of the bus throws
+            // the error again on its own thread, which would give it a stack trace.
+            WaitUntil(() => current.All(f => { try { using (new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.None)) return true; } catch (IOException) { return false; } }));
+            Assert.Null(failure.StackTrace);
+        }
+
+        [Fact]
         public void HealthMetricsAreWrittenUploadedAndRemoved()
         {
             Set(HealthMetricsConfiguration.LogRoot, _logs);

@@ -32,8 +32,8 @@ namespace SolraBex.Configuration.Items
         public static readonly Configurable<long> MaxPerFileBytes = new Configurable<long>(() => MaxPerFileBytes, 1 << 20);
 
         /// <summary>
-        /// Keys must equal UserInfo.Domain exactly; an unlisted domain makes the uploader's region
-        /// lookup throw.
+        /// Keys must equal UserInfo.Domain exactly; an unlisted domain gives the uploader an empty
+        /// region.
         /// </summary>
         public static readonly Configurable<Dictionary<string, string>> RegionMap = new Configurable<Dictionary<string, string>>(() => RegionMap, 
             new Dictionary<string, string>()

@@ -67,7 +67,8 @@ namespace SolraBex.Diagnostics.Logging
                                                                                                     PositionReportingStream nextStream = null;
                                                                                                     // Each source is followed by Return(false), so
                                                                                                     // FirstOrDefault returns false when a source
-                                                                                                    // completes without a trigger and generation then
+                                                                                                    // completes without a trigger (the command stream
+                                                                                                    // also when it fails) and generation then
                                                                                                     // ends. The size limit is read again on each
                                                                                                     // position report, so remote changes apply.
                                                                                                     bool shouldRoll = RX.Observable.Merge
@@ -79,7 +80,7 @@ namespace SolraBex.Diagnostics.Logging
                                                                                                         ),
                                                                                                         RX.Observable.Concat
                                                                                                         (
-                                                                                                            _commandStream.Where(x => ReferenceEquals(x, _rollLogCommand)).Select(x => true),
+                                                                                                            _commandStream.Where(x => ReferenceEquals(x, _rollLogCommand)).Select(x => true).Catch(RX.Observable.Empty<bool>()),
                                                                                                             RX.Observable.Return(false)
                                                                                                         )
                                                                                                     ).FirstOrDefault();
@@ -128,7 +129,7 @@ namespace SolraBex.Diagnostics.Logging
 
             // Delete any older logs to make room for new ones - this includes the CurrentFileIndicator one
             // This relies on the current instance being the most recent file
-            while (currentFiles.Count >= _maxFileCount.Value)
+            while (currentFiles.Count > 0 && currentFiles.Count >= _maxFileCount.Value)
             {
                 var file = currentFiles.Pop();
                 // A failed delete is ignored, but the file is still popped so the loop always

@@ -31,6 +31,7 @@ namespace SolraBex.Diagnostics.Logging
         public readonly object RollLogCommand;
 
         private readonly THREADING.ManualResetEventSlim _waiter;
+        private readonly object _writeLock = new object();
         private System.IDisposable _fileGeneratorSub;
         private volatile IO.TextWriter _writer;
 
@@ -50,13 +51,14 @@ namespace SolraBex.Diagnostics.Logging
         public override void Write(char value)
         {
             // The waiter is set only when the first writer arrives. After Dispose sets _writer to
-            // null, writes skip the wait.
+            // null, writes skip the wait and are dropped.
             if (_writer == null)
                 _waiter.Wait();
 
+            lock (_writeLock)
             try
             {
-                _writer.Write(value);
+                _writer?.Write(value);
             }
             catch (System.IO.IOException ex)
             {
@@ -68,7 +70,8 @@ namespace SolraBex.Diagnostics.Logging
 
         public override void Flush()
         {
-            _writer?.Flush();
+            lock (_writeLock)
+                _writer?.Flush();
         }
 
         protected override void Dispose(bool disposing)
@@ -84,9 +87,12 @@ namespace SolraBex.Diagnostics.Logging
 
         private void SwapWriters(IO.TextWriter nextWriter)
         {
-            // Exchange makes the swap atomic against concurrent writes. A null old writer means
-            // this is the first file, so waiting writers are released.
-            IO.TextWriter oldWriter = THREADING.Interlocked.Exchange(ref _writer, nextWriter);
+            // The lock lets a write or flush in progress on the old writer end before the swap, so
+            // only the swap touches the old writer afterwards. A null old writer means this is the
+            // first file, so waiting writers are released.
+            IO.TextWriter oldWriter;
+            lock (_writeLock)
+                oldWriter = THREADING.Interlocked.Exchange(ref _writer, nextWriter);
             if (oldWriter != null)
                 oldWriter.FlushAsync().ContinueWith(_ => oldWriter.Dispose());
             else

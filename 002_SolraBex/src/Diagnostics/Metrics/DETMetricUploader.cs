@@ -89,10 +89,8 @@ namespace SolraBex.Diagnostics.Metrics
                 if (HealthMetricsConfiguration.RegionMap != null &&
                     UserInfo.Domain != null)
                 {
-                        // The lookup happens whenever the domain is non-null, so a domain missing
-                        // from the map throws KeyNotFoundException, which the IOException handler
-                        // below does not catch.
-                        region = HealthMetricsConfiguration.RegionMap.Value[UserInfo.Domain];
+                        // A domain missing from the map leaves the region empty.
+                        HealthMetricsConfiguration.RegionMap.Value.TryGetValue(UserInfo.Domain, out region);
                 }
                 if (UserInfo.Domain != null)
                 {
@@ -201,7 +199,7 @@ namespace SolraBex.Diagnostics.Metrics
                     if (HealthMetricsConfiguration.RegionMap != null &&
                         UserInfo.Domain != null)
                     {
-                        region = HealthMetricsConfiguration.RegionMap.Value[UserInfo.Domain];
+                        HealthMetricsConfiguration.RegionMap.Value.TryGetValue(UserInfo.Domain, out region);
                     }
                     if (UserInfo.Domain != null)
                     {

@@ -96,10 +96,10 @@ namespace SolraBex.Diagnostics.Metrics
                 return base.GetLogFileList(); 
             }
 
-            // The assignment runs inside Observable.Return's argument, so _lastCustomerId is
-            // updated when this method is called, before anything subscribes; a later call lists
-            // files without rewriting even if this pass never ran.
-            return System.Reactive.Linq.Observable.Return(_lastCustomerId = UserInfo.CustomerID.Value)
+            // _lastCustomerId is updated only when this pass has gone through every file, so a pass
+            // that never ran or failed partway is done again by a later call.
+            var customerId = UserInfo.CustomerID.Value;
+            return System.Reactive.Linq.Observable.Return(customerId)
                 .SelectMany(_ => base.GetLogFileList())
                 .SelectMany(async (file) =>
                 {
@@ -118,7 +118,8 @@ namespace SolraBex.Diagnostics.Metrics
                         _log.Event(LogEvents.RewriteFailed, ex);
                     }
                     return file;
-                });
+                })
+                .Do(_ => { }, () => _lastCustomerId = customerId);
         }
 
         protected override void Roll()

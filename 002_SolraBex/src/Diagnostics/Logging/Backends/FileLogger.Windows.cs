@@ -64,6 +64,8 @@ namespace SolraBex.Diagnostics.Logging.Backends
                        }
                        catch (Exception) { }
                    },
+                   // An error ends the bus too; disposing the writer flushes and closes its file.
+                   onError: _ => writer.Dispose(),
                    onCompleted: () =>
                    {
                        // Flushes before disposing so that buffered lines reach the file when the

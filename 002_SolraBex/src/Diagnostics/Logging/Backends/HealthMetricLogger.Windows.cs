@@ -53,6 +53,8 @@ namespace SolraBex.Diagnostics.Logging.Backends
                        }
                        catch (Exception) { }
                    },
+                   // An error ends the bus too; disposing the writer flushes and closes its file.
+                   onError: _ => writer.Dispose(),
                    onCompleted: () =>
                    {
                        if (writer != null)
