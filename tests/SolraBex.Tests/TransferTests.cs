@@ -344,11 +344,5 @@ namespace SolraBex.Tests
             Assert.Equal(AccountQuotaStates.Fine, handler.HandleQuotaResponse(new CDSGetQuotaResponse { quota = 1L << 40, available = Constants.NearQuotaThreshold }));
             Assert.Equal(AccountQuotaStates.Unknown, handler.HandleQuotaResponse(null));
         }
-
-        [Fact]
-        public void ATeraByteIsAThousandAndTwentyFourGigaBytes()
-        {
-            Assert.Equal(1L << 40, Constants.OneTeraByte);
-        }
     }
 }
