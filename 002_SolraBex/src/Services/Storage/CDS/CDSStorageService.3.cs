@@ -43,8 +43,10 @@ namespace SolraBex.Services.Storage.CDS
                     childrenResponse,
                     () => childrenResponse);
 
-                // A failed children request, like a failed walk below, fails the enumeration:
-                // through OnError when an observer exists, else by throwing.
+                // A failed children request, like a failed walk, fails the enumeration: through
+                // OnError when an observer exists, else by throwing.
+                var failedCall = "GetChildren";
+                var status = childrenResponse.Status;
                 if (childrenResponse.Status == RequestStatus.Success)
                 {
                     var dictionary = new Dictionary<string, CDSNode>();
@@ -61,27 +63,19 @@ namespace SolraBex.Services.Storage.CDS
                         totalResponse,
                         () => totalResponse);
 
-                    if (totalResponse.Status != RequestStatus.Success)
-                    {
-                        var message = String.Format(
-                            CultureInfo.InvariantCulture,
-                            "Response status from {0}: '{1}'",
-                            "GetNodesRecursive",
-                            totalResponse.Status);
-                        var exception = new ArgumentException(message);
-                        // A failure is reported through OnError when an observer exists, and
-                        // OnCompleted is then skipped; without one it is thrown to the caller.
-                        if (observer != null)
-                        {
-                            observer.OnError(exception);
-                            return;
-                        }
-                        throw exception;
-                    }
+                    failedCall = "GetNodesRecursive";
+                    status = totalResponse.Status;
                 }
-                else
+                if (status != RequestStatus.Success)
                 {
-                    var exception = new ArgumentException(String.Format(CultureInfo.InvariantCulture, "Response status from {0}: '{1}'", "GetChildren", childrenResponse.Status));
+                    var message = String.Format(
+                        CultureInfo.InvariantCulture,
+                        "Response status from {0}: '{1}'",
+                        failedCall,
+                        status);
+                    var exception = new ArgumentException(message);
+                    // A failure is reported through OnError when an observer exists, and
+                    // OnCompleted is then skipped; without one it is thrown to the caller.
                     if (observer != null)
                     {
                         observer.OnError(exception);
