@@ -35,7 +35,7 @@ namespace SolraBex.Tests
     /// <summary>
     /// Uploads, downloads and the account view model against the stand-in, the queues, items and view
     /// models joined as CloudDriveApplication joins them. UploadViewModel is WPF, so its pipeline is
-    /// driven here through the 002 parts it joins; DownloadViewModel's starts with a folder picker, so
+    /// driven here through the SolraBex.Core parts it joins; DownloadViewModel's starts with a folder picker, so
     /// its pipeline after the picker is driven the same way.
     /// </summary>
     public sealed class TransferTests : IDisposable
