@@ -156,8 +156,8 @@ namespace SolraBex
             LinkCommandFactory linkCommandFactory = new LinkCommandFactory(UserLinks.LinkFormats, link => Process.Start(link), link => Process.Start("IExplore.exe", link));
 
             AuthenticatedClientProvider pandaAuthenticatedHttpProvider = new PandaAuthenticatedHttpClientProvider(httpClient, panda);
-            CDSAuthentication a2zAuthenticator = new CDSAuthentication(panda);
-            CDSStorageService cdsStorageService = new CDSStorageService(a2zAuthenticator, pandaAuthenticatedHttpProvider, _cancellationTokenSource.Token, _networkDetector);
+            CDSAuthentication cdsAuthentication = new CDSAuthentication(panda);
+            CDSStorageService cdsStorageService = new CDSStorageService(cdsAuthentication, pandaAuthenticatedHttpProvider, _cancellationTokenSource.Token, _networkDetector);
 
             LoginModel loginModel = new LoginModel.Builder
                                                     {
