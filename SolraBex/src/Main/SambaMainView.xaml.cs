@@ -183,7 +183,7 @@ namespace SolraBex.Main
             UploadCompletedNotice.DataContext = SharedContext;
             DownloadCanceledNotice.DataContext = SharedContext;
             UploadCancelledNotice.DataContext = SharedContext;
-            stickySP.DataContext = SharedContext;
+            StoragePlansNotice.DataContext = SharedContext;
             DnDContainer.DataContext = SharedContext;
             Banner.DataContext = _bannerViewModel;
             ViewCDWebCommand = new ReactiveCommand();
