@@ -86,13 +86,13 @@ namespace SolraBex.ViewModels.Promotions
             _ftueKillTimer.IntervalElapsed += _ftueKillTimer_IntervalElapsed;
 
             /* Get WebSite cookies */
-            var respone = loginService.GetWebSiteCookiesAsync(UserInfo.AuthCountry, cancellationToken);
+            var response = loginService.GetWebSiteCookiesAsync(UserInfo.AuthCountry, cancellationToken);
             // Runs on the constructing thread's context so the browser is touched on the UI
             // thread. A faulted or cancelled cookie task throws at Result and the page never
             // loads; the timer then closes it.
-            respone.ContinueWith((response2) =>
+            response.ContinueWith((completedResponse) =>
             {
-                cookies = response2.Result;
+                cookies = completedResponse.Result;
                 foreach (var cookie in cookies)
                 {
                     // Cookies are set before Load so the first request is already signed in.
@@ -100,7 +100,7 @@ namespace SolraBex.ViewModels.Promotions
                     cookie.HttpOnly, true, cookie.Expires);
                 }
 
-                Browser.LifeSpanHandler = new ExternalBrowserPopupHandler(); ;
+                Browser.LifeSpanHandler = new ExternalBrowserPopupHandler();
                 Browser.Load(url);
                 // Subscribed after Load, so a very fast first frame end could go unhandled.
                 Browser.FrameLoadEnd += Browser_FrameLoadEnd;
