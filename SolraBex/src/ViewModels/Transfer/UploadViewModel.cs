@@ -182,9 +182,9 @@ namespace SolraBex.ViewModels.Transfer {
             long length = FileSystemUtility.FileSize(file);
 
             FileTotal += 1;
-            TransferBytes += Convert.ToInt64(length);
+            TransferBytes += length;
 
-            UploadQueue.Add(file, path, Convert.ToInt64(length));
+            UploadQueue.Add(file, path, length);
           } else {
             // The dropped folder's own remote folder is created before its files are queued. Its
             // files are enumerated recursively.
@@ -212,9 +212,9 @@ namespace SolraBex.ViewModels.Transfer {
                   long length = FileSystemUtility.FileSize(absolutePath);
 
                   FileTotal += 1;
-                  TransferBytes += Convert.ToInt64(length);
+                  TransferBytes += length;
 
-                  UploadQueue.Add(absolutePath, path, Convert.ToInt64(length));
+                  UploadQueue.Add(absolutePath, path, length);
                 }
               }
             }
