@@ -36,7 +36,7 @@ namespace SolraBex.UXModels.Transfer.Items
 
         private readonly CDSStorageService _service;
 
-        private CancellationTokenSource _linkedCancelationCreateTokenSource;
+        private CancellationTokenSource _linkedCancellationTokenSource;
         private byte[] _MD5;
         private CDSNode _node;
         private IObserver<long> _observer;
@@ -134,8 +134,8 @@ namespace SolraBex.UXModels.Transfer.Items
         {
             // The linked source is kept in a field so that Dispose can release it. A later call
             // replaces it.
-            _linkedCancelationCreateTokenSource = CancellationTokenSource.CreateLinkedTokenSource(ItemCancellationToken, opToken);
-            var nopCancellationToken = _linkedCancelationCreateTokenSource.Token;
+            _linkedCancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(ItemCancellationToken, opToken);
+            var nopCancellationToken = _linkedCancellationTokenSource.Token;
 
             // Ensure parent directory exists.
             var localDirectory = Path.GetDirectoryName(LocalPath);
@@ -235,7 +235,7 @@ namespace SolraBex.UXModels.Transfer.Items
                 // interrupts it.
                 var downloadStream = CDSObservableHelpers.RetryCDSRequest(Observable.FromAsync(_ => _service.DownloadFileAsync(_node, ItemCancellationToken)), 2);
 
-                IDisposable ODownload = downloadStream.Do(_ => { _log.Event(LogEvents.DownloadStarted, LocalPath); })
+                IDisposable download = downloadStream.Do(_ => { _log.Event(LogEvents.DownloadStarted, LocalPath); })
                     .SelectMany(stream =>
                         Observable.Using(() => stream, src =>
                             Observable.Using(async _ => await GetLocalStreamAsync(_node.MD5, ItemCancellationToken),
@@ -428,7 +428,7 @@ namespace SolraBex.UXModels.Transfer.Items
                 // This runs when the subscription is disposed. The temporary file is moved into
                 // place only if State is Completed at that moment. The delete afterwards removes
                 // whatever is left in the temporary location, whether or not the move ran.
-                var oCleanup = Disposable.Create(() =>
+                var cleanup = Disposable.Create(() =>
                 {
                     // Final location depends on whether or not we successfully completed the download.
                     if (State == FileState.Completed)
@@ -457,7 +457,7 @@ namespace SolraBex.UXModels.Transfer.Items
                 });
 
                 // Disposing _transfer stops the copy first and then runs the move and delete step.
-                _transfer = new CompositeDisposable(ODownload, oCleanup);
+                _transfer = new CompositeDisposable(download, cleanup);
 
                 return _transfer;
             });
@@ -476,9 +476,9 @@ namespace SolraBex.UXModels.Transfer.Items
                     _transfer.Dispose();
                 }
 
-                if (_linkedCancelationCreateTokenSource != null)
+                if (_linkedCancellationTokenSource != null)
                 {
-                    _linkedCancelationCreateTokenSource.Dispose();
+                    _linkedCancellationTokenSource.Dispose();
                 }
             }
 
@@ -648,11 +648,11 @@ namespace SolraBex.UXModels.Transfer.Items
             _log.Event(LogEvents.FilePathRenamed, LocalPath);
         }
 
-        private void UpdateTransferPosition(long bytesTransfered)
+        private void UpdateTransferPosition(long bytesTransferred)
         {
             // Written atomically because stream callbacks and the error handler run on different
             // threads.
-            Interlocked.Exchange(ref _transferPosition, bytesTransfered);
+            Interlocked.Exchange(ref _transferPosition, bytesTransferred);
         }
 
         private static void LogTransferPositionException(Exception ex)
