@@ -191,9 +191,9 @@ namespace SolraBex.UXModels.Transfer.Items
             if ((ItemCancellationToken.IsCancellationRequested))
             {
                 // Cancel if global token cancelled.
-                if (GlobalCancelationToken != null)
+                if (GlobalCancellationToken != null)
                 {
-                    if (((CancellationToken)GlobalCancelationToken).IsCancellationRequested)
+                    if (((CancellationToken)GlobalCancellationToken).IsCancellationRequested)
                     {
                         State = FileState.Canceled;
                         return Observable.Empty<long>();
@@ -308,7 +308,7 @@ namespace SolraBex.UXModels.Transfer.Items
 
                             if (ex is OperationCanceledException)
                             {
-                                if (GlobalCancelationToken != null && ((CancellationToken)(GlobalCancelationToken)).IsCancellationRequested)
+                                if (GlobalCancellationToken != null && ((CancellationToken)(GlobalCancellationToken)).IsCancellationRequested)
                                 {
                                     State = FileState.Canceled;
                                     obs.OnNext(Item.Size - TransferPosition);

@@ -26,7 +26,7 @@ namespace SolraBex.UXModels.Transfer.Items
             CloudDriveParentDirectory = cloudDriveParentDirectory;
             LocalParentDirectory = localParentDirectory;
             CompletionPath = completionPath;
-            GlobalCancelationToken = globalCancellationToken;
+            GlobalCancellationToken = globalCancellationToken;
             _itemCancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(globalCancellationToken);
             TransferItemFrozenProgressTimer = new SchedulerTimer
             {
@@ -77,7 +77,7 @@ namespace SolraBex.UXModels.Transfer.Items
             get { return _itemCancellationTokenSource.Token; }
         }
 
-        public CancellationToken? GlobalCancelationToken { get; private set; }
+        public CancellationToken? GlobalCancellationToken { get; private set; }
 
         public NetworkDetector MyNetworkDetector { get; set; }
 
