@@ -49,7 +49,7 @@ namespace SolraBex.ViewModels.Transfer
         private int _errorCount;
         private TransferItemErrors _errorItems;
         private long _fileTotal;
-        private bool _isAccountOverQuotaErrorOccured;
+        private bool _isAccountOverQuotaErrorOccurred;
         private ObservableAsPropertyHelper<bool> _isNetworkAvailableHelper;
         private bool _isPrimeAvailable;
         private bool _isProgressFrozen;
@@ -86,7 +86,7 @@ namespace SolraBex.ViewModels.Transfer
             _detector = Require.IsNotNull(detector);
 
             _acctViewModel = Require.IsNotNull(acctViewModel);
-            _isAccountOverQuotaErrorOccured = false;
+            _isAccountOverQuotaErrorOccurred = false;
 
             _isNetworkAvailableHelper = Observable.FromEventPattern(a => detector.AvailabilityChanged += a, a => detector.AvailabilityChanged -= a).Select(_ => _detector.IsAvailable).ToProperty(this, me => me.IsNetworkAvailable, initialValue: detector.IsAvailable);
 
@@ -238,10 +238,10 @@ namespace SolraBex.ViewModels.Transfer
             protected set { this.RaiseAndSetIfChanged(ref _fileTotal, value); }
         }
 
-        public bool IsAccountOverQuotaErrorOccured
+        public bool IsAccountOverQuotaErrorOccurred
         {
-            get { return _isAccountOverQuotaErrorOccured; }
-            set { this.RaiseAndSetIfChanged(ref _isAccountOverQuotaErrorOccured, value); }
+            get { return _isAccountOverQuotaErrorOccurred; }
+            set { this.RaiseAndSetIfChanged(ref _isAccountOverQuotaErrorOccurred, value); }
         }
 
         public bool IsInCompletedState
@@ -390,7 +390,7 @@ namespace SolraBex.ViewModels.Transfer
             ProgressSubject.OnNext(0);
             ErrorItems.Clear();
             ErrorCount = 0;
-            IsAccountOverQuotaErrorOccured = false;
+            IsAccountOverQuotaErrorOccurred = false;
             SuccessfulTransfers = 0;
             SuccessfulTransfersAndSkippedTransfers = 0;
             CurrentTransferringFileNumber = 0;
@@ -518,9 +518,9 @@ namespace SolraBex.ViewModels.Transfer
             // (InsertOrReplace on the same key) does not inflate it.
             ErrorCount = ErrorItems.Count();
 
-            if (!IsAccountOverQuotaErrorOccured && errorInfo.ErrorState ==TransferErrorState.AccountOverQuota)
+            if (!IsAccountOverQuotaErrorOccurred && errorInfo.ErrorState ==TransferErrorState.AccountOverQuota)
             {
-                IsAccountOverQuotaErrorOccured = true;
+                IsAccountOverQuotaErrorOccurred = true;
             }
         }
 
