@@ -168,7 +168,7 @@ namespace SolraBex.ViewModels.Transfer
 
             // Only transitions to unavailable fire the disconnect metric; reconnects are filtered
             // out.
-            var off = Observable
+            var networkDisconnected = Observable
                 .FromEventPattern(h => detector.AvailabilityChanged += h,
                     h => detector.AvailabilityChanged -= h)
                 .Where(_ => detector.IsAvailable == false)
@@ -177,7 +177,7 @@ namespace SolraBex.ViewModels.Transfer
                     BusinessMetrics.Fire(NetworkDisconnectedMetricEvent, string.Empty);
                 });
 
-            var on = Observable.FromEventPattern(h => powerModeChangeSource.Suspending += h,
+            var suspending = Observable.FromEventPattern(h => powerModeChangeSource.Suspending += h,
                     h => powerModeChangeSource.Suspending -= h)
                     .Do(_ =>
                     {
@@ -186,7 +186,7 @@ namespace SolraBex.ViewModels.Transfer
             
             // Publish makes this cold until connected, so no network or suspend metrics fire until
             // MetricLoggerConnection is assigned from Connect.
-            _metricLogger = Observable.Merge(off, on).Select(_ => Unit.Default).Publish();
+            _metricLogger = Observable.Merge(networkDisconnected, suspending).Select(_ => Unit.Default).Publish();
         }
 
         public long AccountQuotaBytes
