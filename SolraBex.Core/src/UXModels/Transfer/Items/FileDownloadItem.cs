@@ -135,7 +135,6 @@ namespace SolraBex.UXModels.Transfer.Items
             // The linked source is kept in a field so that Dispose can release it. A later call
             // replaces it.
             _linkedCancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(ItemCancellationToken, opToken);
-            var nopCancellationToken = _linkedCancellationTokenSource.Token;
 
             // Ensure parent directory exists.
             var localDirectory = Path.GetDirectoryName(LocalPath);
@@ -169,9 +168,7 @@ namespace SolraBex.UXModels.Transfer.Items
 
             // Writes stop once the item token is cancelled. The copy then surfaces as
             // OperationCanceledException.
-            var c = new CancellableStream(stream, ItemCancellationToken);
-
-            return c;
+            return new CancellableStream(stream, ItemCancellationToken);
         }
 
         public override IObservable<long> Transfer(NetworkDetector detector)
