@@ -133,8 +133,7 @@ namespace SolraBex.ViewModels.Transfer
 
             if (FileSystemUtility.DriveFreeBytes(DestinationPath, out freeBytes))
             {
-                // 104857600 is 100 * 1024 * 1024 bytes, that is 100 MiB.
-                if (freeBytes < 104857600ul)
+                if (freeBytes < Constants.FreeSpaceStopLimit)
                 {
                     // The timer stops before Cancel so later ticks cannot cancel again or show the
                     // warning a second time.
@@ -201,7 +200,7 @@ namespace SolraBex.ViewModels.Transfer
                 ulong destReq = (ulong) AccountUsageBytes;
                 // The first test comes before the subtraction so the unsigned difference cannot
                 // wrap around when free space is no larger than the need.
-                if ((destFree <= destReq) || (destFree - destReq < 1073741824ul))
+                if ((destFree <= destReq) || (destFree - destReq < Constants.FreeSpaceLimit))
                 {
                     // A Yes answer continues despite low space. Only No returns to Idle.
                     if (

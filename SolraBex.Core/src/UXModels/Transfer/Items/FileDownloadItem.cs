@@ -327,22 +327,22 @@ namespace SolraBex.UXModels.Transfer.Items
                             {
                                 _log.Event(LogEvents.DownloadFailed, ex, LocalPath, hr);
 
-                                if (hr == 0x80070070u || hr == 0x80070027u)
+                                if (hr == Constants.ERROR_DISK_FULL || hr == Constants.ERROR_HANDLE_DISK_FULL)
                                 {
                                     State = FileState.Error;
                                     ErrorState = TransferErrorState.OutOfStorage;
                                 }
-                                else if (hr == 0x800700CEu)
+                                else if (hr == Constants.COR_E_PATHTOOLONG)
                                 {
                                     State = FileState.Error;
                                     ErrorState = TransferErrorState.PathTooLong;
                                 }
-                                else if (hr == 0x80070020u)
+                                else if (hr == Constants.COR_E_FILEINUSE)
                                 {
                                     State = FileState.Error;
                                     ErrorState = TransferErrorState.FileInUse;
                                 }
-                                else if (hr == 0x80131620u)
+                                else if (hr == Constants.COR_E_IO)
                                 {
                                     // The innermost exception is the one passed to OnError.
                                     while (ex.InnerException != null)
