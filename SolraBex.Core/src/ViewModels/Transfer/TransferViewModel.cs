@@ -49,7 +49,7 @@ namespace SolraBex.ViewModels.Transfer
         private int _errorCount;
         private TransferItemErrors _errorItems;
         private long _fileTotal;
-        private bool _isAccountOverQuotaErrorOccured;
+        private bool _isAccountOverQuotaErrorOccurred;
         private ObservableAsPropertyHelper<bool> _isNetworkAvailableHelper;
         private bool _isPrimeAvailable;
         private bool _isProgressFrozen;
@@ -86,7 +86,7 @@ namespace SolraBex.ViewModels.Transfer
             _detector = Require.IsNotNull(detector);
 
             _acctViewModel = Require.IsNotNull(acctViewModel);
-            _isAccountOverQuotaErrorOccured = false;
+            _isAccountOverQuotaErrorOccurred = false;
 
             _isNetworkAvailableHelper = Observable.FromEventPattern(a => detector.AvailabilityChanged += a, a => detector.AvailabilityChanged -= a).Select(_ => _detector.IsAvailable).ToProperty(this, me => me.IsNetworkAvailable, initialValue: detector.IsAvailable);
 
@@ -168,7 +168,7 @@ namespace SolraBex.ViewModels.Transfer
 
             // Only transitions to unavailable fire the disconnect metric; reconnects are filtered
             // out.
-            var off = Observable
+            var networkDisconnected = Observable
                 .FromEventPattern(h => detector.AvailabilityChanged += h,
                     h => detector.AvailabilityChanged -= h)
                 .Where(_ => detector.IsAvailable == false)
@@ -177,7 +177,7 @@ namespace SolraBex.ViewModels.Transfer
                     BusinessMetrics.Fire(NetworkDisconnectedMetricEvent, string.Empty);
                 });
 
-            var on = Observable.FromEventPattern(h => powerModeChangeSource.Suspending += h,
+            var suspending = Observable.FromEventPattern(h => powerModeChangeSource.Suspending += h,
                     h => powerModeChangeSource.Suspending -= h)
                     .Do(_ =>
                     {
@@ -186,7 +186,7 @@ namespace SolraBex.ViewModels.Transfer
             
             // Publish makes this cold until connected, so no network or suspend metrics fire until
             // MetricLoggerConnection is assigned from Connect.
-            _metricLogger = Observable.Merge(off, on).Select(_ => Unit.Default).Publish();
+            _metricLogger = Observable.Merge(networkDisconnected, suspending).Select(_ => Unit.Default).Publish();
         }
 
         public long AccountQuotaBytes
@@ -238,10 +238,10 @@ namespace SolraBex.ViewModels.Transfer
             protected set { this.RaiseAndSetIfChanged(ref _fileTotal, value); }
         }
 
-        public bool IsAccountOverQuotaErrorOccured
+        public bool IsAccountOverQuotaErrorOccurred
         {
-            get { return _isAccountOverQuotaErrorOccured; }
-            set { this.RaiseAndSetIfChanged(ref _isAccountOverQuotaErrorOccured, value); }
+            get { return _isAccountOverQuotaErrorOccurred; }
+            set { this.RaiseAndSetIfChanged(ref _isAccountOverQuotaErrorOccurred, value); }
         }
 
         public bool IsInCompletedState
@@ -390,7 +390,7 @@ namespace SolraBex.ViewModels.Transfer
             ProgressSubject.OnNext(0);
             ErrorItems.Clear();
             ErrorCount = 0;
-            IsAccountOverQuotaErrorOccured = false;
+            IsAccountOverQuotaErrorOccurred = false;
             SuccessfulTransfers = 0;
             SuccessfulTransfersAndSkippedTransfers = 0;
             CurrentTransferringFileNumber = 0;
@@ -518,9 +518,9 @@ namespace SolraBex.ViewModels.Transfer
             // (InsertOrReplace on the same key) does not inflate it.
             ErrorCount = ErrorItems.Count();
 
-            if (!IsAccountOverQuotaErrorOccured && errorInfo.ErrorState ==TransferErrorState.AccountOverQuota)
+            if (!IsAccountOverQuotaErrorOccurred && errorInfo.ErrorState ==TransferErrorState.AccountOverQuota)
             {
-                IsAccountOverQuotaErrorOccured = true;
+                IsAccountOverQuotaErrorOccurred = true;
             }
         }
 

@@ -36,7 +36,7 @@ namespace SolraBex.UXModels.Transfer.Items
 
         private readonly CDSStorageService _service;
 
-        private CancellationTokenSource _linkedCancelationCreateTokenSource;
+        private CancellationTokenSource _linkedCancellationTokenSource;
         private byte[] _MD5;
         private CDSNode _node;
         private IObserver<long> _observer;
@@ -134,8 +134,7 @@ namespace SolraBex.UXModels.Transfer.Items
         {
             // The linked source is kept in a field so that Dispose can release it. A later call
             // replaces it.
-            _linkedCancelationCreateTokenSource = CancellationTokenSource.CreateLinkedTokenSource(ItemCancellationToken, opToken);
-            var nopCancellationToken = _linkedCancelationCreateTokenSource.Token;
+            _linkedCancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(ItemCancellationToken, opToken);
 
             // Ensure parent directory exists.
             var localDirectory = Path.GetDirectoryName(LocalPath);
@@ -169,9 +168,7 @@ namespace SolraBex.UXModels.Transfer.Items
 
             // Writes stop once the item token is cancelled. The copy then surfaces as
             // OperationCanceledException.
-            var c = new CancellableStream(stream, ItemCancellationToken);
-
-            return c;
+            return new CancellableStream(stream, ItemCancellationToken);
         }
 
         public override IObservable<long> Transfer(NetworkDetector detector)
@@ -191,9 +188,9 @@ namespace SolraBex.UXModels.Transfer.Items
             if ((ItemCancellationToken.IsCancellationRequested))
             {
                 // Cancel if global token cancelled.
-                if (GlobalCancelationToken != null)
+                if (GlobalCancellationToken != null)
                 {
-                    if (((CancellationToken)GlobalCancelationToken).IsCancellationRequested)
+                    if (((CancellationToken)GlobalCancellationToken).IsCancellationRequested)
                     {
                         State = FileState.Canceled;
                         return Observable.Empty<long>();
@@ -235,7 +232,7 @@ namespace SolraBex.UXModels.Transfer.Items
                 // interrupts it.
                 var downloadStream = CDSObservableHelpers.RetryCDSRequest(Observable.FromAsync(_ => _service.DownloadFileAsync(_node, ItemCancellationToken)), 2);
 
-                IDisposable ODownload = downloadStream.Do(_ => { _log.Event(LogEvents.DownloadStarted, LocalPath); })
+                IDisposable download = downloadStream.Do(_ => { _log.Event(LogEvents.DownloadStarted, LocalPath); })
                     .SelectMany(stream =>
                         Observable.Using(() => stream, src =>
                             Observable.Using(async _ => await GetLocalStreamAsync(_node.MD5, ItemCancellationToken),
@@ -308,7 +305,7 @@ namespace SolraBex.UXModels.Transfer.Items
 
                             if (ex is OperationCanceledException)
                             {
-                                if (GlobalCancelationToken != null && ((CancellationToken)(GlobalCancelationToken)).IsCancellationRequested)
+                                if (GlobalCancellationToken != null && ((CancellationToken)(GlobalCancellationToken)).IsCancellationRequested)
                                 {
                                     State = FileState.Canceled;
                                     obs.OnNext(Item.Size - TransferPosition);
@@ -330,22 +327,22 @@ namespace SolraBex.UXModels.Transfer.Items
                             {
                                 _log.Event(LogEvents.DownloadFailed, ex, LocalPath, hr);
 
-                                if (hr == 0x80070070u || hr == 0x80070027u)
+                                if (hr == Constants.ERROR_DISK_FULL || hr == Constants.ERROR_HANDLE_DISK_FULL)
                                 {
                                     State = FileState.Error;
                                     ErrorState = TransferErrorState.OutOfStorage;
                                 }
-                                else if (hr == 0x800700CEu)
+                                else if (hr == Constants.COR_E_PATHTOOLONG)
                                 {
                                     State = FileState.Error;
                                     ErrorState = TransferErrorState.PathTooLong;
                                 }
-                                else if (hr == 0x80070020u)
+                                else if (hr == Constants.COR_E_FILEINUSE)
                                 {
                                     State = FileState.Error;
                                     ErrorState = TransferErrorState.FileInUse;
                                 }
-                                else if (hr == 0x80131620u)
+                                else if (hr == Constants.COR_E_IO)
                                 {
                                     // The innermost exception is the one passed to OnError.
                                     while (ex.InnerException != null)
@@ -428,7 +425,7 @@ namespace SolraBex.UXModels.Transfer.Items
                 // This runs when the subscription is disposed. The temporary file is moved into
                 // place only if State is Completed at that moment. The delete afterwards removes
                 // whatever is left in the temporary location, whether or not the move ran.
-                var oCleanup = Disposable.Create(() =>
+                var cleanup = Disposable.Create(() =>
                 {
                     // Final location depends on whether or not we successfully completed the download.
                     if (State == FileState.Completed)
@@ -457,7 +454,7 @@ namespace SolraBex.UXModels.Transfer.Items
                 });
 
                 // Disposing _transfer stops the copy first and then runs the move and delete step.
-                _transfer = new CompositeDisposable(ODownload, oCleanup);
+                _transfer = new CompositeDisposable(download, cleanup);
 
                 return _transfer;
             });
@@ -476,9 +473,9 @@ namespace SolraBex.UXModels.Transfer.Items
                     _transfer.Dispose();
                 }
 
-                if (_linkedCancelationCreateTokenSource != null)
+                if (_linkedCancellationTokenSource != null)
                 {
-                    _linkedCancelationCreateTokenSource.Dispose();
+                    _linkedCancellationTokenSource.Dispose();
                 }
             }
 
@@ -648,11 +645,11 @@ namespace SolraBex.UXModels.Transfer.Items
             _log.Event(LogEvents.FilePathRenamed, LocalPath);
         }
 
-        private void UpdateTransferPosition(long bytesTransfered)
+        private void UpdateTransferPosition(long bytesTransferred)
         {
             // Written atomically because stream callbacks and the error handler run on different
             // threads.
-            Interlocked.Exchange(ref _transferPosition, bytesTransfered);
+            Interlocked.Exchange(ref _transferPosition, bytesTransferred);
         }
 
         private static void LogTransferPositionException(Exception ex)
