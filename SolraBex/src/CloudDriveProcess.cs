@@ -539,7 +539,7 @@ namespace SolraBex
             _wpfApplication.Run();
          }
 
-         // We should only hit this after the application ends, and the ++ dispatcher ends.  So after all logging.
+         // We should only hit this after the application ends, and the WPF dispatcher ends.  So after all logging.
          EventStream.Observer.OnCompleted();
       }
 
