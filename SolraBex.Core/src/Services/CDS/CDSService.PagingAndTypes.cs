@@ -232,7 +232,7 @@ namespace SolraBex.Services.CDS
     /// <summary>
     /// Has no members of its own and is separate from CDSGetCampaignRequestParameters.
     /// </summary>
-    public class CDSGeCampaignParameters : CDSStandardRequestParameters
+    public class CDSGetCampaignParameters : CDSStandardRequestParameters
     {
     }
     public class CDSGetAccountInfoRequestParameters : CDSStandardRequestParameters
