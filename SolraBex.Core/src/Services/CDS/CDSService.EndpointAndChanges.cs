@@ -123,11 +123,11 @@ namespace SolraBex.Services.CDS
 
                         // Entries without a checkpoint are dropped, so callers only see changes
                         // they can resume from; an empty list is still returned as Success.
-                        foreach (CDSGetChangesResponse cDSGetChangesResponse in outputResponses)
+                        foreach (CDSGetChangesResponse changesResponse in outputResponses)
                         {
-                            if (cDSGetChangesResponse.checkpoint != null)
+                            if (changesResponse.checkpoint != null)
                             {
-                                outputFilteredResponses.Add(cDSGetChangesResponse);
+                                outputFilteredResponses.Add(changesResponse);
                             }
                         }
 

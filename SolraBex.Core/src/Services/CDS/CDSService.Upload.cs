@@ -38,17 +38,17 @@ namespace SolraBex.Services.CDS
             var returnValue = new CDSResponse<CDSUploadResponse>(RequestStatus.Error);
             if (endpointResponse.Status == RequestStatus.Success)
             {
-                var getEnpointResponseContent = endpointResponse.Content;
+                var getEndpointResponseContent = endpointResponse.Content;
                 Uri baseUri;
                 // File content goes to the content endpoint, while folders and other non-file
                 // items go to the metadata endpoint.
                 if(uploadItem.Type == UploadType.File)
                 {
-                    baseUri = getEnpointResponseContent.contentUrl;
+                    baseUri = getEndpointResponseContent.contentUrl;
                 }
                 else
                 {
-                    baseUri = getEnpointResponseContent.metadataUrl;
+                    baseUri = getEndpointResponseContent.metadataUrl;
                 }
                 var relativeUri = CDSConfiguration.CDSRelativeUriNodes.Value;
                 HttpMethod httpMethod = HttpMethod.Post;

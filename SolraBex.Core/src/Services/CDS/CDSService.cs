@@ -255,16 +255,15 @@ namespace SolraBex.Services.CDS
             // The path is kept relative so that it is resolved against the endpoint's metadata URL
             // by BuildRequest rather than standing on its own.
             var contentRelativeUri = new Uri(contentRelative, UriKind.Relative);
-            // Linking a child uses PUT even though the variable is named for POST, and it sends no
-            // request body.
-            var postMethod = HttpMethod.Put;
+            // Linking a child uses PUT, and it sends no request body.
+            var putMethod = HttpMethod.Put;
             var addChildRequestParameters = new CDSAddChildRequestParameters();
             var appId = _cdsAuthentication.AppId;
 
             var httpRequestMessage = BuildRequest(
                 contentBase,
                 contentRelativeUri,
-                postMethod,
+                putMethod,
                 addChildRequestParameters,
                 appId);
             // The metric name is attached to the request itself so the call is recorded under
