@@ -165,7 +165,7 @@ namespace SolraBex.Services.Storage.CDS
                     // Holds local nodes, not remote ones, keyed by path, for every path the server
                     // also reports; local paths missing from the server are purged instead of
                     // added.
-                    var remoteNodeDictionaryCleaned = new Dictionary<string, CDSNode>();
+                    var localNodeDictionaryCleaned = new Dictionary<string, CDSNode>();
 
                     // loop through the current local CDS
                     foreach (var kvp in localNodeDictionary)
@@ -181,17 +181,17 @@ namespace SolraBex.Services.Storage.CDS
                             var purgeResponse = await PurgeNodeAsync(cdsNode, true, cancellationTokenNullable);
                             Require.IsNotNull(purgeResponse, () => purgeResponse);
                         }
-                        else if (!remoteNodeDictionaryCleaned.ContainsKey(path))
+                        else if (!localNodeDictionaryCleaned.ContainsKey(path))
                         {
                             // add non duplicate items
-                            remoteNodeDictionaryCleaned.Add(path, cdsNode);
+                            localNodeDictionaryCleaned.Add(path, cdsNode);
                         }
                     }
 
                     // On success the content is the local view reduced to paths the server still
                     // has, and the status code comes from the local lookup rather than the server
                     // request.
-                    response = new CDSResponse<Dictionary<string, CDSNode>>(RequestStatus.Success, remoteNodeDictionaryCleaned, nodeDictionaryResponse.OriginalResponseStatusCode);
+                    response = new CDSResponse<Dictionary<string, CDSNode>>(RequestStatus.Success, localNodeDictionaryCleaned, nodeDictionaryResponse.OriginalResponseStatusCode);
                 }
                 else
                 {

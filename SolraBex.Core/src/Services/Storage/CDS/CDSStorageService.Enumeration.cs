@@ -163,7 +163,7 @@ namespace SolraBex.Services.Storage.CDS
                         var sleepMinMS = TimeSpan.FromSeconds(1);
                         var sleepMaxMS = TimeSpan.FromSeconds(10);
                         var sleepMS = sleepMinMS;
-                        int minutes = 0;
+                        int emptyPolls = 0;
                         while (true)
                         {
                             if (cancelToken.IsCancellationRequested)
@@ -176,10 +176,10 @@ namespace SolraBex.Services.Storage.CDS
                             var nodes = CdsDatabase.GetAll(
                                 count,
                                 250);
-                            // This counts consecutive empty polls, not clock minutes. After 600 of
+                            // This counts consecutive empty polls. After 600 of
                             // them the flag is cleared and the stream completes, even if cloud
                             // enumeration is still running.
-                            if (minutes >= 600)
+                            if (emptyPolls >= 600)
                             {
                                 this.EnumeratingCloud = false;
                                 break;
@@ -198,14 +198,14 @@ namespace SolraBex.Services.Storage.CDS
                                 // Backoff grows by 1.8 per empty poll and is capped at 10 seconds:
                                 // 1, 1.8, 3.24, 5.83, then 10 seconds onward.
                                 sleepMS = TimeSpan.FromSeconds(Math.Min(sleepMS.TotalSeconds * 1.8, sleepMaxMS.TotalSeconds));
-                                minutes++;
+                                emptyPolls++;
                                 continue;
                             }
                             else
                             {
                                 // Any non-empty page resets the empty-poll counter and the backoff
                                 // to its minimum.
-                                minutes = 0;
+                                emptyPolls = 0;
                                 sleepMS = sleepMinMS;
                             }
                             foreach (var node in nodes)

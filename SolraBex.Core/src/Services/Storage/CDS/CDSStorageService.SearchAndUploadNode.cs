@@ -34,9 +34,9 @@ namespace SolraBex.Services.Storage.CDS
 
                 foreach (var child in response.Content.data)
                 {
-                    var parentObjectId = GetPropertyFromMetadata("pathServer", child) ?? string.Empty;
+                    var serverPath = GetPropertyFromMetadata("pathServer", child) ?? string.Empty;
 
-                    var childNode = new CDSNode(child, parentObjectId, false);
+                    var childNode = new CDSNode(child, serverPath, false);
 
                     if (!childNodeDictionary.ContainsKey(childNode.NodeId))
                     {
@@ -157,8 +157,8 @@ namespace SolraBex.Services.Storage.CDS
 
             if (CdsDatabase.ContainsPath(description))
             {
-                var cdsUploadReponse = new CDSUploadResponse { node = CdsDatabase.GetNodeFromPath(description) };
-                returnResponse = new CDSResponse<CDSUploadResponse>(RequestStatus.Success, cdsUploadReponse, System.Net.HttpStatusCode.OK);
+                var cdsUploadResponse = new CDSUploadResponse { node = CdsDatabase.GetNodeFromPath(description) };
+                returnResponse = new CDSResponse<CDSUploadResponse>(RequestStatus.Success, cdsUploadResponse, System.Net.HttpStatusCode.OK);
             }
             else
             {

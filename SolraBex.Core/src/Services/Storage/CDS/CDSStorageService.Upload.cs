@@ -126,8 +126,8 @@ namespace SolraBex.Services.Storage.CDS
 
             // Folder uploads, and failed folder creations, return the node from path creation
             // along with its status and the original status code.
-            var Finalresponse = new CDSUploadResponse { node = node };
-            return new CDSResponse<CDSUploadResponse>(nodeResponse.Status, Finalresponse,
+            var finalResponse = new CDSUploadResponse { node = node };
+            return new CDSResponse<CDSUploadResponse>(nodeResponse.Status, finalResponse,
                 nodeResponse.OriginalResponseStatusCode);
         }
 
