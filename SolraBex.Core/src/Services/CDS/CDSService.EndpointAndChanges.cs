@@ -81,8 +81,7 @@ namespace SolraBex.Services.CDS
                 HttpClient httpClient = _httpClientProvider.GetAuthenticatedHttpClient(metadataUrl);
 
                 // Unlike the changes and benefits calls, this request is sent once with no retry.
-                CDSResponse<CDSCampaignResponse> campaignResponse = await CDSService.PerformStandardOperation<CDSCampaignResponse>(httpClient, httpRequestMessage, _cancellationTokenGlobal, cancellationTokenNullable);
-                return campaignResponse;
+                return await CDSService.PerformStandardOperation<CDSCampaignResponse>(httpClient, httpRequestMessage, _cancellationTokenGlobal, cancellationTokenNullable);
             }
             return new CDSResponse<CDSCampaignResponse>(response.Status);
 		}

@@ -369,8 +369,7 @@ namespace SolraBex.Services.CDS
             var response = await PerformStandardOperation<CDSStandardListResponse>(authenticatedHttpClient, httpRequestMessage, cancellationTokenGlobalNullable, cancellationTokenLocalNullable);
             // Only the original status code of the list operation is passed on; the parsed list
             // response is not returned to the caller.
-            var result = MapToOfficialMessage(response.OriginalResponseStatusCode);
-            return result;
+            return MapToOfficialMessage(response.OriginalResponseStatusCode);
         }
 
         #endregion

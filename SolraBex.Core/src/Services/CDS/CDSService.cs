@@ -352,13 +352,11 @@ namespace SolraBex.Services.CDS
             ServiceMetric.SetMetricName(httpRequestMessage, ServiceCallName.AddProperty);
 
             var httpClient = _httpClientProvider.GetAuthenticatedHttpClient(contentBase);
-            var cdsResponse = await PerformStandardOperation<CDSAddPropertyResponse>(
+            return await PerformStandardOperation<CDSAddPropertyResponse>(
                                   httpClient,
                                   httpRequestMessage,
                                   _cancellationTokenGlobal,
                                   cancellationTokenNullable);
-
-            return cdsResponse;
         }
 
         /// <summary>
@@ -417,13 +415,11 @@ namespace SolraBex.Services.CDS
             ServiceMetric.SetMetricName(httpRequestMessage, ServiceCallName.BulkPurge);
 
             var httpClient = _httpClientProvider.GetAuthenticatedHttpClient(contentBase);
-            var cdsResponse = await PerformStandardOperation<CDSBulkPurgeResponse>(
+            return await PerformStandardOperation<CDSBulkPurgeResponse>(
                                   httpClient,
                                   httpRequestMessage,
                                   _cancellationTokenGlobal,
                                   cancellationTokenNullable);
-
-            return cdsResponse;
         }
     }
 }
