@@ -25,8 +25,7 @@ namespace SolraBex.Services.Storage.CDS
         /// <returns>Response that either contains the campaign if it was possible to get it, or an error response</returns>
         private async Task<CDSResponse<CDSCampaignResponse>> GetCampaign(CancellationToken? cancellationTokenNullable)
         {
-            var result = await Service.GetCampaignAsync(cancellationTokenNullable);
-            return result;
+            return await Service.GetCampaignAsync(cancellationTokenNullable);
         }
 
         /// <summary>
@@ -43,8 +42,7 @@ namespace SolraBex.Services.Storage.CDS
             if (parentNode.PulledChildren)
             {
                 var storedChildren = CdsDatabase.GetChildren(parentNode);
-                var childrenResponse = new CDSResponse<List<CDSNode>>(RequestStatus.Success, storedChildren, HttpStatusCode.OK);
-                return childrenResponse;
+                return new CDSResponse<List<CDSNode>>(RequestStatus.Success, storedChildren, HttpStatusCode.OK);
             }
 
             var status = RequestStatus.None;

@@ -230,9 +230,7 @@ namespace SolraBex.Services.Storage.CDS
             Require.IsNotNull(contentResponse, () => contentResponse);
             // The download stream is passed through unchanged; the caller owns it and must dispose
             // of it.
-            var response = new CDSResponse<Stream>(contentResponse.Status, contentResponse.Content, contentResponse.OriginalResponseStatusCode);
-
-            return response;
+            return new CDSResponse<Stream>(contentResponse.Status, contentResponse.Content, contentResponse.OriginalResponseStatusCode);
         }
 
         /// <summary>

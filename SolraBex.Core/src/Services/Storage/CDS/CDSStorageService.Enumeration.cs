@@ -141,9 +141,7 @@ namespace SolraBex.Services.Storage.CDS
         public async Task<CDSResponse<SolraBex.Services.CDS.CDSGetAvailableBenefitsResponse>> GetAvailableBenefitsAsync(
             CancellationToken? cancellationTokenNullable = null)
         {
-            CDSResponse<SolraBex.Services.CDS.CDSGetAvailableBenefitsResponse> returnValue;
-            returnValue = await Service.GetAvailableBenefits(cancellationTokenNullable);
-            return returnValue;
+            return await Service.GetAvailableBenefits(cancellationTokenNullable);
         }
 
         public IObservable<CDSNode> EnumerateToDatabaseAsync(

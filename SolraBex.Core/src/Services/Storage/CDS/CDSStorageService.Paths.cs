@@ -35,8 +35,7 @@ namespace SolraBex.Services.Storage.CDS
             CDSResponse<CDSNode> nodeResponse;
             if (targetPath == startNode.Path)
             {
-                CDSNode node = startNode;
-                nodeResponse = new CDSResponse<CDSNode>(RequestStatus.Success, node);
+                nodeResponse = new CDSResponse<CDSNode>(RequestStatus.Success, startNode);
             }
             else
             {

@@ -137,7 +137,7 @@ namespace SolraBex.Services.Storage.CDS
                     var grandChildren = childrenResponse.Content;
                     if (grandChildren != null && grandChildren.Count > 0)
                     {
-                        var grandChildrenResponse =
+                        response =
                             await
                                 GetNodesRecursiveAsync(
                                     nodeDictionary,
@@ -149,7 +149,6 @@ namespace SolraBex.Services.Storage.CDS
                         // The result of the most recent recursion replaces response. A failed
                         // subtree ends this level with its status, as a failed listing does, so
                         // no later sibling can overwrite it.
-                        response = grandChildrenResponse;
                         if (response.Status != RequestStatus.Success)
                         {
                             break;
@@ -298,9 +297,8 @@ namespace SolraBex.Services.Storage.CDS
         /// <param name="cancellationTokenNullable">Cancellation token.</param>
         public async Task<CDSResponse<CDSGetQuotaResponse>> GetQuotaAsync(CancellationToken? cancellationTokenNullable = null)
         {
-            var response = await Service.GetQuota(cancellationTokenNullable)
+            return await Service.GetQuota(cancellationTokenNullable)
                                         .ConfigureAwait(continueOnCapturedContext: false);
-            return response;
         }
 
         /// <summary>
@@ -310,9 +308,8 @@ namespace SolraBex.Services.Storage.CDS
         /// <param name="cancellationTokenNullable">Cancellation token.</param>
         public async Task<CDSResponse<CDSGetUsageResponse>> GetUsageAsync(CancellationToken? cancellationTokenNullable = null)
         {
-            var response = await Service.GetUsage(cancellationTokenNullable)
+            return await Service.GetUsage(cancellationTokenNullable)
                                         .ConfigureAwait(continueOnCapturedContext: false);
-            return response;
         }
 
         #endregion

@@ -163,7 +163,7 @@ namespace SolraBex.Services.Storage.CDS
             else
             {
                 var responseRequestStatus = RequestStatus.None;
-                var cdsPostProcessNode = new CDSNode((CDSDataItem)null, description, true);
+                var cdsPostProcessNode = new CDSNode(null, description, true);
                 try
                 {
                     var response = await Service.PostNode(uploadItem, owner, description, parents, suppress, cancellationTokenNullable).ConfigureAwait(false);

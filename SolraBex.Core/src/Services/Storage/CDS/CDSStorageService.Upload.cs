@@ -194,7 +194,7 @@ namespace SolraBex.Services.Storage.CDS
                 /*UI update purpose mainly. Uploading directly from gallery tools (taking a picture) will get 
                 a notification of being uploaded to Documents folder not Photos folder. We need to update it to 
                 be properly displayed at UI of PC Client.*/
-                var writeResponse = new CDSNode((CDSDataItem)response.Content, uploadItem.PathRemote, false);
+                var writeResponse = new CDSNode(response.Content, uploadItem.PathRemote, false);
                 return new CDSResponse<CDSNode>(response.Status, writeResponse, response.OriginalResponseStatusCode);
             }
             return new CDSResponse<CDSNode>(response.Status);

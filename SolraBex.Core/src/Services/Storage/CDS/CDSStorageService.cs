@@ -69,8 +69,7 @@ namespace SolraBex.Services.Storage.CDS
 		public async Task<CDSResponse<CDSCampaignResponse>> GetCampaignAsync(CancellationToken? cancellationTokenNullable = null)
 		{
 			var cancellationToken = cancellationTokenNullable ?? _cancellationToken;
-			var request = Service.GetCampaignAsync(cancellationToken);
-			return await request;
+			return await Service.GetCampaignAsync(cancellationToken);
 		}
 
 		public void ResetCache()
