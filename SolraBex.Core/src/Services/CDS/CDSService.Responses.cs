@@ -150,7 +150,7 @@ namespace SolraBex.Services.CDS
                                 // Only a 403 whose body holds this exact text counts as over
                                 // quota; any other 403 is fatal. The check only works because the
                                 // body was read before EnsureSuccessStatusCode threw.
-                                if (responseContent.Contains("File size exceeds account allowance"))
+                                if (responseContent.Contains(Constants.OverQuotaString))
                                 {
                                     result = new CDSResponse<HttpResponseMessage>(RequestStatus.OverQuota, httpResponse, httpResponse.StatusCode);
                                 }

@@ -120,14 +120,14 @@ namespace SolraBex.Services.CDS
                         // An existing customer counts as validated only if the account info call
                         // succeeds and the accepted terms version is exactly "1.0.0". Any other
                         // version falls through to SetupAccount below.
-                        accountValidationSuccess = getAccountInfoResponse.Status == RequestStatus.Success && getAccountInfoResponse.Content.termsOfUse == "1.0.0";
+                        accountValidationSuccess = getAccountInfoResponse.Status == RequestStatus.Success && getAccountInfoResponse.Content.termsOfUse == Constants.TermsOfUseVersion;
                     }
 
                     // This also runs when customerExists is false, so a new customer gets set up
                     // with terms "1.0.0" in the same pass.
                     if (!accountValidationSuccess)
                     {
-                        var setupAccountResponse = await SetupAccount(endpointResponse, "1.0.0", cancellationTokenNullable);
+                        var setupAccountResponse = await SetupAccount(endpointResponse, Constants.TermsOfUseVersion, cancellationTokenNullable);
                         accountValidationSuccess = setupAccountResponse.Status == RequestStatus.Success;
                     }
                 }
