@@ -81,8 +81,7 @@ namespace SolraBex.Services.CDS
                 HttpClient httpClient = _httpClientProvider.GetAuthenticatedHttpClient(metadataUrl);
 
                 // Unlike the changes and benefits calls, this request is sent once with no retry.
-                CDSResponse<CDSCampaignResponse> campaignResponse = await CDSService.PerformStandardOperation<CDSCampaignResponse>(httpClient, httpRequestMessage, _cancellationTokenGlobal, cancellationTokenNullable);
-                return campaignResponse;
+                return await CDSService.PerformStandardOperation<CDSCampaignResponse>(httpClient, httpRequestMessage, _cancellationTokenGlobal, cancellationTokenNullable);
             }
             return new CDSResponse<CDSCampaignResponse>(response.Status);
 		}
@@ -123,11 +122,11 @@ namespace SolraBex.Services.CDS
 
                         // Entries without a checkpoint are dropped, so callers only see changes
                         // they can resume from; an empty list is still returned as Success.
-                        foreach (CDSGetChangesResponse cDSGetChangesResponse in outputResponses)
+                        foreach (CDSGetChangesResponse changesResponse in outputResponses)
                         {
-                            if (cDSGetChangesResponse.checkpoint != null)
+                            if (changesResponse.checkpoint != null)
                             {
-                                outputFilteredResponses.Add(cDSGetChangesResponse);
+                                outputFilteredResponses.Add(changesResponse);
                             }
                         }
 

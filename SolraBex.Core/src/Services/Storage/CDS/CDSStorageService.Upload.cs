@@ -126,8 +126,8 @@ namespace SolraBex.Services.Storage.CDS
 
             // Folder uploads, and failed folder creations, return the node from path creation
             // along with its status and the original status code.
-            var Finalresponse = new CDSUploadResponse { node = node };
-            return new CDSResponse<CDSUploadResponse>(nodeResponse.Status, Finalresponse,
+            var finalResponse = new CDSUploadResponse { node = node };
+            return new CDSResponse<CDSUploadResponse>(nodeResponse.Status, finalResponse,
                 nodeResponse.OriginalResponseStatusCode);
         }
 
@@ -194,7 +194,7 @@ namespace SolraBex.Services.Storage.CDS
                 /*UI update purpose mainly. Uploading directly from gallery tools (taking a picture) will get 
                 a notification of being uploaded to Documents folder not Photos folder. We need to update it to 
                 be properly displayed at UI of PC Client.*/
-                var writeResponse = new CDSNode((CDSDataItem)response.Content, uploadItem.PathRemote, false);
+                var writeResponse = new CDSNode(response.Content, uploadItem.PathRemote, false);
                 return new CDSResponse<CDSNode>(response.Status, writeResponse, response.OriginalResponseStatusCode);
             }
             return new CDSResponse<CDSNode>(response.Status);
