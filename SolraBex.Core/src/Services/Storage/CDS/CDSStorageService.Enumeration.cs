@@ -157,7 +157,7 @@ namespace SolraBex.Services.Storage.CDS
                         // Emitted-node counter. It serves as the database paging offset and is
                         // compared with queue completions for backpressure.
                         int count = 0;
-                        var perBatchMS = TimeSpan.FromSeconds(10); ;
+                        var perBatchMS = TimeSpan.FromSeconds(10);
                         var sleepMinMS = TimeSpan.FromSeconds(1);
                         var sleepMaxMS = TimeSpan.FromSeconds(10);
                         var sleepMS = sleepMinMS;
