@@ -15,8 +15,8 @@ namespace  SolraBex.Display.Converters
         {
             // Reserved width for the leading "...\" prefix and padding; each kept segment also
             // costs 2 for its separator.
-            double KHorizontalMargin = 35;
-            double KpathSeparatorMargin = 2;
+            double usedWidth = 35;
+            double pathSeparatorMargin = 2;
             string sRet = "";
 
             FlowDirection fd = FlowDirection.LeftToRight;
@@ -73,8 +73,8 @@ namespace  SolraBex.Display.Converters
 
             // Running total of used width: 35 + 2 + last segment. For example, with width 200 and
             // a 60-wide last segment, 103 is left for earlier segments.
-            KHorizontalMargin += KpathSeparatorMargin;
-            KHorizontalMargin += lastChunkLength;
+            usedWidth += pathSeparatorMargin;
+            usedWidth += lastChunkLength;
 
             // Walks from the end towards the root and stops at the first segment that does not
             // fit, so the kept segments are always a contiguous tail.
@@ -83,12 +83,12 @@ namespace  SolraBex.Display.Converters
                 string current = pathChunks[i];
                 FormattedText currentText = new FormattedText(current, culture, fd, typeface, fontSizeValue, brush);
 
-                if (KHorizontalMargin + currentText.Width > width)
+                if (usedWidth + currentText.Width > width)
                     break;
 
                 sRet = current + "\\" + sRet;
-                KHorizontalMargin += KpathSeparatorMargin;
-                KHorizontalMargin += currentText.Width;
+                usedWidth += pathSeparatorMargin;
+                usedWidth += currentText.Width;
             }
 
             // The prefix is added whenever trimming ran, even if every segment ended up fitting
