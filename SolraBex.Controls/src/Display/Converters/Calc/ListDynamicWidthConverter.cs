@@ -22,11 +22,9 @@ namespace SolraBex.Display.Converters.Calc
             }
 
             var value_double = System.Convert.ToDouble(value);
-            var width_double = System.Convert.ToDouble(parameter);
+            var percent_double = System.Convert.ToDouble(parameter);
 
-            var result = (width_double/100)*value_double;
-
-            return result;
+            return (percent_double/100)*value_double;
         }
 
         [SuppressMessage("Microsoft.Design", "CA1062:Validate arguments of public methods", MessageId = "1",
