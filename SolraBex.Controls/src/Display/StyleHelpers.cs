@@ -94,8 +94,7 @@ namespace SolraBex.Display
 
             // For other elements only the element's own style is searched, with no parent
             // fallback; a missing FontSize setter throws.
-            var fontSizeValue = (double)((Setter)styleFontSize.First()).Value;
-            return fontSizeValue;
+            return (double)((Setter)styleFontSize.First()).Value;
         }
 
         /// <summary>
@@ -126,8 +125,7 @@ namespace SolraBex.Display
 
             SolidColorBrush brush = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0, 0, 0));
             // The brush has no effect on measurement; FormattedText just requires one.
-            FormattedText formattedText = new FormattedText(text, culture, fd, typeface, fontSize, brush);
-            return formattedText;
+            return new FormattedText(text, culture, fd, typeface, fontSize, brush);
         }
     }
 }

@@ -193,8 +193,7 @@ namespace SolraBex.Notification
             ICommand linkCommand;
             DynamicLinks.TryGetValue(linkDisplay, out linkCommand);
 
-            var result = new Hyperlink(new Run(linkDisplay)) {Command = linkCommand};
-            return result;
+            return new Hyperlink(new Run(linkDisplay)) {Command = linkCommand};
         }
 
         /// <summary>
@@ -205,14 +204,12 @@ namespace SolraBex.Notification
         private TextBlock CreateTextBlockFromString(string content, int beginIndex, int endIndex)
         {
             var contentSubString = content.Substring(beginIndex, endIndex - beginIndex);
-            var result = new TextBlock {Text = contentSubString};
-            return result;
+            return new TextBlock {Text = contentSubString};
         }
 
         private TextBlock CreateTextBlockFromString(string contentChunk)
         {
-            var result = new TextBlock {Text = contentChunk};
-            return result;
+            return new TextBlock {Text = contentChunk};
         }
 
         private void GenerateContentFromHTML()
