@@ -215,7 +215,7 @@ namespace SolraBex.Notification
         private void GenerateContentFromHTML()
         {
             var dynamicContentWrapper = new StackPanel();
-            var dynamicContentStackPanel = new WrapPanel();
+            var dynamicContentWrapPanel = new WrapPanel();
 
             var content = DynamicContent;
             var currentIndex = 0;
@@ -236,7 +236,7 @@ namespace SolraBex.Notification
         private void GenerateContentFromMarkdown(UIElement element)
         {
             var dynamicContentWrapper = new StackPanel();
-            var dynamicContentStackPanel = new WrapPanel();
+            var dynamicContentWrapPanel = new WrapPanel();
 
             // A match is a non-blank word, then whitespace, then letters, digits, braces, dots,
             // commas and whitespace (any case, because of IgnoreCase). It is followed by [display]
@@ -268,19 +268,19 @@ namespace SolraBex.Notification
                 currentIndex = match.Index + match.Length;
                 linkToDisplay = CreateHyperlinkFromString(linkDisplayText, linkId);
 
-                dynamicContentStackPanel.Children.Add(leftAlignedTextBlock);
+                dynamicContentWrapPanel.Children.Add(leftAlignedTextBlock);
 
                 // A Hyperlink is an inline element, so it is wrapped in a TextBlock before it can
                 // join the panel's children.
                 rightAlignedTextBlock = new TextBlock(linkToDisplay);
-                dynamicContentStackPanel.Children.Add(rightAlignedTextBlock);
+                dynamicContentWrapPanel.Children.Add(rightAlignedTextBlock);
             }
             if (currentIndex < DynamicContent.Length)
-                dynamicContentStackPanel.Children.Add(CreateTextBlockFromString(DynamicContent, currentIndex, DynamicContent.Length));
+                dynamicContentWrapPanel.Children.Add(CreateTextBlockFromString(DynamicContent, currentIndex, DynamicContent.Length));
 
             // The WrapPanel sits inside a StackPanel and lets the pieces flow onto new lines when
             // width runs out.
-            dynamicContentWrapper.Children.Add(dynamicContentStackPanel);
+            dynamicContentWrapper.Children.Add(dynamicContentWrapPanel);
             // Assigning this replaces any content set before.
             GrowlContent = dynamicContentWrapper;
         }
