@@ -16,7 +16,7 @@ namespace SolraBex.Graphics
         // Reloads whenever AssetFilePath changes and skips null. ResourceIconName is only read at
         // load time, so it must be set before the path, or changing it later has no effect.
         public static DependencyProperty _assetFilePath = DependencyProperty.Register("AssetFilePath", typeof(string), typeof(SVGImage),
-            new PropertyMetadata(null, (ctrl, e) => { if (e.NewValue != null) ((SVGImage)ctrl).loadSVG((string)e.NewValue); }));
+            new PropertyMetadata(null, (ctrl, e) => { if (e.NewValue != null) ((SVGImage)ctrl).LoadSVG((string)e.NewValue); }));
         public static DependencyProperty _resourceIconName = DependencyProperty.Register("ResourceIconName", typeof(string), typeof(SVGImage));
 
         public string AssetFilePath
@@ -45,7 +45,7 @@ namespace SolraBex.Graphics
             this.Resources.MergedDictionaries.Add(new ResourceDictionary { Source = oUri });
         }
 
-        private void loadSVG(string assetFilePath)
+        private void LoadSVG(string assetFilePath)
         {
             LoadResourceDictionary(assetFilePath);
 
