@@ -533,7 +533,7 @@ namespace SolraBex
             var s3DataStoreWatcher = new JsonFileWatcherConfigurationSource.Builder
                 {
                     FsEvents = watcher,
-                    InitalConfigPath = S3Configuration.LocalPath,
+                    InitialConfigPath = S3Configuration.LocalPath,
                     Name = typeof(S3Configuration).Name,
                     Options = ConfigurableOption.Settable,
                     Terminator = _halt

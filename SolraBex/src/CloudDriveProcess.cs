@@ -448,7 +448,7 @@ namespace SolraBex
             {
                Name = AppLaunchMethod.withConfig.ToString(),
                Options = ConfigurableOption.Tunable,
-               InitalConfigPath = WithConfig,
+               InitialConfigPath = WithConfig,
                FsEvents = fsEvents,
                Terminator = new Subject<Unit>(),
             }.Build();

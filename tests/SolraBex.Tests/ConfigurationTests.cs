@@ -54,7 +54,7 @@ namespace SolraBex.Tests
             {
                 Name = name,
                 Options = options,
-                InitalConfigPath = path,
+                InitialConfigPath = path,
                 FsEvents = Platform.Storage.FileSystemWatcher.GetWatcher(path.ValueAsPath),
                 Terminator = new Subject<Unit>(),
             }.Build();

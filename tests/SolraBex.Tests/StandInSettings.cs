@@ -34,7 +34,7 @@ namespace SolraBex.Tests
             {
                 Name = "withConfig",
                 Options = ConfigurableOption.Tunable,
-                InitalConfigPath = WithConfig,
+                InitialConfigPath = WithConfig,
                 FsEvents = Observable.Never<Platform.Storage.FileSystemEventArgs>(),
                 Terminator = Observable.Never<Unit>(),
             }.Build());

@@ -17,7 +17,7 @@ namespace SolraBex.Configuration.Sources
             : base(builder.Name, builder.Options)
         {
             _values = new Dictionary<string, ConfigurationValue>();
-            var path = builder.InitalConfigPath;
+            var path = builder.InitialConfigPath;
 
             // AddSource waits on InitTask, possibly on the UI thread, so the load runs off it.
             InitTask = Task.Run(() => Load(path).ToTask());

@@ -28,7 +28,7 @@ namespace SolraBex.Configuration.Sources
         {
             public IObservable<Platform.Storage.FileSystemEventArgs> FsEvents { get; set; }
 
-            public ConfigurablePath InitalConfigPath { get; set; }
+            public ConfigurablePath InitialConfigPath { get; set; }
 
             public string Name { get; set; }
 
