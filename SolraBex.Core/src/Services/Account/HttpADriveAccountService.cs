@@ -22,13 +22,13 @@ namespace SolraBex.Services.Account
 	{
 		private static Logger _log = LogManager.GetLogger(typeof(HttpADriveAccountService));
 		private readonly AuthenticatedClientProvider _clientProvider;
-		private readonly RetryHandler _RetryHandler;
+		private readonly RetryHandler _retryHandler;
 		private readonly CDSService _accountService;
 
 		public HttpADriveAccountService(AuthenticatedClientProvider clientProvider, RetryHandler backoffPolicy, CDSService accountService)
 		{
 			this._clientProvider = Require.IsNotNull<AuthenticatedClientProvider>(clientProvider, "AuthenticatedClientProvider", ".ctor", 0x1d, "c:\\BuildAgent\\work\\ef71310fc0a844aa\\CloudDriveClientCore\\Services\\Account\\HttpADriveAccountService.cs");
-			this._RetryHandler = Require.IsNotNull<RetryHandler>(backoffPolicy, "Backoff handler", ".ctor", 30, "c:\\BuildAgent\\work\\ef71310fc0a844aa\\CloudDriveClientCore\\Services\\Account\\HttpADriveAccountService.cs");
+			this._retryHandler = Require.IsNotNull<RetryHandler>(backoffPolicy, "Backoff handler", ".ctor", 30, "c:\\BuildAgent\\work\\ef71310fc0a844aa\\CloudDriveClientCore\\Services\\Account\\HttpADriveAccountService.cs");
 			this._accountService = Require.IsNotNull<CDSService>(accountService, () => accountService, ".ctor", 0x1f, "c:\\BuildAgent\\work\\ef71310fc0a844aa\\CloudDriveClientCore\\Services\\Account\\HttpADriveAccountService.cs");
 		}
 
@@ -44,9 +44,8 @@ namespace SolraBex.Services.Account
 			requestParameters.Add("termsOfUse", "1.0.0");
 			requestParameters.Add("customerId", "");
 			requestParameters.Add("ContentType", "JSON");
-			Dictionary<string, string> dictionary = requestParameters;
-			StringResponse response2 = await this.GetResponseAsStringAsync(dictionary, ServiceCallName.ADCreateAccount, cancellationToken);
-			if (response2.IsSuccessStatusCode)
+			StringResponse stringResponse = await this.GetResponseAsStringAsync(requestParameters, ServiceCallName.ADCreateAccount, cancellationToken);
+			if (stringResponse.IsSuccessStatusCode)
 			{
 				response.StatusCode = RequestStatus.Success;
 			}
@@ -54,8 +53,8 @@ namespace SolraBex.Services.Account
 			{
 				// On any non-success status the raw body is logged with the operation name, and
 				// the HTTP status is mapped to a RequestStatus.
-				ADriveService.ADriveFailure(_log, dictionary["Operation"], response2.StatusCode, response2.ResponseString);
-				response.StatusCode = ADriveService.MapStatusCode(response2.StatusCode, "");
+				ADriveService.ADriveFailure(_log, requestParameters["Operation"], stringResponse.StatusCode, stringResponse.ResponseString);
+				response.StatusCode = ADriveService.MapStatusCode(stringResponse.StatusCode, "");
 			}
 			return response;
 		}
@@ -63,15 +62,14 @@ namespace SolraBex.Services.Account
 		public async Task<AccountDetailsResponse> GetAccountDetailsAsync(CancellationToken cancellationToken)
 		{
 			AccountDetailsResponse response = new AccountDetailsResponse();
-			Dictionary<string, string> nameValueCollection = new Dictionary<string, string>();
-			nameValueCollection.Add("Operation", "getAccountDetails");
-			nameValueCollection.Add("customerId", "");
-			nameValueCollection.Add("ContentType", "JSON");
-			Dictionary<string, string> requestParameters = nameValueCollection;
-			StringResponse response2 = await this.GetResponseAsStringAsync(requestParameters, ServiceCallName.ADGetAccountDetails, cancellationToken);
-			if (response2.IsSuccessStatusCode)
+			Dictionary<string, string> requestParameters = new Dictionary<string, string>();
+			requestParameters.Add("Operation", "getAccountDetails");
+			requestParameters.Add("customerId", "");
+			requestParameters.Add("ContentType", "JSON");
+			StringResponse stringResponse = await this.GetResponseAsStringAsync(requestParameters, ServiceCallName.ADGetAccountDetails, cancellationToken);
+			if (stringResponse.IsSuccessStatusCode)
 			{
-				GADWrapper getAccountDetailResponse = JsonConvert.DeserializeObject<GADWrapper>(response2.ResponseString);
+				GADWrapper getAccountDetailResponse = JsonConvert.DeserializeObject<GADWrapper>(stringResponse.ResponseString);
 				// Relies on the wrapper constructors: if the JSON lacks these objects the defaults
 				// remain and CustomerId is null rather than throwing.
 				response.CustomerId = getAccountDetailResponse.GetAccountDetailsResponse.GetAccountDetailsResult.CustomerId;
@@ -79,8 +77,8 @@ namespace SolraBex.Services.Account
 			}
 			else
 			{
-				ADriveService.ADriveFailure(_log, requestParameters["Operation"], response2.StatusCode, response2.ResponseString);
-				response.StatusCode = ADriveService.MapStatusCode(response2.StatusCode, "");
+				ADriveService.ADriveFailure(_log, requestParameters["Operation"], stringResponse.StatusCode, stringResponse.ResponseString);
+				response.StatusCode = ADriveService.MapStatusCode(stringResponse.StatusCode, "");
 			}
 			return response;
 		}
@@ -91,15 +89,14 @@ namespace SolraBex.Services.Account
 		public async Task<EndpointResponse> GetEndpointsExternalAsync(CancellationToken cancellationToken)
 		{
 			EndpointResponse response = new EndpointResponse();
-			Dictionary<string, string> nameValueCollection = new Dictionary<string, string>();
-			nameValueCollection.Add("Operation", "getEndpointsExternal");
-			nameValueCollection.Add("customerId", "");
-			nameValueCollection.Add("ContentType", "JSON");
-			Dictionary<string, string> requestParameters = nameValueCollection;
-			StringResponse response2 = await this.GetResponseAsStringAsync(requestParameters, ServiceCallName.ADGetEndpointRequest, cancellationToken);
-			if (response2.IsSuccessStatusCode)
+			Dictionary<string, string> requestParameters = new Dictionary<string, string>();
+			requestParameters.Add("Operation", "getEndpointsExternal");
+			requestParameters.Add("customerId", "");
+			requestParameters.Add("ContentType", "JSON");
+			StringResponse stringResponse = await this.GetResponseAsStringAsync(requestParameters, ServiceCallName.ADGetEndpointRequest, cancellationToken);
+			if (stringResponse.IsSuccessStatusCode)
 			{
-				GEEWrapper getEndpointResponse = JsonConvert.DeserializeObject<GEEWrapper>(response2.ResponseString);
+				GEEWrapper getEndpointResponse = JsonConvert.DeserializeObject<GEEWrapper>(stringResponse.ResponseString);
 				// Throws KeyNotFoundException if the configured endpoint key is absent; the
 				// default constructors only guarantee the dictionary itself is non-null.
 				string endpoint = getEndpointResponse.GetEndpointsExternalResponse.GetEndpointsExternalResult[ADriveConfiguration.EndpointKey.Value];
@@ -118,8 +115,8 @@ namespace SolraBex.Services.Account
 			}
 			else
 			{
-				ADriveService.ADriveFailure(_log, requestParameters["Operation"], response2.StatusCode, response2.ResponseString);
-				response.StatusCode = ADriveService.MapStatusCode(response2.StatusCode, "");
+				ADriveService.ADriveFailure(_log, requestParameters["Operation"], stringResponse.StatusCode, stringResponse.ResponseString);
+				response.StatusCode = ADriveService.MapStatusCode(stringResponse.StatusCode, "");
 			}
 			return response;
 		}
@@ -128,7 +125,7 @@ namespace SolraBex.Services.Account
 		{
 			// The account check runs inside the retried delegate, so every attempt re-checks
 			// validity; an invalid account yields a synthetic 401 without any network call.
-			HttpResponseMessage httpResponse = await this._RetryHandler.SendWithRetryAsync(async () =>
+			HttpResponseMessage httpResponse = await this._retryHandler.SendWithRetryAsync(async () =>
 			{
 				bool isValidAccount = await this._accountService.IsValidAccount(cancellationToken);
 				if (!isValidAccount)
