@@ -24,10 +24,10 @@ namespace SolraBex.Services.Authentication.Panda
         private readonly ClientProvider _transport;
         private readonly RetryHandler _retryHandler;
 
-        public HttpPandaService(ClientProvider transport, RetryHandler RetryHandler)
+        public HttpPandaService(ClientProvider transport, RetryHandler retryHandler)
         {
             _transport = Require.IsNotNull(transport, "Transport");
-            _retryHandler = Require.IsNotNull(RetryHandler, "Backoff handler");
+            _retryHandler = Require.IsNotNull(retryHandler, "Backoff handler");
         }
 
         /// <summary>
@@ -96,13 +96,12 @@ namespace SolraBex.Services.Authentication.Panda
 
         public async Task<AccessTokenResponse> GetAccessTokenAsync(RefreshToken refreshToken, CancellationToken cancellationToken)
         {
-            Func<Task<HttpResponseMessage>> sendFunction;
             HttpResponseMessage response;
 
             var content = string.Empty;
             try
             {
-                response = await _retryHandler.SendWithRetryAsync(sendFunction = async () =>
+                response = await _retryHandler.SendWithRetryAsync(async () =>
                  {
                      var request = CreateAccessTokenRequest(refreshToken);
                      try
@@ -156,14 +155,12 @@ namespace SolraBex.Services.Authentication.Panda
 
         public async Task<WebSiteCookieResponse[]> GetWebSiteCookiesAsync(AccessToken accessToken, string country, CancellationToken cancellationToken)
         {
-            Func<Task<HttpResponseMessage>> sendFunction;
-
             int retries = 0;
             // Each pass already goes through the retry handler, so up to MaxRetries handler rounds
             // can run; a 401 stops at once and returns null.
             do
             {
-                var response = await _retryHandler.SendWithRetryAsync(sendFunction = async () =>
+                var response = await _retryHandler.SendWithRetryAsync(async () =>
                 {
                     // The cookie domain gets a leading dot, so "example.com" becomes
                     // ".example.com".
@@ -187,9 +184,7 @@ namespace SolraBex.Services.Authentication.Panda
 
                     // A missing response, success or tokens node in a success body throws here,
                     // and the exception is not caught.
-                    var webSiteCookieResponses = result.response.success.tokens.website_cookies;
-
-                    return webSiteCookieResponses;
+                    return result.response.success.tokens.website_cookies;
                 }
 
                 if (response.StatusCode != HttpStatusCode.Unauthorized)
@@ -218,15 +213,13 @@ namespace SolraBex.Services.Authentication.Panda
             // without counting a retry.
             foreach (var region in new PandaRegions())
             {
-                Func<Task<HttpResponseMessage>> sendFunction;
-
                 // Counted before the first attempt, so the success metric reports 1 when the first
                 // region succeeds.
                 failovers++;
                 int retries = 0;
                 do
                 {
-                    var response = await _retryHandler.SendWithRetryAsync(sendFunction = async () =>
+                    var response = await _retryHandler.SendWithRetryAsync(async () =>
                     {
                         // A new request is built on each attempt because an HttpRequestMessage
                         // cannot be sent twice.
@@ -315,7 +308,7 @@ namespace SolraBex.Services.Authentication.Panda
         {
             RegistrationData registration_data = new RegistrationData();
 
-            PandaRegisterRequest PandaRegisterRequest = new PandaRegisterRequest
+            PandaRegisterRequest pandaRegisterRequest = new PandaRegisterRequest
             {
                 requested_extensions = new[]
                 {
@@ -330,10 +323,10 @@ namespace SolraBex.Services.Authentication.Panda
 
             // auth_data is not set by the initializer above, so PandaRegisterRequest must create
             // it and its email_password node itself.
-            PandaRegisterRequest.auth_data.email_password.email = credentials.Email;
-            PandaRegisterRequest.auth_data.email_password.password = credentials.Password;
+            pandaRegisterRequest.auth_data.email_password.email = credentials.Email;
+            pandaRegisterRequest.auth_data.email_password.password = credentials.Password;
 
-            var content = JsonUtil.AsJsonHttpContent(PandaRegisterRequest);
+            var content = JsonUtil.AsJsonHttpContent(pandaRegisterRequest);
             var request = new HttpRequestMessage(HttpMethod.Post, new Uri("/auth/register", UriKind.Relative));
             ServiceMetric.SetMetricName(request, ServiceCallName.RegisterDevice);
             request.Content = content;
