@@ -233,8 +233,7 @@ namespace SolraBex.Services.Authentication.Panda
                 // stores it gets true and performs the update. Later callers get false and wait on
                 // the task stored by the first caller.
                 var inProgress = Interlocked.CompareExchange(ref _updateAccessTokenLock, newTask, null);
-                var first = inProgress == null;
-                return first;
+                return inProgress == null;
             }
 
             private async Task UpdateAccessTokenAsync()
@@ -272,8 +271,7 @@ namespace SolraBex.Services.Authentication.Panda
                                     var retryTime = PandaConfiguration.AccessTokenRetryInterval.Value;
                                     if (updateToken.StatusCode == RequestStatus.RetryNow)
                                     {
-                                        var rateLimitTime = PandaConfiguration.AccessTokenRetryMinInterval.Value;
-                                        retryTime = rateLimitTime;
+                                        retryTime = PandaConfiguration.AccessTokenRetryMinInterval.Value;
                                     }
                                     _refreshTimer.Interval = retryTime;
                                     break;
@@ -303,20 +301,18 @@ namespace SolraBex.Services.Authentication.Panda
                 }
                 else
                 {
-                    var op = await UpdateAccessTokenWaitUntilOperationCompletesAsync();
+                    await UpdateAccessTokenWaitUntilOperationCompletesAsync();
                 }
             }
 
             private TaskCompletionSource<RequestStatus> UpdateAccessTokenReset()
             {
-                var signalUpdateAccessToken = Interlocked.Exchange(ref _updateAccessTokenLock, null);
-                return signalUpdateAccessToken;
+                return Interlocked.Exchange(ref _updateAccessTokenLock, null);
             }
 
             private async Task<RequestStatus> UpdateAccessTokenWaitUntilOperationCompletesAsync()
             {
-                var operation = await _updateAccessTokenLock.Task;
-                return operation;
+                return await _updateAccessTokenLock.Task;
             }
         }
 
@@ -471,9 +467,7 @@ namespace SolraBex.Services.Authentication.Panda
         public async Task<WebSiteCookieResponse[]> GetWebSiteCookiesAsync(string country, CancellationToken cancellationToken)
         {
             var accessToken = _tokenHandler.TryGetAccessToken();
-            var cookies = await _service.GetWebSiteCookiesAsync(accessToken, country, cancellationToken);
-
-            return cookies;
+            return await _service.GetWebSiteCookiesAsync(accessToken, country, cancellationToken);
         }
 
         public async Task<LoginResponse> LoginAsync(LoginCredentials credentials, CancellationToken cancellationToken)
@@ -487,7 +481,6 @@ namespace SolraBex.Services.Authentication.Panda
                 var refreshToken = response.RefreshToken;
                 _tokenHandler.Login(refreshToken, response.AccessToken);
 
-                var endpoint = response.Region;
                 loginResponse = new LoginResponse(refreshToken.Token, credentials.Email, response.CustomerName);
 
                 PandaHealth.RecordHealthMetric(PandaHealthMetric.LogInSuccess);
@@ -510,8 +503,7 @@ namespace SolraBex.Services.Authentication.Panda
             _tokenHandler.Logout();
             if (accessToken != null)
             {
-                var deregisterResponse = await _service.DeregisterDeviceAsync(accessToken, cancellationToken);
-                return deregisterResponse;
+                return await _service.DeregisterDeviceAsync(accessToken, cancellationToken);
             }
             return new ServiceResponse(RequestStatus.Unauthorized);
         }
