@@ -89,14 +89,14 @@ namespace SolraBex.Services.Backoff
             _queueSubjSub =
                 _queueSubj
                     .ObserveOn(TaskPoolScheduler.Default)
-                    .Subscribe(requestSender =>
+                    .Subscribe(request =>
                     {
                         // A request marked here lowers the backoff when it later succeeds;
                         // requests sent while there is no delay do not.
-                        requestSender.ShouldDecreaseBackoff = _throttleInterval.Ticks > 0L;
+                        request.ShouldDecreaseBackoff = _throttleInterval.Ticks > 0L;
                         // This blocks a task pool thread for the length of the delay.
                         Task.Delay(_throttleInterval).Wait();
-                        SendAsync(requestSender);
+                        SendAsync(request);
                     });
         }
 
