@@ -34,8 +34,7 @@ namespace SolraBex.DataObjects
                 string[] pathParts = relativeCloudPath.Split('/');
                 string fileName = pathParts[pathParts.Count() - 1];
                 string[] fileNameParts = fileName.Split('.');
-                string extension = fileNameParts[fileNameParts.Count() - 1];
-                return extension;
+                return fileNameParts[fileNameParts.Count() - 1];
             }
         }
 
