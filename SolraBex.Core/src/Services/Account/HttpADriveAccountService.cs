@@ -7,6 +7,7 @@ using SolraBex.Services.Authentication;
 using SolraBex.Services.Backoff;
 using SolraBex.Services.CDS;
 using SolraBex.Services.ErrorHandling;
+using SolraBex.Utility;
 using Newtonsoft.Json;
 using Platform.Diagnostics;
 using System;
@@ -41,7 +42,7 @@ namespace SolraBex.Services.Account
 			ServiceResponse response = new ServiceResponse();
 			Dictionary<string, string> requestParameters = new Dictionary<string, string>();
 			requestParameters.Add("Operation", "createAccount");
-			requestParameters.Add("termsOfUse", "1.0.0");
+			requestParameters.Add("termsOfUse", Constants.TermsOfUseVersion);
 			requestParameters.Add("customerId", "");
 			requestParameters.Add("ContentType", "JSON");
 			StringResponse stringResponse = await this.GetResponseAsStringAsync(requestParameters, ServiceCallName.ADCreateAccount, cancellationToken);
