@@ -1,4 +1,5 @@
 using System;
+using SolraBex.Utility;
 
 namespace SolraBex.Configuration.Items
 {
@@ -18,7 +19,7 @@ namespace SolraBex.Configuration.Items
         /// <summary>
         /// 1024 * 1024 = 1,048,576 bytes, or 1 MB per file.
         /// </summary>
-        public static readonly Configurable<long>      MaxPerFileBytes = new Configurable<long>(     () => MaxPerFileBytes   , (1024 * 1024));
+        public static readonly Configurable<long>      MaxPerFileBytes = new Configurable<long>(     () => MaxPerFileBytes   , Constants.OneMegaByte);
 
         public static readonly Configurable<string>    ChannelId       = new Configurable<string>(   () => ChannelId         , "clouddrive-photos");
         public static readonly Configurable<string>    ChannelVersion  = new Configurable<string>(   () => ChannelVersion    , "1");

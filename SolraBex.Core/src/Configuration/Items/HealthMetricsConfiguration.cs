@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using SolraBex.Utility;
 
 namespace SolraBex.Configuration.Items
 {
@@ -27,9 +28,9 @@ namespace SolraBex.Configuration.Items
         public static readonly Configurable<int> MaxLogFiles = new Configurable<int>(() => MaxLogFiles, 5);
 
         /// <summary>
-        /// 1 &lt;&lt; 20 is 1,048,576 bytes, 1 MiB per file.
+        /// 1,048,576 bytes, 1 MiB per file.
         /// </summary>
-        public static readonly Configurable<long> MaxPerFileBytes = new Configurable<long>(() => MaxPerFileBytes, 1 << 20);
+        public static readonly Configurable<long> MaxPerFileBytes = new Configurable<long>(() => MaxPerFileBytes, Constants.OneMegaByte);
 
         /// <summary>
         /// Keys must equal UserInfo.Domain exactly; an unlisted domain gives the uploader an empty
