@@ -85,12 +85,12 @@ namespace SolraBex.Configuration
                 // only if the field holds an IConfigurable.
                 foreach (var type in GetTypesByAttribute(assembly, typeof(ConfigurableOptionsAttribute)))
                 {
-                    var p = from f in type.GetRuntimeFields()
+                    var fields = from f in type.GetRuntimeFields()
                             where (f.Attributes.HasFlag(FieldAttributes.Public))
                             where (f.Attributes.HasFlag(FieldAttributes.Static))
                             select f;
 
-                    foreach (var item in p)
+                    foreach (var item in fields)
                     {
                         var value = item.GetValue(null);
                         var config = value as IConfigurable;
