@@ -68,8 +68,7 @@ namespace SolraBex.Diagnostics.Logging
 
             // ThreadId pads to two digits, so thread 7 shows as "[07]"; a null Exception joins as
             // an empty field.
-            string outString = String.Join(delimiter, Level.ToString().ToUpperInvariant(), "[" + ThreadId.ToString("D2") + "]", Timestamp, TypeName, Name, messageString, Exception);
-            return outString;
+            return String.Join(delimiter, Level.ToString().ToUpperInvariant(), "[" + ThreadId.ToString("D2") + "]", Timestamp, TypeName, Name, messageString, Exception);
         }
     }
 }

@@ -18,8 +18,7 @@ namespace SolraBex.Diagnostics.Logging.Metrics
         {
             // Counters serialize as one compact JSON object, with enum keys and values written by
             // name rather than number.
-            string json = JsonConvert.SerializeObject(Counters, Formatting.None, _converters);
-            return json;
+            return JsonConvert.SerializeObject(Counters, Formatting.None, _converters);
         }
 
         static BusinessMetric()

@@ -19,15 +19,13 @@ namespace SolraBex.Diagnostics.Logging.Metrics
 
             // Timestamp is converted to UTC before formatting; the level keeps only its first
             // letter, such as "E" for Error.
-            string result = String.Format(HealthMetricsFormat,
+            return String.Format(HealthMetricsFormat,
                 this.Timestamp.ToUniversalTime().ToString("yyMMdd:HHmmss"),
                 this.Level.ToString().Substring(0, 1),
                 this.Name,
                 FormatDictionary(this.Counters),
                 this.TypeName,
                 this.Message);
-
-            return result;
         }
 
         /// <summary>
