@@ -74,7 +74,7 @@ namespace Platform.Utility
         private static T OnUiThread<T>(Func<T> show)
         {
             var dispatcher = Require.AllowedDispatcher;
-            return dispatcher == null || dispatcher.CheckAccess() ? show() : (T)dispatcher.Invoke(show);
+            return dispatcher == null || dispatcher.CheckAccess() ? show() : dispatcher.Invoke(show);
         }
     }
 }
