@@ -11,9 +11,8 @@ namespace Platform.Utility.Streams
         /// </summary>
         public static Stream GetBase64Stream(Stream innerStream, bool writable = true)
         {
-            var stream = new CryptoStream(innerStream, new ToBase64Transform(),
+            return new CryptoStream(innerStream, new ToBase64Transform(),
                 writable ? CryptoStreamMode.Write : CryptoStreamMode.Read);
-            return stream;
         }
     }
 }
