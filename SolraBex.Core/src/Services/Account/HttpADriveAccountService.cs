@@ -28,9 +28,9 @@ namespace SolraBex.Services.Account
 
 		public HttpADriveAccountService(AuthenticatedClientProvider clientProvider, RetryHandler backoffPolicy, CDSService accountService)
 		{
-			this._clientProvider = Require.IsNotNull<AuthenticatedClientProvider>(clientProvider, "AuthenticatedClientProvider", ".ctor", 0x1d, "c:\\BuildAgent\\work\\ef71310fc0a844aa\\CloudDriveClientCore\\Services\\Account\\HttpADriveAccountService.cs");
-			this._retryHandler = Require.IsNotNull<RetryHandler>(backoffPolicy, "Backoff handler", ".ctor", 30, "c:\\BuildAgent\\work\\ef71310fc0a844aa\\CloudDriveClientCore\\Services\\Account\\HttpADriveAccountService.cs");
-			this._accountService = Require.IsNotNull<CDSService>(accountService, () => accountService, ".ctor", 0x1f, "c:\\BuildAgent\\work\\ef71310fc0a844aa\\CloudDriveClientCore\\Services\\Account\\HttpADriveAccountService.cs");
+			this._clientProvider = Require.IsNotNull<AuthenticatedClientProvider>(clientProvider, "AuthenticatedClientProvider");
+			this._retryHandler = Require.IsNotNull<RetryHandler>(backoffPolicy, "Backoff handler");
+			this._accountService = Require.IsNotNull<CDSService>(accountService, () => accountService);
 		}
 
 		/// <summary>
@@ -159,7 +159,7 @@ namespace SolraBex.Services.Account
 
 			public StringResponse(HttpResponseMessage response)
 			{
-				this._response = Require.IsNotNull<HttpResponseMessage>(response, "Underlying response", ".ctor", 0xa2, "c:\\BuildAgent\\work\\ef71310fc0a844aa\\CloudDriveClientCore\\Services\\Account\\HttpADriveAccountService.cs");
+				this._response = Require.IsNotNull<HttpResponseMessage>(response, "Underlying response");
 				if (this._response.Content != null)
 				{
 					// Blocks on the body read; the whole body is buffered here so callers can read

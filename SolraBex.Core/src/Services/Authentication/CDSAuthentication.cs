@@ -20,7 +20,7 @@ namespace SolraBex.Services.Authentication
 
 		public CDSAuthentication(PandaAuthenticationService pandaAuthenticationService)
 		{
-			this._pandaAuthenticationService = Require.IsNotNull<PandaAuthenticationService>(pandaAuthenticationService, "pandaAuthenticationService", ".ctor", 30, "c:\\BuildAgent\\work\\ef71310fc0a844aa\\CloudDriveClientCore\\Services\\Authentication\\CDSAuthentication.cs");
+			this._pandaAuthenticationService = Require.IsNotNull<PandaAuthenticationService>(pandaAuthenticationService, "pandaAuthenticationService");
 		}
 
 		private static class LogEvents
