@@ -11,7 +11,7 @@ using RX = System.Reactive.Linq;
 using SCHEDULERS = System.Reactive.Concurrency;
 using SUBJECTS = System.Reactive.Subjects;
 using THREADING = System.Threading;
-using TRANSLATE = System.Text.RegularExpressions;
+using REGULAREXPRESSIONS = System.Text.RegularExpressions;
 
 using PCLSTORAGE = PCLStorage;
 
@@ -125,7 +125,7 @@ namespace SolraBex.Diagnostics.Logging
             var currentPattern = string.Format(_filenamePattern.Value, @"\w+");
             // Names are sorted descending, so the stack pops the lowest names first, and these are
             // deleted first.
-            var currentFiles = new System.Collections.Generic.Stack<PCLSTORAGE.IFile>(children.Where(@file => TRANSLATE.Regex.IsMatch(@file.Name, currentPattern)).OrderByDescending(@file => @file.Name));
+            var currentFiles = new System.Collections.Generic.Stack<PCLSTORAGE.IFile>(children.Where(@file => REGULAREXPRESSIONS.Regex.IsMatch(@file.Name, currentPattern)).OrderByDescending(@file => @file.Name));
 
             // Delete any older logs to make room for new ones - this includes the CurrentFileIndicator one
             // This relies on the current instance being the most recent file

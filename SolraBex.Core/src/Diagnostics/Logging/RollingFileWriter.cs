@@ -9,7 +9,6 @@ using SCHEDULERS = System.Reactive.Concurrency;
 using THREADING = System.Threading;
 using DISPOSABLES = System.Reactive.Disposables;
 using TRACING = System.Diagnostics;
-using UTILITY = System.Reactive;
 
 using PCLSTORAGE = PCLStorage;
 
