@@ -140,12 +140,12 @@ namespace SolraBex.Utility
 
         public static void LogHealthMetric(AutoUpgradeCounters counterToLog)
         {
-            var counter = new Dictionary<AutoUpgradeCounters, object>();
-            foreach (AutoUpgradeCounters num in Enum.GetValues(typeof(AutoUpgradeCounters)))
+            var counters = new Dictionary<AutoUpgradeCounters, object>();
+            foreach (AutoUpgradeCounters counter in Enum.GetValues(typeof(AutoUpgradeCounters)))
             {
-                counter[num] = 0;
+                counters[counter] = 0;
             }
-            counter[counterToLog] = 1;
+            counters[counterToLog] = 1;
 
             MetricTemplate healthMetricTemplate = new MetricTemplate.Builder()
             {
@@ -155,7 +155,7 @@ namespace SolraBex.Utility
                         : Level.Warn,
                 Name = "AutoUpdate"
             }.Build();
-            _log.HealthMetric(healthMetricTemplate, counter);
+            _log.HealthMetric(healthMetricTemplate, counters);
         }
 
         public static void LogStatusHealthMetric(HttpStatusCode code)
