@@ -112,8 +112,7 @@ namespace SolraBex.Utility
 
             foreach (var link in links)
             {
-                var command = GetCommand(link);
-                commands.Add(link, command);
+                commands.Add(link, GetCommand(link));
             }
             return commands;
         }
@@ -134,7 +133,7 @@ namespace SolraBex.Utility
             // showing the URL so the user can open it by hand.
             command.RegisterAsyncAction(_ =>
             {
-                string logmsg = String.Empty;
+                string messageFormat = String.Empty;
                 string title = String.Empty;
                 try
                 {
@@ -184,9 +183,9 @@ namespace SolraBex.Utility
                         // Reached when the fallback launch or its metrics fail; the user then sees
                         // the URL in a message instead.
                         _log.Event(LogEvents.LoggingFailure, loggingEx, RuntimeUtility.MethodName(), domain);
-                        logmsg = CoreTranslations.cloud_drive_desktop_no_browser_found_msg_text;
+                        messageFormat = CoreTranslations.cloud_drive_desktop_no_browser_found_msg_text;
                         title = CoreTranslations.cloud_drive_desktop_no_browser_found_msg_header;
-                        string message = string.Format(logmsg, formattedString);
+                        string message = string.Format(messageFormat, formattedString);
                         Pickers.Message(title, message);
 
                         BusinessMetrics.Fire(BusinessMetricEventName.UnableToLaunchLink, link);
@@ -222,15 +221,13 @@ namespace SolraBex.Utility
         {
             string formattedString = string.Empty;
             string linkFormat = string.Empty;
-            string linkString = string.Empty;
             string domain = string.Empty;
 
             try
             {
-                linkFormat = link.ToString();
                 // Throws when the name has no format; the exception is swallowed below, giving an
                 // empty result.
-                Require.AreEqual(true, _linkFormats.Value.TryGetValue(linkFormat, out linkString), "linkFormats", linkFormat + " not defined");
+                Require.AreEqual(true, _linkFormats.Value.TryGetValue(link, out linkFormat), "linkFormats", link + " not defined");
                 domain = SolraBex.Configuration.UserInfo.Domain;
 
                 // Account recovery and sign-up happen before login, when UserInfo.Domain may not
@@ -248,7 +245,7 @@ namespace SolraBex.Utility
                         domain = "amazon.com"; // default value if we cannot determine the location
                     }
                 }
-                formattedString = String.Format(linkString, domain);
+                formattedString = String.Format(linkFormat, domain);
             }
             catch (Exception)
             {
