@@ -214,8 +214,8 @@ namespace SolraBex.Diagnostics
             sb.Append ("CrashType: Managed\n");
             // Crash time is sent as milliseconds since the Unix epoch. Example:
             // 1970-01-01T00:00:01Z gives 1000.
-            var h = new DateTimeOffset(1970, 1, 1, 0, 0, 0, TimeSpan.Zero);
-            var crashTimeMilliSecondsInUtc = metadata.CrashTime - h;
+            var unixEpoch = new DateTimeOffset(1970, 1, 1, 0, 0, 0, TimeSpan.Zero);
+            var crashTimeMilliSecondsInUtc = metadata.CrashTime - unixEpoch;
             sb.AppendFormat ("CrashTimeUtc: {0}\n", (long)crashTimeMilliSecondsInUtc.TotalMilliseconds);
 
             sb.Append ("\n[Events]\n");
