@@ -11,19 +11,14 @@ namespace SolraBex.Utility
     {
         public static byte[] GetJsonData(this string jsonString)
         {
-            Byte[] request = System.Text.Encoding.UTF8.GetBytes(jsonString);
-            return request;
+            return System.Text.Encoding.UTF8.GetBytes(jsonString);
         }
 
         public static string GetJsonString<T>(this T item)
         {
-            string request;
-
             // Null properties are left out of the output entirely rather than written as null.
             JsonSerializerSettings settings = new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore };
-            request = JsonConvert.SerializeObject(item, settings);
-
-            return request;
+            return JsonConvert.SerializeObject(item, settings);
         }
 
         /// <summary>
@@ -38,9 +33,9 @@ namespace SolraBex.Utility
                 // An empty line yields a stream already at its end, so it adds nothing.
                 foreach (string line in uncompressedString.Split('\n'))
                 {
-                    using (StreamReader sw = new StreamReader(DataUtility.StreamFromString(line)))
+                    using (StreamReader reader = new StreamReader(DataUtility.StreamFromString(line)))
                     {
-                        using (JsonTextReader jsonReader = new JsonTextReader(sw))
+                        using (JsonTextReader jsonReader = new JsonTextReader(reader))
                         {
                             // A single payload can hold multiple JSON objects
                             jsonReader.SupportMultipleContent = true;
@@ -55,8 +50,7 @@ namespace SolraBex.Utility
                                 try
                                 {
                                     // The Json response is deserialized in to Generic Collection
-                                    T temp = (T)serializer.Deserialize(jsonReader, typeof(T));
-                                    response.Add(temp);
+                                    response.Add((T)serializer.Deserialize(jsonReader, typeof(T)));
                                 }
                                 catch (JsonSerializationException ex)
                                 {
