@@ -58,9 +58,7 @@ public class PathUtilityCore
 			}
 
 			string cleanPath = _invalidPathCharRegex.Replace(path, _invalidPathCharReplacement);
-			string removeDrive = RemoveDrive(cleanPath);
-
-			return removeDrive;
+			return RemoveDrive(cleanPath);
 		}
 
 		/// <summary>
@@ -103,14 +101,12 @@ public class PathUtilityCore
 		{
 			string root = GetLongPathRoot(path);
 			// GetLongPathRoot trims leading whitespace, so a root is cut from the trimmed path.
-			string drivedown = root.Length > 0 ? path.TrimStart().Substring(root.Length) : path;
-			return drivedown ;
+			return root.Length > 0 ? path.TrimStart().Substring(root.Length) : path;
 		}
 
 		public static string UnixPathFromWindowsPath(string windowsPath)
 		{
-			string unixPath = windowsPath.Replace(@"\",@"/");
-			return unixPath;
+			return windowsPath.Replace(@"\",@"/");
 		}
 	}
 }

@@ -39,10 +39,9 @@ namespace SolraBex.Diagnostics.Logging
             _waiter = new THREADING.ManualResetEventSlim();
 
             RollLogCommand = Require.IsNotNull(rollLogCommand, () => rollLogCommand);
-            LogFileGenerator value = Require.IsNotNull(fileGenerator, () => fileGenerator);
             // The subscription swaps in each new file writer as it rolls. The old writer is
             // flushed and then disposed asynchronously.
-            _fileGeneratorSub = value.Subscribe(writer => SwapWriters(writer));
+            _fileGeneratorSub = Require.IsNotNull(fileGenerator, () => fileGenerator).Subscribe(writer => SwapWriters(writer));
         }
 
         public override System.Text.Encoding Encoding { get { return _writer.Encoding; } }

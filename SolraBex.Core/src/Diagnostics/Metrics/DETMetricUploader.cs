@@ -126,7 +126,7 @@ namespace SolraBex.Diagnostics.Metrics
                         "Content-Length: {1}{0}{0}{0}",
                         '\n', exchangeMetadata.Length + logData.Length);
 
-                byte[] exchangeHeaderBytes = Encoding.UTF8.GetBytes(exchangeHeader.ToString());
+                byte[] exchangeHeaderBytes = Encoding.UTF8.GetBytes(exchangeHeader);
                 // Order matters: framing header first, then metadata, then log data; the
                 // Content-Length above covers only the last two.
                 byte[] header = new byte[exchangeHeaderBytes.Length + exchangeData.Length];
