@@ -106,8 +106,8 @@ namespace SolraBex.Services.CDS
         public async Task<string> ValidateAccount(CancellationToken? cancellationTokenNullable = null)
         {
             var accountValidationSuccess = false;
-            var retailDomain = (string) null;
-            var countryAtSignup = (string) null;
+            string retailDomain = null;
+            string countryAtSignup = null;
 
             try
             {
