@@ -1,7 +1,7 @@
 namespace SolraBex.Diagnostics.Metrics
 {
     /// <summary>
-    /// Values from 22 onward are implicit and numbered in order, so inserting or reordering a
+    /// Values from 23 onward are implicit and numbered in order, so inserting or reordering a
     /// member shifts every later number.
     /// </summary>
     public enum BusinessMetricEventName

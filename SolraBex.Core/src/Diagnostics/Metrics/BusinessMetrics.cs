@@ -104,8 +104,8 @@ namespace SolraBex.Diagnostics.Metrics
             fields[BusinessMetricFields.SESSION_ID] = sessionId;
             AddDeviceFields(fields);
             LogMetric(BusinessMetricEventName.SessionStart, fields, BusinessMetricStatus.Start, "");
-            // Assigned after logging, so the SessionStart event itself carries the new id from
-            // field 99 rather than the previous SessionId.
+            // Assigned after logging, so the SessionStart event itself carries the new id in
+            // its SESSION_ID field rather than the previous SessionId.
             _session = fields;
         }
 
