@@ -108,9 +108,9 @@ namespace SolraBex.Tests
             var panda = new PandaAuthenticationService(pandaService);
             var linkCommandFactory = new LinkCommandFactory(UserLinks.LinkFormats, link => { }, link => { });
             AuthenticatedClientProvider pandaAuthenticatedHttpProvider = new PandaAuthenticatedHttpClientProvider(httpClient, panda);
-            var a2zAuthenticator = new CDSAuthentication(panda);
+            var cdsAuthentication = new CDSAuthentication(panda);
             // As CDSStorageService builds its Service.
-            var cds = new CDSService(a2zAuthenticator, pandaAuthenticatedHttpProvider, _cts.Token, detector);
+            var cds = new CDSService(cdsAuthentication, pandaAuthenticatedHttpProvider, _cts.Token, detector);
             var loginModel = new LoginModel.Builder
             {
                 LoginService = panda,
